@@ -1,0 +1,543 @@
+/*
+ * Builds the settings page's whole visual tree in code. The root grid holds a title row above a
+ * navigation pane, a splitter and a scrolling stack of section panels. Each control is wired to
+ * handlers defined elsewhere in the partial class. Small static helpers create toggles and buttons
+ * with their click handler attached, and stack children into grids or panels. The members assigned
+ * here are what the rest of the class reads, so this must run before they are used.
+ */
+using System.Windows;
+using System.Windows.Documents;
+using System.Windows.Media;
+using System.Windows.Shapes;
+using ZalreLia.UI.Shared.Controls;
+using Border = System.Windows.Controls.Border;
+using Button = System.Windows.Controls.Button;
+using ColumnDefinition = System.Windows.Controls.ColumnDefinition;
+using ContextMenu = System.Windows.Controls.ContextMenu;
+using Dock = System.Windows.Controls.Dock;
+using DockPanel = System.Windows.Controls.DockPanel;
+using Grid = System.Windows.Controls.Grid;
+using GridSplitter = System.Windows.Controls.GridSplitter;
+using HorizontalAlignment = System.Windows.HorizontalAlignment;
+using MenuItem = System.Windows.Controls.MenuItem;
+using NavigationView = Wpf.Ui.Controls.NavigationView;
+using NavigationViewItem = Wpf.Ui.Controls.NavigationViewItem;
+using NumberBox = Wpf.Ui.Controls.NumberBox;
+using Orientation = System.Windows.Controls.Orientation;
+using RadioButton = System.Windows.Controls.RadioButton;
+using RowDefinition = System.Windows.Controls.RowDefinition;
+using ScrollViewer = System.Windows.Controls.ScrollViewer;
+using StackPanel = System.Windows.Controls.StackPanel;
+using SymbolIcon = Wpf.Ui.Controls.SymbolIcon;
+using TextBlock = System.Windows.Controls.TextBlock;
+using TextBox = System.Windows.Controls.TextBox;
+using ToggleSwitch = Wpf.Ui.Controls.ToggleSwitch;
+using VerticalAlignment = System.Windows.VerticalAlignment;
+
+namespace ZalreLia;
+
+public partial class UserControlSetting
+{
+    /// <summary>
+    /// The pane, splitter and scroll viewer sit in row 1, columns 0 to 2. The expand button shares
+    /// the pane's cell, aligned top-left so it overlays it. PreviousAndNext makes the splitter
+    /// resize columns 0 and 2.
+    /// </summary>
+    private void InitializeComponent()
+    {
+        Loaded += UserControlSetting_Loaded;
+
+        var rootGrid = new Grid();
+        SectionNavigationColumn = new ColumnDefinition { Width = GridLength.Auto };
+        SectionNavigationSplitterColumn = new ColumnDefinition { Width = GridLength.Auto };
+        rootGrid.ColumnDefinitions.Add(SectionNavigationColumn);
+        rootGrid.ColumnDefinitions.Add(SectionNavigationSplitterColumn);
+        rootGrid.ColumnDefinitions.Add(new ColumnDefinition());
+        rootGrid.RowDefinitions.Add(AutoRow());
+        rootGrid.RowDefinitions.Add(new RowDefinition());
+
+        SettingsPageTitle = new TextBlock();
+        Grid.SetColumnSpan(SettingsPageTitle, 3);
+        Place(rootGrid, SettingsPageTitle, 0, 0);
+
+        // Section navigation
+        SectionNavigation = new NavigationView();
+        NavigationAccount = CreateNavigationItem();
+        NavigationVoiceRecognition = CreateNavigationItem();
+        NavigationAiAssistant = CreateNavigationItem();
+        NavigationSubtitleBoard = CreateNavigationItem();
+        NavigationTextSettings = CreateNavigationItem();
+        NavigationBackground = CreateNavigationItem();
+        NavigationNetwork = CreateNavigationItem();
+        SectionNavigation.MenuItems.Add(NavigationAccount);
+        SectionNavigation.MenuItems.Add(NavigationVoiceRecognition);
+        SectionNavigation.MenuItems.Add(NavigationAiAssistant);
+        SectionNavigation.MenuItems.Add(NavigationSubtitleBoard);
+        SectionNavigation.MenuItems.Add(NavigationTextSettings);
+        SectionNavigation.MenuItems.Add(NavigationBackground);
+        SectionNavigation.MenuItems.Add(NavigationNetwork);
+        SectionNavigationPane = new Border { Child = SectionNavigation };
+        Place(rootGrid, SectionNavigationPane, 1, 0);
+
+        SectionNavigationSplitter = new GridSplitter
+        {
+            Width = 4,
+            ResizeBehavior = System.Windows.Controls.GridResizeBehavior.PreviousAndNext
+        };
+        SectionNavigationSplitter.DragCompleted += SectionNavigationSplitter_DragCompleted;
+        Place(rootGrid, SectionNavigationSplitter, 1, 1);
+
+        SectionNavigationExpandButton = CreateButton(SectionNavigationExpandButton_Click);
+        SectionNavigationExpandButton.HorizontalAlignment = HorizontalAlignment.Left;
+        SectionNavigationExpandButton.VerticalAlignment = VerticalAlignment.Top;
+        Place(rootGrid, SectionNavigationExpandButton, 1, 0);
+
+        var sectionsPanel = new StackPanel();
+        _scrollViewer = new ScrollViewer { Content = sectionsPanel };
+        _scrollViewer.ScrollChanged += SettingsViewportChanged;
+        Place(rootGrid, _scrollViewer, 1, 2);
+
+        // User information
+        AvatarRow = AutoRow();
+        GroupNameRow = AutoRow();
+        GridUserInfo = new Grid();
+        Avatar = new ImageBrush();
+        var changeIconMenuItem = new MenuItem();
+        changeIconMenuItem.Click += IconChangeClick;
+        var removeIconMenuItem = new MenuItem();
+        removeIconMenuItem.Click += IconRemoveClick;
+        ProfileAvatarMenuButton = CreateButton(AvatarMenuClick);
+        ProfileAvatarMenuButton.Content = new Ellipse { Width = 64, Height = 64, Fill = Avatar };
+        ProfileAvatarMenuButton.ContextMenu = new ContextMenu { Items = { changeIconMenuItem, removeIconMenuItem } };
+        AddRow(GridUserInfo, ProfileAvatarMenuButton, AvatarRow);
+        ProfileGroupName = new TextBlock();
+        AddRow(GridUserInfo, Horizontal(ProfileGroupName, CreateButton(IconChangeClick)), GroupNameRow);
+        GroupId = new TextBlock();
+        GroupInfoRow = new Border { Child = GroupId };
+        AddRow(GridUserInfo, GroupInfoRow);
+        UserName = new TextBlock();
+        AddRow(GridUserInfo, Horizontal(UserName, CreateButton(ChangeUserNameClick)));
+        Email = new TextBlock();
+        AddRow(GridUserInfo, Horizontal(Email, CreateButton(PasswordChangeClick)));
+        AddRow(GridUserInfo, CreateButton(DeleteAccountClick));
+        UserInformationSection = new Grid();
+        UserInformationSection.Children.Add(GridUserInfo);
+        sectionsPanel.Children.Add(UserInformationSection);
+
+        // Application settings
+        BatterySaveModeToggle = CreateToggle(BatterySaveModeToggleClick);
+        WindowsStartupToggle = CreateToggle(WindowsStartupToggleClick);
+        AppSettingsSection = StackedGrid(BatterySaveModeToggle, WindowsStartupToggle);
+        sectionsPanel.Children.Add(AppSettingsSection);
+
+        // Audio devices
+        AudioSettingsHeaderText = new TextBlock();
+        AudioMicRow = AutoRow();
+        AudioSystemOutRow = AutoRow();
+        AudioAutoFollowRow = AutoRow();
+        var audioDeviceGrid = new Grid();
+
+        MicSelection = new AppComboBox();
+        MicVolumeBar = new Border();
+        MicRecommendedRangeBar = new Border();
+        MicVolumeFill = new Border();
+        MicVolumeMeterTrack = Overlay(new Grid(), MicVolumeBar, MicRecommendedRangeBar, MicVolumeFill);
+        MicRecommendedLabel = new TextBlock();
+        MicVolumeMeterPanel = Stacked(MicVolumeMeterTrack, MicRecommendedLabel);
+        MicVolumeLabel = new TextBlock();
+        MicVolumeSlider = new System.Windows.Controls.Slider();
+        MicVolumeSlider.ValueChanged += MicValueChanged;
+        MicVolumeText = new TextBlock();
+        AddRow(
+            audioDeviceGrid,
+            Stacked(MicSelection, MicVolumeMeterPanel, MicVolumeLabel, MicVolumeSlider, MicVolumeText),
+            AudioMicRow);
+
+        SystemOutSelection = new AppComboBox();
+        SpeekerAlert = new TextBlock();
+        SystemVolumeMeterTrack = new Border();
+        SystemVolumeFill = new Border();
+        SystemVolumeMeterPanel = Overlay(new Grid(), SystemVolumeMeterTrack, SystemVolumeFill);
+        AddRow(audioDeviceGrid, Stacked(SystemOutSelection, SpeekerAlert, SystemVolumeMeterPanel), AudioSystemOutRow);
+
+        AudioDeviceAutoFollowOS = CreateToggle(AudioDeviceAutoFollowOSClick);
+        AddRow(audioDeviceGrid, AudioDeviceAutoFollowOS, AudioAutoFollowRow);
+
+        CommonAudioDeviceSettingsCard = new Border { Child = Stacked(AudioSettingsHeaderText, audioDeviceGrid) };
+        AudioSettingsSection = new Grid();
+        AudioSettingsSection.Children.Add(CommonAudioDeviceSettingsCard);
+        AudioSettingsSection.IsVisibleChanged += AudioSettingsSection_IsVisibleChanged;
+        sectionsPanel.Children.Add(AudioSettingsSection);
+
+        // Recognition
+        RecognitionSectionHeaderRow = AutoRow();
+        RecognitionLanguageRow = AutoRow();
+        RecognitionTranslationRow = AutoRow();
+        RecognitionTranslationOptionsRow = AutoRow();
+        RecognitionModelRow = AutoRow();
+        RecognitionSeparationRow = AutoRow();
+        RecognitionDiarizationRow = AutoRow();
+        RecognitionAudioEventRow = AutoRow();
+        var recognitionGrid = new Grid();
+        recognitionGrid.RowDefinitions.Add(RecognitionSectionHeaderRow);
+
+        LangSelection = new AppComboBox();
+        AddRow(recognitionGrid, LangSelection, RecognitionLanguageRow);
+
+        TranslateLangSelection = new AppComboBox();
+        AddRow(recognitionGrid, TranslateLangSelection, RecognitionTranslationRow);
+
+        AutoLangDetect = CreateToggle(AutoLangDetectClick);
+        AutoLangDetectLayout = StackedGrid(AutoLangDetect);
+        AllowEmoji = CreateToggle(AllowEmojiClick);
+        OnlyTranslate = CreateToggle(OnlyTranslateClick);
+        SpeakTranslatedText = CreateToggle(SpeakTranslatedTextClick);
+        TranslatedSpeechSettingsRow = StackedGrid(SpeakTranslatedText);
+        TranslateOptionLayout = StackedGrid(AutoLangDetectLayout, AllowEmoji, OnlyTranslate, TranslatedSpeechSettingsRow);
+        AddRow(recognitionGrid, TranslateOptionLayout, RecognitionTranslationOptionsRow);
+
+        RecognitionModel = new AppComboBox();
+        RegistMyengineBtn = CreateButton(MyEngineRegistClick);
+        AddRow(recognitionGrid, Stacked(RecognitionModel, RegistMyengineBtn), RecognitionModelRow);
+
+        SeparationEditor = new SpeechSeparationSettingsControl();
+        SeparateGrid = StackedGrid(SeparationEditor);
+        AddRow(recognitionGrid, SeparateGrid, RecognitionSeparationRow);
+
+        Diarization = CreateToggle(ClickDiarization);
+        DiarizationRemainingTimeText = new TextBlock();
+        DiarizationGrid = StackedGrid(Diarization, DiarizationRemainingTimeText);
+        AddRow(recognitionGrid, DiarizationGrid, RecognitionDiarizationRow);
+
+        AudioEventRecognitionToggle = CreateToggle(AudioEventRecognitionToggleClick);
+        AudioEventSettingsRow = StackedGrid(AudioEventRecognitionToggle);
+        AddRow(recognitionGrid, AudioEventSettingsRow, RecognitionAudioEventRow);
+        sectionsPanel.Children.Add(recognitionGrid);
+
+        // AI assistant
+        AIAssistantLabel = new TextBlock();
+        DockPanel.SetDock(AIAssistantLabel, Dock.Top);
+        AiFeaturesPanel = new DockPanel();
+        AiFeaturesPanel.Children.Add(AIAssistantLabel);
+        ChatGPTSummarize = CreateToggle(ChatGPTSummarizeClick);
+        ChatGPTShowOnlyOnExtractionBoard = CreateToggle(ChatGPTShowOnlyOnExtractionBoardClick);
+        SummaryDisplayOptions = new Border { Child = ChatGPTShowOnlyOnExtractionBoard };
+        ChatGPTGrid = StackedGrid(ChatGPTSummarize, SummaryDisplayOptions);
+        AutoCorrect = CreateToggle(AutoCorrectClick);
+        AutoCorrectGrid = StackedGrid(AutoCorrect);
+        AISummaryGrid = StackedGrid(CreateButton(EditPromptClick));
+        AIAssistantGrid = StackedGrid(AiFeaturesPanel, ChatGPTGrid, AutoCorrectGrid, AISummaryGrid);
+        sectionsPanel.Children.Add(AIAssistantGrid);
+
+        // Speech synthesis
+        SynthVoice = new AppComboBox();
+        SynthVoiceSpeed = new AppComboBox();
+        SpeechSynthesisSettingsSection = Stacked(SynthVoice, SynthVoiceSpeed);
+        sectionsPanel.Children.Add(SpeechSynthesisSettingsSection);
+
+        // Background and sleep display
+        BackgroundKindSelector = new AppComboBox();
+        BackgroundMediaLayoutSelector = new AppComboBox();
+        BackgroundMediaPath = new TextBox();
+        BackgroundMediaHistoryButton = CreateButton(ChooseBackgroundHistoryClick);
+        BackgroundMediaDropZone = new Border
+        {
+            Child = Stacked(
+                BackgroundMediaPath,
+                CreateButton(ChooseBackgroundMediaClick),
+                BackgroundMediaHistoryButton,
+                CreateButton(ClearBackgroundMediaClick))
+        };
+        AttachMediaDropHandlers(BackgroundMediaDropZone);
+        BackgroundMediaRow = Stacked(BackgroundMediaLayoutSelector, BackgroundMediaDropZone);
+
+        this.ColorPicker = new AppColorPicker();
+        OpacityValue = new TextBlock();
+        Slider = new System.Windows.Controls.Slider();
+        Slider.ValueChanged += Opacity_ValueChanged;
+
+        ColorCodingBackgroundLabel = new TextBlock();
+        DarkColor = new RadioButton();
+        DarkColor.Checked += AllowMultiColorClick;
+        LightColor = new RadioButton();
+        LightColor.Checked += AllowMultiColorClick;
+        ColorCodingBackgroundOptions = new Grid();
+        ColorCodingBackgroundOptions.Children.Add(Horizontal(DarkColor, LightColor));
+
+        SleepDisplaySelector = new AppComboBox();
+        SleepAfterSecondsBox = new NumberBox();
+        SleepAfterSecondsBox.ValueChanged += SleepAfterSecondsChanged;
+        SleepTimeoutRow = StackedGrid(SleepAfterSecondsBox);
+        ClearMessagesOnSleepSwitch = CreateToggle(ClearMessagesOnSleepClick);
+        ClearMessagesOnSleepRow = StackedGrid(ClearMessagesOnSleepSwitch);
+
+        ClockFontSelector = new AppComboBox();
+        ClockTimeFormatSelector = new AppComboBox();
+        ClockDateFormatSelector = new AppComboBox();
+        ClockProtectionSelector = new AppComboBox();
+        ClockMotionPreviewButton = CreateButton(ClockMotionPreviewClick);
+        ClockPreview = new BoardClockView();
+        ClockSettingsRow = Stacked(
+            ClockFontSelector,
+            ClockTimeFormatSelector,
+            ClockDateFormatSelector,
+            ClockProtectionSelector,
+            ClockMotionPreviewButton,
+            ClockPreview);
+
+        SleepMediaLayoutSelector = new AppComboBox();
+        SleepMediaPath = new TextBox();
+        SleepMediaHistoryButton = CreateButton(ChooseSleepHistoryClick);
+        SleepMediaDropZone = new Border
+        {
+            Child = Stacked(
+                SleepMediaPath,
+                CreateButton(ChooseSleepMediaClick),
+                SleepMediaHistoryButton,
+                CreateButton(ClearSleepMediaClick))
+        };
+        AttachMediaDropHandlers(SleepMediaDropZone);
+        SleepMediaRow = Stacked(SleepMediaLayoutSelector, SleepMediaDropZone);
+
+        BackgroundSettingsSection = Stacked(
+            BackgroundKindSelector,
+            BackgroundMediaRow,
+            this.ColorPicker,
+            OpacityValue,
+            Slider,
+            ColorCodingBackgroundLabel,
+            ColorCodingBackgroundOptions,
+            SleepDisplaySelector,
+            SleepTimeoutRow,
+            ClearMessagesOnSleepRow,
+            ClockSettingsRow,
+            SleepMediaRow);
+        BackgroundSettingsSection.IsVisibleChanged += BackgroundSettingsVisibilityChanged;
+        sectionsPanel.Children.Add(BackgroundSettingsSection);
+
+        // Keywords
+        KeywordSettingsSection = new KeywordSettingsView();
+        sectionsPanel.Children.Add(KeywordSettingsSection);
+
+        // Subtitle board settings
+        SubtitleOrTextSettingsIcon = new SymbolIcon();
+        SubtitleOrTextSettingsTitle = new TextBlock();
+
+        ColorCodingSettingsRow = AutoRow();
+        ReceptionDesignSelection = new AppComboBox();
+        ReceptionDesignSettingRow = StackedGrid(ReceptionDesignSelection);
+        AllowHeader = CreateToggle(AllowHeaderClick);
+        MeetingNameSettingsRow = StackedGrid(AllowHeader);
+        AllowUserName = CreateToggle(AllowUserNameClick);
+        AllowSpliteLine = CreateToggle(AllowSpliteLineClick);
+        ColorCodingLabel = new Grid();
+        AllowMultiColor = CreateToggle(AllowMultiColorClick);
+        ColorCodingToggleRow = StackedGrid(AllowMultiColor);
+        AllowWhiteBoard = CreateToggle(AllowWhiteBoardClick);
+        HideEditingWindowMode = CreateToggle(HideEditingWindowModeClick);
+        DisableEditColor = CreateToggle(ClickDisableEditColor);
+        ShowTaskbarWhenMaximized = CreateToggle(ShowTaskbarWhenMaximizedClick);
+        FullScreenQuietMode = CreateToggle(FullScreenQuietModeClick);
+        FullScreenQuietModeHintText = new TextBlock();
+        RemarkMarginSize = new NumberBox();
+        RemarkMarginSize.ValueChanged += RemarkMarginChanged;
+        RemarkMarginSize.KeyDown += FontSizeKeyDown;
+
+        SubtitleBoardSettingsContent = new Grid();
+        AddRow(SubtitleBoardSettingsContent, ReceptionDesignSettingRow);
+        AddRow(SubtitleBoardSettingsContent, MeetingNameSettingsRow);
+        AddRow(SubtitleBoardSettingsContent, AllowUserName);
+        AddRow(SubtitleBoardSettingsContent, AllowSpliteLine);
+        AddRow(SubtitleBoardSettingsContent, Stacked(ColorCodingLabel, ColorCodingToggleRow), ColorCodingSettingsRow);
+        AddRow(SubtitleBoardSettingsContent, AllowWhiteBoard);
+        AddRow(SubtitleBoardSettingsContent, HideEditingWindowMode);
+        AddRow(SubtitleBoardSettingsContent, DisableEditColor);
+        AddRow(SubtitleBoardSettingsContent, ShowTaskbarWhenMaximized);
+        AddRow(SubtitleBoardSettingsContent, FullScreenQuietMode);
+        AddRow(SubtitleBoardSettingsContent, FullScreenQuietModeHintText);
+        AddRow(SubtitleBoardSettingsContent, RemarkMarginSize);
+
+        // Caption text settings
+        TextFontSize = CreateFontSizeBox();
+        FontsSelection = new AppComboBox();
+        TextColorPicker = new AppColorPicker();
+        NoneAllowOpacity = CreateToggle(NoneAllowOpacityClick);
+        AllowStroke = CreateToggle(AllowStrokeClick);
+        StrokeColorPicker = new AppColorPicker();
+        AllowRuby = CreateToggle(RubyDisplayClick);
+        CaptionOrientationSelection = new AppComboBox();
+        TranslateTextFontSize = CreateFontSizeBox();
+        TranslateFontsSelection = new AppComboBox();
+        TranslateTextColorPicker = new AppColorPicker();
+        NoneAllowTranslateOpacity = CreateToggle(NoneAllowOpacityClick);
+        AllowTranslateStroke = CreateToggle(AllowStrokeClick);
+        TranslateStrokeColorPicker = new AppColorPicker();
+        AllowTranslateRuby = CreateToggle(RubyDisplayClick);
+        TextSettingsContent = StackedGrid(
+            TextFontSize,
+            FontsSelection,
+            TextColorPicker,
+            NoneAllowOpacity,
+            AllowStroke,
+            StrokeColorPicker,
+            AllowRuby,
+            CaptionOrientationSelection,
+            TranslateTextFontSize,
+            TranslateFontsSelection,
+            TranslateTextColorPicker,
+            NoneAllowTranslateOpacity,
+            AllowTranslateStroke,
+            TranslateStrokeColorPicker,
+            AllowTranslateRuby);
+
+        UiSettingsSection = StackedGrid(
+            Horizontal(SubtitleOrTextSettingsIcon, SubtitleOrTextSettingsTitle),
+            SubtitleBoardSettingsContent,
+            TextSettingsContent);
+        sectionsPanel.Children.Add(UiSettingsSection);
+
+        // Network
+        ProxyEnable = CreateToggle(ProxyEnableClick);
+        Host = new TextBox();
+        Host.TextChanged += HostChanged;
+        Port = new TextBox();
+        Port.TextChanged += PortChanged;
+        User = new TextBox();
+        User.TextChanged += UserChanged;
+        Password = new TextBox();
+        Password.TextChanged += PasswordChanged;
+        UseDefaultCredentialsForManualProxy = CreateToggle(UseDefaultCredentialsForManualProxyClick);
+        ManualProxyOptions = new Border
+        {
+            Child = Stacked(Host, Port, User, Password, UseDefaultCredentialsForManualProxy)
+        };
+        NetworkGrid = StackedGrid(ProxyEnable, ManualProxyOptions);
+        sectionsPanel.Children.Add(NetworkGrid);
+
+        // Legal documents and version
+        LinkTerms = new Hyperlink();
+        LinkTerms.RequestNavigate += Hyperlink_RequestNavigate;
+        Terms = new TextBlock(LinkTerms);
+        LinkPolicy = new Hyperlink();
+        LinkPolicy.RequestNavigate += Hyperlink_RequestNavigate;
+        Policy = new TextBlock(LinkPolicy);
+        LinkLicense = new Hyperlink();
+        LinkLicense.RequestNavigate += Hyperlink_RequestNavigate;
+        License = new TextBlock(LinkLicense);
+        version = new TextBlock();
+        WhatsNewButton = CreateButton(WhatsNewClick);
+        CheckConnectionBtn = CreateButton(CheckConnectionClick);
+        DefaultBtn = CreateButton(DefaultLocationClick);
+        ResetBackgroundBtn = CreateButton(ResetBackgroundClick);
+        LegalDocumentsSection = StackedGrid(
+            Terms,
+            Policy,
+            License,
+            version,
+            WhatsNewButton,
+            CheckConnectionBtn,
+            DefaultBtn,
+            ResetBackgroundBtn);
+        sectionsPanel.Children.Add(LegalDocumentsSection);
+
+        Content = rootGrid;
+    }
+
+    private NavigationViewItem CreateNavigationItem()
+    {
+        var item = new NavigationViewItem();
+        item.Click += SectionNavigationItem_Click;
+        return item;
+    }
+
+    private NumberBox CreateFontSizeBox()
+    {
+        var box = new NumberBox();
+        box.ValueChanged += FontSizeChanged;
+        box.KeyDown += FontSizeKeyDown;
+        return box;
+    }
+
+    /// <summary>
+    /// Enter and over share one handler, so the drop feedback is set as soon as a drag arrives and
+    /// again while it moves.
+    /// </summary>
+    private void AttachMediaDropHandlers(Border dropZone)
+    {
+        dropZone.AllowDrop = true;
+        dropZone.PreviewDragEnter += BoardMediaDragOver;
+        dropZone.PreviewDragOver += BoardMediaDragOver;
+        dropZone.PreviewDragLeave += BoardMediaDragLeave;
+        dropZone.PreviewDrop += BoardMediaDrop;
+    }
+
+    private static ToggleSwitch CreateToggle(RoutedEventHandler handler)
+    {
+        var toggle = new ToggleSwitch();
+        toggle.Click += handler;
+        return toggle;
+    }
+
+    private static Button CreateButton(RoutedEventHandler handler)
+    {
+        var button = new Button();
+        button.Click += handler;
+        return button;
+    }
+
+    /// <summary>
+    /// Auto height sizes a row to its content, so hidden children collapse the row.
+    /// </summary>
+    private static RowDefinition AutoRow() => new() { Height = GridLength.Auto };
+
+    private static void AddRow(Grid grid, UIElement child, RowDefinition? row = null)
+    {
+        // A named row lets other code adjust that row later. The child always goes into the row
+        // just appended, so a grid given an extra row beforehand, as the recognition header row
+        // is, starts its children one row lower.
+        grid.RowDefinitions.Add(row ?? AutoRow());
+        Grid.SetRow(child, grid.RowDefinitions.Count - 1);
+        grid.Children.Add(child);
+    }
+
+    private static void Place(Grid grid, UIElement child, int row, int column)
+    {
+        Grid.SetRow(child, row);
+        Grid.SetColumn(child, column);
+        grid.Children.Add(child);
+    }
+
+    private static Grid StackedGrid(params UIElement[] children)
+    {
+        var grid = new Grid();
+        foreach (UIElement child in children)
+            AddRow(grid, child);
+        return grid;
+    }
+
+    /// <summary>
+    /// No rows are set, so all children share one cell and draw over one another, later ones on
+    /// top.
+    /// </summary>
+    private static Grid Overlay(Grid grid, params UIElement[] children)
+    {
+        foreach (UIElement child in children)
+            grid.Children.Add(child);
+        return grid;
+    }
+
+    private static StackPanel Stacked(params UIElement[] children)
+    {
+        var panel = new StackPanel();
+        foreach (UIElement child in children)
+            panel.Children.Add(child);
+        return panel;
+    }
+
+    private static StackPanel Horizontal(params UIElement[] children)
+    {
+        StackPanel panel = Stacked(children);
+        panel.Orientation = Orientation.Horizontal;
+        return panel;
+    }
+}
