@@ -25,17 +25,14 @@ namespace ZalreLia {
     using ZalreLia.Contanst;
     using ZalreLia.Controls;
     using ZalreLia.Extensions;
-    using ZalreLia.Infrastructure.Checks;
     using ZalreLia.Infrastructure.Logging;
     using ZalreLia.Infrastructure.Storage;
     using ZalreLia.Infrastructure.Threading;
     using ZalreLia.Models;
     using ZalreLia.Services.Authentication;
-    using ZalreLia.Services.Backend;
     using ZalreLia.Services.Meetings;
     using ZalreLia.Services.Settings;
     using ZalreLia.Services.Usage;
-    using ZalreLia.Speech.Core;
     using ZalreLia.UI.MessageEditing;
     using ZalreLia.Speech.LanguageDetection;
     using ZalreLia.UI.Panels;

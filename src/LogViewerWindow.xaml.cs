@@ -18,7 +18,6 @@ using ss = ZalreLia.Properties.Settings;
 using ctl = ZalreLia.Controls;
 using Wpf.Ui.Controls;
 using Microsoft.Win32;
-using ZalreLia.Utils;
 
 namespace ZalreLia
 {

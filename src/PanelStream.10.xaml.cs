@@ -14,7 +14,6 @@ using ZalreLia.UI.Shared;
 using ZalreLia.Services.Meetings;
 using ZalreLia.UI.MessageEditing;
 using ZalreLia.UI.Shared.Controls;
-using ZalreLia.UI.Shared.Windowing;
 
 namespace ZalreLia {
     /// <summary>

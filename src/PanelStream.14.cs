@@ -20,33 +20,19 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Threading;
 using Websocket.Client;
-using ZalreLia.Converters;
 using ZalreLia.Extensions;
 using ZalreLia.Models;
 using ZalreLia.Network.Clients;
 using ZalreLia.Services.AI;
-using ZalreLia.Services.BackRemark;
 using ZalreLia.Services.Meetings;
 using ZalreLia.Services.Networking;
-using ZalreLia.Services.Recognition;
 using ZalreLia.Speech.AlternativeText;
-using ZalreLia.UI.Messages;
 using ZalreLia.UI.MessageEditing;
 using ZalreLia.UI.Shared;
 using ZalreLia.Infrastructure.Logging;
-using ZalreLia.Helpers;
 using ZalreLia.Infrastructure.Storage;
-using ZalreLia.Infrastructure.Diagnostics;
 using ZalreLia.Services.Audio;
-using ZalreLia.Services.Registration;
-using ZalreLia.Infrastructure.Ipc;
-using ZalreLia.UI.Common;
-using ZalreLia.UI.Meetings;
 using ZalreLia.UI.Settings;
-using ZalreLia.UI.Integration;
-using ZalreLia.Services.Diagnostics;
-using ZalreLia.Services.Documents;
-using ZalreLia.UI.Controls;
 
 namespace ZalreLia
 {

@@ -14,7 +14,6 @@ using System.Windows.Media;
 using ZalreLia.Controls;
 using ZalreLia.Extensions;
 using ZalreLia.Models;
-using ZalreLia.Models.XAML;
 using ZalreLia.Properties;
 using ZalreLia.Services;
 using ZalreLia.Services.Meetings;

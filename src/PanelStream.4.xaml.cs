@@ -34,12 +34,7 @@ using ZalreLia.Services.Meetings;
 using ZalreLia.UI.MessageEditing;
 using ZalreLia.UI.Panels;
 using ZalreLia.UI.Shared;
-using ZalreLia.UI.Shell;
-using ZalreLia.Utils;
-using ZalreLia.Utils.Rendering;
-using ZalreLia.Views;
 using static ZalreLia.Models.ParticipantsMeetingCommonModel;
-using ZalreLia.Services.Realtime;
 
 namespace ZalreLia
 {

@@ -5,29 +5,15 @@
  * Both paths relabel only captions that have an original label and still show the old label.
  */
 using ZalreLia.Controls;
-using ZalreLia.Enums;
 using ZalreLia.Extensions;
-using ZalreLia.Infrastructure.Alerts;
-using ZalreLia.Infrastructure.Audio;
 using ZalreLia.Infrastructure.Logging;
-using ZalreLia.Infrastructure.Runtime;
-using ZalreLia.Infrastructure.Text;
-using ZalreLia.Infrastructure.Tracking;
 using ZalreLia.Models;
-using ZalreLia.Mt.Merger;
-using ZalreLia.Services.Api;
 using ZalreLia.Services.Meetings;
 using ZalreLia.Services.Settings;
-using ZalreLia.Services.Subtitles;
-using ZalreLia.Services.Text;
-using ZalreLia.Speech.Windows;
 using ZalreLia.Speech.RenlaNorRecognition;
 using ZalreLia.UI.MessageEditing;
 using ZalreLia.UI.Panels;
-using ZalreLia.UI.Speech;
-using ZalreLia.UI.Subtitles;
 using ZalreLia.UI.Shared;
-using ZalreLia.UI.Shortcuts;
 using System;
 using System.Linq;
 using System.Net.Http;

@@ -26,7 +26,7 @@ using ZalreLia.Extensions;
 using ZalreLia.Infrastructure.Logging;
 using ZalreLia.Infrastructure.Storage;
 using ZalreLia.Models;
-using ZalreLia.Models.ParticipantsMeetingCommonModel;
+using static ZalreLia.Models.ParticipantsMeetingCommonModel;
 using ZalreLia.Services.AI;
 using ZalreLia.Services.Meetings;
 using ZalreLia.Services.Speech;

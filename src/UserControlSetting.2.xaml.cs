@@ -24,15 +24,10 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Media;
-using ZalreLia.Application;
 using ZalreLia.Services.Settings;
-using ZalreLia.TranscriptionBoard;
 using ZalreLia.Features.TransparentConversation.Presentation;
 using ZalreLia.Infrastructure.Logging;
-using ZalreLia.Infrastructure.LocalAudio;
-using ZalreLia.Infrastructure.OnDeviceSpeech;
 using ZalreLia.Models;
-using ZalreLia.UI.Main.Panels;
 using ZalreLia.UI.Shared;
 using ZalreLia.UI.Shared.Controls;
 

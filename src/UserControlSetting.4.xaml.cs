@@ -30,32 +30,11 @@ using MessageBox = System.Windows.MessageBox;
 using ZalreLia;
 using ZalreLia.Models;
 using ZalreLia.Properties;
-using ZalreLia.Infrastructure.Auth;
-using ZalreLia.Infrastructure.Boards;
-using ZalreLia.Infrastructure.Google;
-using ZalreLia.Infrastructure.Google.Models;
 using ZalreLia.Infrastructure.Logging;
-using ZalreLia.Infrastructure.Network;
-using ZalreLia.Integrations.OpenAI;
-using ZalreLia.Integrations.OpenAI.Models;
-using ZalreLia.Integrations.TextChat.Sources;
-using ZalreLia.Integrations.VideoChat;
-using ZalreLia.Integrations.VideoChat.Youtube;
-using ZalreLia.Integrations.VideoChat.NiveNama;
-using ZalreLia.Integrations.VideoChat.TwitCasting;
-using ZalreLia.Integrations.VideoChat.Twitch;
-using ZalreLia.Render.Image;
 using ZalreLia.Speech;
-using ZalreLia.Speech.Models;
 using ZalreLia.UI;
 using ZalreLia.UI.Settings;
-using ZalreLia.UI.MainBoard;
-using ZalreLia.UI.Services.QrCode;
-using ZalreLia.UI.Services.QrCode.Models;
-using ZalreLia.UI.Services.Version;
-using ZalreLia.UI.SteramingPanel;
 using ZalreLia.UI.Shared.Controls;
-using ZalreLia.UI.Shared.Dialogs;
 
 namespace ZalreLia
 {

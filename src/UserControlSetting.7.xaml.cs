@@ -29,7 +29,6 @@ using ZalreLia.Infrastructure.Logging;
 using ZalreLia.Network.Proxy;
 using ZalreLia.Services.Settings;
 using ZalreLia.UI.Shared;
-using ZalreLia.UI.WhatsNew;
 
 namespace ZalreLia
 {

@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Net;
 using System.Windows;
 using System.Windows.Media;
-using ZalreLia.Configuration.Services;
 using ZalreLia.Contanst;
 using ZalreLia.Extensions;
 using ZalreLia.Infrastructure.Logging;

@@ -30,7 +30,7 @@ using ZalreLia.Infrastructure.Logging;
 using ZalreLia.Infrastructure.Storage;
 using ZalreLia.Infrastructure.Validation;
 using ZalreLia.Models;
-using ZalreLia.Models.WordDetailModel;
+using static ZalreLia.Models.WordDetailModel;
 using ZalreLia.Properties;
 using ZalreLia.Services.Authentication;
 using ZalreLia.Speech.Text;

@@ -9,7 +9,6 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using ZalreLia.Infrastructure.Startup;
 
 namespace ZalreLia.Controls
 {

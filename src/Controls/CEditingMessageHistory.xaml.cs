@@ -17,8 +17,6 @@ using NAudio.Wave;
 using ZalreLia.Contanst;
 using ZalreLia.Extensions;
 using ZalreLia.Infrastructure.Logging;
-using ZalreLia.Infrastructure.Settings;
-using ZalreLia.Infrastructure.Startup;
 using ZalreLia.Infrastructure.Storage;
 using ZalreLia.Infrastructure.Threading;
 using ZalreLia.Models;

@@ -16,7 +16,6 @@ using ZalreLia.Enumes;
 using ZalreLia.Models;
 using ZalreLia.Properties;
 using ZalreLia.UI.Dialogs.Common;
-using ZalreLia.UI.Dialogs.Messages;
 using ZalreLia.UI.Shared;
 using ZalreLia.Infrastructure.Logging;
 using Wpf.Ui;

@@ -22,7 +22,7 @@ using ZalreLia.Infrastructure.Logging;
 using ZalreLia.Infrastructure.Security;
 using ZalreLia.Infrastructure.Threading;
 using ZalreLia.Models;
-using ZalreLia.Models.GetRemarkListWithTranslationModel;
+using static ZalreLia.Models.GetRemarkListWithTranslationModel;
 using ZalreLia.Properties;
 using ZalreLia.Services.AI;
 using ZalreLia.UI.Shared.Controls;

@@ -23,7 +23,6 @@ namespace ZalreLia.Controls
 	using System.Windows.Controls;
 	using ZalreLia.Models;
 	using ZalreLia.UI.Shared;
-	using ZalreLia.Select.View;
 	using Microsoft.Win32;
 
 	public partial class CLimitedNewMeeting : CPopupWindowBase, IDisposable

@@ -14,7 +14,7 @@ using Wpf.Ui.Controls;
 using ZalreLia.Contanst;
 using ZalreLia.Extensions;
 using ZalreLia.Models;
-using ZalreLia.Models.LoginModel;
+using static ZalreLia.Models.LoginModel;
 using ZalreLia.Properties;
 using ZalreLia.Services.Authentication;
 using ZalreLia.UI.Dialogs.Common;

@@ -21,7 +21,6 @@ using ZalreLia.Infrastructure.Threading;
 using ZalreLia.Models;
 using ZalreLia.Properties;
 using ZalreLia.Services.Authentication;
-using ZalreLia.Services.Notifications;
 using ZalreLia.UI.Shared;
 
 namespace ZalreLia.Controls

@@ -13,9 +13,7 @@ using Grpc.Net.Client;
 using Google.Protobuf;
 using Grpc.Core;
 using Newtonsoft.Json;
-using ZalreLia.Logic;
 using ZalreLia.Enumes;
-using ZalreLia.Infrastructure.Grpc;
 using ZalreLia.Infrastructure.Logging;
 using ZalreLia.Extensions;
 

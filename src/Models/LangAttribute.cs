@@ -5,7 +5,6 @@
  */
 using System;
 using System.Reflection;
-using ZalreLia.Logger;
 
 namespace ZalreLia.Models
 {

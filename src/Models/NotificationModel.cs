@@ -4,10 +4,6 @@
  */
 using System.Windows;
 using ZalreLia.Enumes;
-using ZalreLia.HwndExtension;
-using ZalreLia.Logger;
-using ZalreLia.Mouse;
-using ZalreLia.Session;
 
 namespace ZalreLia.Models
 {

@@ -5,7 +5,6 @@
  */
 using ZalreLia.Enumes;
 using ZalreLia.Extensions;
-using ZalreLia.Logger;
 
 namespace ZalreLia.Models
 {

@@ -16,7 +16,6 @@ using ZalreLia.Extensions;
 using ZalreLia.Services.Authentication;
 using ZalreLia.Infrastructure.Logging;
 using ZalreLia.Models;
-using ZalreLia.Models.Enums;
 using ZalreLia.Services.Networking;
 using ZalreLia.Speech.Text;
 using ZalreLia.Contanst;

@@ -9,7 +9,6 @@ namespace ZalreLia.Services.AI;
 using System.Linq;
 using System.Text.Encodings.Web;
 using System.Text.Json;
-using ZalreLia.Services.Storage;
 
 internal sealed record GraphicRecordingRequest(
     string Text,

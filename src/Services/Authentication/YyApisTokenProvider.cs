@@ -9,7 +9,6 @@
 using System.Diagnostics;
 using ZalreLia.Enumes;
 using ZalreLia.Models;
-using ZalreLia.Models.Requests;
 using System.Net;
 using ZalreLia.Network.Diagnostics;
 using ZalreLia.Infrastructure.Logging;

@@ -14,7 +14,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using ZalreLia.Contanst;
-using ZalreLia.Controls.CLimitedNewMeeting;
+using static ZalreLia.Controls.CLimitedNewMeeting;
 using ZalreLia.Infrastructure.Logging;
 using ZalreLia.Infrastructure.Security;
 using ZalreLia.Infrastructure.Storage;

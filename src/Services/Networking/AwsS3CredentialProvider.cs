@@ -14,7 +14,6 @@ using ZalreLia.Enumes;
 using ZalreLia.Infrastructure.Logging;
 using ZalreLia.Models;
 using ZalreLia.Services.Authentication;
-using ZalreLia.Services.Endpoints;
 
 namespace ZalreLia.Services.Networking;
 

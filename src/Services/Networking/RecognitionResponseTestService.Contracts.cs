@@ -15,9 +15,6 @@ using ZalreLia.Infrastructure.Logging;
 using ZalreLia.Models;
 using ZalreLia.Services.Authentication;
 using ZalreLia.Speech.Streaming;
-using ZalreLia.Web;
-using ZalreLia.Web.Api;
-using ZalreLia.Web.Api.Models;
 using Obnoza;
 
 namespace ZalreLia.Services.Networking;

@@ -10,13 +10,11 @@
 using System.Diagnostics;
 using System.Timers;
 using ZalreLia.Infrastructure.Logging;
-using ZalreLia.Infrastructure.Processes.Markdown.Processors;
 using ZalreLia.Infrastructure.Storage;
 using ZalreLia.Models;
 using ZalreLia.Properties;
 using ZalreLia.Services.Settings;
 using ZalreLia.Services.Time;
-using ZalreLia.Ui;
 using Timer = System.Timers.Timer;
 
 namespace ZalreLia.Services.Usage;

@@ -28,9 +28,6 @@ using System.Reactive;
 using MeCab.DotNet;
 using ZalreLia.Audio.Capture;
 using ZalreLia.Infrastructure.Logging;
-using ZalreLia.Speech.TextProcessing;
-using ZalreLia.Speech.AzureStt;
-using ZalreLia.Speech.AzureStt.Stt;
 using ZalreLia.Audio.Processing;
 using ZalreLia.Speech.Streaming;
 

@@ -22,7 +22,6 @@ using NAudio.Wave;
 using Newtonsoft.Json;
 using Websocket.Client;
 using ZalreLia.Models;
-using ZalreLia.Speech.WebSocket;
 
 
 namespace ZalreLia.Speech.RenlaNorRecognition

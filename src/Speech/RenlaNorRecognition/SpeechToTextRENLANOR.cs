@@ -26,14 +26,9 @@ using ZalreLia.Audio.Diagnostics;
 using ZalreLia.Audio.Processing;
 using ZalreLia.Audio.Recognition;
 using ZalreLia.Infrastructure.Logging;
-using ZalreLia.Infrastructure.Runtime;
 using ZalreLia.Models;
 using ZalreLia.Properties;
-using ZalreLia.Services.Azure;
 using ZalreLia.Services.Networking;
-using ZalreLia.Services.Recognition;
-using ZalreLia.Services.Rooms;
-using ZalreLia.Speech.Recognition;
 using ZalreLia.Speech.Streaming;
 
 namespace ZalreLia.Speech.RenlaNorRecognition

@@ -6,7 +6,6 @@ using Newtonsoft.Json;
 using ZalreLia.Extensions;
 using ZalreLia.Models;
 using ZalreLia.Network;
-using ZalreLia.Util;
 
 namespace ZalreLia.Speech.Text
 {

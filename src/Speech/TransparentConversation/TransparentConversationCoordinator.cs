@@ -13,9 +13,7 @@ using ZalreLia.Extensions;
 using ZalreLia.Infrastructure.Logging;
 using ZalreLia.Infrastructure.Storage;
 using ZalreLia.Models;
-using ZalreLia.Services.Transparent;
 using ZalreLia.Services.Usage;
-using ZalreLia.Speech.ApiReception;
 using ZalreLia.Speech.RenlaNorRecognition;
 using WebRtcVadSharp;
 

@@ -6,16 +6,12 @@
  * result.
  */
 using System.Windows;
-using ZalreLia.Application.ForumPublish;
 using ZalreLia.Enumes;
 using ZalreLia.Extensions;
 using ZalreLia.Features.TransparentConversation.Presentation;
 using ZalreLia.Infrastructure.Logging;
 using ZalreLia.Infrastructure.Threading;
-using ZalreLia.Services.Transparent;
 using ZalreLia.Speech.AlternativeText;
-using ZalreLia.Speech.ApiReception;
-using ZalreLia.Speech.WebSocket.Contracts;
 
 namespace ZalreLia.Speech.TransparentConversation;
 

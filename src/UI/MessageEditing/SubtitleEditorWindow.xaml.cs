@@ -39,7 +39,6 @@ using ZalreLia.Services.AI;
 using ZalreLia.Services.Meetings;
 using ZalreLia.Contanst;
 using ZalreLia.Properties;
-using ZalreLia.UI.Editing;
 using ZalreLia.UI.Shared;
 using ZalreLia.UI.Shared.Controls;
 using ZalreLia.Infrastructure.Storage;

@@ -5,9 +5,7 @@
 using System.Windows;
 using ZalreLia.Audio.Capture;
 using ZalreLia.Enumes;
-using ZalreLia.MainWindows;
 using ZalreLia.Models;
-using ZalreLia.Services.Logging;
 using ZalreLia.UI.MultiWindow;
 using WinForms = System.Windows.Forms;
 using AppContext = ZalreLia.Services.Core.AppContext;

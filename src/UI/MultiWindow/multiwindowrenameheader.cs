@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using ZalreLia.Extensions;
 using ZalreLia.Models;
-using ZalreLia.Services.Logging;
 using ZalreLia.UI.Shared;
 using ZalreLia.UI.Shared.Controls;
 using Brushes = System.Windows.Media.Brushes;

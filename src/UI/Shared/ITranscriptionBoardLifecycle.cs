@@ -6,7 +6,7 @@
  */
 using System;
 using System.Collections.Generic;
-using ZalreLia.Controls.CLimitedNewMeeting;
+using static ZalreLia.Controls.CLimitedNewMeeting;
 using ZalreLia.Enumes;
 
 namespace ZalreLia.UI.Shared;

@@ -12,7 +12,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using ZalreLia.DisplayMessageControls;
 using ZalreLia.Extensions;
 using ZalreLia.Models;
 
