@@ -75,9 +75,9 @@ internal static class GrpcConnectionTestService
                         {
                             Encoding = "LINEAR16",
                             SampleRateHertz = 16000,
-                            LanguageCode = LanguageCode.En,
+                            LanguageCode = 1,
                             EnableWord = true,
-                            Model = Model.Enhanced,
+                            Model = 10,
                             EnableInterimResults = true,
                             EnableRuby = true,
                             AudioChannelCount = 1,
