@@ -378,7 +378,7 @@ public class App : WindowsApplication
                     return;
                 }
 
-                await AppDialogService.ShowMessageAsync(ZalreLia.Properties.Resources.DuplicateAppNotification, ownerWindow, null, PipeName, okOnly: false);
+                await AppDialogService.ShowMessageAsync(ZalreLia.Properties.Resources.DuplicateAppNotification, ownerWindow, null, PipeName);
             }
             catch (Exception ex)
             {

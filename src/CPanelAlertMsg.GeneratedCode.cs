@@ -44,6 +44,22 @@ namespace ZalreLia {
         ITranscriptionBoardMeetingDialogHost, ITranscriptionBoardDictionaryTarget, ITranscriptionBoardAlternativeTextTarget,
         ITranscriptionBoardMessageEditingTarget {
         /// <summary>
+        /// Measures recognition time against the per-utterance, day, month and speaker-separation
+        /// limits.
+        /// </summary>
+        private MeasureRecognitionUsageTime RecognitionUsageTime;
+        private bool isDictInitialized;
+        /// <summary>
+        /// Set while a secondary board closes itself, so the closing handler lets the close through.
+        /// </summary>
+        private bool isSubWindowClosing;
+        /// <summary>
+        /// The user and meeting the keyword media playback was prepared for.
+        /// </summary>
+        private UserInfo keywordUser;
+        private string keywordMeeting;
+
+        /// <summary>
         /// Recomputes which toolbar parts are shown and whether they use compact labels. It is
         /// called again whenever width or settings change, so every visibility it touches is set
         /// explicitly on each call rather than toggled.

@@ -1462,8 +1462,7 @@ namespace ZalreLia
                 contentPanel,
                 MelvotecDomainConfig.AcceptText,
                 MelvotecDomainConfig.DeclineText,
-                null,
-                destructive: true);
+                null);
             if (!accepted && MainWindow.Instance != null)
             {
                 MainWindow.Instance.Destroy();
@@ -1589,8 +1588,7 @@ namespace ZalreLia
                         Properties.Resources.AppExitConfirm,
                         Properties.Resources.DoExit,
                         Properties.Resources.Cancel,
-                        null,
-                        destructive: true))
+                        null))
                     {
                         return;
                     }
@@ -1849,8 +1847,7 @@ namespace ZalreLia
                                 message,
                                 Properties.Resources.Update,
                                 Properties.Resources.DoItLater,
-                                Properties.Resources.ElvaTixSubtitleAppUpdateRequest,
-                                destructive: true))
+                                Properties.Resources.ElvaTixSubtitleAppUpdateRequest))
                             {
                                 Process.Start(new ProcessStartInfo { FileName = httpResponse.Data.link, UseShellExecute = true });
                             }

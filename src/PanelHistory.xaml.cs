@@ -39,6 +39,7 @@ using ZalreLia.Models;
 using ZalreLia.Properties;
 using ZalreLia.Services.Authentication;
 using ZalreLia.Services.Networking;
+using ZalreLia.Services.Meetings;
 using ZalreLia.UI.Panels;
 using ZalreLia.UI.Shared;
 using MaterialDesignThemes.Wpf;
@@ -57,7 +58,6 @@ using ZalreLia.Infrastructure.Logging;
 using ZalreLia.Infrastructure.Threading;
 using Color = System.Windows.Media.Color;
 using Label = System.Windows.Controls.Label;
-using WindowMessageBox = ZalreLia.UI.Shared.Controls.WindowMessageBox;
 
 #pragma warning disable CS8618
 
@@ -268,7 +268,7 @@ public partial class PanelHistory : CWindowBase, IDisposable
             : PackIconKind.PushPinOutline;
         PinButton.ToolTip = CurrentTopMostState
             ? UiSharedControls.WindowActionText.DisableAlwaysOnTop
-            : Resources.DisplayOnTop;
+            : Properties.Resources.DisplayOnTop;
     }
 
     private void ClickPanelSetting(object sender, RoutedEventArgs e)
@@ -449,7 +449,7 @@ public partial class PanelHistory : CWindowBase, IDisposable
         // Only one preview exists at a time: the old one is closed and released before the new one
         // is positioned relative to this panel and shown.
         cHtmlPreview?.CloseAndRelease();
-        cHtmlPreview = new CHtmlPreview(meetingName, meetingId, historyEnable: true);
+        cHtmlPreview = new CHtmlPreview(meetingName, meetingId, isHistory: true);
         cHtmlPreview.SetInitialLocation(this);
         cHtmlPreview.Show();
     }
@@ -1077,7 +1077,7 @@ public partial class PanelHistory : CWindowBase, IDisposable
                         // If entries exist but none match, the password becomes the localised
                         // not-saved text. With no entries at all, it keeps its previous value.
                         this.password = meetingPwInfo == null //if has AppSetting but no matching pw.
-                            ? Resources.PasswordNotSavedCorrectly
+                            ? Properties.Resources.PasswordNotSavedCorrectly
                             : EncryptionHelper.Decrypt(meetingPwInfo.Password);
                     }
                 }
@@ -1151,7 +1151,7 @@ public partial class PanelHistory : CWindowBase, IDisposable
             // Keeps this open's completion source, because Init may replace the field while the
             // load is awaiting.
             var completion = this.firstInitialized;
-            var loading = new CSimpleLoading(this);
+            var loading = new CSimpleLoading(this, this.Topmost);
             loading.Show();
 
             try
@@ -1619,7 +1619,7 @@ public partial class PanelHistory : CWindowBase, IDisposable
 
         Button btnSaveEdit = new Button
         {
-            Content = Resources.Save,
+            Content = Properties.Resources.Save,
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
             Width = 140,
@@ -1668,7 +1668,7 @@ public partial class PanelHistory : CWindowBase, IDisposable
         Button btnCancel = new Button
         {
             Margin = new Thickness(10, 0, 0, 0),
-            Content = Resources.Cancel,
+            Content = Properties.Resources.Cancel,
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
             Width = 140,

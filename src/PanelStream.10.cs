@@ -44,6 +44,15 @@ using JsonElement = System.Text.Json.JsonElement;
 
 namespace ZalreLia {
     public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitleLiveSummaryBackend, ISubtitleScriptRegistrationBackend, IDisposable, ITranscriptionBoardLifecycle, ITranscriptionBoardSettingsTarget, ITranscriptionBoardDialogHost, ITranscriptionBoardMeetingDialogHost, ITranscriptionBoardDictionaryTarget, ITranscriptionBoardAlternativeTextTarget, ITranscriptionBoardMessageEditingTarget {
+        /// <summary>
+        /// The in-place caption editor that is open: its panel, the row grid it was added to, the
+        /// caption panel and the caption text hidden while editing.
+        /// </summary>
+        private StackPanel editingMainPnl;
+        private Grid editingMessageGrid;
+        private StackPanel editingMessagePnl;
+        private OutlinedTextBlock editingOutlinedTextBlock;
+
 
         /// <summary>
         /// Entry point for every live message. It returns at once on null; otherwise
@@ -67,7 +76,7 @@ namespace ZalreLia {
                 // `IsUtteranceHidden` call below use the same session object.
                 var captionSession = subtitleEditorSession;
                 if (data.Status == MessageStatusEnum.Final &&
-                    data.RemarkType == RemarkClassification.Normal &&
+                    data.RemarkType == RemarkTypeEnum.NonRemark &&
                     IsSubtitleEditorCurrent(captionSession)) {
                     var recordingMessage = PanelStreamMessageCollectionHelper.FindRecordingMessage(meetingMessageStore.Messages, data);
                     // When no row matches, `recordingMessage?.Status` is null, which is not Final,
@@ -113,7 +122,7 @@ namespace ZalreLia {
 
                 // Only Normal remarks count as speech activity or keyword hits; other remark types
                 // are stored without these notifications.
-                if (data.RemarkType == RemarkClassification.Normal) {
+                if (data.RemarkType == RemarkTypeEnum.NonRemark) {
                     NotifyBoardSpeechActivity();
                     NotifyBoardKeyword(data);
                     OnNormalMessageDisplayed();
@@ -140,7 +149,7 @@ namespace ZalreLia {
                             incomingRecordingSetting,
                             isEdited: false,
                             GetSecondaryTranslationLangForIncomingMessage(incomingMessage, incomingRecordingSetting));
-                        if (data.RemarkType == RemarkClassification.Normal) {
+                        if (data.RemarkType == RemarkTypeEnum.NonRemark) {
                             panel.NotifyBoardSpeechActivity();
                             panel.NotifyBoardKeyword(incomingMessage);
                         }
@@ -215,7 +224,7 @@ namespace ZalreLia {
 
             data.DisplaySourceUsesTranslationFontSize = false;
             data.DisplayTranslationUsesRecognitionFontSize = false;
-            if (data.RemarkType != RemarkClassification.Normal) {
+            if (data.RemarkType != RemarkTypeEnum.NonRemark) {
                 return;
             }
 

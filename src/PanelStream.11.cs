@@ -53,6 +53,21 @@ public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitl
     ITranscriptionBoardMessageEditingTarget
 {
     /// <summary>
+    /// The running mixer: its coordinator, the start in progress, a reconfiguration run and the
+    /// speaker-column timeline shown instead of the message list.
+    /// </summary>
+    private MixerSessionCoordinator mixerCoordinator;
+    private CancellationTokenSource mixerStartup;
+    private MixerReconfigurationRunner mixerReconfiguration;
+    private MixerTimelineView mixerTimeline;
+    /// <summary>
+    /// The input footer's visibility before the mixer display hid it; restored when the mixer
+    /// display ends.
+    /// </summary>
+    private Visibility? mixerFooterVisibility;
+    private DispatcherOperation scrollAnimatorInitialization;
+
+    /// <summary>
     /// 変更を保存する.
     /// </summary>
     /// <param name="textBoxEdit"></param>
@@ -477,7 +492,7 @@ public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitl
     private async Task StartMixerCoreAsync()
     {
         if (mixerCoordinator != null || mixerStartup != null) return;
-        User? ownerUser = AppContext.User;
+        UserInfo? ownerUser = AppContext.User;
         // mixerStartup is set before the first await, so MixerBusy and StartMixerAsync see the
         // start and StopMixer can cancel it.
         CancellationTokenSource cancellation = new();
@@ -523,33 +538,46 @@ public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitl
             // mid-start.
             mixerCoordinator = coordinator;
             BeginMixerTranslation(currentMeeting, streamGroup, ownerUser);
+            // The callbacks of every slot check this run before they touch the panel.
+            MixerRunScope run = new(new MixerRunContext(this, coordinator, statusEpoch), currentUser);
             await coordinator.StartAsync(
                 configuration,
-                (slot, input, _) =>
+                (slot, input, generation) =>
                 {
-                    // Each slot gets its own settings with its language and device. TextSize is
-                    // truncated to an int: 1.9 becomes 1, and a missing size falls back to 0.16,
-                    // which becomes 0.
-                    SpeechRecognitionSetting setting = baseSetting.Clone();
-                    setting.Sourcein = input.Language;
-                    setting.MicName = input.DeviceName;
-                    setting.TextSize = (int)(input.TextSize ?? 0.16);
-                    SpeechToTextRENLANOR speech = new(
-                        currentMeeting, currentUser, setting, streamGroup,
-                        configuration.Inputs.Count, (uint)slot);
-                    // Sessions are keyed by the speech object and cleared by StopMixer.
-                    mixerSpeechSessions[speech] = new MixerRenlaNorSession(
-                        speech, slot, input.SpeakerName);
-                    return new MixerRenlaNorRecognitionSession(speech);
+                    // Each slot gets its own settings with its recognition language; an input
+                    // without one uses the board's language.
+                    RecordingSetting setting = baseSetting.Clone();
+                    setting.Lang = input.RecognitionLanguage ?? baseSetting.Lang;
+                    SpeechToTextRENLANOR speech = new(setting, false, false)
+                    {
+                        MixerRunId = streamGroup,
+                        MixerSlot = slot,
+                    };
+                    // Sessions are keyed by the speech object: added once the session has
+                    // started, removed when it is disposed, and cleared by StopMixer.
+                    MixerInputRecognition recognition = null;
+                    MixerRenlaNorSession session = new(
+                        speech, () => recognition.SessionStarted(), () => recognition.SessionStopped());
+                    recognition = new MixerInputRecognition(run, generation, slot, session, streamGroup, speech, input);
+                    speech.MixerSessionIsCurrentHandler = recognition.IsActive;
+                    speech.MixerConnectionChangedHandler = recognition.AdvanceConnection;
+                    speech.MixerStateChangedHandler = recognition.State;
+                    speech.StreamingTextHandler = recognition.ProvisionalText;
+                    speech.FinalTextAcceptedHandler = recognition.Final;
+                    speech.UserNotificationHandler = recognition.Failure;
+                    speech.MicIndicatorHandler = recognition.RecognitionStateChanged;
+                    speech.ProxyAuthenticationFailureHandler = recognition.Networking;
+                    speech.UploadedAudioHandler = (data, value) => new MixerUploadRecord(run, data, value).Record();
+                    return session;
                 },
-                (mixer, sessions, fail) => new NAudioMixerCaptureSource(
-                    mixer, sessions, fail, audio.Activity,
-                    !baseSetting.IsUseMicAEC),
+                (mixer, sessions, fail) => new WasapiMixerCapture(mixer, sessions, fail, null, audio),
                 failure =>
                 {
-                    // Runtime failures are only logged, and cancellations are not logged at all.
+                    // Runtime failures are logged (cancellations are not) and, while this run is
+                    // still the panel's, stop the mic and show the status overview.
                     if (failure is not OperationCanceledException)
                         ClsLog.Error(failure);
+                    Dispatcher.BeginInvoke(new Action(new MixerFatalError(run, failure).Handle));
                 },
                 cancellation.Token);
             // If StopMixer cleared the coordinator or cancelled during StartAsync, the method

@@ -38,7 +38,7 @@ using ZalreLia.Properties;
 using ZalreLia.Services.AI;
 using ZalreLia.Services.Authentication;
 using ZalreLia.Services.Meetings;
-using ZalreLia.Services.Network;
+using ZalreLia.Services.Networking;
 using ZalreLia.Speech.LanguageDetection;
 using ZalreLia.UI.MessageEditing;
 using ZalreLia.UI.MultiWindow;
@@ -52,6 +52,21 @@ namespace ZalreLia
         ITranscriptionBoardLifecycle, ITranscriptionBoardSettingsTarget, ITranscriptionBoardDialogHost, ITranscriptionBoardMeetingDialogHost,
         ITranscriptionBoardDictionaryTarget, ITranscriptionBoardAlternativeTextTarget, ITranscriptionBoardMessageEditingTarget
     {
+        /// <summary>
+        /// A secondary board's own copy of the recording setting and its 1-based slot in the saved
+        /// secondary panel settings; usePanelRecordingSetting says whether the copy is in force.
+        /// </summary>
+        internal RecordingSetting panelRecordingSetting;
+        internal bool usePanelRecordingSetting;
+        private int secondaryPanelIndex;
+        /// <summary>
+        /// Font overrides saved for this secondary board; null keeps the board's own value.
+        /// </summary>
+        private int? panelFontSizeOverride;
+        private string? panelFontOverride;
+        private int? panelTranslateFontSizeOverride;
+        private string? panelTranslateFontOverride;
+
         /// <summary>
         /// Fetches one page of remarks for `meetingId`, with `totalOffset` as the page, and maps
         /// speech and summary remarks to final history messages. Any failure returns an empty list.

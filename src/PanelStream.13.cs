@@ -29,7 +29,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using YYDesktopCaption.rtcp;
 using ZalreLia.Audio;
 using ZalreLia.Audio.Recognition;
 using ZalreLia.Contanst;
@@ -39,12 +38,11 @@ using ZalreLia.Infrastructure.Logging;
 using ZalreLia.Models;
 using ZalreLia.Services;
 using ZalreLia.Services.Meetings;
-using ZalreLia.Services.Network;
+using ZalreLia.Services.Networking;
 using ZalreLia.Services.Speech;
 using ZalreLia.UI.MessageEditing;
 using ZalreLia.UI.Settings;
 using ZalreLia.UI.Shared;
-using YYYY.LanguageLibrary.Business;
 using NA = NAudio.Wave;
 
 namespace ZalreLia;
@@ -54,6 +52,21 @@ namespace ZalreLia;
 /// </summary>
 public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitleLiveSummaryBackend, ISubtitleScriptRegistrationBackend, IDisposable, ITranscriptionBoardLifecycle, ITranscriptionBoardSettingsTarget, ITranscriptionBoardDialogHost, ITranscriptionBoardMeetingDialogHost, ITranscriptionBoardDictionaryTarget, ITranscriptionBoardAlternativeTextTarget, ITranscriptionBoardMessageEditingTarget
 {
+    /// <summary>
+    /// Local voices for typed remarks (synth) and for translations read aloud (translationSynth),
+    /// and the state of the translation request now being spoken.
+    /// </summary>
+    private SpeechSynthesizer synth;
+    private SpeechSynthesizer translationSynth;
+    private TranslationSpeechRequest currentTranslationSpeechRequest;
+    private bool isTranslationSpeechActive;
+    private bool translationSpeechStoppedByUser;
+    /// <summary>
+    /// Set when speaking paused recognition, so recognition is resumed once the speech ends.
+    /// </summary>
+    private bool translationSpeechPausedRecognition;
+    private bool translationSpeechResumeRequired;
+
     //停止ボタン
     private void ClickStopTTS(object sender, RoutedEventArgs e)
     {

@@ -50,6 +50,20 @@ namespace ZalreLia
 			ITranscriptionBoardAlternativeTextTarget,
 			ITranscriptionBoardMessageEditingTarget
 	{
+		/// <summary>
+		/// Set when the board starts closing or the meeting is finished; handlers still queued check
+		/// them and return.
+		/// </summary>
+		private volatile bool isMeetingClosing;
+		private bool isMeetingFinish;
+		/// <summary>
+		/// Set between a power suspend and the end of the recovery that follows the resume; the
+		/// recovery flag is 1 while a recovery runs.
+		/// </summary>
+		private volatile bool isPowerSuspended;
+		private int powerRecoveryInProgress;
+		private DateTime startRecordingTime;
+
 		public void InitWebsocket(string meetingId, string userCode, bool initializeAudioUpload = true)
 		{
 			// Both flags are cleared before the new client exists, because OnMessage drops every

@@ -46,6 +46,31 @@ namespace ZalreLia
     public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitleLiveSummaryBackend, ISubtitleScriptRegistrationBackend, IDisposable, ITranscriptionBoardLifecycle, ITranscriptionBoardSettingsTarget, ITranscriptionBoardDialogHost, ITranscriptionBoardMeetingDialogHost, ITranscriptionBoardDictionaryTarget, ITranscriptionBoardAlternativeTextTarget, ITranscriptionBoardMessageEditingTarget
     {
         /// <summary>
+        /// The main window that opened this board; secondary panels, dialogs and logout go through it.
+        /// </summary>
+        internal MainWindow mainWindow;
+        /// <summary>
+        /// Set once Dispose has run; handlers queued earlier check it and return.
+        /// </summary>
+        private bool mIsDisposed;
+        /// <summary>
+        /// The recognizer and the script matcher exist only in the Standard profile.
+        /// </summary>
+        private SpeechToTextRENLANOR speechToTextByRENLANOR;
+        private ScriptMatcher matcher;
+        private readonly PanelStreamInitializationProfile initializationProfile;
+        private readonly bool ownsPowerModeSubscription;
+        private TranscriptScrollController transcriptScroll;
+        private DispatcherTimer _autoScrollTimer;
+        private int autoScrollGeneration;
+        private MicIndicatorPresenter renlaNorMicIndicatorPresenter;
+        private AzureTextToSpeechService azureTextToSpeechService;
+        /// <summary>
+        /// True while the typed text is read aloud by the local voice.
+        /// </summary>
+        private bool isSpeak;
+
+        /// <summary>
         /// Resets the global cursor override to the arrow on every leave. IsMouseOverWindow stays
         /// true while the meeting context menu is open, so moving onto that menu does not count as
         /// leaving the window.

@@ -48,6 +48,36 @@ namespace ZalreLia
 		}
 
 		/// <summary>
+		/// A runtime failure of one mixer run, reported on the UI thread.
+		/// </summary>
+		private sealed partial class MixerFatalError(MixerRunScope ddv, Exception error)
+		{
+		}
+
+		/// <summary>
+		/// The panel, coordinator and status epoch one mixer start was made with.
+		/// </summary>
+		private sealed record MixerRunContext(PanelStream panel, MixerSessionCoordinator coordinator, long statusEpoch);
+
+		/// <summary>
+		/// One mixer start as its callbacks see it: active while the panel is open and its
+		/// coordinator is still the panel's, current while the coordinator also still runs the
+		/// session generation a slot was created in.
+		/// </summary>
+		private sealed class MixerRunScope(MixerRunContext context, string user)
+		{
+			internal readonly MixerRunContext context = context;
+			internal readonly string user = user;
+
+			internal bool IsActive()
+				=> !context.panel.mIsDisposed && !context.panel.isMeetingClosing
+					&& ReferenceEquals(context.panel.mixerCoordinator, context.coordinator);
+
+			internal bool IsCurrent(long generation)
+				=> IsActive() && context.coordinator.IsCurrent(generation);
+		}
+
+		/// <summary>
 		/// Binds one mixer input slot and its speech session to the panel. IsActive needs both the
 		/// run generation and the coordinator's current session for the slot to match, so late
 		/// events from a replaced session are ignored.

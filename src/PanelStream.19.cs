@@ -370,60 +370,6 @@ namespace ZalreLia
             return true;
         }
 
-        /// <summary>
-        /// 脚本ページの前進を各メッセージへ反映する。
-        /// </summary>
-        private void RefreshSubtitleScriptPresentation()
-        {
-            var session = mainWindow.GetSubtitleEditorSession();
-            // The edition is compared by reference; a new edition resets the message counter, last
-            // message, input slot and last user code, so the next subtitle starts fresh. A null
-            // session stores a null edition, so the next non-null session also resets.
-            if (session != null && !ReferenceEquals(subtitleScriptRefreshEdition, session.Edition))
-            {
-                message_count = 0;
-                refLastMessage = null;
-                inputMixerSlot = -1;
-                lastSubtitleUserCode = "";
-            }
-            subtitleScriptRefreshEdition = session?.Edition;
-            _ = Dispatcher.InvokeAsync(() =>
-            {
-                if (!IsSubtitleEditorCurrent(session))
-                {
-                    return;
-                }
-                // Works on array copies of the message collections; only script messages get their
-                // colour and mixer presentation re-applied and their bindings refreshed, while
-                // every message is attached to the script presentation.
-                foreach (var message in meetingMessageStore.Messages.ToArray())
-                {
-                    AttachSubtitleScriptPresentation(message);
-                    if (!message.IsScriptMessage)
-                    {
-                        continue;
-                    }
-                    ApplyMessageDisplayColor(message);
-                    ApplyMixerMessagePresentation(message);
-                    message.NotifyAllPropertiesChanged();
-                }
-                foreach (var otherWindow in mainWindow?.GetSecondaryPanelsSnapshot() ?? [])
-                {
-                    foreach (var message in otherWindow.SubMessages.ToArray())
-                    {
-                        AttachSubtitleScriptPresentation(message);
-                        if (!message.IsScriptMessage)
-                        {
-                            continue;
-                        }
-                        // Each secondary panel applies its own colour rules to its own copies.
-                        otherWindow.ApplyMessageDisplayColor(message);
-                        message.NotifyAllPropertiesChanged();
-                    }
-                }
-            });
-        }
-
         private void SetMeetingRemarkInterpretationVisibilityVisual(int remarkId, bool hidden)
         {
             // Only messages of this remark id with RemarkType 0 whose hidden state actually

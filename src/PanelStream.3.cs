@@ -30,6 +30,12 @@ public partial class PanelStream : CWindowBase,
     ITranscriptionBoardAlternativeTextTarget,
     ITranscriptionBoardMessageEditingTarget {
     /// <summary>
+    /// Whether the signed-in user created this meeting; owner-only menu items follow it.
+    /// </summary>
+    private bool isOwner;
+    private int tempOffset;
+
+    /// <summary>
     /// Reads the nested path message.content.data.content; a missing key or a failed bool cast is
     /// caught and logged, so a malformed command is ignored.
     /// </summary>

@@ -27,7 +27,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using System.Windows.Xps.Packaging;
-using WindowHelper;
 using WinRT;
 using ZalreLia.Audio;
 using ZalreLia.Audio.Mixer;
@@ -37,7 +36,6 @@ using ZalreLia.Extensions;
 using ZalreLia.Infrastructure;
 using ZalreLia.Infrastructure.Logging;
 using ZalreLia.Models;
-using ZalreLia.Native;
 using ZalreLia.Speech.Results;
 using ZalreLia.Services.AI;
 using ZalreLia.Services.Meetings;
@@ -49,7 +47,6 @@ using ZalreLia.UI.MultiWindow;
 using ZalreLia.UI.Shared;
 using NAudio.CoreAudioApi;
 using Wpf.Ui.Controls;
-using WindowPlacementKind = ZalreLia.UI.MultiWindow.WindowPlacementKind;
 using ComboBox = System.Windows.Controls.ComboBox;
 using CheckBox = System.Windows.Controls.CheckBox;
 using Color = System.Windows.Media.Color;
@@ -87,6 +84,18 @@ public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitl
     , ITranscriptionBoardLifecycle, ITranscriptionBoardSettingsTarget, ITranscriptionBoardDialogHost
     , ITranscriptionBoardMeetingDialogHost, ITranscriptionBoardDictionaryTarget, ITranscriptionBoardAlternativeTextTarget, ITranscriptionBoardMessageEditingTarget
 {
+    /// <summary>
+    /// Audio runtime and configuration of the running mixer, and the meeting, run and user its
+    /// per-input translations belong to.
+    /// </summary>
+    private MixerAudioRuntime mixerAudio;
+    private MixerConfiguration runningMixerConfiguration;
+    private MixerTranslationCoordinator mixerTranslations;
+    private string mixerTranslationMeeting;
+    private string mixerTranslationRun;
+    private UserInfo mixerTranslationUser;
+    private MixerControlView mixerWorkspace;
+
     private void ApplyMixerConfiguration(MixerConfiguration next, bool legacyEnabled)
     {
         // A restart is only considered while the mixer is running, starting or already
@@ -488,31 +497,27 @@ public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitl
         // The audio factory returns the running mixerAudio, or a new runtime from the saved
         // settings when they are enabled, else null. Gain from the view is clamped to the
         // configuration's minimum and maximum before it is applied.
+        // The ownership observer ties every callback of the view to this user and panel.
+        var observer = new MixerOwnershipObserver(this, ownerUser, legacyEnabled);
         var workspace = new MixerControlView(
             ApplicationModePolicy.MixerInputs(AppContext.Settings.RecordingSetting.Mixer),
             WasapiMixerCapture.Enumerate(DataFlow.Capture),
             WasapiMixerCapture.Enumerate(DataFlow.Render), mixerStatus,
-            () => mixerAudio ?? (AppContext.Settings.RecordingSetting.Mixer?.Enabled == true
-                ? (MixerAudioRuntime?)new LiveMixerAudioRuntime(AppContext.Settings.RecordingSetting.Mixer) : null),
-            () => UsesStandardModeFeatures || ApplicationModePolicy.IsActive(AppContext.User, ApplicationStartupMode.Mixer),
-            next => ApplyMixerConfiguration(next, legacyEnabled), () => _ = StopMixerAsync(),
-            (index, gain, muted) => SetMixerInputAudio(index, double.Clamp(gain, MixerConfiguration.MinGainDecibels,
-                MixerConfiguration.MaxGainDecibels), muted), mode =>
-            {
-                // Crosstalk is set on the running audio and on the saved settings, so a later
-                // restart keeps the chosen mode.
-                if (mixerAudio != null) mixerAudio.Crosstalk = mode;
-                var persisted = AppContext.Settings.RecordingSetting.Mixer;
-                if (persisted != null) persisted.Crosstalk = mode;
-            }, () => ReferenceEquals(AppContext.User, ownerUser),
-            () => mixerCoordinator != null || mixerStartup != null || MixerReconfiguring,
+            () => observer.Runtime ?? (AppContext.Settings.RecordingSetting.Mixer?.Enabled == true
+                ? (MixerAudioRuntime?)new MixerAudioRuntime(AppContext.Settings.RecordingSetting.Mixer, GetMixerSpeechActivity) : null),
+            () => observer.IsBusy,
+            observer.Start, observer.RequestMasterStart,
+            (index, gain, muted) => observer.SetInputAudio(index, double.Clamp(gain, MixerConfiguration.MinGainDecibels,
+                MixerConfiguration.MaxGainDecibels), muted), observer.SetCrosstalkMode,
+            observer.IsCurrent,
+            observer.CanControl,
             true,
             null,
             null,
-            timer => AppContext.Settings.RecordingSetting.Mixer.LoadTimerWin = timer,
+            observer.RecognitionLanguage,
             null,
             () => (WasapiMixerCapture.Enumerate(DataFlow.Capture), WasapiMixerCapture.Enumerate(DataFlow.Render)),
-            () => HasForeignVolumeTextLoadTimer,
+            () => observer.IsReconfiguring,
             GetMixerParticipantChoices);
         // Wires the view's display-settings button to the screen selector for the main panel's
         // display settings.

@@ -37,7 +37,6 @@ using ZalreLia.Controls;
 using ZalreLia.Infrastructure.Threading;
 using ZalreLia.Speech.LanguageDetection;
 using ZalreLia.UI.Shared;
-using static ZalreLia.Contanst.GlobalDefaultConstants;
 using static ZalreLia.Contanst.MessageDefault;
 using static ZalreLia.MainWindow;
 
@@ -48,6 +47,44 @@ namespace ZalreLia
     /// </summary>
     public partial class PanelStream : CWindowBase, ZalreLia.Services.Meetings.ISubtitleEditorBackend, ZalreLia.Services.Meetings.ISubtitleLiveSummaryBackend, ZalreLia.UI.MessageEditing.ISubtitleScriptRegistrationBackend, System.IDisposable, ZalreLia.UI.Shared.ITranscriptionBoardLifecycle, ZalreLia.UI.Shared.ITranscriptionBoardSettingsTarget, ZalreLia.UI.Shared.ITranscriptionBoardDialogHost, ZalreLia.UI.Shared.ITranscriptionBoardMeetingDialogHost, ZalreLia.UI.Shared.ITranscriptionBoardDictionaryTarget, ZalreLia.UI.Shared.ITranscriptionBoardAlternativeTextTarget, ZalreLia.UI.Shared.ITranscriptionBoardMessageEditingTarget
     {
+        /// <summary>
+        /// Developer switch toggled by typing the developer group code as a remark; the recognizer
+        /// reports dictionary matches while it is set.
+        /// </summary>
+        private bool IsDictDebug;
+
+        /// <summary>
+        /// Meeting-menu dialogs; each field refers to its dialog only while it is open.
+        /// </summary>
+        private CCheckParticipants cCheckParticipants;
+        private CLimitedAddParticipants cLimitedAddParticipants;
+        private CRecordingSetting cRecordingSetting;
+        private CRecordingSettingSecondary cRecordingSettingSecondary;
+        private CShareBrowser cShareBrowser;
+        private CHtmlPreview cHtmlPreview;
+        /// <summary>
+        /// Participants of a limited meeting; null for an open meeting. The participants dialog writes
+        /// the edited list back.
+        /// </summary>
+        internal List<ZalreLia.Controls.CLimitedNewMeeting.SearchedUser>? limit_participants;
+        private ZalreLia.Models.Pincode.PinCodeData pinCodeLogging;
+        private ZalreLia.Models.ShareBrowser.ShareBrowserData shareBrowserData;
+        /// <summary>
+        /// Remaining recognition seconds for today, this month and today's speaker separation, counted
+        /// down by the usage display.
+        /// </summary>
+        private long daySecDisplay;
+        private long monthSecDisplay;
+        private long daySecDiarizationDisplay;
+        /// <summary>
+        /// Whether typed remarks are read aloud by the local voice.
+        /// </summary>
+        private bool enableSpeak;
+        /// <summary>
+        /// Set while the mic button is checked or unchecked from code, so its handlers do not run.
+        /// </summary>
+        private bool suppressMicButtonEvent;
+
         private void ClickShowMeetingPW(object sender, RoutedEventArgs e)
         {
             // With no password there is nothing to show, so the menu entry is re-evaluated through

@@ -9,7 +9,6 @@
  * can reinsert it by time.
  */
 using Google.Protobuf.Collections;
-using MessageStream;
 using NAudio.CoreAudioApi;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -23,7 +22,6 @@ using System.Windows.Controls;
 using System.Windows.Markup;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using YYDesktopCaption;
 using System.Windows.Media.Animation;
 using WinRT;
 using static System.Console;
@@ -31,7 +29,6 @@ using ZalreLia.Controls;
 using ZalreLia.Enumes;
 using ZalreLia.Extensions;
 using ZalreLia.Infrastructure.Logging;
-using ZalreLia.Infrastructure.Native;
 using ZalreLia.Infrastructure.Security;
 using ZalreLia.Infrastructure.Storage;
 using ZalreLia.Infrastructure.Threading;
@@ -46,8 +43,6 @@ using ZalreLia.UI.Dialogs;
 using ZalreLia.UI.MessageEditing;
 using ZalreLia.UI.Panels;
 using ZalreLia.UI.Shared;
-using me.audy.exchange_sdk;
-using me.audy.exchange_sdk.YY1;
 using static System.Net.WebRequestMethods;
 
 

@@ -32,7 +32,6 @@ using ZalreLia.UI.MessageEditing;
 using ZalreLia.UI.Panels;
 using ZalreLia.Services.Meetings;
 using ZalreLia.Services.Settings;
-using ZalreLia.Infrastructure.Native;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 using Reactive.Bindings;
@@ -50,6 +49,16 @@ namespace ZalreLia
 {
     public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitleLiveSummaryBackend, ISubtitleScriptRegistrationBackend, IDisposable, ITranscriptionBoardLifecycle, ITranscriptionBoardSettingsTarget, ITranscriptionBoardDialogHost, ITranscriptionBoardMeetingDialogHost, ITranscriptionBoardDictionaryTarget, ITranscriptionBoardAlternativeTextTarget, ITranscriptionBoardMessageEditingTarget
     {
+        private const string UnknownDeviceName = "不明なデバイス";
+        private DispatcherTimer _devicePopupTimer;
+        private CInOutAudioDeviceMsg cInOutAudioDeviceMsg;
+        /// <summary>
+        /// The subtitle editor of this board, the user it was opened for and its window.
+        /// </summary>
+        private SubtitleEditorSession subtitleEditorSession;
+        private UserInfo subtitleEditorUser;
+        private SubtitleEditorWindow subtitleEditorWindow;
+
         /// <summary>
         /// Matches a voice to a language by the voice's culture prefix or, failing that, by
         /// case-insensitive fragments of its name; for example a culture of "ja-JP" or a name

@@ -85,7 +85,7 @@ namespace ZalreLia
         {
             // Only recognized remarks take received translations, and a translation from a script
             // is never overwritten.
-            if (message.RemarkType != RemarkType.Recognized || message.HasScriptTranslation)
+            if (message.RemarkType != RemarkTypeEnum.NonRemark || message.HasScriptTranslation)
             {
                 return;
             }

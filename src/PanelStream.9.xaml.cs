@@ -48,10 +48,6 @@ using ZalreLia.UI.Settings;
 using ZalreLia.Services.Meetings;
 using ZalreLia.Services.Settings;
 using ZalreLia.UI.Shared;
-using TranscriptionBoardModes = ZalreLia.UI.Shared.TranscriptionBoardModes;
-using TranscriptionBoardDictionaryMatchSource = ZalreLia.UI.Shared.TranscriptionBoardDictionaryMatchSource;
-using TranscriptionBoardDictionaryValidationState = ZalreLia.UI.Shared.TranscriptionBoardDictionaryValidationState;
-using MessageEditorMode = ZalreLia.UI.MessageEditing.MessageEditorMode;
 
 namespace ZalreLia
 {

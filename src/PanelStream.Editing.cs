@@ -39,6 +39,14 @@ public partial class PanelStream
 	: ISubtitleEditorBackend, ISubtitleLiveSummaryBackend, ISubtitleScriptRegistrationBackend
 {
 	/// <summary>
+	/// Word highlight of the translation being read aloud: the timeline of the current word, the
+	/// clock started with the speech and the timer that repaints it.
+	/// </summary>
+	private TranslationSpeechHighlightTimeline translationSpeechHighlightTimeline;
+	private Stopwatch translationSpeechHighlightClock;
+	private DispatcherTimer translationSpeechHighlightTimer;
+
+	/// <summary>
 	/// Only two kinds of message go any further: in-progress speech (Recording, RemarkType 0) goes
 	/// to the streaming preview, and Final messages with a positive RemarkID go to
 	/// ObserveSubtitleEditorRemark.

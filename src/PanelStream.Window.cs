@@ -10,7 +10,10 @@
 using System.IO;
 using System.Linq;
 using System.Media;
+using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 using ZalreLia.Controls;
 using ZalreLia.Extensions;
 using ZalreLia.Interop.NativeMethods;
@@ -26,6 +29,7 @@ using MessageBoxImage = System.Windows.MessageBoxImage;
 using MessageBoxResult = System.Windows.MessageBoxResult;
 using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using Rectangle = System.Drawing.Rectangle;
+using Screen = System.Windows.Forms.Screen;
 
 namespace ZalreLia;
 
@@ -36,6 +40,29 @@ public partial class PanelStream : CWindowBase, IDisposable,
     ITranscriptionBoardAlternativeTextTarget,
     ITranscriptionBoardMessageEditingTarget
 {
+    private const int WM_ENTERSIZEMOVE = 0x0231;
+    private const int WM_EXITSIZEMOVE = 0x0232;
+    /// <summary>
+    /// Id of the global quiet-mode hotkey registered for this board's window.
+    /// </summary>
+    private const int QuietHotKeyId = 0x5154;
+    private bool quietHotKeyRegistered;
+    /// <summary>
+    /// Set once the board has been closed; it is shown again only through Init.
+    /// </summary>
+    public bool IsClosed = false;
+    private CEditingMessage cEditingMessage;
+    /// <summary>
+    /// Set when the saved bounds lie on another display, so the board is maximized there once it is
+    /// shown.
+    /// </summary>
+    private bool maximizeOnSecondaryDisplayWhenShown;
+    /// <summary>
+    /// Where the header of a maximized board was pressed; the drag restores the window once the
+    /// mouse has moved far enough.
+    /// </summary>
+    private Point? maximizedHeaderDragStart;
+
     /// <summary>
     /// Returns a field as text, or empty when the field is missing, null or unreadable.
     /// </summary>

@@ -34,6 +34,25 @@ namespace ZalreLia
     /// </summary>
     public partial class PanelStream : CWindowBase, global::ZalreLia.Services.Meetings.ISubtitleEditorBackend, ZalreLia.Services.Meetings.ISubtitleLiveSummaryBackend, ZalreLia.UI.MessageEditing.ISubtitleScriptRegistrationBackend, IDisposable, global::ZalreLia.UI.Shared.ITranscriptionBoardLifecycle, global::ZalreLia.UI.Shared.ITranscriptionBoardSettingsTarget, global::ZalreLia.UI.Shared.ITranscriptionBoardDialogHost, global::ZalreLia.UI.Shared.ITranscriptionBoardMeetingDialogHost, global::ZalreLia.UI.Shared.ITranscriptionBoardDictionaryTarget, global::ZalreLia.UI.Shared.ITranscriptionBoardAlternativeTextTarget, global::ZalreLia.UI.Shared.ITranscriptionBoardMessageEditingTarget
     {
+        /// <summary>
+        /// Width below which the header drops the summary and settings buttons.
+        /// </summary>
+        private const double FullPrimaryHeaderMinimumWidth = 320;
+        /// <summary>
+        /// Ticks once a second for the sleep check and the clock of the board background.
+        /// </summary>
+        private DispatcherTimer backgroundTimer;
+        private bool boardSleeping;
+        private bool sleepMessagesCleared;
+        /// <summary>
+        /// Depth of nested RunWithNormalCursorAsync scopes.
+        /// </summary>
+        private int normalCursorScopeDepth;
+        /// <summary>
+        /// Set while Esc is held to leave quiet mode; cleared when the board is deactivated.
+        /// </summary>
+        private bool quietEscapeHeld;
+
         void global::ZalreLia.UI.Shared.ITranscriptionBoardSettingsTarget.RefreshAudioEventRecognition()
         {
             // Panels without standard mode features ignore this request entirely.

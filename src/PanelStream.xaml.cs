@@ -78,14 +78,37 @@ using ZalreLia.UI.MessageEditing;
 using ZalreLia.UI.Panels;
 using ZalreLia.UI.Shared;
 using ZalreLia.UI.Shared.Controls;
-using YYWebRTCVelverex.Audio;
-using Views = ZalreLia.UI.Shared.Views;
 
 
 namespace ZalreLia
 {
     public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitleLiveSummaryBackend, ISubtitleScriptRegistrationBackend, IDisposable, ITranscriptionBoardLifecycle, ITranscriptionBoardSettingsTarget, ITranscriptionBoardDialogHost, ITranscriptionBoardMeetingDialogHost, ITranscriptionBoardDictionaryTarget, ITranscriptionBoardAlternativeTextTarget, ITranscriptionBoardMessageEditingTarget
     {
+        /// <summary>
+        /// Whether the meeting menu or the preset window menu is open; a click on its button then
+        /// closes it instead of opening it again.
+        /// </summary>
+        private bool _isMeetingContextMenuOpen;
+        private bool isPresetWindowMenuOpen;
+        private ZalreLia.UI.MultiWindow.MultiWindowPresetMenu presetWindowMenu;
+        /// <summary>
+        /// Set by SmoothScrollAnimator while it animates the transcript.
+        /// </summary>
+        internal bool isAnimatingScroll;
+        /// <summary>
+        /// Timer that hides the hover input panel, and whether the user is resizing that panel.
+        /// </summary>
+        private DispatcherTimer inputPanelHideTimer;
+        private bool inputPanelResizeInProgress;
+        /// <summary>
+        /// The caption kept in view while vertical captions are reloaded, and its horizontal offset.
+        /// </summary>
+        private object pendingCaptionReloadItem;
+        private double? pendingCaptionReloadLeft;
+        private bool pendingCaptionOrientationChange;
+        private object captionOrientationReadingItem;
+        private int captionViewportRestoreVersion;
+
         /// <summary>
         /// Captures the caption to come back to after the list reloads, together with its left edge
         /// in scroll-viewer coordinates. It does nothing while auto-scroll is on or the captions
@@ -364,7 +387,7 @@ namespace ZalreLia
                 return;
             }
 
-            cEditSpeakerList = new CEditSpeakerList(this, isEditable: true, labelMap: speechToTextByRENLANOR.labelMap);
+            cEditSpeakerList = new CEditSpeakerList(this, isTopmost: true, speakerMap: speechToTextByRENLANOR.labelMap);
             // Clearing the field on close is what allows the next click to create a new window;
             // the cursor and hover panel are refreshed as well.
             cEditSpeakerList.Closed += (_, _) =>
@@ -1030,6 +1053,149 @@ namespace ZalreLia
                 quietState.Active || string.IsNullOrWhiteSpace(KeybordTyping.Text) || !IsPrimaryPanel
                     ? Visibility.Collapsed
                     : Visibility.Visible;
+        }
+
+        /// <summary>
+        /// Transcript offsets seen at the last scroll change, per axis.
+        /// </summary>
+        private double pastVerticalOffset;
+        private double pastHorizontalOffset;
+
+        /// <summary>
+        /// Asks for a scroll to the newest caption. Requests are merged by the throttle timer, so a
+        /// burst of captions within one ThrottleInterval scrolls once.
+        /// </summary>
+        internal void RequestAutoScroll()
+        {
+            if (!AutoScroll || mIsDisposed || _autoScrollTimer is null)
+                return;
+            autoScrollState.IsPending = true;
+            if (!_autoScrollTimer.IsEnabled)
+                _autoScrollTimer.Start();
+        }
+
+        private void PerformAutoScroll()
+        {
+            if (!AutoScroll || mIsDisposed || isMeetingClosing)
+                return;
+            ScrollTranscriptToEnd();
+        }
+
+        /// <summary>
+        /// The end is the far end of the scroll axis: the bottom for horizontal captions and the newest
+        /// column for vertical ones.
+        /// </summary>
+        private void ScrollTranscriptToEnd()
+        {
+            var scrollViewer = lvMessages?.FindScrollViewer();
+            if (scrollViewer is null)
+                return;
+            ScrollTranscriptTo(scrollViewer, IsVerticalCaption ? scrollViewer.ScrollableWidth : scrollViewer.ScrollableHeight);
+        }
+
+        private double TranscriptOffset(ScrollViewer scrollViewer)
+            => IsVerticalCaption ? scrollViewer.HorizontalOffset : scrollViewer.VerticalOffset;
+
+        /// <summary>
+        /// A programmatic scroll: user-scroll detection is muted around it, and the animator is used
+        /// once it exists.
+        /// </summary>
+        private void ScrollTranscriptTo(ScrollViewer scrollViewer, double offset)
+        {
+            SuppressAutoScrollToggle(PanelStreamAutoScrollState.ProgrammaticIgnoreInterval);
+            if (scrollAnimator is not null)
+            {
+                scrollAnimator.ScrollTo(offset);
+                return;
+            }
+            if (IsVerticalCaption)
+                scrollViewer.ScrollToHorizontalOffset(offset);
+            else
+                scrollViewer.ScrollToVerticalOffset(offset);
+        }
+
+        internal void SuppressAutoScrollToggle(TimeSpan duration)
+            => autoScrollState.SuppressUserScrollDetection(duration);
+
+        /// <summary>
+        /// The layout is being rebuilt, so a running animation aims at stale offsets; following boards
+        /// scroll to the end again once the layout has settled.
+        /// </summary>
+        private void OnTranscriptLayoutReset(object sender, EventArgs e)
+        {
+            scrollAnimator?.Stop();
+            SuppressAutoScrollToggle(PanelStreamAutoScrollState.ProgrammaticIgnoreInterval);
+            if (AutoScroll)
+                RequestAutoScroll();
+        }
+
+        /// <summary>
+        /// Hooked once the list has its ScrollViewer: wheel, keyboard and scroll-bar input mark a user
+        /// scroll, and the scroll changes that follow turn following off (away from the end) or on
+        /// (back at the end).
+        /// </summary>
+        private void HookMessageListInputHandlers()
+        {
+            var scrollViewer = lvMessages?.FindScrollViewer();
+            if (scrollViewer is null)
+                return;
+            scrollViewer.ScrollChanged -= MessageListScrollChanged;
+            scrollViewer.ScrollChanged += MessageListScrollChanged;
+            lvMessages.PreviewMouseWheel -= MessageListUserScrollInput;
+            lvMessages.PreviewMouseWheel += MessageListUserScrollInput;
+            lvMessages.PreviewKeyDown -= MessageListUserScrollInput;
+            lvMessages.PreviewKeyDown += MessageListUserScrollInput;
+            lvMessages.PreviewMouseDown -= MessageListScrollBarInput;
+            lvMessages.PreviewMouseDown += MessageListScrollBarInput;
+        }
+
+        private void MessageListUserScrollInput(object sender, RoutedEventArgs e)
+            => autoScrollState.MarkUserScrollIntent();
+
+        private void MessageListScrollBarInput(object sender, MouseButtonEventArgs e)
+        {
+            if (IsScrollBarInteractionSource(e.OriginalSource as DependencyObject))
+                autoScrollState.MarkUserScrollIntent(TimeSpan.FromSeconds(5));
+        }
+
+        private void MessageListScrollChanged(object sender, ScrollChangedEventArgs e)
+        {
+            var scrollViewer = (ScrollViewer)sender;
+            var offset = TranscriptOffset(scrollViewer);
+            var past = IsVerticalCaption ? pastHorizontalOffset : pastVerticalOffset;
+            if (IsVerticalCaption)
+                pastHorizontalOffset = offset;
+            else
+                pastVerticalOffset = offset;
+            if (autoScrollState.ShouldIgnoreUserScrollDetection(isAnimatingScroll, editingMainPnl != null)
+                || !autoScrollState.HasRecentUserScrollIntent())
+                return;
+            var end = IsVerticalCaption ? scrollViewer.ScrollableWidth : scrollViewer.ScrollableHeight;
+            var atEnd = end - offset <= 1.0;
+            if (!atEnd && offset < past && AutoScroll)
+            {
+                AutoScroll = false;
+                AutoScrollIconOn = false;
+            }
+            else if (atEnd && !AutoScroll)
+            {
+                AutoScroll = true;
+                AutoScrollIconOn = true;
+            }
+        }
+
+        /// <summary>
+        /// True when the press started on a scroll bar of the transcript, so it scrolls instead of
+        /// opening the editor.
+        /// </summary>
+        private bool IsScrollBarInteractionSource(DependencyObject source)
+        {
+            for (var d = source; d != null && !ReferenceEquals(d, this); d = GetParentSafe(d))
+            {
+                if (d is System.Windows.Controls.Primitives.ScrollBar)
+                    return true;
+            }
+            return false;
         }
     }
 }

@@ -28,11 +28,10 @@ using Wpf.Ui.Controls;
 using ZalreLia.Audio.Capture;
 using ZalreLia.Audio.Mixer;
 using ZalreLia.Infrastructure.Logging;
-using ZalreLia.Infrastructure.Native;
 using ZalreLia.Models;
 using ZalreLia.Services.AI;
 using ZalreLia.Services.Meetings;
-using ZalreLia.Services.Network;
+using ZalreLia.Services.Networking;
 using ZalreLia.UI.Shared;
 using ZalreLia.UI.Settings;
 using ZalreLia.UI.Panels;
@@ -42,6 +41,23 @@ using ZalreLia.UI.MultiWindow;
 namespace ZalreLia;
 public partial class PanelStream
 {
+    /// <summary>
+    /// The filtered message view of a multi-window board and what it was built for; the fingerprint
+    /// is the JSON of the settings it was configured with.
+    /// </summary>
+    private SecondaryPanelSetting multiWindowProfile;
+    private IMeetingMessageStore multiWindowPrimaryStore;
+    private MultiWindowMessageView multiWindowMessages;
+    private UserInfo multiWindowUser;
+    private string multiWindowMeeting;
+    private string multiWindowFingerprint;
+    private Style multiWindowBaseStyle;
+    private Style multiWindowItemStyle;
+    private string? multiWindowTextColor;
+    private SolidColorBrush? multiWindowTextBrush;
+    private string? multiWindowTranslationColor;
+    private SolidColorBrush? multiWindowTranslationBrush;
+
     internal void ApplyMultiWindowProfile(SecondaryPanelSetting profile, PanelStream? primary)
     {
         // Changing to a different profile object clears the fingerprint, so the next refresh

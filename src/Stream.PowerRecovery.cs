@@ -23,12 +23,11 @@ using Wpf.Ui.Controls;
 using ZalreLia.Audio.Capture;
 using ZalreLia.Audio.Mixer;
 using ZalreLia.Infrastructure.Logging;
-using ZalreLia.Infrastructure.Native;
 using ZalreLia.Models;
 using ZalreLia.Properties;
 using ZalreLia.Services.AI;
 using ZalreLia.Services.Meetings;
-using ZalreLia.Services.Network;
+using ZalreLia.Services.Networking;
 using ZalreLia.UI.Shared;
 using ZalreLia.UI.Settings;
 using ZalreLia.UI.Panels;
@@ -38,6 +37,12 @@ namespace ZalreLia;
 
 public partial class PanelStream
 {
+    private CancellationTokenSource powerRecoveryCancellation;
+    /// <summary>
+    /// Set on suspend when recognition was running, so it is started again after the resume.
+    /// </summary>
+    private bool resumeRecognitionAfterPowerResume;
+
     private void SystemEvents_PowerModeChanged(object sender, PowerModeChangedEventArgs e)
     {
         // The event handler is synchronous, so the returned task is discarded.

@@ -28,12 +28,11 @@ using Wpf.Ui.Controls;
 using ZalreLia.Audio.Capture;
 using ZalreLia.Audio.Mixer;
 using ZalreLia.Infrastructure.Logging;
-using ZalreLia.Infrastructure.Native;
 using ZalreLia.Models;
 using ZalreLia.Properties;
 using ZalreLia.Services.AI;
 using ZalreLia.Services.Meetings;
-using ZalreLia.Services.Network;
+using ZalreLia.Services.Networking;
 using ZalreLia.UI.Shared;
 using ZalreLia.UI.Settings;
 using ZalreLia.UI.Panels;
@@ -43,6 +42,13 @@ namespace ZalreLia;
 
 public partial class PanelStream
 {
+    private DispatcherTimer quietIdleTimer;
+    private bool quietRefreshPending;
+    /// <summary>
+    /// The number key of this board's quiet-mode hotkey (Ctrl+Alt+number); 0 while none is registered.
+    /// </summary>
+    private int quietHotKeyNumber;
+
     private int QuietHotKeyNumber => quietHotKeyNumber;
     /// <summary>
     /// Set only from ApplyQuietControls.
@@ -233,4 +239,122 @@ public partial class PanelStream
         else
             quietIdleTimer.Stop();
     }
+
+    private const uint QuietHotKeyModifiers = 0x0001 | 0x0002 | 0x4000; // MOD_ALT | MOD_CONTROL | MOD_NOREPEAT
+
+    [System.Runtime.InteropServices.DllImport("user32.dll", SetLastError = true)]
+    [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Bool)]
+    private static extern bool RegisterHotKey(IntPtr hWnd, int id, uint fsModifiers, uint vk);
+
+    [System.Runtime.InteropServices.DllImport("user32.dll", SetLastError = true)]
+    [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Bool)]
+    private static extern bool UnregisterHotKey(IntPtr hWnd, int id);
+
+    /// <summary>
+    /// Keeps Ctrl+Alt+number registered for a visible board with standard controls, the number
+    /// being the board's position (1 for the primary board). Disabling, or a change of number,
+    /// unregisters it first.
+    /// </summary>
+    private void UpdateQuietHotKey(bool enabled)
+    {
+        var handle = new WindowInteropHelper(this).Handle;
+        var number = enabled && handle != IntPtr.Zero && ShouldShowStandardBoardControls && IsVisible && !IsClosed
+            ? MultiWindowIndex + 1
+            : 0;
+        if (number > 9)
+            number = 0;
+        if (quietHotKeyRegistered && number != QuietHotKeyNumber)
+        {
+            UnregisterHotKey(handle, QuietHotKeyId);
+            quietHotKeyRegistered = false;
+            quietHotKeyNumber = 0;
+        }
+        if (number == 0 || quietHotKeyRegistered)
+            return;
+        quietHotKeyRegistered = RegisterHotKey(handle, QuietHotKeyId, QuietHotKeyModifiers, (uint)('0' + number));
+        quietHotKeyNumber = quietHotKeyRegistered ? number : 0;
+    }
+
+    /// <summary>
+    /// Leaves quiet mode entirely: state, hotkey and idle timer, then shows the controls again.
+    /// </summary>
+    private void ResetQuietMode()
+    {
+        quietState.Reset();
+        UpdateQuietHotKey(false);
+        if (quietIdleTimer is null)
+            return;
+        quietIdleTimer.Stop();
+        ApplyQuietControls();
+    }
+
+    /// <summary>
+    /// Enters or leaves quiet mode by hand (menu, header button or hotkey).
+    /// </summary>
+    private void ToggleQuietWindow()
+    {
+        if (quietIdleTimer is null)
+            return;
+        if (quietState.Active)
+            quietState.Exit();
+        else
+            quietState.Enter();
+        ApplyQuietControls();
+    }
+
+    private void ClickQuietWindow(object sender, RoutedEventArgs e) => ToggleQuietWindow();
+
+    /// <summary>
+    /// The wake button brings the header back until the idle timeout puts it to sleep again.
+    /// </summary>
+    private void ClickQuietWake(object sender, RoutedEventArgs e)
+    {
+        if (quietIdleTimer is null)
+            return;
+        quietState.Wake(quietClock.Elapsed);
+        ApplyQuietControls();
+    }
+
+    /// <summary>
+    /// While quiet mode hides the controls, a press neither drags nor opens the editor; only the
+    /// wake button acts on it. An awake board counts the press as activity.
+    /// </summary>
+    private bool HandleQuietMouseDown(System.Windows.Input.MouseButtonEventArgs e)
+    {
+        if (quietIdleTimer is null || !quietState.Active)
+            return false;
+        if (quietState.Suppressed)
+            return true;
+        quietState.Touch(quietClock.Elapsed);
+        return false;
+    }
+
+    /// <summary>
+    /// Anything the user is working with keeps the header awake: an open menu or popup, a dialog, a
+    /// header drag, typing, or the mouse over the header or the input panel.
+    /// </summary>
+    private bool IsQuietInteractionBusy() =>
+        MeetingContextMenu.IsOpen || isPresetWindowMenuOpen || DeviceInfoPopup.IsOpen ||
+        IsNormalCursorScopeActive || maximizedHeaderDragStart is not null ||
+        TextFromVoice.IsKeyboardFocusWithin || GridHeader.IsMouseOver || InputGrid.IsMouseOver;
+
+    /// <summary>
+    /// Join/leave and device notices would cover the captions, so they are closed in quiet mode.
+    /// </summary>
+    private void CloseQuietNotificationPopups()
+    {
+        if (cInOutMsg is { IsClosed: false })
+            cInOutMsg.CloseImediately();
+        if (cInOutAudioDeviceMsg is { IsClosed: false })
+            cInOutAudioDeviceMsg.CloseImediately();
+        _devicePopupTimer?.Stop();
+        DeviceInfoToolTip.IsOpen = false;
+        DeviceInfoPopup.IsOpen = false;
+    }
+
+    /// <summary>
+    /// Tells the user once, when the board turns quiet by itself, how to bring the controls back.
+    /// </summary>
+    private void ShowQuietEntryHint()
+        => TryShowSnackbar(QuietText("FullScreenQuietModeHint"), ControlAppearance.Info, TimeSpan.FromSeconds(5));
 }

@@ -28,7 +28,6 @@ using ZalreLia.Infrastructure.Logging;
 using ZalreLia.UI.Shared;
 using ZalreLia.UI.Settings;
 using ZalreLia.Services.Settings;
-using AppServices = ZalreLia.Services.AppServices;
 using AudioDevicePresentationModel = ZalreLia.UI.Settings.AudioDevicePresentation;
 using AppResources = ZalreLia.Properties.Resources;
 

@@ -677,7 +677,7 @@ namespace ZalreLia
                     : Visibility.Visible;
 
             ClearMessagesOnSleepRow.Visibility =
-                sleepDisplay is BoardSleepDisplay.Logo or BoardSleepDisplay.Clock
+                sleepDisplay is BoardSleepDisplay.Media or BoardSleepDisplay.Clock
                     ? Visibility.Visible
                     : Visibility.Collapsed;
 

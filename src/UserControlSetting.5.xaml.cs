@@ -33,13 +33,10 @@ using Windows.ApplicationModel;
 using Windows.Media.Devices;
 using Microsoft.Win32;
 using Microsoft.CognitiveServices.Speech;
-using Microsoft.CognitiveServices.Speech.Audio;
-using Microsoft.CognitiveServices.Speech.Translation;
 using NAudio;
 using NAudio.Wave;
 using System.Collections.Generic;
 using System.Windows.Interop;
-using Navigation = Wpf.Ui.Controls.Navigation;
 using NavigationViewItem = Wpf.Ui.Controls.NavigationViewItem;
 using TextBox = System.Windows.Controls.TextBox;
 using SelectionChangedEventArgs = System.Windows.Controls.SelectionChangedEventArgs;
@@ -600,7 +597,7 @@ namespace ZalreLia
         /// <summary>
         /// 設定情報を再初期化するメソッド
         /// </summary>
-        private async Task ReloadSettingAsync()
+        internal async Task ReloadSettingAsync()
         {
             // Audio options reload only if they were loaded before. Clearing the flag forces
             // EnsureAudioOptionsInitializedAsync to start a new load instead of returning early.

@@ -576,10 +576,10 @@ namespace ZalreLia
         {
             if (_isLoading) return;   // ← ロード中はスキップ
 
-            // After init, an engine change is saved with the switch animation; SaveSetting saves
-            // without it.
+            // After init, an engine change is saved with the model update that mixer mode otherwise
+            // skips; SaveSetting saves without it.
             if (initCompleted)
-                SaveRecognitionSettings(playSwitchAnimation: true);
+                SaveRecognitionSettings(updateMixerModel: true);
         }
 
 
@@ -774,8 +774,7 @@ namespace ZalreLia
                     "Audio event classification is unavailable. Speech recognition continues with WebRTC VAD.\n" +
                     "Check yamnet.tflite in Audio\\Recognition\\Models and the matching LiteRT runtime.",
                     mainWindow,
-                    "Audio event recognition",
-                    isKiosk: false);
+                    "Audio event recognition");
             }
 
             if (initCompleted)
@@ -855,7 +854,7 @@ namespace ZalreLia
 
         /// <summary>
         /// Every non-engine setting change funnels through here into SaveRecognitionSettings
-        /// without the switch animation, which only engine changes request.
+        /// without the mixer model update, which only engine changes request.
         /// </summary>
         private void SaveSetting()
         {

@@ -70,7 +70,7 @@ namespace ZalreLia
             InitializeSettingsCategories();
         }
 
-        private void SaveRecognitionSettings(bool updateMixerModel)
+        private void SaveRecognitionSettings(bool updateMixerModel = false)
         {
             // Saving is skipped until loading and proxy loading have both finished, so control
             // events raised while settings are being filled in cannot write half-loaded values

@@ -9,10 +9,12 @@ using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using ZalreLia.Contanst;
 using ZalreLia.UI.Shared.Controls;
 using Border = System.Windows.Controls.Border;
 using Button = System.Windows.Controls.Button;
 using ColumnDefinition = System.Windows.Controls.ColumnDefinition;
+using ContentControl = System.Windows.Controls.ContentControl;
 using ContextMenu = System.Windows.Controls.ContextMenu;
 using Dock = System.Windows.Controls.Dock;
 using DockPanel = System.Windows.Controls.DockPanel;
@@ -62,13 +64,13 @@ public partial class UserControlSetting
 
         // Section navigation
         SectionNavigation = new NavigationView();
-        NavigationAccount = CreateNavigationItem();
-        NavigationVoiceRecognition = CreateNavigationItem();
-        NavigationAiAssistant = CreateNavigationItem();
-        NavigationSubtitleBoard = CreateNavigationItem();
-        NavigationTextSettings = CreateNavigationItem();
-        NavigationBackground = CreateNavigationItem();
-        NavigationNetwork = CreateNavigationItem();
+        NavigationAccount = CreateNavigationItem(SettingsSectionKey.Account);
+        NavigationVoiceRecognition = CreateNavigationItem(SettingsSectionKey.VoiceRecognition);
+        NavigationAiAssistant = CreateNavigationItem(SettingsSectionKey.AiAssistant);
+        NavigationSubtitleBoard = CreateNavigationItem(SettingsSectionKey.SubtitleBoard);
+        NavigationTextSettings = CreateNavigationItem(SettingsSectionKey.TextSettings);
+        NavigationBackground = CreateNavigationItem(SettingsSectionKey.Background);
+        NavigationNetwork = CreateNavigationItem(SettingsSectionKey.Network);
         SectionNavigation.MenuItems.Add(NavigationAccount);
         SectionNavigation.MenuItems.Add(NavigationVoiceRecognition);
         SectionNavigation.MenuItems.Add(NavigationAiAssistant);
@@ -87,7 +89,7 @@ public partial class UserControlSetting
         SectionNavigationSplitter.DragCompleted += SectionNavigationSplitter_DragCompleted;
         Place(rootGrid, SectionNavigationSplitter, 1, 1);
 
-        SectionNavigationExpandButton = CreateButton(SectionNavigationExpandButton_Click);
+        SectionNavigationExpandButton = CreateButton(SectionNavigationExpandButton_Click, "»");
         SectionNavigationExpandButton.HorizontalAlignment = HorizontalAlignment.Left;
         SectionNavigationExpandButton.VerticalAlignment = VerticalAlignment.Top;
         Place(rootGrid, SectionNavigationExpandButton, 1, 0);
@@ -102,31 +104,31 @@ public partial class UserControlSetting
         GroupNameRow = AutoRow();
         GridUserInfo = new Grid();
         Avatar = new ImageBrush();
-        var changeIconMenuItem = new MenuItem();
+        var changeIconMenuItem = new MenuItem { Header = AvatarChooseFileText };
         changeIconMenuItem.Click += IconChangeClick;
-        var removeIconMenuItem = new MenuItem();
+        var removeIconMenuItem = new MenuItem { Header = AvatarRemoveText };
         removeIconMenuItem.Click += IconRemoveClick;
         ProfileAvatarMenuButton = CreateButton(AvatarMenuClick);
         ProfileAvatarMenuButton.Content = new Ellipse { Width = 64, Height = 64, Fill = Avatar };
         ProfileAvatarMenuButton.ContextMenu = new ContextMenu { Items = { changeIconMenuItem, removeIconMenuItem } };
         AddRow(GridUserInfo, ProfileAvatarMenuButton, AvatarRow);
         ProfileGroupName = new TextBlock();
-        AddRow(GridUserInfo, Horizontal(ProfileGroupName, CreateButton(IconChangeClick)), GroupNameRow);
+        AddRow(GridUserInfo, Horizontal(ProfileGroupName, CreateButton(IconChangeClick, Properties.Resources.ChangeIcon)), GroupNameRow);
         GroupId = new TextBlock();
         GroupInfoRow = new Border { Child = GroupId };
         AddRow(GridUserInfo, GroupInfoRow);
         UserName = new TextBlock();
-        AddRow(GridUserInfo, Horizontal(UserName, CreateButton(ChangeUserNameClick)));
+        AddRow(GridUserInfo, Horizontal(UserName, CreateButton(ChangeUserNameClick, Properties.Resources.ChangeUserName)));
         Email = new TextBlock();
-        AddRow(GridUserInfo, Horizontal(Email, CreateButton(PasswordChangeClick)));
-        AddRow(GridUserInfo, CreateButton(DeleteAccountClick));
+        AddRow(GridUserInfo, Horizontal(Email, CreateButton(PasswordChangeClick, Properties.Resources.ChangePassword)));
+        AddRow(GridUserInfo, CreateButton(DeleteAccountClick, Properties.Resources.DeleteAccount));
         UserInformationSection = new Grid();
         UserInformationSection.Children.Add(GridUserInfo);
         sectionsPanel.Children.Add(UserInformationSection);
 
         // Application settings
-        BatterySaveModeToggle = CreateToggle(BatterySaveModeToggleClick);
-        WindowsStartupToggle = CreateToggle(WindowsStartupToggleClick);
+        BatterySaveModeToggle = CreateToggle(BatterySaveModeToggleClick, Properties.Resources.BatterySaveMode);
+        WindowsStartupToggle = CreateToggle(WindowsStartupToggleClick, Properties.Resources.EnableWindowsStartup);
         AppSettingsSection = StackedGrid(BatterySaveModeToggle, WindowsStartupToggle);
         sectionsPanel.Children.Add(AppSettingsSection);
 
@@ -160,7 +162,7 @@ public partial class UserControlSetting
         SystemVolumeMeterPanel = Overlay(new Grid(), SystemVolumeMeterTrack, SystemVolumeFill);
         AddRow(audioDeviceGrid, Stacked(SystemOutSelection, SpeekerAlert, SystemVolumeMeterPanel), AudioSystemOutRow);
 
-        AudioDeviceAutoFollowOS = CreateToggle(AudioDeviceAutoFollowOSClick);
+        AudioDeviceAutoFollowOS = CreateToggle(AudioDeviceAutoFollowOSClick, Properties.Resources.AutoFollowOSAudioSettings);
         AddRow(audioDeviceGrid, AudioDeviceAutoFollowOS, AudioAutoFollowRow);
 
         CommonAudioDeviceSettingsCard = new Border { Child = Stacked(AudioSettingsHeaderText, audioDeviceGrid) };
@@ -182,34 +184,37 @@ public partial class UserControlSetting
         recognitionGrid.RowDefinitions.Add(RecognitionSectionHeaderRow);
 
         LangSelection = new AppComboBox();
+        LangSelection.SelectionChanged += LangChangeHandle;
         AddRow(recognitionGrid, LangSelection, RecognitionLanguageRow);
 
         TranslateLangSelection = new AppComboBox();
+        TranslateLangSelection.SelectionChanged += TranslateLangChangeHandle;
         AddRow(recognitionGrid, TranslateLangSelection, RecognitionTranslationRow);
 
-        AutoLangDetect = CreateToggle(AutoLangDetectClick);
+        AutoLangDetect = CreateToggle(AutoLangDetectClick, Properties.Resources.AutoLanguageSwitch);
         AutoLangDetectLayout = StackedGrid(AutoLangDetect);
-        AllowEmoji = CreateToggle(AllowEmojiClick);
-        OnlyTranslate = CreateToggle(OnlyTranslateClick);
-        SpeakTranslatedText = CreateToggle(SpeakTranslatedTextClick);
+        AllowEmoji = CreateToggle(AllowEmojiClick, Properties.Resources.ShowEmojiOnPanel);
+        OnlyTranslate = CreateToggle(OnlyTranslateClick, Properties.Resources.ShowTranslationOnly);
+        SpeakTranslatedText = CreateToggle(SpeakTranslatedTextClick, Properties.Resources.TranslatedSpeech);
         TranslatedSpeechSettingsRow = StackedGrid(SpeakTranslatedText);
         TranslateOptionLayout = StackedGrid(AutoLangDetectLayout, AllowEmoji, OnlyTranslate, TranslatedSpeechSettingsRow);
         AddRow(recognitionGrid, TranslateOptionLayout, RecognitionTranslationOptionsRow);
 
         RecognitionModel = new AppComboBox();
-        RegistMyengineBtn = CreateButton(MyEngineRegistClick);
+        RecognitionModel.SelectionChanged += RecognitionModel_SelectionChanged;
+        RegistMyengineBtn = CreateButton(MyEngineRegistClick, Properties.Resources.RegistMyEngine);
         AddRow(recognitionGrid, Stacked(RecognitionModel, RegistMyengineBtn), RecognitionModelRow);
 
         SeparationEditor = new SpeechSeparationSettingsControl();
         SeparateGrid = StackedGrid(SeparationEditor);
         AddRow(recognitionGrid, SeparateGrid, RecognitionSeparationRow);
 
-        Diarization = CreateToggle(ClickDiarization);
+        Diarization = CreateToggle(ClickDiarization, Properties.Resources.SpeakerSeparation);
         DiarizationRemainingTimeText = new TextBlock();
         DiarizationGrid = StackedGrid(Diarization, DiarizationRemainingTimeText);
         AddRow(recognitionGrid, DiarizationGrid, RecognitionDiarizationRow);
 
-        AudioEventRecognitionToggle = CreateToggle(AudioEventRecognitionToggleClick);
+        AudioEventRecognitionToggle = CreateToggle(AudioEventRecognitionToggleClick, Properties.Resources.OnomatopoeiaDisplay);
         AudioEventSettingsRow = StackedGrid(AudioEventRecognitionToggle);
         AddRow(recognitionGrid, AudioEventSettingsRow, RecognitionAudioEventRow);
         sectionsPanel.Children.Add(recognitionGrid);
@@ -219,13 +224,13 @@ public partial class UserControlSetting
         DockPanel.SetDock(AIAssistantLabel, Dock.Top);
         AiFeaturesPanel = new DockPanel();
         AiFeaturesPanel.Children.Add(AIAssistantLabel);
-        ChatGPTSummarize = CreateToggle(ChatGPTSummarizeClick);
-        ChatGPTShowOnlyOnExtractionBoard = CreateToggle(ChatGPTShowOnlyOnExtractionBoardClick);
+        ChatGPTSummarize = CreateToggle(ChatGPTSummarizeClick, Properties.Resources.AISummary);
+        ChatGPTShowOnlyOnExtractionBoard = CreateToggle(ChatGPTShowOnlyOnExtractionBoardClick, Properties.Resources.AISummaryDisplayOnBoardOnly);
         SummaryDisplayOptions = new Border { Child = ChatGPTShowOnlyOnExtractionBoard };
         ChatGPTGrid = StackedGrid(ChatGPTSummarize, SummaryDisplayOptions);
-        AutoCorrect = CreateToggle(AutoCorrectClick);
+        AutoCorrect = CreateToggle(AutoCorrectClick, Properties.Resources.AIAutoSpeechCorrection);
         AutoCorrectGrid = StackedGrid(AutoCorrect);
-        AISummaryGrid = StackedGrid(CreateButton(EditPromptClick));
+        AISummaryGrid = StackedGrid(CreateButton(EditPromptClick, Properties.Resources.PromptEditing));
         AIAssistantGrid = StackedGrid(AiFeaturesPanel, ChatGPTGrid, AutoCorrectGrid, AISummaryGrid);
         sectionsPanel.Children.Add(AIAssistantGrid);
 
@@ -236,22 +241,23 @@ public partial class UserControlSetting
         sectionsPanel.Children.Add(SpeechSynthesisSettingsSection);
 
         // Background and sleep display
-        BackgroundKindSelector = new AppComboBox();
-        BackgroundMediaLayoutSelector = new AppComboBox();
+        BackgroundKindSelector = CreateBackgroundSelector(new[] { "なし", "画像・動画" });
+        BackgroundMediaLayoutSelector = CreateBackgroundSelector(Enum.GetValues<Models.BoardMediaLayout>());
         BackgroundMediaPath = new TextBox();
-        BackgroundMediaHistoryButton = CreateButton(ChooseBackgroundHistoryClick);
+        BackgroundMediaHistoryButton = CreateButton(ChooseBackgroundHistoryClick, "履歴");
         BackgroundMediaDropZone = new Border
         {
             Child = Stacked(
                 BackgroundMediaPath,
-                CreateButton(ChooseBackgroundMediaClick),
+                CreateButton(ChooseBackgroundMediaClick, "ファイルを選択"),
                 BackgroundMediaHistoryButton,
-                CreateButton(ClearBackgroundMediaClick))
+                CreateButton(ClearBackgroundMediaClick, Properties.Resources.DoClear))
         };
         AttachMediaDropHandlers(BackgroundMediaDropZone);
         BackgroundMediaRow = Stacked(BackgroundMediaLayoutSelector, BackgroundMediaDropZone);
 
         this.ColorPicker = new AppColorPicker();
+        this.ColorPicker.SelectedColorChanged += ColorPickerChanged;
         OpacityValue = new TextBlock();
         Slider = new System.Windows.Controls.Slider();
         Slider.ValueChanged += Opacity_ValueChanged;
@@ -264,18 +270,18 @@ public partial class UserControlSetting
         ColorCodingBackgroundOptions = new Grid();
         ColorCodingBackgroundOptions.Children.Add(Horizontal(DarkColor, LightColor));
 
-        SleepDisplaySelector = new AppComboBox();
+        SleepDisplaySelector = CreateBackgroundSelector(Enum.GetValues<Models.BoardSleepDisplay>());
         SleepAfterSecondsBox = new NumberBox();
         SleepAfterSecondsBox.ValueChanged += SleepAfterSecondsChanged;
         SleepTimeoutRow = StackedGrid(SleepAfterSecondsBox);
-        ClearMessagesOnSleepSwitch = CreateToggle(ClearMessagesOnSleepClick);
+        ClearMessagesOnSleepSwitch = CreateToggle(ClearMessagesOnSleepClick, Properties.Resources.ClearDisplay);
         ClearMessagesOnSleepRow = StackedGrid(ClearMessagesOnSleepSwitch);
 
-        ClockFontSelector = new AppComboBox();
-        ClockTimeFormatSelector = new AppComboBox();
-        ClockDateFormatSelector = new AppComboBox();
-        ClockProtectionSelector = new AppComboBox();
-        ClockMotionPreviewButton = CreateButton(ClockMotionPreviewClick);
+        ClockFontSelector = CreateBackgroundSelector();
+        ClockTimeFormatSelector = CreateBackgroundSelector(Enum.GetValues<Models.BoardClockTimeFormat>());
+        ClockDateFormatSelector = CreateBackgroundSelector(Enum.GetValues<Models.BoardClockDateFormat>());
+        ClockProtectionSelector = CreateBackgroundSelector(Enum.GetValues<Models.BoardClockProtection>());
+        ClockMotionPreviewButton = CreateButton(ClockMotionPreviewClick, "プレビュー");
         ClockPreview = new BoardClockView();
         ClockSettingsRow = Stacked(
             ClockFontSelector,
@@ -285,16 +291,16 @@ public partial class UserControlSetting
             ClockMotionPreviewButton,
             ClockPreview);
 
-        SleepMediaLayoutSelector = new AppComboBox();
+        SleepMediaLayoutSelector = CreateBackgroundSelector(Enum.GetValues<Models.BoardMediaLayout>());
         SleepMediaPath = new TextBox();
-        SleepMediaHistoryButton = CreateButton(ChooseSleepHistoryClick);
+        SleepMediaHistoryButton = CreateButton(ChooseSleepHistoryClick, "履歴");
         SleepMediaDropZone = new Border
         {
             Child = Stacked(
                 SleepMediaPath,
-                CreateButton(ChooseSleepMediaClick),
+                CreateButton(ChooseSleepMediaClick, "ファイルを選択"),
                 SleepMediaHistoryButton,
-                CreateButton(ClearSleepMediaClick))
+                CreateButton(ClearSleepMediaClick, Properties.Resources.DoClear))
         };
         AttachMediaDropHandlers(SleepMediaDropZone);
         SleepMediaRow = Stacked(SleepMediaLayoutSelector, SleepMediaDropZone);
@@ -325,19 +331,23 @@ public partial class UserControlSetting
 
         ColorCodingSettingsRow = AutoRow();
         ReceptionDesignSelection = new AppComboBox();
+        ReceptionDesignSelection.SelectionChanged += ReceptionDesignSelection_SelectionChanged;
         ReceptionDesignSettingRow = StackedGrid(ReceptionDesignSelection);
-        AllowHeader = CreateToggle(AllowHeaderClick);
+        AllowHeader = CreateToggle(AllowHeaderClick, Properties.Resources.ShowMeetingNameOnPanel);
         MeetingNameSettingsRow = StackedGrid(AllowHeader);
-        AllowUserName = CreateToggle(AllowUserNameClick);
-        AllowSpliteLine = CreateToggle(AllowSpliteLineClick);
+        AllowUserName = CreateToggle(AllowUserNameClick, Properties.Resources.ShowSpeaker);
+        AllowSpliteLine = CreateToggle(AllowSpliteLineClick, Properties.Resources.ShowSpliteLine);
         ColorCodingLabel = new Grid();
-        AllowMultiColor = CreateToggle(AllowMultiColorClick);
+        AllowMultiColor = CreateToggle(AllowMultiColorClick, Properties.Resources.ColorCodingMessagesByUser);
         ColorCodingToggleRow = StackedGrid(AllowMultiColor);
-        AllowWhiteBoard = CreateToggle(AllowWhiteBoardClick);
-        HideEditingWindowMode = CreateToggle(HideEditingWindowModeClick);
-        DisableEditColor = CreateToggle(ClickDisableEditColor);
+        AllowWhiteBoard = CreateToggle(AllowWhiteBoardClick, Properties.Resources.AllowWhiteBoard);
+        HideEditingWindowMode = CreateToggle(HideEditingWindowModeClick, Properties.Resources.MessageEditingWindowHiddenModeTitle);
+        DisableEditColor = CreateToggle(ClickDisableEditColor, Properties.Resources.EditedRemarks);
         ShowTaskbarWhenMaximized = CreateToggle(ShowTaskbarWhenMaximizedClick);
         FullScreenQuietMode = CreateToggle(FullScreenQuietModeClick);
+        // UIOptionInit puts these label texts into the control's resources.
+        FullScreenQuietMode.SetResourceReference(ContentControl.ContentProperty, "FullScreenQuietModeLabel");
+        ShowTaskbarWhenMaximized.SetResourceReference(ContentControl.ContentProperty, "ShowTaskbarWhenMaximizedLabel");
         FullScreenQuietModeHintText = new TextBlock();
         RemarkMarginSize = new NumberBox();
         RemarkMarginSize.ValueChanged += RemarkMarginChanged;
@@ -360,19 +370,26 @@ public partial class UserControlSetting
         // Caption text settings
         TextFontSize = CreateFontSizeBox();
         FontsSelection = new AppComboBox();
+        FontsSelection.SelectionChanged += FontChanged;
         TextColorPicker = new AppColorPicker();
-        NoneAllowOpacity = CreateToggle(NoneAllowOpacityClick);
-        AllowStroke = CreateToggle(AllowStrokeClick);
+        TextColorPicker.SelectedColorChanged += TextColorPickerChanged;
+        NoneAllowOpacity = CreateToggle(NoneAllowOpacityClick, Properties.Resources.TextNotTransparent);
+        AllowStroke = CreateToggle(AllowStrokeClick, Properties.Resources.BorderMode);
         StrokeColorPicker = new AppColorPicker();
-        AllowRuby = CreateToggle(RubyDisplayClick);
-        CaptionOrientationSelection = new AppComboBox();
+        StrokeColorPicker.SelectedColorChanged += StrokeColorPickerChanged;
+        AllowRuby = CreateToggle(RubyDisplayClick, "ルビを表示");
+        CaptionOrientationSelection = new AppComboBox { Items = { "横書き", "縦書き", "縦書き（原稿用紙）" } };
+        CaptionOrientationSelection.SelectionChanged += CaptionOrientationChanged;
         TranslateTextFontSize = CreateFontSizeBox();
         TranslateFontsSelection = new AppComboBox();
+        TranslateFontsSelection.SelectionChanged += FontChanged;
         TranslateTextColorPicker = new AppColorPicker();
-        NoneAllowTranslateOpacity = CreateToggle(NoneAllowOpacityClick);
-        AllowTranslateStroke = CreateToggle(AllowStrokeClick);
+        TranslateTextColorPicker.SelectedColorChanged += TextColorPickerChanged;
+        NoneAllowTranslateOpacity = CreateToggle(NoneAllowOpacityClick, Properties.Resources.TextNotTransparent);
+        AllowTranslateStroke = CreateToggle(AllowStrokeClick, Properties.Resources.BorderMode);
         TranslateStrokeColorPicker = new AppColorPicker();
-        AllowTranslateRuby = CreateToggle(RubyDisplayClick);
+        TranslateStrokeColorPicker.SelectedColorChanged += StrokeColorPickerChanged;
+        AllowTranslateRuby = CreateToggle(RubyDisplayClick, "ルビを表示");
         TextSettingsContent = StackedGrid(
             TextFontSize,
             FontsSelection,
@@ -397,7 +414,7 @@ public partial class UserControlSetting
         sectionsPanel.Children.Add(UiSettingsSection);
 
         // Network
-        ProxyEnable = CreateToggle(ProxyEnableClick);
+        ProxyEnable = CreateToggle(ProxyEnableClick, Properties.Resources.UseProxyInApp);
         Host = new TextBox();
         Host.TextChanged += HostChanged;
         Port = new TextBox();
@@ -406,7 +423,7 @@ public partial class UserControlSetting
         User.TextChanged += UserChanged;
         Password = new TextBox();
         Password.TextChanged += PasswordChanged;
-        UseDefaultCredentialsForManualProxy = CreateToggle(UseDefaultCredentialsForManualProxyClick);
+        UseDefaultCredentialsForManualProxy = CreateToggle(UseDefaultCredentialsForManualProxyClick, Properties.Resources.WindowsDefaultCredentialsLabel);
         ManualProxyOptions = new Border
         {
             Child = Stacked(Host, Port, User, Password, UseDefaultCredentialsForManualProxy)
@@ -415,20 +432,22 @@ public partial class UserControlSetting
         sectionsPanel.Children.Add(NetworkGrid);
 
         // Legal documents and version
-        LinkTerms = new Hyperlink();
+        // Hyperlink_RequestNavigate tells the links apart by Name; RequestNavigate is raised only
+        // when NavigateUri is set.
+        LinkTerms = new Hyperlink(new Run(Properties.Resources.TermsOfService)) { Name = "LinkTerms", NavigateUri = new Uri("https://vendor.example/terms-p", UriKind.RelativeOrAbsolute) };
         LinkTerms.RequestNavigate += Hyperlink_RequestNavigate;
         Terms = new TextBlock(LinkTerms);
-        LinkPolicy = new Hyperlink();
+        LinkPolicy = new Hyperlink(new Run(Properties.Resources.PrivacyPolicy)) { Name = "LinkPolicy", NavigateUri = new Uri("https://vendor.example/policy", UriKind.RelativeOrAbsolute) };
         LinkPolicy.RequestNavigate += Hyperlink_RequestNavigate;
         Policy = new TextBlock(LinkPolicy);
-        LinkLicense = new Hyperlink();
+        LinkLicense = new Hyperlink(new Run(Properties.Resources.License)) { Name = "LinkLicense", NavigateUri = new Uri("license.html", UriKind.RelativeOrAbsolute) };
         LinkLicense.RequestNavigate += Hyperlink_RequestNavigate;
         License = new TextBlock(LinkLicense);
         version = new TextBlock();
         WhatsNewButton = CreateButton(WhatsNewClick);
-        CheckConnectionBtn = CreateButton(CheckConnectionClick);
-        DefaultBtn = CreateButton(DefaultLocationClick);
-        ResetBackgroundBtn = CreateButton(ResetBackgroundClick);
+        CheckConnectionBtn = CreateButton(CheckConnectionClick, Properties.Resources.ConnectionCheck);
+        DefaultBtn = CreateButton(DefaultLocationClick, Properties.Resources.InitializePanelSettings);
+        ResetBackgroundBtn = CreateButton(ResetBackgroundClick, Properties.Resources.InitializeSettings);
         LegalDocumentsSection = StackedGrid(
             Terms,
             Policy,
@@ -443,12 +462,37 @@ public partial class UserControlSetting
         Content = rootGrid;
     }
 
-    private NavigationViewItem CreateNavigationItem()
+    private NavigationViewItem CreateNavigationItem(SettingsSectionKey section)
     {
-        var item = new NavigationViewItem();
+        // SectionNavigationItem_Click reads the key from Tag, and the page title is the item's
+        // Content.
+        var item = new NavigationViewItem { Tag = section, Content = SectionTitle(section) };
         item.Click += SectionNavigationItem_Click;
         return item;
     }
+
+    /// <summary>
+    /// The background code casts SelectedIndex to each enum, so the items follow the enum order.
+    /// </summary>
+    private AppComboBox CreateBackgroundSelector(System.Collections.IEnumerable? items = null)
+    {
+        var selector = new AppComboBox();
+        foreach (var item in items ?? Array.Empty<object>())
+            selector.Items.Add(item);
+        selector.SelectionChanged += BackgroundSelectionChanged;
+        return selector;
+    }
+
+    private static string SectionTitle(SettingsSectionKey section) => section switch
+    {
+        SettingsSectionKey.Account => Properties.Resources.Account,
+        SettingsSectionKey.VoiceRecognition => Properties.Resources.SpeechRecognitionSettings,
+        SettingsSectionKey.AiAssistant => Properties.Resources.AIAssistant,
+        SettingsSectionKey.SubtitleBoard => Properties.Resources.DesktopSubtitleSettings,
+        SettingsSectionKey.TextSettings => Properties.Resources.PanelText,
+        SettingsSectionKey.Background => Properties.Resources.BackgroundTheme,
+        _ => Properties.Resources.NetworkSettings
+    };
 
     private NumberBox CreateFontSizeBox()
     {
@@ -471,16 +515,16 @@ public partial class UserControlSetting
         dropZone.PreviewDrop += BoardMediaDrop;
     }
 
-    private static ToggleSwitch CreateToggle(RoutedEventHandler handler)
+    private static ToggleSwitch CreateToggle(RoutedEventHandler handler, object? content = null)
     {
-        var toggle = new ToggleSwitch();
+        var toggle = new ToggleSwitch { Content = content };
         toggle.Click += handler;
         return toggle;
     }
 
-    private static Button CreateButton(RoutedEventHandler handler)
+    private static Button CreateButton(RoutedEventHandler handler, object? content = null)
     {
-        var button = new Button();
+        var button = new Button { Content = content };
         button.Click += handler;
         return button;
     }

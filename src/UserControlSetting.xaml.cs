@@ -9,9 +9,6 @@
  * uploads.
  */
 using Google.Protobuf;
-using GRPC.Caption.Common;
-using GRPC.Caption.Grpc;
-using GRPC.Caption.Interface;
 using Microsoft.CognitiveServices.Speech;
 using Microsoft.Win32;
 
@@ -31,15 +28,12 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Media.TextFormatting;
-using static Microsoft.CognitiveServices.Speech.Transcription.ConversationTranscriber;
 using Binding = System.Windows.Data.Binding;
-using ClipboardTarget = ZalreLia.ClipboardUtil.ClipboardTarget;
 using Color = System.Windows.Media.Color;
 using ColorConverter = System.Windows.Media.ColorConverter;
 using ComboBox = System.Windows.Controls.ComboBox;
 using ComboBoxItem = System.Windows.Controls.ComboBoxItem;
 using Point = System.Windows.Point;
-using Result = ZalreLia.Models.Result<Microsoft.CognitiveServices.Speech.SpeechRecognitionResult>;
 using ZalreLia.Extensions;
 using ZalreLia.Properties;
 using ZalreLia.Infrastructure.Logging;
@@ -48,9 +42,8 @@ using ZalreLia.Services.Authentication;
 using ZalreLia.UI.Settings;
 using ZalreLia.UI.Shared;
 using ZalreLia.UI.Shared.Controls;
-using Result2 = ZalreLia.Models.Result;
+using Result2 = ZalreLia.Models.Result<object>;
 using Color1 = System.Drawing.Color;
-using Utility = ZalreLia.UI.Settings.SettingsOrchestration;
 using ZalreLia.Contanst;
 using ZalreLia.Enumes;
 using System.Windows.Data;
@@ -66,7 +59,6 @@ using System.Windows.Threading;
 using Wpf.Ui.Controls;
 using System.Speech.Synthesis;
 using static System.Net.Mime.MediaTypeNames;
-using Text = ZalreLia.Services.Text;
 
 namespace ZalreLia
 {
@@ -110,7 +102,7 @@ namespace ZalreLia
         const string VideoFileFilter = "動画|*.mp4;*.wmv;*.avi;*.mov;*.m4v";
         const string MediaFileFilter = "画像・動画|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.tif;*.tiff;*.mp4;*.wmv;*.avi;*.mov;*.m4v|画像|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.tif;*.tiff|動画|*.mp4;*.wmv;*.avi;*.mov;*.m4v";
 
-        SettingsCategory selectedSettingsCategory = SettingsCategory.AppSettings;
+        SettingsCategory selectedSettingsCategory = SettingsCategory.User;
         bool commonSettingsInitialized;
         const double DefaultSectionNavigationWidth = 180.0;
         const double CollapsedSectionNavigationWidth = 0.0;

@@ -338,7 +338,7 @@ namespace ZalreLia.Controls
                         // A rejected edit marks the box border red and keeps the window open for
                         // further editing; a network failure only shows a popup. On success the
                         // board regains topmost, but the window stays open.
-                        if (result == MessageEditingSubmissionResult.UserSemanticsChanged)
+                        if (result == MessageEditingSubmissionResult.EmptyContent)
                         {
                             MessageEditBox.BorderBrush = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString("#E95856");
                             return;

@@ -324,10 +324,10 @@ namespace ZalreLia.Controls
 
                     Application.Current.Dispatcher.Invoke(() =>
                     {
-                        // Pending marks the box with a red border that stays until ShowSetting
+                        // EmptyContent marks the box with a red border that stays until ShowSetting
                         // resets it; NetworkUnavailable only shows a notice and leaves the popup
                         // as it is.
-                        if (result == MessageEditingSubmissionResult.Pending)
+                        if (result == MessageEditingSubmissionResult.EmptyContent)
                         {
                             MessageEditBox.BorderBrush = (SolidColorBrush)new BrushConverter().ConvertFromString("#E95856")!;
                         }

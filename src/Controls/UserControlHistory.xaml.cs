@@ -33,7 +33,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using static ZalreLia.UI.Shared.CPasswordChecking;
+using static ZalreLia.Controls.CPasswordChecking;
 using System.Globalization;
 
 namespace ZalreLia.Controls

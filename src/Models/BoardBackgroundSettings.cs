@@ -74,6 +74,6 @@ public sealed class BoardBackgroundSettings
     /// Any other sleep display never sleeps. With the default of 60 seconds, 59.9 seconds of
     /// inactivity returns false.
     /// </summary>
-    internal bool ShouldSleep(TimeSpan inactivity) => SleepDisplay is BoardSleepDisplay.DarkScreen or BoardSleepDisplay.ClearMessages or BoardSleepDisplay.OtherPhoto && inactivity.TotalSeconds >= EffectiveSleepAfterSeconds;
-    internal bool ShouldClearMessagesOnSleep => SleepDisplay == BoardSleepDisplay.ClearMessages || (ClearMessagesOnSleep && SleepDisplay is BoardSleepDisplay.DarkScreen or BoardSleepDisplay.OtherPhoto);
+    internal bool ShouldSleep(TimeSpan inactivity) => SleepDisplay is BoardSleepDisplay.Clock or BoardSleepDisplay.ClearMessages or BoardSleepDisplay.Media && inactivity.TotalSeconds >= EffectiveSleepAfterSeconds;
+    internal bool ShouldClearMessagesOnSleep => SleepDisplay == BoardSleepDisplay.ClearMessages || (ClearMessagesOnSleep && SleepDisplay is BoardSleepDisplay.Clock or BoardSleepDisplay.Media);
 }

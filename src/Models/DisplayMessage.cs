@@ -16,7 +16,6 @@ using System.Windows.Media;
 using ZalreLia.Enumes;
 using ZalreLia.Extensions;
 using System.Xml.Serialization;
-using FenveRix.ViewModels.MessangerShow;
 
 
 namespace ZalreLia.Models
@@ -80,11 +79,11 @@ namespace ZalreLia.Models
         /// <summary>
         /// Compares the raw ScriptSpeakerIcon, not the normalized one, against "None". Returns
         /// Visibility member names as strings, and is "Visible" only for script messages whose mode
-        /// is not Hidden.
+        /// is not Name (name only).
         /// </summary>
         [Newtonsoft.Json.JsonIgnore]
         public string ScriptSpeakerIconVisibility =>
-            IsScriptMessage && ScriptSpeakerIcon != "None" && ScriptSpeakerMode != ScriptSpeakerDisplayMode.Hidden
+            IsScriptMessage && ScriptSpeakerIcon != "None" && ScriptSpeakerMode != ScriptSpeakerDisplayMode.Name
                 ? "Visible" : "Collapsed";
         /// <summary>
         /// Non-script messages always show the name. Script messages hide it only in Icon mode,
@@ -260,8 +259,8 @@ namespace ZalreLia.Models
                     return IsJapaneseSourceForRuby;
                 }
 
-                return RawTranslateLanguage == LangEnumes.Japanese &&
-                       this.GetTranslationLangForDisplay() == LangEnumes.Japanese;
+                return RawTranslateLanguage == LangEnumes.jp &&
+                       this.GetTranslationLangForDisplay() == LangEnumes.jp;
             }
         }
 

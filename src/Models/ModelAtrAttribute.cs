@@ -31,7 +31,7 @@ namespace ZalreLia.Models
     public class ModelAtrFAttribute : Attribute
     {
         private string[] names;
-        public ModelAtrFAttribute(string[] _names)
+        public ModelAtrFAttribute(params string[] _names)
         {
             names = _names;
         }

@@ -12,8 +12,6 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Windows.Media;
-using YYDesktopCaption.Views.Pages;
-using static YYDesktopCaption.Views.Pages.SettingPage;
 
 namespace ZalreLia.Models
 {

@@ -8,7 +8,7 @@
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using ZalreLia.Enumes;
-using static YYDesktopCaption.Models.LoginModel;
+using static ZalreLia.Models.LoginModel;
 
 namespace ZalreLia.Models
 {

@@ -33,7 +33,7 @@ public static class PolicyConsentRequirementChecker
         // Versions are compared as exact strings: stored "2.1" against current "2.2" gives
         // NeedsReconfirm, while a null list, missing record or revoked record has already returned
         // NotAccepted.
-        bool requiresReAcceptance = record.LastAcceptedVersion != PolicyRegistry.GetCurrentVersion(type);
+        bool requiresReAcceptance = record.AcceptedVersion != PolicyRegistry.GetCurrentVersion(type);
         return requiresReAcceptance ? ConsentState.NeedsReconfirm : ConsentState.Accepted;
     }
 }

@@ -23,6 +23,10 @@ public sealed class MixerConfiguration
     /// </summary>
     public const int MaximumInputs = 5;
     public const double MinimumSensitivity = -20.0, MaximumSensitivity = 20.0;
+    /// <summary>Recognition gain range that Validate accepts.</summary>
+    public const double MinGainDecibels = -30, MaxGainDecibels = 12;
+    /// <summary>Mixer PCM is 16 kHz mono; crosstalk windows advance by the spectral mask's hop.</summary>
+    public const int SampleRate = MixerSpectralMask.Rate, FftStep = MixerSpectralMask.Hop;
 
     private MixerCrosstalkMode? crosstalkMode;
 
@@ -134,7 +138,7 @@ public sealed class MixerConfiguration
             // Null entries are rejected here. Render loopback may use channel -1 to take all
             // channels, while other kinds need 0 or more. A blank endpoint is tolerated only while
             // editing.
-            if (input is null || input.Backend != AudioBackend.Wasapi ||
+            if (input is null || input.Backend != MixerCaptureBackend.Wasapi ||
                 !Enum.IsDefined(input.Kind) ||
                 requireReady && !participant &&
                     string.IsNullOrWhiteSpace(input.EndpointId) || input.ChannelIndex < (input.Kind == MixerInputKind.RenderLoopback ? -1 : 0))

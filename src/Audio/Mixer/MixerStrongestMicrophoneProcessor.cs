@@ -380,7 +380,7 @@ internal sealed partial class MixerStrongestMicrophoneProcessor : IDisposable
     private void Process(bool flushing)
     {
         if (frameStart == long.MinValue || (!flushing && !alignment.Ready)) return;
-        static long LocalLatest(Timeline t, MixerAudioAlignment alignment, int channel) =>
+        static long LocalLatest(Timeline t, MixerMicrophoneAlignment alignment, int channel) =>
             t.Latest == long.MinValue ? long.MinValue : t.Latest - alignment.Delay(channel);
         long latest = timelines.Select((t, c) => LocalLatest(t, alignment, c)).Max();
         // MinValue while any input has no data, which leaves only the arrival test to release a

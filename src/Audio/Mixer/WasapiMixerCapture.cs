@@ -186,8 +186,8 @@ internal sealed class WasapiMixerCapture : IMixerCaptureSource
         {
             return error;
         }
-        var slotFailure = MixerFailureException.Endpoint(endpoint.Slots, output: false, error);
-        var outputFailure = MixerFailureException.Endpoint([], output: true, error);
+        var slotFailure = MixerFailureException.Endpoint(endpoint.Slots, render: false, error);
+        var outputFailure = MixerFailureException.Endpoint([], render: true, error);
         if (!endpoint.IsReference)
             return slotFailure;
         return endpoint.Slots.Length == 0 ? outputFailure :
@@ -236,13 +236,13 @@ internal sealed class WasapiMixerCapture : IMixerCaptureSource
                     {
                         var timing = new MixerPcmTimestampQueue();
                         timestamps.Add(slot, timing);
-                        pipelines.Add(slot, new Processing.WebRtcAec3Pipeline(diagnostic: warning =>
+                        pipelines.Add(slot, new Processing.WebRtcAec3Pipeline(0, null!, null!, onWarning: warning =>
                         {
                             // When the pipeline reports a warning, the queued capture timestamps
                             // are dropped.
                             timing.Clear();
                             diagnostic?.Invoke($"Input {slot + 1}: {warning}");
-                        }, pcmReady: (pcm, min, max) =>
+                        }, onCaptureReadyWithInputLevel: (pcm, min, max) =>
                         {
                             audio.Feed(slot, pcm, sessions[slot].Feed, timing.Take(pcm.Length),
                                 new MixerAecInputLevel(min, max));

@@ -142,6 +142,26 @@ namespace ZalreLia.Infrastructure.Security
         }
 
         /// <summary>
+        /// Decrypt(string, string) の逆: "Salted__" と8バイトのソルトに続けて、UTF-16の平文を
+        /// AES-256-CBC/PKCS7 で暗号化し、Base64で返す。
+        /// </summary>
+        public static string Encrypt(string clearText, string password)
+        {
+            byte[] salt = RandomNumberGenerator.GetBytes(8);
+            var ret_KV = GenerateKIV(salt, password, HashAlgorithmName.MD5, 1, 48).ToList();
+
+            using Aes aes = Aes.Create();
+            aes.KeySize = 256;
+            aes.Mode = CipherMode.CBC;
+            aes.Padding = PaddingMode.PKCS7;
+            aes.Key = ret_KV.GetRange(0, 32).ToArray();
+            aes.IV = ret_KV.GetRange(32, 16).ToArray();
+
+            byte[] cipher = aes.EncryptCbc(Encoding.Unicode.GetBytes(clearText ?? ""), aes.IV);
+            return Convert.ToBase64String([.. Encoding.ASCII.GetBytes("Salted__"), .. salt, .. cipher]);
+        }
+
+        /// <summary>
         /// キーを生成
         /// </summary>
         /// <param name="salt">ソルト</param>

@@ -63,6 +63,8 @@ public class PropertyList : DynamicObject
         return true;
     }
 
+    internal IEnumerable<string> Keys => plist?.Keys ?? Enumerable.Empty<string>();
+
     internal bool TryGetElement(string key, out XElement? element)
     {
         element = null;

@@ -136,7 +136,7 @@ namespace ZalreLia.Services.Meetings
                     response.Data.meeting.name,
                     response.Data.meeting.user_code,
                     meetingPassword,
-                    warningMessage: warningMessage,
+                    message: warningMessage,
                     requiresProxyAuthentication: requiresProxyAuthentication);
             }
 
@@ -197,7 +197,7 @@ namespace ZalreLia.Services.Meetings
                     responseBody.meeting.name,
                     responseBody.meeting.user_code,
                     "",
-                    acceptedParticipants: acceptedParticipants,
+                    participants: acceptedParticipants,
                     refusedParticipantNames: refusedNames);
             }
 

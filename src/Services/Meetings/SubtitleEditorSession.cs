@@ -255,13 +255,13 @@ internal sealed class SubtitleEditorSession : SubtitleEditorObservable, IDisposa
         }
     }
     /// <summary>
-    /// True in every mode except Automatic, script mode included. Setting it true picks Enabled, so
+    /// True in every mode except Realtime, script mode included. Setting it true picks Review, so
     /// it also leaves script mode.
     /// </summary>
     public bool RequireConfirmation
     {
-        get => PublicationMode != SubtitlePublicationMode.Automatic;
-        set => PublicationMode = value ? SubtitlePublicationMode.Enabled : SubtitlePublicationMode.Automatic;
+        get => PublicationMode != SubtitlePublicationMode.Realtime;
+        set => PublicationMode = value ? SubtitlePublicationMode.Review : SubtitlePublicationMode.Realtime;
     }
     /// <summary>
     /// Non-null only when the current error was set as a validation error; setting Error through

@@ -75,7 +75,7 @@ internal sealed class RecognitionResponseTestConnection : IRecognitionTestConnec
 
         // Uses a RecordingSetting with the default language, and keeps only Config from the built
         // result for the metadata.
-        MeetingConfigContent config =
+        StreamingConfig config =
             StreamingConfigBuilder.Build(
                     new RecordingSetting { Lang = default },
                     "LINEAR16",

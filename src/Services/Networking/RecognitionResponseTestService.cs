@@ -57,7 +57,7 @@ internal sealed class RecognitionResponseTestService(
                     : exception is RpcException { StatusCode: StatusCode.Unauthenticated or StatusCode.PermissionDenied }
                         ? RecognitionTestFailure.Authentication
                         : exception is TestServerException
-                            ? RecognitionTestFailure.ServerError
+                            ? RecognitionTestFailure.Server
                             : RecognitionTestFailure.Connection;
                 rounds.Add(new RecognitionTestRound(null, null, null, failure));
                 if (failure == RecognitionTestFailure.Authentication) break;

@@ -19,7 +19,7 @@ using System.Runtime.Serialization;
 using System.Text;
 using System.Threading.Tasks;
 using ZalreLia.Speech;
-using static DevConfig;
+using static ZalreLia.Speech.AlternativeText.DevConfig;
 
 namespace ZalreLia.Speech.AlternativeText
 {
@@ -561,9 +561,10 @@ namespace ZalreLia.Speech.AlternativeText
         /// <summary>
         /// Reads a saved state document, preferring the current format and falling back
         /// to the legacy schema. With rewriteLegacy, a legacy document is rewritten in
-        /// the current format after it has been loaded.
+        /// the current format after it has been loaded. Without allowScriptWithoutIds, a document
+        /// that lacks an id for each line is refused.
         /// </summary>
-        public static ScriptMatcher LoadStateFromXml(string filePath, bool rewriteLegacy = true)
+        public static ScriptMatcher LoadStateFromXml(string filePath, bool rewriteLegacy = true, bool allowScriptWithoutIds = true)
         {
             ScriptMatcherState state;
             bool loadedLegacy = false;
@@ -589,6 +590,9 @@ namespace ZalreLia.Speech.AlternativeText
                         new AggregateException(currentFormatException, legacyFormatException));
                 }
             }
+
+            if (!allowScriptWithoutIds && (state.LineIds?.Count ?? 0) < (state.ScriptLines?.Count ?? 0))
+                throw new SerializationException("The saved script state has no line ids.");
 
             var matcher = new ScriptMatcher();
             // ApplyState repairs list lengths, so a legacy conversion does not need to produce

@@ -263,7 +263,7 @@ public static class LangDetection
             return configuredPath;
         }
 
-        var baseDirectoryPath = Path.Combine(AppContext.BaseDirectory, configuredPath);
+        var baseDirectoryPath = Path.Combine(System.AppContext.BaseDirectory, configuredPath);
         return new[] { configuredPath, baseDirectoryPath }.FirstOrDefault(File.Exists) ?? configuredPath;
     }
 }

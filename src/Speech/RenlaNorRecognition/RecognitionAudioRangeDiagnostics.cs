@@ -9,7 +9,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using NAudio.Wave;
 using ZalreLia.Infrastructure.Logging;
-using static ZalreLia.Speech.RenlaNorRecognition.NativeMethodsSession;
 
 namespace ZalreLia.Speech.RenlaNorRecognition;
 

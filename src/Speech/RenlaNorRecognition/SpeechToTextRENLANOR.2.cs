@@ -23,9 +23,7 @@ using System.Net.WebSockets;
 using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
-using Commons = FenveRix.WPF.Commons;
 using System.Reactive;
-using MeCab.DotNet;
 using ZalreLia.Audio.Capture;
 using ZalreLia.Infrastructure.Logging;
 using ZalreLia.Audio.Processing;
@@ -1173,6 +1171,28 @@ namespace ZalreLia.Speech.RenlaNorRecognition
                 !mIsDisposed && !recognitionSuspend)
             {
                 onNext(response);
+            }
+        }
+
+        /// <summary>
+        /// Response-loop entry for one response of the stream with the given generation: any
+        /// response shows the stream is answering, and the result is rebased and delivered.
+        /// </summary>
+        private Task HandleSpeechResponseAsync(Obnoza.StreamResponse response, int generation, CancellationToken token)
+        {
+            _grpcConnected = true;
+            return DeliverGrpcResponseAsync(RebaseGrpcRecognitionResponse(response, generation), generation, token);
+        }
+
+        /// <summary>
+        /// A stream failure reaches onError only while its stream is still the current one, so the
+        /// cancellation that GracefulStopAsync causes after advancing the generation is ignored.
+        /// </summary>
+        private void ReportGrpcRuntimeFailure(Exception ex, int generation)
+        {
+            if (generation == Volatile.Read(ref grpcSessionGeneration))
+            {
+                onError(ex);
             }
         }
 

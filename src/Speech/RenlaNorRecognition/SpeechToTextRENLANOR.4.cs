@@ -76,7 +76,10 @@ namespace ZalreLia.Speech.RenlaNorRecognition
                 micChunk,
                 systemChunk,
                 audioEventInputChunkBuffer,
-                MIXER_PROCESS_BYTES);
+                MIXER_PROCESS_BYTES,
+                BYTES_PER_SAMPLE,
+                FIXED_MIX_MIC_GAIN,
+                FIXED_MIX_SYSTEM_GAIN);
         }
 
         /// <summary>
@@ -732,8 +735,8 @@ namespace ZalreLia.Speech.RenlaNorRecognition
                 true,
                 10,
                 DIARIZATION_MODEL,
-                useSpeechEvents: true,
-                sourceSeparation: profile);
+                enableInterimResults: ENABLE_INTERIM_RESULTS,
+                separationSnapshot: profile);
 
             isSpeechDropLength = 5;
             return result;
@@ -818,7 +821,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
                 var stoppingQueue = _sendQueue;
                 var stoppingCall = _call;
                 stoppingQueue?.CompleteAdding();
-                if (!await GrpcStreamingResources.TryWaitAsync(_senderTask, TimeSpan.FromSeconds(2)).ConfigureAwait(false))
+                if (!await GrpcStreamingResources.TryWaitAsync(stoppingQueue?.WaitForCompletionAsync(), TimeSpan.FromSeconds(2)).ConfigureAwait(false))
                 {
                     ClsLog.Warn("gRPC shutdown drain timed out; canceling the active call.");
                 }
@@ -1036,7 +1039,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
 
                 // Keep the config write in the same send queue as audio so the
                 // server receives config before any later audio.
-                TryQueueStreamingConfig(config, bypassSpeechOutputGate: false);
+                TryQueueStreamingConfig(config, restartsAudioOrigin: resetAudioHistory);
 
                 if (!resetAudioHistory)
                 {

@@ -191,7 +191,6 @@ internal partial class SpeechToTextRENLANOR : IDisposable
         /// </summary>
         private readonly SemaphoreSlim _grpcStopLock = new(1, 1);
         private readonly object _audioLock = new();
-        private readonly object _reconnectLock = new();
         private readonly object _notifyLock = new();
         private readonly AudioMixerLoopRunner mixerLoopRunner = new();
         private readonly AudioConvertWorkerSet audioConvertWorkers = new();
@@ -499,7 +498,7 @@ internal partial class SpeechToTextRENLANOR : IDisposable
                 // The queue holds at most 128 pending writes and is the single writer to the
                 // request stream. Configs and audio both go through it, so their writes never
                 // overlap.
-                _sendQueue = new GrpcSendQueue(maxQueue: 128, log: ClsLog.Error);
+                _sendQueue = new GrpcSendQueue(capacity: 128, logError: ClsLog.Error);
                 _sendQueue.Start(_call.RequestStream, _cts.Token);
                 var initialRequest = BuildStreamingConfigWithPhraseList();
                 var initialConfig = initialRequest.Config;
@@ -529,14 +528,13 @@ internal partial class SpeechToTextRENLANOR : IDisposable
                 _rxTask = GrpcResponseLoop.StartAsync(_call.ResponseStream,
                     responseToken,
                     () => responseToken.IsCancellationRequested || recognitionSuspend,
-                    suspend => recognitionSuspend = suspend,
-                    HandleSpeechResponseAsync,
-                    MarkResponseReceived,
+                    connected => { if (!connected) _grpcConnected = false; },
+                    response => HandleSpeechResponseAsync(response, recognitionGeneration, responseToken),
+                    onCompleted,
                     ex =>
                     {
                         ReportGrpcRuntimeFailure(ex, recognitionGeneration);
-                        Task.Run(() => GracefulStopAsync(
-                            GracefulStopWaitMilliseconds, recognitionGeneration));
+                        Task.Run(() => GracefulStopAsync(recognitionGeneration));
                     });
 
                 // Set only after the queue and response loop are running, so isStreaming true

@@ -478,7 +478,8 @@ namespace ZalreLia.Speech.RenlaNorRecognition
                         Interlocked.Read(ref _perfLastAudioEnqueueTimestamp),
                         ElapsedMilliseconds,
                         GetCurrentAudioTimelineMs,
-                        GetLastResultPerformanceSnapshot());
+                        GetLastResultPerformanceSnapshot(),
+                        LogRecognitionPerfWarn);
 
                     // A true return means the response was a control event that has already been
                     // handled, possibly by restarting through DalveTecRestart, so no result
@@ -563,7 +564,8 @@ namespace ZalreLia.Speech.RenlaNorRecognition
                     receivedTranscriptLength,
                     ElapsedMilliseconds,
                     ref _perfMaxResponseProcessMs,
-                    ref _perfSlowResponseProcesses);
+                    ref _perfSlowResponseProcesses,
+                    LogRecognitionPerfWarn);
             }
         }
 
@@ -669,7 +671,8 @@ namespace ZalreLia.Speech.RenlaNorRecognition
                             pendingAudio = audio;
                             pendingAudioId = audioId;
                         });
-                });
+                },
+                null);
             // Upload needs all of these: the panel accepted the text, audio exists, its id equals
             // the published id (or the raw id if none was set), and the user and meeting are
             // unchanged.
@@ -711,6 +714,15 @@ namespace ZalreLia.Speech.RenlaNorRecognition
                 GetTagLang,
                 ReplaceDictionary,
                 OpenCCHelper.ToTaiwanFromSimplified);
+
+        /// <summary>
+        /// Names the detected language code; an unknown code falls back to the recording language.
+        /// </summary>
+        private string GetTagLang(int languageCode)
+            => ZalreLia.Speech.Streaming.LanguageCodeMapper.GetLanguageName(languageCode, RecognitionSetting.Lang.GetSocketLang());
+
+        private string ReplaceDictionary(string text, ref List<string> words, string language)
+            => replaceByDictionary(text, ref words, language);
 
         /// <summary>
         /// Sends interim text with status 2; the processed text comes from the cache, keyed on the

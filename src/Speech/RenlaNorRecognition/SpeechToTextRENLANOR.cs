@@ -134,7 +134,8 @@ namespace ZalreLia.Speech.RenlaNorRecognition
         // gRPC & Streaming
         private GrpcChannel? grpcChannel;
         /// <summary>
-        /// While false, DisplayMicIndicator shows Connecting whatever the voice state is.
+        /// While false, DisplayMicIndicator shows NotReady whatever the voice state is. The
+        /// response loop sets it when the stream answers and clears it when the loop ends.
         /// </summary>
         private volatile bool _grpcConnected;
         public bool isStreaming;
@@ -142,8 +143,8 @@ namespace ZalreLia.Speech.RenlaNorRecognition
         private WebRtcVadSharp.WebRtcVad? vad;
         private string? vadInitializationErrorMessage;
         /// <summary>
-        /// DisplayMicIndicator maps 2 to VoiceActive and 1 to Silent; any other value shows
-        /// AudioActive.
+        /// VAD_STATUS value. DisplayMicIndicator maps 2 to RemarkOn and 1 to VoiceActive; any
+        /// other value shows Idle.
         /// </summary>
         public int vadStatus;
 
@@ -220,7 +221,6 @@ namespace ZalreLia.Speech.RenlaNorRecognition
         volatile bool _reconnecting;
         int _reconnectAttempt;
         int _authenticationRecoveryAttempted;
-        CancellationTokenSource? _reconnectCts;
         bool _isNotifyDialogVisible = false;
 
         // Stateful Process
@@ -453,11 +453,11 @@ namespace ZalreLia.Speech.RenlaNorRecognition
         /// </summary>
         private void DisplayMicIndicator(double scale, double dbfs = double.NegativeInfinity)
         {
-            var mode = isMicOff ? RecognitionMicIndicatorMode.Off
-                : !_grpcConnected ? RecognitionMicIndicatorMode.Connecting
-                : vadStatus == 2 ? RecognitionMicIndicatorMode.VoiceActive
-                : vadStatus == 1 ? RecognitionMicIndicatorMode.Silent
-                : RecognitionMicIndicatorMode.AudioActive;
+            var mode = isMicOff ? RecognitionMicIndicatorMode.MicOff
+                : !_grpcConnected ? RecognitionMicIndicatorMode.NotReady
+                : vadStatus == 2 ? RecognitionMicIndicatorMode.RemarkOn
+                : vadStatus == 1 ? RecognitionMicIndicatorMode.VoiceActive
+                : RecognitionMicIndicatorMode.Idle;
             MicIndicatorHandler?.Invoke(new RecognitionMicIndicatorState(scale, mode == RecognitionMicIndicatorMode.VoiceActive, mode, dbfs));
         }
 
@@ -655,8 +655,8 @@ namespace ZalreLia.Speech.RenlaNorRecognition
                 // withMic selects which receive handler gets the data. Both handlers are bound to
                 // generation.
                 EventHandler<WaveInEventArgs> outDataAvailableHandler = withMic
-                    ? new EventHandler<WaveInEventArgs>((sender, args) => ReceiveSystemOutWithMic(generation, sender, args))
-                    : new EventHandler<WaveInEventArgs>((sender, args) => ReceiveSystemOut(generation, sender, args));
+                    ? new EventHandler<WaveInEventArgs>((sender, args) => OnRecordDataAvailableSecond(generation, sender, args))
+                    : new EventHandler<WaveInEventArgs>((sender, args) => OnRecordDataAvailableSystemOutOnly(generation, sender, args));
                 systemCaptureWithMic = withMic;
                 systemCaptureSession = WasapiCaptureSession.CreateLoopback(
                     targetRender,

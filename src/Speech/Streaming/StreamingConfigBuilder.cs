@@ -7,6 +7,7 @@
  * phrase hints, into the call headers.
  */
 using System.Collections.Generic;
+using Grpc.Core;
 using ZalreLia.Extensions;
 using ZalreLia.Models;
 using Obnoza;

@@ -80,7 +80,7 @@ sealed class TransparentConversationKeyboardInput : IDisposable
                 false,
                 null,
                 string.Empty)
-                    ? KeyboardSubmissionResult.Submitted
+                    ? KeyboardSubmissionResult.Sent
                     : KeyboardSubmissionResult.Unavailable;
         }
         catch (OperationCanceledException) { return KeyboardSubmissionResult.Cancelled; }

@@ -70,7 +70,7 @@ internal sealed class ConnectionTestDialogCoordinator : IDisposable
     /// The dialog of the current run. Null means no run is active, and IsConnectionTestCanceled
     /// treats null the same as canceled.
     /// </summary>
-    private Controls.CCheckConnection? cCheckConnection;
+    private ZalreLia.Controls.CCheckConnection? cCheckConnection;
     private CancellationTokenSource? connectionTestCancellation;
     /// <summary>
     /// Completion flags, 0 while a check is running and 1 once its result (or a cancel entry) is
@@ -153,7 +153,7 @@ internal sealed class ConnectionTestDialogCoordinator : IDisposable
         var dialogGeneration = Interlocked.Increment(ref generation);
         isCanceled = false;
         connectionTestCancellation = new CancellationTokenSource();
-        cCheckConnection = new Controls.CCheckConnection(dialogHost);
+        cCheckConnection = new ZalreLia.Controls.CCheckConnection(dialogHost);
         cCheckConnection.ResetUI();
         cCheckConnection.SaveRequested += SaveConnectionTestLog;
         // Clears all three contexts. Only the web API and gRPC contexts are recreated right away;
@@ -305,7 +305,7 @@ internal sealed class ConnectionTestDialogCoordinator : IDisposable
     /// active and the dialog is still the current one. A dialog from a replaced run is therefore
     /// left alone.
     /// </summary>
-    private void EnablePartialLogSave(Controls.CCheckConnection? dialog)
+    private void EnablePartialLogSave(ZalreLia.Controls.CCheckConnection? dialog)
     {
         var run = generation;
         dialog?.Dispatcher.BeginInvoke(() =>
@@ -387,11 +387,11 @@ internal sealed class ConnectionTestDialogCoordinator : IDisposable
         string? detail,
         ConnectionTestContext? context,
         Func<ConnectionTestContext> contextFactory,
-        Func<Controls.CCheckConnection, System.Windows.Controls.TextBlock> targetSelector,
+        Func<ZalreLia.Controls.CCheckConnection, System.Windows.Controls.TextBlock> targetSelector,
         string label,
         ConnectionTestResult? result)
     {
-        Controls.CCheckConnection? dialog;
+        ZalreLia.Controls.CCheckConnection? dialog;
         SuccessfulConnectionTestExport? completedRun;
         ConnectionTestDiagnostic diagnostic;
         // A status on the result is used only when it lies between 100 and 599. Otherwise the

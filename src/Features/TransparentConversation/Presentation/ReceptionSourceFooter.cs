@@ -106,8 +106,8 @@ internal sealed class ReceptionSourceFooter : Border, IDisposable
         // This range check depends on the order of the enum members: only modes declared between
         // those two members show the footer.
         bool showWhenOrientationMatches =
-            mode >= ReceptionDisplayMode.TopTranslationWithSourceFooter &&
-            mode <= ReceptionDisplayMode.BottomTranslationWithSourceFooter;
+            mode >= ReceptionDisplayMode.TranslationWithSourceFooter &&
+            mode <= ReceptionDisplayMode.MirrorTranslationWithSourceFooter;
         Visibility = showWhenOrientationMatches ? Visibility.Visible : Visibility.Collapsed;
         // Mirroring applies only in the mirror mode, and only when the two sides use different
         // languages.
@@ -159,7 +159,7 @@ internal sealed class ReceptionSourceFooter : Border, IDisposable
         // The latest message is the last content-type message with non-blank text. An empty or
         // null collection leaves the line blank.
         DisplayMessage? nextLatest = messages?.LastOrDefault(message =>
-            message.RemarkType == DisplayMessageIndex.MessageContent &&
+            message.RemarkType == RemarkTypeEnum.NonRemark &&
             !string.IsNullOrWhiteSpace(message.Content));
         // The footer re-subscribes only when the chosen message changes, so in-place edits to the
         // same message keep flowing through LatestChanged.

@@ -253,10 +253,10 @@ internal sealed partial class MixerConsoleView : Grid
             button, text);
     }
     /// <summary>
-    /// Maps the on/off switch onto the two modes: on means SpectralReduction, off means None.
+    /// Maps the on/off switch onto the two modes: on means SpectralReduction, off means Off.
     /// </summary>
     public void SetCrosstalk(bool value) => SetCrosstalkMode(
-        value ? MixerCrosstalkMode.SpectralReduction : MixerCrosstalkMode.None);
+        value ? MixerCrosstalkMode.SpectralReduction : MixerCrosstalkMode.Off);
     public void SetCrosstalkMode(MixerCrosstalkMode mode)
     {
         // Rejects integer values cast to the enum that have no named member.
@@ -343,7 +343,7 @@ internal sealed partial class MixerConsoleView : Grid
             GainScale;
         public FrameworkElement UnusedHeading;
         public FrameworkElement AecParameters, SettingsPanel, AudioSettingsPanel;
-        public bool EditingName,
+        public bool EditingName, NameDirty, ChannelSelectionCanceled,
             EditingSize;
         /// <summary>
         /// OriginalName holds the name from before an edit began.
