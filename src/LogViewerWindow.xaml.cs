@@ -17,6 +17,7 @@ using ZalreLia.Contanst;
 using ss = ZalreLia.Properties.Settings;
 using ctl = ZalreLia.Controls;
 using Wpf.Ui.Controls;
+using MessageBoxResult = System.Windows.MessageBoxResult;
 using Microsoft.Win32;
 using ZalreLia.Utils;
 

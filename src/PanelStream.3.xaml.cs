@@ -23,7 +23,6 @@ using MaterialDesignThemes.Wpf;
 using Color = System.Windows.Media.Color;
 using Grpc.Core;
 using Microsoft.CognitiveServices.Speech;
-using Microsoft.CognitiveServices.Speech.Audio;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using NAudio.CoreAudioApi.Interfaces;

@@ -10,7 +10,6 @@
  * recognition time shown on the panel.
  */
 using Microsoft.CognitiveServices.Speech;
-using Microsoft.CognitiveServices.Speech.Transcription;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Concurrent;

@@ -10,8 +10,6 @@
 using MaterialDesignThemes.Wpf;
 
 using Microsoft.CognitiveServices.Speech;
-using Microsoft.CognitiveServices.Speech.Audio;
-using Microsoft.CognitiveServices.Speech.Transcription;
 using Microsoft.Win32;
 
 using NAudio.CoreAudioApi;

@@ -9,7 +9,6 @@
  * the shared settings.
  */
 using MeCab;
-using Microsoft.CognitiveServices.Speech.Util;
 using Microsoft.Win32;
 using NAudio.CoreAudioApi.Interfaces;
 using NAudio.Wave;

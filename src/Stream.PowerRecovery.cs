@@ -7,7 +7,6 @@
  * through the shared token source.
  */
 using MeCab;
-using Microsoft.CognitiveServices.Speech.Util;
 using Microsoft.Win32;
 using NAudio.CoreAudioApi.Interfaces;
 using NAudio.Wave;

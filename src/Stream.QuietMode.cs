@@ -9,7 +9,6 @@
  */
 using MaterialDesignThemes.Wpf;
 using MeCab;
-using Microsoft.CognitiveServices.Speech.Util;
 using Microsoft.Win32;
 using NAudio.CoreAudioApi.Interfaces;
 using NAudio.Wave;

@@ -307,9 +307,9 @@ namespace ZalreLia
             // The scan starts at -1 so that index -1 is checked too. Every match overwrites the
             // previous one, so the highest matching index wins; for example, if indexes 0 and 2
             // both match, the result is 2.
-            for (var waveInIndex = -1; waveInIndex < WaveIn.DeviceCount; waveInIndex++)
+            for (var waveInIndex = -1; waveInIndex < WaveInEvent.DeviceCount; waveInIndex++)
             {
-                var capabilities = WaveIn.GetCapabilities(waveInIndex);
+                var capabilities = WaveInEvent.GetCapabilities(waveInIndex);
                 if (selectedFriendlyName.Contains(capabilities.ProductName))
                 {
                     waveInDeviceNumber = waveInIndex;

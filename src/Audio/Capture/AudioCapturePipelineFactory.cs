@@ -33,8 +33,9 @@ internal static class AudioCapturePipelineFactory
     {
         // With ReadFully false, reads return only buffered bytes instead of padding with silence.
         // With DiscardOnBufferOverflow, audio that does not fit is dropped rather than throwing.
-        var buffer = new BufferedWaveProvider(inputFormat, TimeSpan.FromMilliseconds(bufferDurationMilliseconds))
+        var buffer = new BufferedWaveProvider(inputFormat)
         {
+            BufferDuration = TimeSpan.FromMilliseconds(bufferDurationMilliseconds),
             ReadFully = false,
             DiscardOnBufferOverflow = true
         };

@@ -69,11 +69,11 @@ internal static class AudioDeviceResolver
     {
         var waveInDevices = new List<string>();
 
-        for (int i = 0; i < WaveIn.DeviceCount; i++)
+        for (int i = 0; i < WaveInEvent.DeviceCount; i++)
         {
             try
             {
-                WaveInCapabilities caps = WaveIn.GetCapabilities(i);
+                WaveInCapabilities caps = WaveInEvent.GetCapabilities(i);
                 waveInDevices.Add($"#{i}:{caps.ProductName}");
             }
             catch (Exception ex)
@@ -96,9 +96,9 @@ internal static class AudioDeviceResolver
         // substring because the WaveIn product name can be a shortened form of the friendly name,
         // e.g. 'Microphone (USB Audio)' inside 'Microphone (USB Audio Device)'. Unlike the listing
         // above, a GetCapabilities failure here propagates to the caller.
-        for (int i = -1; i < WaveIn.DeviceCount; i++)
+        for (int i = -1; i < WaveInEvent.DeviceCount; i++)
         {
-            WaveInCapabilities caps = WaveIn.GetCapabilities(i);
+            WaveInCapabilities caps = WaveInEvent.GetCapabilities(i);
             if (selectedDevice.FriendlyName.Contains(caps.ProductName))
             {
                 deviceNumber = i;

@@ -25,7 +25,6 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using Commons = FenveRix.WPF.Commons;
 using System.Reactive;
-using MeCab.DotNet;
 using ZalreLia.Audio.Capture;
 using ZalreLia.Infrastructure.Logging;
 using ZalreLia.Speech.TextProcessing;
