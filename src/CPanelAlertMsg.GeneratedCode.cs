@@ -596,6 +596,44 @@ namespace ZalreLia {
         }
 
         /// <summary>
+        /// Reads the script lines kept in an alternative-text state file; a missing file has none.
+        /// </summary>
+        IReadOnlyList<string> ITranscriptionBoardAlternativeTextTarget.LoadAlternativeText(string filePath) {
+            if (!System.IO.File.Exists(filePath))
+                return Array.Empty<string>();
+            return ZalreLia.Speech.AlternativeText.ScriptMatcher.LoadStateFromXml(filePath, true).ExportState().ScriptLines;
+        }
+
+        /// <summary>
+        /// Builds a matcher from the lines, saves its state and makes it the board's matcher;
+        /// alternative text is on exactly when there is at least one line.
+        /// </summary>
+        async Task ITranscriptionBoardAlternativeTextTarget.SaveAlternativeTextAsync(IList<string> lines, string filePath) {
+            var candidate = new ZalreLia.Speech.AlternativeText.ScriptMatcher();
+            await candidate.LoadScriptLinesAsync(lines ?? new List<string>()).ConfigureAwait(true);
+            candidate.SaveStateToXml(filePath);
+            matcher = candidate;
+            AppContext.Settings.RecordingSetting.IsAltTextActive = candidate.ExportState().ScriptLines.Count > 0;
+            AppContext.SaveSettings();
+            RefreshSubtitleScript();
+        }
+
+        /// <summary>
+        /// Removes the saved script, starts over with an empty matcher and forgets the texts used in
+        /// this meeting.
+        /// </summary>
+        void ITranscriptionBoardAlternativeTextTarget.ResetAlternativeText() {
+            if (System.IO.File.Exists(AppConfig.AltTextSpeechPath))
+                System.IO.File.Delete(AppConfig.AltTextSpeechPath);
+            matcher = new ZalreLia.Speech.AlternativeText.ScriptMatcher();
+            UsedAltText.Clear();
+            LastUsedAltText = null;
+            AppContext.Settings.RecordingSetting.IsAltTextActive = false;
+            AppContext.SaveSettings();
+            RefreshSubtitleScript();
+        }
+
+        /// <summary>
         /// A missing script file leaves the current matcher untouched. When the file loads,
         /// alternative text is switched on.
         /// </summary>
@@ -704,6 +742,23 @@ namespace ZalreLia {
             isSubWindowClosing = true;
             try { Close(); }
             finally { isSubWindowClosing = false; }
+        }
+
+
+        /// <summary>
+        /// Merges remarks loaded from the server into the board: a remark already shown live is
+        /// completed in place, a new one is added, and updates that arrived before it are replayed.
+        /// The list is then put back into display order.
+        /// </summary>
+        private void MergeHistoricalRemarks(List<DisplayMessage> remarks) {
+            lock (lockObject) {
+                foreach (DisplayMessage remark in remarks) {
+                    DisplayMessage stored = PanelStreamMessageCollectionHelper.MergeHistoricalMessage(meetingMessageStore.Messages, remark);
+                    ApplyPendingRemarkUpdates(stored);
+                }
+                PanelStreamMessageCollectionHelper.ReorderMessages(meetingMessageStore.Messages);
+                PanelStreamMessageCollectionHelper.TrimOldMessages(meetingMessageStore.Messages);
+            }
         }
     }
 }

@@ -1847,7 +1847,7 @@ namespace ZalreLia
                                 message,
                                 Properties.Resources.Update,
                                 Properties.Resources.DoItLater,
-                                Properties.Resources.ElvaTixSubtitleAppUpdateRequest))
+                                Properties.Resources.YYDesktopSubtitleAppUpdateRequest))
                             {
                                 Process.Start(new ProcessStartInfo { FileName = httpResponse.Data.link, UseShellExecute = true });
                             }

@@ -89,8 +89,8 @@ namespace ZalreLia {
                             : null;
                         ObserveSubtitleEditorMessageWithCorrelation(
                             data,
-                            originalMessage: null,
-                            subtitleEditorStreamId: streamId);
+                            uid: null,
+                            correlatedStreamId: streamId);
                     }
                     // The hidden flag is set before the empty-content check, so a Final message
                     // with no text still updates the editor's state even though it is never
@@ -147,7 +147,7 @@ namespace ZalreLia {
                         panel.ApplySecondaryTranslation(
                             incomingMessage,
                             incomingRecordingSetting,
-                            isEdited: false,
+                            force: false,
                             GetSecondaryTranslationLangForIncomingMessage(incomingMessage, incomingRecordingSetting));
                         if (data.RemarkType == RemarkTypeEnum.NonRemark) {
                             panel.NotifyBoardSpeechActivity();

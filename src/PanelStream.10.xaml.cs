@@ -27,6 +27,11 @@ namespace ZalreLia {
         ITranscriptionBoardAlternativeTextTarget, ITranscriptionBoardMessageEditingTarget
     {
         /// <summary>
+        /// The user, meeting and coordinator a mixer result was produced for.
+        /// </summary>
+        private sealed record MixerApplyRequest(ZalreLia.Models.UserInfo User, string Meeting, ZalreLia.Audio.Mixer.MixerSessionCoordinator Coordinator);
+
+        /// <summary>
         /// Defaults to false, and every change runs OnCaptionOrientationChanged so the layout can
         /// follow the new orientation.
         /// </summary>

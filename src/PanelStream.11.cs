@@ -595,10 +595,10 @@ public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitl
                 {
                     mixerStatus.SetState(statusEpoch, slot,
                         !enabled
-                            ? MixerInputState.Disabled
+                            ? MixerInputState.Muted
                             : coordinator.IsInputReady(slot)
-                                ? MixerInputState.Running
-                                : MixerInputState.Connecting);
+                                ? MixerInputState.Recognizing
+                                : MixerInputState.Starting);
                 }
             }
             RefreshMixerDisplay();
@@ -840,5 +840,34 @@ public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitl
                 MultiWindowProfile?.SelectedMixerInputs,
                 previous,
                 next);
+    }
+
+
+    /// <summary>
+    /// Each mixer run gets one voice-activity detector per possible input.
+    /// </summary>
+    private IMixerSpeechActivity GetMixerSpeechActivity() => new MixerVadActivity(MixerConfiguration.MaximumInputs);
+
+    /// <summary>
+    /// Stops the mixer without cancelling a reconfiguration in progress, and completes once both
+    /// the pending start and the coordinator's stop have settled.
+    /// </summary>
+    private async Task StopMixerAsync()
+    {
+        var starting = mixerStartTask;
+        StopMixer(false);
+        await Task.WhenAll(starting, mixerStopTask);
+    }
+
+    /// <summary>
+    /// Forgets what the stopped run left behind: its audio runtime, its configuration and the
+    /// local finals kept for its translations.
+    /// </summary>
+    private void ClearMixerState()
+    {
+        mixerAudio = null;
+        runningMixerConfiguration = null;
+        lock (mixerTranslationSync)
+            mixerLocalFinals.Clear();
     }
 }

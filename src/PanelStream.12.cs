@@ -191,7 +191,7 @@ namespace ZalreLia
                             // while `RawContent` still keeps the server text.
                             if (!effectiveRecordingSetting.IsChatGPTSummarize)
                             {
-                                message.Content = Resources.SummaryInserted;
+                                message.Content = Properties.Resources.SummaryInserted;
                             }
                             else
                             {

@@ -53,6 +53,11 @@ namespace ZalreLia;
 public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitleLiveSummaryBackend, ISubtitleScriptRegistrationBackend, IDisposable, ITranscriptionBoardLifecycle, ITranscriptionBoardSettingsTarget, ITranscriptionBoardDialogHost, ITranscriptionBoardMeetingDialogHost, ITranscriptionBoardDictionaryTarget, ITranscriptionBoardAlternativeTextTarget, ITranscriptionBoardMessageEditingTarget
 {
     /// <summary>
+    /// Distance kept between a sound-event bubble and the sides of the board.
+    /// </summary>
+    private const double AudioEventHorizontalMargin = 12;
+
+    /// <summary>
     /// Local voices for typed remarks (synth) and for translations read aloud (translationSynth),
     /// and the state of the translation request now being spoken.
     /// </summary>
@@ -560,7 +565,7 @@ public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitl
         }
 
         _ = RunTranslationSpeechTaskSafelyAsync(
-            StopCurrentTranslationSpeechBecauseTranslationUnavailableAsync,
+            StopTranslationSpeechOnCloseAsync,
             "translation-disabled");
     }
     

@@ -441,7 +441,7 @@ namespace ZalreLia
 		{
 			// Every update reaches the subtitle editor observer before any confirmation check or
 			// sending.
-			ObserveSubtitleEditorStreaming(streamingText, status, language, resultId, AppContext.User?.UserCode, "自分", DateTime.Now, cacheForSummary: true);
+			ObserveSubtitleEditorStreaming(streamingText, status, language, resultId, AppContext.User?.UserCode, "自分", DateTime.Now, fromLocalRecognition: true);
 
 			// When confirmation is required, non-empty text is never sent live. Status 2 only
 			// reserves an order slot for the result id.

@@ -24,10 +24,10 @@ namespace ZalreLia
 		{
 			if (string.Equals(userCode, AppContext.User.UserCode, StringComparison.Ordinal))
 			{
-				var streamId = this.GetDynamicStringValue(contentData, "stream_id");
+				string streamId = GetDynamicStringValue(contentData, "stream_id");
 				if (string.IsNullOrWhiteSpace(streamId))
 				{
-					streamId = this.GetDynamicStringValue(contentData, "result_id");
+					streamId = GetDynamicStringValue(contentData, "result_id");
 				}
 
 				lock (this._streamingDictionaryHitLock)

@@ -255,7 +255,7 @@ namespace ZalreLia
 			/// </summary>
 			internal void RecognitionStateChanged(ZalreLia.Speech.RecognitionMicIndicatorState state)
 			{
-				if(state.Mode != RecognitionMicIndicatorMode.Stopped)
+				if(state.Mode != RecognitionMicIndicatorMode.MicOff)
 					return;
 				var activeAtNotification = IsActive();
 				var detail = speech.MixerLastError ?? "認識が停止しました。";

@@ -34,6 +34,28 @@ namespace ZalreLia
     public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitleLiveSummaryBackend, ISubtitleScriptRegistrationBackend, IDisposable, ITranscriptionBoardLifecycle, ITranscriptionBoardSettingsTarget, ITranscriptionBoardDialogHost, ITranscriptionBoardMeetingDialogHost, ITranscriptionBoardDictionaryTarget, ITranscriptionBoardAlternativeTextTarget, ITranscriptionBoardMessageEditingTarget
     {
         /// <summary>
+        /// Counts the re-display passes of ReDisplayMessages: Start opens a pass and Finish closes it.
+        /// GetDisplayCount is the number of passes started, which a message's SubtitleDisplayCount is
+        /// compared with.
+        /// </summary>
+        private sealed class DisplayPassCounter
+        {
+            private int started;
+            private int open;
+            internal void Start() { Interlocked.Increment(ref started); Interlocked.Increment(ref open); }
+            internal void Finish() => Interlocked.Decrement(ref open);
+            internal int GetDisplayCount() => Volatile.Read(ref started);
+        }
+
+        private readonly DisplayPassCounter allDisplayOperations = new();
+        private DisplayPassCounter displayCount => allDisplayOperations;
+
+        /// <summary>
+        /// The board shows mixer inputs while the mixer startup mode is active for the signed-in user.
+        /// </summary>
+        private bool IsMixerDisplay() => ApplicationModePolicy.IsActive(AppContext.User, ApplicationStartupMode.Mixer);
+
+        /// <summary>
         /// メッセージを再表示する
         /// </summary>
         /// <param name="isTranslate">翻訳対象の是非</param>
@@ -201,7 +223,7 @@ namespace ZalreLia
                     // and the display is non-mixer or uses the combined layout; the panel's layout
                     // wins over the recording setting's display mode.
                     if ((MultiWindowProfile?.SpeakerNameOnChangeOnly ?? false)
-                        && (!mixer || (MultiWindowProfile.MixerLayout ?? AppContext.Settings.RecordingSetting.Mixer.DisplayMode) == MixerDisplayMode.Combined))
+                        && (!mixer || (MultiWindowProfile.MixerLayout ?? AppContext.Settings.RecordingSetting.Mixer.DisplayMode) == MixerDisplayMode.Integrated))
                     {
                         return MultiWindowDisplayPolicy.SpeakerKey(message, mixer);
                     }
@@ -284,7 +306,7 @@ namespace ZalreLia
         /// Always returns true; the session check and dispatch happen later on the Dispatcher, so
         /// the caller is not told whether the event was used.
         /// </summary>
-        public bool ObserveSubtitleRecognizing(
+        internal bool ObserveSubtitleRecognizing(
             SubtitleEditorSession session,
             int status,
             string userCode,
@@ -295,7 +317,7 @@ namespace ZalreLia
             DateTime spokenAt,
             bool isLocal,
             bool fromLocalRecognition,
-            CancellationToken _)
+            CancellationToken token)
         {
             _ = Dispatcher.InvokeAsync(() =>
             {
@@ -321,7 +343,7 @@ namespace ZalreLia
         /// Returns false at once when the session is no longer current; otherwise it reports
         /// acceptance before the queued Dispatcher work runs.
         /// </summary>
-        public bool ObserveSubtitlePublish(int type, int id, string uid, string text, string language, string name, DateTime spokenAt, string streamingId, bool isLocal, string userCode, SubtitleEditorSession session, CancellationToken _)
+        internal bool ObserveSubtitlePublish(int type, int id, string uid, string text, string language, string name, DateTime spokenAt, string streamingId, bool isLocal, string userCode, SubtitleEditorSession session, CancellationToken token)
         {
             if (!IsSubtitleEditorCurrent(session))
             {
@@ -558,9 +580,9 @@ namespace ZalreLia
             catch (Exception ex)
             {
                 ClsLog.Error(ex);
-                // After a stop failure the error is logged and speech is finished with
-                // notifyCompletion true, so completion is still reported.
-                await FinishTranslationSpeechAsync(notifyCompletion: true);
+                // After a stop failure the error is logged and speech is finished as stopped by
+                // the user, so the queue is dropped and recognition still resumes.
+                await FinishTranslationSpeechAsync(stoppedByUser: true);
             }
         }
     }

@@ -55,7 +55,7 @@ namespace ZalreLia
             {
                 // With summarizing off, the received text stays in RawContent and the panel shows
                 // an orange placeholder instead.
-                message.Content = Resources.SummaryInserted;
+                message.Content = Properties.Resources.SummaryInserted;
                 message.TranslateContent = string.Empty;
                 message.PanelTextColor = Brushes.Orange;
             }
@@ -88,7 +88,7 @@ namespace ZalreLia
             // remark updates then apply to whichever instance the collection keeps.
             Application.Current.Dispatcher.InvokeAsync(() =>
             {
-                var stored = PanelStreamMessageCollectionHelper.MergeHistoricalMessage(meetingMessageStore.Summaries, message, addMissing: true);
+                var stored = PanelStreamMessageCollectionHelper.MergeHistoricalMessage(meetingMessageStore.Summaries, message, allowInsert: true);
                 ApplyPendingRemarkUpdates(stored);
             });
 

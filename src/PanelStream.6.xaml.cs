@@ -186,7 +186,7 @@ public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitl
             var epoch = mixerStatus.Epoch;
             // The status shows Muted or Connecting right away under the current epoch, and the
             // async update below settles the final state.
-            mixerStatus.SetState(epoch, slot, muted ? MixerInputState.Muted : MixerInputState.Connecting);
+            mixerStatus.SetState(epoch, slot, muted ? MixerInputState.Muted : MixerInputState.Starting);
             if (muted)
             {
                 // 旧入力が認識済みImmutableResultを静かに送っても、会話欄へ再追加しないよう本人分だけ削除する。
@@ -233,7 +233,7 @@ public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitl
             // Connecting depending on IsInputReady.
             if (coordinator.TryGetInputEnabled(slot, out var current) && current == enabled)
                 mixerStatus.SetState(epoch, slot,
-                    !enabled ? MixerInputState.Muted : coordinator.IsInputReady(slot) ? MixerInputState.Ready : MixerInputState.Connecting);
+                    !enabled ? MixerInputState.Muted : coordinator.IsInputReady(slot) ? MixerInputState.Recognizing : MixerInputState.Starting);
         }
         catch (OperationCanceledException) when (!active() || !coordinator.TryGetInputEnabled(slot, out var current) || !current)
         {
@@ -457,15 +457,10 @@ public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitl
             var translations = mixerTranslations;
             // A null result means there is nothing to apply.
             var result = await translations!.RequestAsync(request); if (result is null) return;
+            // MixerTranslationDelivery drops a superseded result, or one whose meeting, mixer mode,
+            // user, input or target has changed, before it updates the message.
             await Dispatcher.InvokeAsync(() =>
-            {
-                // The result is dropped if the meeting or run changed, the mixer is off, the panel
-                // is closing or disposed, or the current target differs from the one requested (-1
-                // when translation is disabled).
-                if (result.Key.Meeting != MeetingId || result.Key.Run != mixerTranslationRun || !MixerEnabled || mIsDisposed || isMeetingClosing || target != (GetEffectiveRecordingSetting().IsTranslationEnable ? GetEffectiveRecordingSetting().TranslationLang : -1)) return;
-                if (result.IsSuccess) ApplyTranslationCompletion(result.Key.Meeting, result.Key.CanonicalId, result.Translation!, result.SpeakerUserCode);
-                else OnMediaStreamSessionLog.AppendLog("malformed-mixer-translation", result.UserCode, result.UserName, result.ResultId);
-            });
+                new MixerTranslationDelivery(translations, result, new MixerTranslationScope(this, request, target)).Apply());
         }
         catch (OperationCanceledException) { }
         catch (Exception ex) { ClsLog.Error(ex); }
@@ -522,7 +517,7 @@ public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitl
         // Wires the view's display-settings button to the screen selector for the main panel's
         // display settings.
         workspace.Console.UseDisplaySettingsAction(
-            () => SetupScreenSelector(AppContext.Settings.MainPanelDisplaySetting, MultiWindowText.WindowSettings, MultiWindowText.Title),
+            observer.OpenSettings,
             MultiWindowText.WindowSettings, MultiWindowText.Title);
         mixerWorkspace = workspace;
         return workspace;

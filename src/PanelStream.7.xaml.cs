@@ -666,7 +666,7 @@ namespace ZalreLia
             // A Hidden state is acted on only when the recognizer reports its mic as off; it then
             // resets the indicator and unchecks the mic button, and a Hidden state while the mic
             // is on is ignored.
-            if (state.Mode == ZalreLia.Speech.RecognitionMicIndicatorMode.Hidden)
+            if (state.Mode == ZalreLia.Speech.RecognitionMicIndicatorMode.MicOff)
             {
                 if (speechToTextByRENLANOR?.isMicOff != true)
                 {

@@ -227,7 +227,7 @@ namespace ZalreLia
         {
             // Parse may return null for a malformed payload; ReceiveRemarkUpdate ignores that
             // case.
-            ReceiveRemarkUpdate(ReceivedRemarkUpdate.Parse(data.SelectToken("message.content.data") as JObject));
+            ReceiveRemarkUpdate(ReceivedRemarkUpdate.Parse(data.SelectToken("message.content.data") as JObject, isTranslation: false));
         }
 
         /// <summary>
@@ -464,7 +464,7 @@ namespace ZalreLia
             }
 
             // A translation update must carry an order value, unlike an edit.
-            ReceiveRemarkUpdate(ReceivedRemarkUpdate.Parse(translationPayload, requireOrder: true));
+            ReceiveRemarkUpdate(ReceivedRemarkUpdate.Parse(translationPayload, isTranslation: true));
         }
 
         private void ReceiveRemarkUpdate(ReceivedRemarkUpdate? update)

@@ -55,7 +55,7 @@ namespace ZalreLia
         /// <summary>
         /// The subtitle editor of this board, the user it was opened for and its window.
         /// </summary>
-        private SubtitleEditorSession subtitleEditorSession;
+        internal SubtitleEditorSession subtitleEditorSession;
         private UserInfo subtitleEditorUser;
         private SubtitleEditorWindow subtitleEditorWindow;
 
@@ -678,8 +678,8 @@ namespace ZalreLia
             // still receives only its own streaming text.
             void ApplySubtitleEditorStreaming()
             {
-                session!.ObserveStreaming(text, status, language, streamId, isLocal, userName, spokenAt,
-                    fromLocalRecognition);
+                ObserveSubtitleRecognizing(session!, status, userCode, streamId, text, language, userName, spokenAt,
+                    isLocal, fromLocalRecognition, CancellationToken.None);
             }
         }
 

@@ -66,7 +66,7 @@ namespace ZalreLia
                     // DoesPropertyExist is bound dynamically, which is why its result is compared
                     // with == true. The value must parse as a bool; a JSON true prints as "True",
                     // which parses. Anything else falls through to the cache.
-                    if (DoesPropertyExist(contentData, "has_dictionary_hit") == true && bool.TryParse(contentData["has_dictionary_hit"]?.ToString(), out bool hasHit))
+                    if ((bool)(DoesPropertyExist(contentData, "has_dictionary_hit") == true) && bool.TryParse((string)contentData["has_dictionary_hit"]?.ToString(), out bool hasHit))
                         return hasHit;
                 }
             }

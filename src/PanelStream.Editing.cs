@@ -80,7 +80,7 @@ public partial class PanelStream
 				? message.Label
 				: (message.UserCode == AppContext.User?.UserCode
 					? "自分"
-					: participants.FirstOrDefault(participant => participant.UserCode == message.UserCode)?.Name ?? "発言者");
+					: participants.FirstOrDefault(participant => participant.user_code == message.UserCode)?.Name ?? "発言者");
 			ObserveSubtitleEditorStreaming(
 				content,
 				2,
@@ -106,7 +106,7 @@ public partial class PanelStream
 		uid = string.IsNullOrWhiteSpace(uid) ? message.RecognitionRemarkUid : uid;
 		bool isLocal = message.UserCode == AppContext.User.UserCode;
 		string? streamingId = correlatedStreamId ?? GetSubtitleEditorStreamId(message);
-		long userCode = message.UserCode;
+		string userCode = message.UserCode;
 		string name = string.IsNullOrEmpty(message.Label)
 			? message.UserName
 			: message.Label;
@@ -886,5 +886,37 @@ public partial class PanelStream
 		translationSpeechPausedRecognition = false;
 		translationSpeechCancellationTokenSource?.Cancel();
 		translationSynth?.SpeakAsyncCancelAll();
+	}
+
+
+	/// <summary>
+	/// Hands a final remark (type 0) or summary (type 10) to the subtitle editor session; other
+	/// remark types are not part of the editor's transcript.
+	/// </summary>
+	private void ObserveSubtitleEditorRemark(
+		int id,
+		int type,
+		string? text,
+		string? language,
+		string? uid,
+		bool isLocal,
+		string? streamingId,
+		string userCode,
+		string name,
+		DateTime spokenAt)
+	{
+		var session = subtitleEditorSession;
+		if (!IsSubtitleEditorCurrent(session))
+		{
+			return;
+		}
+		if (type == 0)
+		{
+			session!.ObservePublished(id, uid, text, language, name, spokenAt, streamingId, isLocal, userCode);
+		}
+		else if (type == 10)
+		{
+			session!.ObserveSummary(id, uid, text);
+		}
 	}
 }

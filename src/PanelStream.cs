@@ -53,6 +53,31 @@ namespace ZalreLia
         /// </summary>
         private bool quietEscapeHeld;
 
+        void global::ZalreLia.UI.Shared.ITranscriptionBoardSettingsTarget.ApplySpeechConfigurationChange(SpeechConfigurationChange change)
+            => ChangeSpeechConfigProcess(
+                change == SpeechConfigurationChange.Model,
+                change == SpeechConfigurationChange.Microphone,
+                change == SpeechConfigurationChange.Diarization);
+        void global::ZalreLia.UI.Shared.ITranscriptionBoardSettingsTarget.SetAudioInformation(string text) => AudioInfoTxt.Content = text;
+        /// <summary>
+        /// The usage timer is set up on first request, which also fills the remaining-time text.
+        /// </summary>
+        string global::ZalreLia.UI.Shared.ITranscriptionBoardSettingsTarget.GetOrInitializeRecognitionUsageTimeText()
+        {
+            if (RecognitionUsageTime == null)
+                InitUsageTimer();
+            return RecognitionUsageTimeTxt.Content as string ?? string.Empty;
+        }
+        void global::ZalreLia.UI.Shared.ITranscriptionBoardSettingsTarget.RefreshTranslationSpeechAvailability() => HandleTranslationSpeechAvailabilityChanged();
+        void global::ZalreLia.UI.Shared.ITranscriptionBoardSettingsTarget.RefreshLanguageButton() => SwitchLanguageButtonText();
+        void global::ZalreLia.UI.Shared.ITranscriptionBoardSettingsTarget.RefreshSpeakerControls() => ChangeEditSpeakerListBtn();
+        void global::ZalreLia.UI.Shared.ITranscriptionBoardDialogHost.LowerForDialog() => TopMostFalse();
+        void global::ZalreLia.UI.Shared.ITranscriptionBoardDialogHost.RestoreTopmostAfterDialog() => Topmost = CurrentTopMostState;
+        void global::ZalreLia.UI.Shared.ITranscriptionBoardDialogHost.RestoreTopmostWithChildWindows() => TopMostFallBack();
+        IList<DisplayMessage> global::ZalreLia.UI.Shared.ITranscriptionBoardMessageEditingTarget.Messages => MeetingMessages;
+        double global::ZalreLia.UI.Shared.ITranscriptionBoardMessageEditingTarget.MessageFontSize => GetEffectivePanelProperties().FontSize;
+        void global::ZalreLia.UI.Shared.ITranscriptionBoardMessageEditingTarget.EditSpeakerLabel(string beforeLabel, string editedLabel, string remarkId)
+            => EditDiarization(beforeLabel, editedLabel, remarkId);
         void global::ZalreLia.UI.Shared.ITranscriptionBoardSettingsTarget.RefreshAudioEventRecognition()
         {
             // Panels without standard mode features ignore this request entirely.

@@ -174,8 +174,8 @@ public partial class PanelStream
             multiWindowBaseStyle = lvMessages.ItemContainerStyle;
             // An item passes only if it is scoped to this panel. It must then pass the mixer text
             // test when mixer mode is on with a layout other than Off, or the profile text test
-            // otherwise. The two read-commit lookups return null for messages with no recorded
-            // entry.
+            // otherwise. Rows are routed by their mixer input slot, and with SpeakerNameOnChangeOnly
+            // a repeated speaker's name is hidden.
             multiWindowMessages = new MultiWindowMessageView(
                 source, Dispatcher,
                 item => IsPanelScoped(item, profile) &&
@@ -185,8 +185,8 @@ public partial class PanelStream
                 OnMultiWindowCompleted, () => IsVisible ? !IsMouseOverWindow : HasSentDisplayMessages,
                 ChatGPTManage.RequestTranslation,
                 item => IsVisible && IsManagedDisplayMessage(item),
-                item => SubtitleReadCommits.TryGetValue(item.MessageId, out var line) ? line : null,
-                item => SubtitleTranslationReadCommits.TryGetValue(item.MessageId, out var line) ? line : null);
+                item => MultiWindowDisplayPolicy.InputSlot(item, owner?.UserCode, inputs),
+                item => profile.SpeakerNameOnChangeOnly ? MultiWindowDisplayPolicy.SpeakerKey(item, mixerMode) : null);
             multiWindowItemStyle = multiWindowMessages.ItemStyle(multiWindowBaseStyle);
             multiWindowFingerprint = fingerprint;
         }
@@ -222,7 +222,7 @@ public partial class PanelStream
         // the first match wins. An unmatched speaker gets the default tuple, whose slot is 0.
         mixerTimeline = new MixerTimelineView(multiWindowMessages.Items,
             selected.Select(x => x.input.SpeakerName).ToArray(),
-            item => selected.FirstOrDefault(x => string.Equals(x.input.SpeakerName, item is DisplayMessage message ? message.SpeakerName : null, StringComparison.Ordinal)).slot,
+            item => selected.FirstOrDefault(x => string.Equals(x.input.SpeakerName, item is DisplayMessage message ? message.Label : null, StringComparison.Ordinal)).slot,
             lvMessages.ItemTemplate, multiWindowItemStyle,
             () => profile.SpeakerNameOnChangeOnly,
             item => item is DisplayMessage message && message.RemarkType == 0,
@@ -311,4 +311,64 @@ public partial class PanelStream
         multiWindowFingerprint = null;
     }
 
+
+
+    /// <summary>
+    /// Reloads the list from the board's current source: the filtered multi-window view when one
+    /// applies, otherwise the message store itself. Setting null first forces a full rebind.
+    /// </summary>
+    private void ReloadMessages()
+    {
+        if (TryRefreshMultiWindowDisplay())
+            return;
+        lvMessages.ItemsSource = null;
+        lvMessages.ItemsSource = MultiWindowItemsSource;
+    }
+
+    /// <summary>
+    /// A message belongs on this board when the multi-window policy includes it for the profile;
+    /// the user's own history without an input slot is kept on the primary board in the integrated
+    /// layout.
+    /// </summary>
+    private bool IsPanelScoped(DisplayMessage item, SecondaryPanelSetting profile)
+    {
+        var mixer = AppContext.Settings.RecordingSetting.Mixer;
+        var mixerMode = ApplicationModePolicy.IsActive(AppContext.User, ApplicationStartupMode.Mixer);
+        var layout = profile.MixerLayout ?? mixer?.DisplayMode ?? MixerDisplayMode.Integrated;
+        return MultiWindowDisplayPolicy.Includes(profile, mixerMode, IsPrimaryPanel && layout == MixerDisplayMode.Integrated,
+            item, AppContext.User?.UserCode, mixer?.GetDisplayInputs() ?? Array.Empty<MixerInput>());
+    }
+
+    /// <summary>
+    /// In a mixer layout the user's own inputs are always shown; other participants only when the
+    /// mixer is set to show them.
+    /// </summary>
+    private bool ShouldShowMixerText(DisplayMessage item)
+        => item.UserCode == AppContext.User?.UserCode
+            || AppContext.Settings.RecordingSetting.Mixer?.ShowOtherParticipants == true;
+
+    /// <summary>
+    /// A board profile that turns other participants off shows only the user's own captions.
+    /// </summary>
+    private bool ShouldShowMultiWindowText(DisplayMessage item, SecondaryPanelSetting profile)
+        => profile.ShowOtherParticipants != false || item.UserCode == AppContext.User?.UserCode;
+
+    /// <summary>
+    /// Prepares each display copy of the view with this board's settings, colours and mixer look.
+    /// </summary>
+    private void OnMultiWindowCompleted(DisplayMessage item)
+    {
+        ApplySecondaryDisplaySetting(item, GetDisplayRecordingSetting());
+        ApplyMessageDisplayColor(item);
+        ApplyMixerMessagePresentation(item);
+        ApplyMultiWindowTextColors(item);
+        if (AutoScroll)
+            RequestAutoScroll();
+    }
+
+    /// <summary>
+    /// A hidden board keeps its view up to date once its source has messages to show.
+    /// </summary>
+    private bool HasSentDisplayMessages
+        => ((IsPrimaryPanel ? meetingMessageStore : multiWindowPrimaryStore)?.Messages?.Count ?? 0) > 0;
 }

@@ -137,7 +137,7 @@ public partial class PanelStream
             {
                 // Reconnects only when both the meeting id and the user code from the earlier
                 // connection are known.
-                InitWebsocket(currentWebSocketMeetingId, currentWebSocketUserCode, isReconnection: false);
+                InitWebsocket(currentWebSocketMeetingId, currentWebSocketUserCode, initializeAudioUpload: true);
             }
 
             if (resumeRecognitionAfterPowerResume)

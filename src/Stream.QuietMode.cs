@@ -355,5 +355,5 @@ public partial class PanelStream
     /// Tells the user once, when the board turns quiet by itself, how to bring the controls back.
     /// </summary>
     private void ShowQuietEntryHint()
-        => TryShowSnackbar(QuietText("FullScreenQuietModeHint"), ControlAppearance.Info, TimeSpan.FromSeconds(5));
+        => TryShowSnackbar(QuietText("FullScreenQuietModeHint"), ControlAppearance.Secondary, TimeSpan.FromSeconds(5));
 }

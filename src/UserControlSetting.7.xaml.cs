@@ -276,7 +276,7 @@ namespace ZalreLia
             // the reconfigured runtime sees the new pair.
             UserLanguageUpdateQueue.Enqueue(MainWindow.Instance.ApiContext, AppContext.User.UserCode, language, secondLanguage, result =>
             {
-                if (result.IsSuccess)
+                if (result.Success)
                 {
                     MainWindow.Instance.LinesLanguage = language;
                     MainWindow.Instance.LinesSecondLanguage = secondLanguage;

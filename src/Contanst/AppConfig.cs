@@ -100,7 +100,7 @@ namespace ZalreLia.Contanst
                     }
                 }
 
-                string appBase = AppContext.BaseDirectory;
+                string appBase = System.AppContext.BaseDirectory;
                 AddCandidate(Path.Combine(appBase, "Speech", "Text", "Models", "MeCab"));
                 AddCandidate(Path.Combine(appBase, "dic"));
                 AddCandidate(Path.Combine(appBase, "mecab"));
@@ -157,7 +157,7 @@ namespace ZalreLia.Contanst
         public static string MeetingPasswordPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ObnoZa\\MeetingPassword.json");
         public static string LoginInfoPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ObnoZa\\info.json");
         public static string PromptPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ObnoZa\\prompt.txt");
-        public static string Core14Path = Path.Combine([AppContext.BaseDirectory, "Speech", "LanguageDetection", "Models", "Core14.profile.xml"]);
+        public static string Core14Path = Path.Combine([System.AppContext.BaseDirectory, "Speech", "LanguageDetection", "Models", "Core14.profile.xml"]);
         public static string AltTextSpeechPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ObnoZa\\speech_alternatives.xml");
         private static Models.Dictionary? rubyDictionary;
         /// <summary>

@@ -16,7 +16,7 @@ namespace ZalreLia.Controls
     {
         private readonly System.Windows.Window messageOwner;
 
-        public CAlertMsg(CWindowBase window, bool isTopmost) : base(window, isTopmost)
+        public CAlertMsg(CWindowBase window, bool isTopmost = false) : base(window, isTopmost)
         {
             InitializeComponent();
             messageOwner = window;
@@ -24,7 +24,7 @@ namespace ZalreLia.Controls
             this.Topmost = isTopmost;
         }
 
-        public CAlertMsg(CWindowBase window, System.Windows.Window owner, bool isTopmost) : base(window, owner, isTopmost)
+        public CAlertMsg(CWindowBase window, System.Windows.Window owner, bool isTopmost = false) : base(window, owner, isTopmost)
         {
             InitializeComponent();
             // A null owner falls back to the parent window, so the snackbar always has a window to

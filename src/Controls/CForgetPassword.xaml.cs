@@ -44,7 +44,7 @@ namespace ZalreLia.Controls
                 new CAlertMsg(loginWindow, true)
                 {
                     msgLogo = { Glyph = "\uE73E" },
-                    txtMessage = { Text = Resources.EmailSent }
+                    txtMessage = { Text = Properties.Resources.EmailSent }
                 }.Show();
             }
         }
@@ -71,21 +71,21 @@ namespace ZalreLia.Controls
             // was typed.
             if (!liteRequest && string.IsNullOrEmpty(groupId))
             {
-                GroupIdError.Text = Resources.EnterGroupID;
+                GroupIdError.Text = Properties.Resources.EnterGroupID;
                 GroupIdError.Visibility = Visibility.Visible;
                 return false;
             }
 
             if (string.IsNullOrEmpty(email))
             {
-                MailAddressError.Text = Resources.EnterEmail;
+                MailAddressError.Text = Properties.Resources.EnterEmail;
                 MailAddressError.Visibility = Visibility.Visible;
                 return false;
             }
 
             if (!new com.dominicsayers.isemail.IsEMail().IsEmailValid(email))
             {
-                MailAddressError.Text = Resources.InvalidEmailFormat;
+                MailAddressError.Text = Properties.Resources.InvalidEmailFormat;
                 MailAddressError.Visibility = Visibility.Visible;
                 return false;
             }
@@ -125,7 +125,7 @@ namespace ZalreLia.Controls
                 return false;
             }
 
-            string error = Resources.PasswordResetFailed;
+            string error = Properties.Resources.PasswordResetFailed;
             try
             {
                 // The response body is read as an error object. If it parses to null or has no
@@ -158,7 +158,7 @@ namespace ZalreLia.Controls
 
         protected override void ShowUnexpectedError()
         {
-            ShowApiError(Resources.PasswordResetFailed);
+            ShowApiError(Properties.Resources.PasswordResetFailed);
         }
 
         /// <summary>

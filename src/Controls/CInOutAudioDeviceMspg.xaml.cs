@@ -24,7 +24,7 @@ namespace ZalreLia.Controls
             this.ShowInTaskbar = false;
             // The DeviceInfo resource receives the microphone name as {0} and the output name as
             // {1}.
-            string msg = string.Format(Resources.DeviceInfo, micName, systemOutName);
+            string msg = string.Format(Properties.Resources.DeviceInfo, micName, systemOutName);
             txtMessageIn.Text = msg;
             IsClosed = false;
             mIsDisposed = false;

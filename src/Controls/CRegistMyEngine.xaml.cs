@@ -53,7 +53,7 @@ namespace ZalreLia.Controls
             // text. There is no separate message for it.
             if (string.IsNullOrEmpty(deviceId))
             {
-                ShowError(Resources.FailedToRegist);
+                ShowError(Properties.Resources.FailedToRegist);
                 return false;
             }
 
@@ -91,8 +91,8 @@ namespace ZalreLia.Controls
                 // give four entries in total. An absent list leaves just the built-in two.
                 List<EngineInfo> models = new List<EngineInfo>
                 {
-                    new EngineInfo("0", Resources.Standard),
-                    new EngineInfo("1", Resources.AnnouncementMode),
+                    new EngineInfo("0", Properties.Resources.Standard),
+                    new EngineInfo("1", Properties.Resources.AnnouncementMode),
                 };
                 if (result.Data?.speech_models != null)
                 {
@@ -110,7 +110,7 @@ namespace ZalreLia.Controls
                 return false;
             }
 
-            string error = Resources.FailedToRegist;
+            string error = Properties.Resources.FailedToRegist;
             try
             {
                 // A body that cannot be parsed, or that has no description, leaves the generic

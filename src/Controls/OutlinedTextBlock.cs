@@ -1539,7 +1539,7 @@ public class OutlinedTextBlock : FrameworkElement
     private static TextFormatting.TextFormatter GetRubyPositionFormatter()
     {
         if (rubyPositionFormatter != null) return rubyPositionFormatter;
-        var formatter = TextFormatting.TextFormatter.Create(TextFormatting.TextFormattingMode.Ideal);
+        var formatter = TextFormatting.TextFormatter.Create(TextFormattingMode.Ideal);
         rubyPositionFormatter = formatter;
 
         // CurrentDispatcher is the calling thread's dispatcher, so the disposal is tied to the

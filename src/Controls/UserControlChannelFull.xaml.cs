@@ -492,8 +492,8 @@ namespace ZalreLia.Controls
                         // Two fixed suffixes in meeting names are replaced with localized resource
                         // text.
                         meeting.name = (meeting.name ?? string.Empty)
-                            .Replace("@YYデスクトップ字幕", Properties.Resources.ReplaceFenveRix)
-                            .Replace("@YYレセプション", Properties.Resources.ReplaceElvaTixReception);
+                            .Replace("@YYデスクトップ字幕", Properties.Resources.ReplaceYYDesktopCaption)
+                            .Replace("@YYレセプション", Properties.Resources.ReplaceYYDesktopReception);
                     }
 
                     // Keeps the requested page; ApplyMeetingFilter then computes the new page

@@ -17,7 +17,7 @@ namespace ZalreLia.Controls
         /// </summary>
         /// <param name="window">親ウィンドウ</param>
         /// <param name="isTopmost">最前面表示</param>
-        public CPopupMsg(CWindowBase window, bool isTopmost) : base(null, isTopmost)
+        public CPopupMsg(CWindowBase window, bool isTopmost = false) : base(null, isTopmost)
         {
             InitializeComponent();
             this.messageOwner = window;

@@ -119,7 +119,7 @@ namespace ZalreLia.Extensions
         /// 【コンフィグ】 UserInfo保存
         /// </summary>
         /// <param name="userInfo"></param>
-        public static void SaveUserInfo(UserInfo userInfo)
+        public static void SaveUserInfo(this UserInfo userInfo)
         {
             var temp = new UserInfo();
             if (userInfo != null)

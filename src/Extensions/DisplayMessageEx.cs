@@ -280,7 +280,7 @@ namespace ZalreLia.Extensions
         /// <summary>
         /// Keyboard⌨を消す処理
         /// </summary>
-        public static string CleanKeyboardEmoji(string input)
+        public static string CleanKeyboardEmoji(this string input)
         {
             // Removes the mark together with its U+FE0F variation selector first, then any bare
             // marks, then leading whitespace. For example, a keyboard mark with its selector, a
@@ -301,7 +301,7 @@ namespace ZalreLia.Extensions
         /// <summary>
         /// Keyboard⌨を消す処理（削除の有無を返す）
         /// </summary>
-        public static string CleanKeyboardEmoji(string input, out bool replaced)
+        public static string CleanKeyboardEmoji(this string input, out bool replaced)
         {
             replaced = false;
             if (string.IsNullOrEmpty(input)) return input;
@@ -345,7 +345,7 @@ namespace ZalreLia.Extensions
         /// returns the original when the reply is blank. Because the display getters call it, each
         /// display of a summary translation can trigger that request.
         /// </summary>
-        public static string ReformatSummary(string originalText)
+        public static string ReformatSummary(this string originalText)
         {
             if (string.IsNullOrEmpty(originalText)) return originalText;
 

@@ -24,7 +24,7 @@ public static class LanguageDirectionEx
     /// <paramref name="socketLanguage"/>にはソケット通信スクリプトに記載されているLangcodeを指定してください。
     /// </summary>
     /// <param name="socketLanguage">「ar」などのソケット通信スクリプトに記載されているLangcode</param>
-    public static bool IsRightToLeftSocketLanguage(string socketLanguage)
+    public static bool IsRightToLeftSocketLanguage(this string socketLanguage)
     {
         if (string.IsNullOrWhiteSpace(socketLanguage))
         {

@@ -82,8 +82,8 @@ public class Model<T> : IModel<T> where T : new()
     {
         using var httpClient = ApiContext.ApiHttpClientFactory.CreateHttpClient(
             requestUrl,
-            apiTimeout: null,
-            useLiteUrl: schemaVersionEnum == SchemaVersionEnum.Lite);
+            timeout: null,
+            forceLite: schemaVersionEnum == SchemaVersionEnum.Lite);
 
         using var request = new HttpRequestMessage(method, requestUrl);
         // A null or whitespace body sends no content, so plain GET calls carry no Content-Type.
@@ -434,22 +434,22 @@ public class Model<T> : IModel<T> where T : new()
         }
     }
 
-    public Result<T> PostCall(string templateParam, object[] _params)
+    public Result<T> PostCall(string templateParam, params object[] _params)
     {
         return ExecuteCall(() => Post(templateParam, _params));
     }
 
-    public Result<T> PatchCall(string templateParam, object[] _params)
+    public Result<T> PatchCall(string templateParam, params object[] _params)
     {
         return ExecuteCall(() => Patch(templateParam, _params));
     }
 
-    public Result<T> PatchWithHeaderCall(Dictionary<string, string> headers, string templateParam, object[] _params)
+    public Result<T> PatchWithHeaderCall(Dictionary<string, string> headers, string templateParam, params object[] _params)
     {
         return ExecuteAuthenticatedCall(headers, effective => PatchWithHeaders(effective, templateParam, _params));
     }
 
-    public Result<T> PostWithHeaderCall(Dictionary<string, string> headers, string templateParam, object[] _params)
+    public Result<T> PostWithHeaderCall(Dictionary<string, string> headers, string templateParam, params object[] _params)
     {
         return ExecuteAuthenticatedCall(headers, effective => PostWithHeaders(effective, templateParam, _params));
     }
@@ -471,7 +471,7 @@ public class Model<T> : IModel<T> where T : new()
         return ExecuteCall(Get);
     }
 
-    public Result<T> GetCall(string templateParam, object[] _params)
+    public Result<T> GetCall(string templateParam, params object[] _params)
     {
         return ExecuteCall(() => Get(templateParam, _params));
     }
@@ -488,7 +488,7 @@ public class Model<T> : IModel<T> where T : new()
     /// Builds the same body as Post, but escapes the strings in the caller's own array, so that
     /// array holds the escaped values afterwards.
     /// </summary>
-    public string CreateHttpPostParamString(string templateParam, object[] _params)
+    public string CreateHttpPostParamString(string templateParam, params object[] _params)
     {
         for (var i = 0; i < _params.Length; ++i)
         {
@@ -514,7 +514,7 @@ public class Model<T> : IModel<T> where T : new()
     /// Uses the same in-place escaping without adding braces; the result is appended to the URL by
     /// Get.
     /// </summary>
-    public string CreateHttpGetParamString(string templateParam, object[] _params)
+    public string CreateHttpGetParamString(string templateParam, params object[] _params)
     {
         for (var i = 0; i < _params.Length; ++i)
         {

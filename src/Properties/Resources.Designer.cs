@@ -5491,5 +5491,62 @@ namespace ZalreLia.Properties {
                 return ResourceManager.GetString("TrayExitApplication", resourceCulture);
             }
         }
+    
+        
+        public static string AIAssistantFunction => ResourceManager.GetString("AIAssistantFunction", resourceCulture);
+        
+        public static string AIAssistantShowOnlyOnExtractionBoard => ResourceManager.GetString("AIAssistantShowOnlyOnExtractionBoard", resourceCulture);
+        
+        public static string AIAssistantSummarize => ResourceManager.GetString("AIAssistantSummarize", resourceCulture);
+        
+        public static string AllowEmojiLabel => ResourceManager.GetString("AllowEmojiLabel", resourceCulture);
+        
+        public static string AutoCorrectTitle => ResourceManager.GetString("AutoCorrectTitle", resourceCulture);
+        
+        public static string AutoLangDetectLabel => ResourceManager.GetString("AutoLangDetectLabel", resourceCulture);
+        
+        public static string AvatarChooseFile => ResourceManager.GetString("AvatarChooseFile", resourceCulture);
+        
+        public static string AvatarRemove => ResourceManager.GetString("AvatarRemove", resourceCulture);
+        
+        public static string ChoiceRecordSpeaker => ResourceManager.GetString("ChoiceRecordSpeaker", resourceCulture);
+        
+        public static string DefaultLangLabel => ResourceManager.GetString("DefaultLangLabel", resourceCulture);
+        
+        public static string OnlyTranslateLabel => ResourceManager.GetString("OnlyTranslateLabel", resourceCulture);
+        
+        public static string RecognitionModelLabel => ResourceManager.GetString("RecognitionModelLabel", resourceCulture);
+        
+        public static string SpeachRecordDevice => ResourceManager.GetString("SpeachRecordDevice", resourceCulture);
+        
+        public static string SpeachSeparate => ResourceManager.GetString("SpeachSeparate", resourceCulture);
+        
+        public static string SpeakTranslatedTextLabel => ResourceManager.GetString("SpeakTranslatedTextLabel", resourceCulture);
+        
+        public static string SpeakerAlert => ResourceManager.GetString("SpeakerAlert", resourceCulture);
+        
+        public static string SpeechDiarization => ResourceManager.GetString("SpeechDiarization", resourceCulture);
+        
+        public static string StartupModeCorporateOnly => ResourceManager.GetString("StartupModeCorporateOnly", resourceCulture);
+        
+        public static string StartupModeForced => ResourceManager.GetString("StartupModeForced", resourceCulture);
+        
+        public static string StartupModeInputs => ResourceManager.GetString("StartupModeInputs", resourceCulture);
+        
+        public static string StartupModeMixer => ResourceManager.GetString("StartupModeMixer", resourceCulture);
+        
+        public static string StartupModeNote => ResourceManager.GetString("StartupModeNote", resourceCulture);
+        
+        public static string StartupModeReception => ResourceManager.GetString("StartupModeReception", resourceCulture);
+        
+        public static string StartupModeRestart => ResourceManager.GetString("StartupModeRestart", resourceCulture);
+        
+        public static string StartupModeStandard => ResourceManager.GetString("StartupModeStandard", resourceCulture);
+        
+        public static string StartupModeTitle => ResourceManager.GetString("StartupModeTitle", resourceCulture);
+        
+        public static string TranslateSettingLabel => ResourceManager.GetString("TranslateSettingLabel", resourceCulture);
+        
+        public static string errorSendingFailed => ResourceManager.GetString("errorSendingFailed", resourceCulture);
     }
 }

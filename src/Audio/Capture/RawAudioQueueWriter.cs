@@ -9,10 +9,9 @@ namespace ZalreLia.Audio.Capture;
 
 internal static class RawAudioQueueWriter
 {
-    /// <summary>Returns false when the queue is full or no longer accepts items.</summary>
+    /// <summary>Returns false when the queue is full.</summary>
     public static bool TryEnqueue(BlockingCollection<byte[]> queue, WaveInEventArgs e)
     {
-        if (queue.IsAddingCompleted) return false;
         var copy = new byte[e.BytesRecorded];
         Buffer.BlockCopy(e.Buffer, 0, copy, 0, e.BytesRecorded);
         return queue.TryAdd(copy);

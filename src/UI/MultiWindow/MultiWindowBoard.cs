@@ -8,7 +8,6 @@ using ZalreLia.Enumes;
 using ZalreLia.Models;
 using ZalreLia.UI.MultiWindow;
 using WinForms = System.Windows.Forms;
-using AppContext = ZalreLia.Services.Core.AppContext;
 
 namespace ZalreLia.UI.MultiWindow;
 

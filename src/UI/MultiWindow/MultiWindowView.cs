@@ -18,7 +18,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using System.Windows;
-using PanelStream = ZalreLia.UI.MainPageModel;
+using PanelStream = ZalreLia.PanelStream;
 using AppResources = ZalreLia.Properties.Resources;
 using Button = System.Windows.Controls.Button;
 using TextBlock = System.Windows.Controls.TextBlock;

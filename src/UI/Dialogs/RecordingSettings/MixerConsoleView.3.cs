@@ -50,7 +50,7 @@ internal sealed partial class MixerConsoleView : Grid
         var audioSettings = new StackPanel(); s.AudioSettingsPanel = audioSettings;
         // The combo's item order must match the numeric values of MixerInputKind, because the
         // saved kind is cast straight to a SelectedIndex.
-        s.Kind = CompactCombo(["マイク", "内部音", "会議の参加ユーザー"]); s.Kind.SelectedIndex = (int)(old?.Kind ?? MixerInputKind.Microphone);
+        s.Kind = CompactCombo(new[] { "マイク", "内部音", "会議の参加ユーザー" }); s.Kind.SelectedIndex = (int)(old?.Kind ?? MixerInputKind.Microphone);
         s.Channel=CompactCombo(null); s.Kind.ToolTip="マイク・PCの内部音・現在の会議の参加ユーザーから選びます。"; s.Channel.ToolTip="認識に使う入力チャンネルを選びます。";
         Row(audioSettings, "入力の種類", s.Kind); s.Endpoint=CompactCombo(null);
         s.Endpoint.ItemTemplate=EndpointTemplate(190);
@@ -246,7 +246,7 @@ internal sealed partial class MixerConsoleView : Grid
         // Typed text is rejected if it contains any character other than an ASCII digit.
         s.Size.PreviewTextInput += (_, e) => e.Handled = e.Text.Any(ch => !char.IsAsciiDigit(ch));
         // A paste is cancelled unless its text parses as an int.
-        DataObject.AddPastingHandler(s.Size, (_, e) => { var text=e.SourceDataObject.GetData(DataFormats.Text) as string; if(!int.TryParse(text,out _))e.CancelCommand(); });
+        DataObject.AddPastingHandler(s.Size, (_, e) => { var text=e.SourceDataObject.GetData(DataFormats.Text) as string; if(!int.TryParse(text,out int _))e.CancelCommand(); });
         // Top-row digit keys have virtual-key codes equal to '0'–'9' and pass through. Any other
         // key is swallowed unless it is Back, Delete, Left or Right.
         s.Size.PreviewKeyDown += (_,e)=>{ if(!char.IsDigit((char)KeyInterop.VirtualKeyFromKey(e.Key)))e.Handled=e.Key is not Key.Back and not Key.Delete and not Key.Left and not Key.Right; };

@@ -55,7 +55,7 @@ internal sealed class MixerSettingsWindow : CPopupWindowBase
             audioChanged,
             crosstalkChanged,
             commonLanguage: commonLanguage,
-            enumerate: () => (WasapiMixerCapture.Enumerate(DataFlow.Capture), WasapiMixerCapture.Enumerate(DataFlow.Render)),
+            refreshEndpoints: () => (WasapiMixerCapture.Enumerate(DataFlow.Capture), WasapiMixerCapture.Enumerate(DataFlow.Render)),
             reconfiguring: reconfiguring);
         Content = control;
         control.View.CaptionClose.Click += (_, _) => Close();

@@ -33,7 +33,7 @@ internal static class MixerSpeakerIcon
     {
         int side = Math.Min(source.PixelWidth, source.PixelHeight);
         var square = new CroppedBitmap(source, new Int32Rect((source.PixelWidth - side) / 2, (source.PixelHeight - side) / 2, side, side));
-        return Encode((Visual)new Image { Source = square, Width = Size, Height = Size, Stretch = Stretch.UniformToFill });
+        return Encode((Visual)new System.Windows.Controls.Image { Source = square, Width = Size, Height = Size, Stretch = Stretch.UniformToFill });
     }
 
     /// <summary>Renders a visual at the icon size and returns it as Base64 PNG.</summary>
