@@ -111,8 +111,8 @@ namespace ZalreLia
             }
 
             var snapshot = SettingsStore.Capture(Settings);
-            // Writes without a backup, unlike the timed save.
-            SettingsStore.SaveCaptured(snapshot, createBackup: false);
+            // Writes even when nothing changed, unlike the timed save.
+            SettingsStore.SaveCaptured(snapshot, onlyIfChanged: false);
         }
 
         public static void StopSettingsAutoSave()
@@ -175,7 +175,7 @@ namespace ZalreLia
                 // The snapshot is taken on the dispatcher thread and only the write runs on the
                 // thread pool. A false result starts the retry wait in the same way an exception
                 // does.
-                var saved = await Task.Run(() => SettingsStore.SaveCaptured(snapshot, createBackup: true));
+                var saved = await Task.Run(() => SettingsStore.SaveCaptured(snapshot, onlyIfChanged: true));
                 settingsAutoSaveRetryNotBeforeUtc = saved
                     ? DateTime.MinValue
                     : DateTime.UtcNow + SettingsAutoSaveRetryDelay;

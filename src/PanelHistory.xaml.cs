@@ -493,7 +493,7 @@ public partial class PanelHistory : CWindowBase, IDisposable
         // Transparency background colors.
         Brush foreRGB = AppContext.Settings.StreammingPanelProperties.TextBrush;
         Brush backRGB = AppContext.Settings.StreammingPanelProperties.BackgroundBrush;
-        int backTransparent = AppContext.Settings.StreammingPanelProperties.Opacity;
+        double backTransparent = AppContext.Settings.StreammingPanelProperties.Opacity;
         // With multi-colour on, the frame is plain black or white depending on the dark-background
         // setting, and the list text takes the opposite colour. Otherwise the configured text and
         // background brushes apply.
@@ -1158,7 +1158,7 @@ public partial class PanelHistory : CWindowBase, IDisposable
             {
                 // Yields at background priority so the window and loading indicator can paint
                 // before the request starts.
-                await Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Background);
+                await System.Windows.Threading.Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Background);
                 latest.ThrowIfObsolete();
                 var snapshot = await ZalreLia.Services.Meetings.MeetingHistoryLoader.LoadAsync(
                     this.mainWindow.ApiContext, user.UserCode, user.Token, requestedMeeting, totalOffset, latest.Token);

@@ -899,7 +899,7 @@ namespace ZalreLia
                     return;
                 }
 
-                var targetLanguage = ((LangEnumes)targetLanguageLabel).GetLangName();
+                var targetLanguage = ((LangEnumes)targetLanguageLabel).GetSocketLang();
                 var translation = await ChatGPTManage.RequestTranslation(sourceContent, sourceLanguage, targetLanguage);
                 if (string.IsNullOrWhiteSpace(translation)) return;
 

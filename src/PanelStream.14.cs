@@ -108,8 +108,8 @@ namespace ZalreLia
 				ClearAudioUploadTracking();
 
 				// Tracking is cleared whenever initializeAudioUpload is true, but the upload
-				// thread starts only when SeltaVia.GarvaRen.sendVoiceData is also set.
-				if (SeltaVia.GarvaRen.sendVoiceData)
+				// thread starts only when SeltaVia.YYAppSettingData.sendVoiceData is also set.
+				if (SeltaVia.YYAppSettingData.sendVoiceData)
 				{
 					StartAudioUploadThread();
 				}

@@ -585,5 +585,18 @@ namespace ZalreLia
                 await FinishTranslationSpeechAsync(stoppedByUser: true);
             }
         }
+
+
+        /// <summary>
+        /// The remark id the board last synchronised with the subtitle editor.
+        /// </summary>
+        private int remarkID;
+
+        /// <summary>
+        /// A published remark whose id differs from the one the board expected is logged, so the gap
+        /// can be traced.
+        /// </summary>
+        private void MarkMissingRemarkIdSynchronization(int remarkId)
+            => ClsLog.Warn($"Subtitle editor remark {remarkId} was not synchronised with the board.");
     }
 }

@@ -39,7 +39,7 @@ namespace ZalreLia
             {
                 var contentData = data["message"]["content"]["data"];
                 DisplayMessage message = this.CreateRemarkMessage(contentData);
-                if (message.RemarkID == 0 || message.RemarkType == (int)REMARKTYPE.LastMessage)
+                if (message.RemarkID == 0 || message.RemarkType == (int)CaptionType.ChangeDetection)
                     return;
                 var jsonObj = (JObject)contentData;
                 // A null result falls through to the next source: first the order meetingTransport
@@ -54,11 +54,11 @@ namespace ZalreLia
                     message.WebSocketRemarkOrder = meetingTransport.GetSentRemarkOrder(GetDynamicStringValue(jsonObj["message"], "uid"));
                 // The order is passed on under the remark id even when it is still null.
                 meetingTransport.RememberRemarkOrder(message.RemarkID, message.WebSocketRemarkOrder);
-                if (message.RemarkType == (int)REMARKTYPE.Normal)
+                if (message.RemarkType == (int)CaptionType.Speech)
                 {
                     ApplyNormalRemark(message, contentData);
                 }
-                else if (message.RemarkType == (int)REMARKTYPE.Summary)
+                else if (message.RemarkType == (int)CaptionType.Summary)
                 {
                     // A false result means the summary was not applied, so nothing is published.
                     if (!ApplySummaryRemark(message, contentData))
@@ -70,7 +70,7 @@ namespace ZalreLia
                     return;
                 }
                 PublishRemark(message, contentData);
-                if (message.RemarkType == (int)REMARKTYPE.Normal)
+                if (message.RemarkType == (int)CaptionType.Speech)
                 {
                     TryApplyRemarkDecoration(delegate ()
                     {

@@ -445,9 +445,9 @@ namespace ZalreLia
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     // Writes only when the flag actually changes, which avoids redundant updates.
-                    if (meetingMessageStore.Messages[index].ui_isEditing != isEditing)
+                    if (meetingMessageStore.Messages[index].Editing != isEditing)
                     {
-                        meetingMessageStore.Messages[index].ui_isEditing = isEditing;
+                        meetingMessageStore.Messages[index].Editing = isEditing;
                     }
                 });
             }

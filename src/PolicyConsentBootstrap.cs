@@ -47,7 +47,7 @@ static class PolicyConsentBootstrap
         }
 
         // Acceptance is rewritten on every call, replacing an older version, a revoked flag and
-        // the timestamp; the hash is stored as an empty string.
+        // the timestamp; the user code is stored as an empty string.
         existing.MarkAccepted(version, "ja-JP", "bootstrap", docId, AppConfig.Version, "");
     }
 }

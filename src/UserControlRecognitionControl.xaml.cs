@@ -1701,9 +1701,9 @@ namespace ZalreLia
         private void InvalidateKeyboardInput()
         {
             keyboardSubmission.Cancel();
-            // Cancels the submission in flight and the control's pending input. Only
-            // DisposeKeyboardInput passes restoreEditableText as true.
-            KeyboardInput.CancelPending(restoreEditableText: false);
+            // Cancels the submission in flight and the control's pending input; the draft text
+            // stays editable.
+            KeyboardInput.CancelPending();
         }
 
         private void KeyboardInputVisibilityChanged(object sender, DependencyPropertyChangedEventArgs e)
@@ -1791,12 +1791,12 @@ namespace ZalreLia
 
         private void DisposeKeyboardInput()
         {
-            // Detaches the visibility and submit handlers and cancels pending input with
-            // restoreEditableText set, unlike InvalidateKeyboardInput.
+            // Detaches the visibility and submit handlers and cancels pending input, as
+            // InvalidateKeyboardInput does.
             IsVisibleChanged -= KeyboardInputVisibilityChanged;
             keyboardSubmission.Dispose();
             KeyboardInput.SubmitHandler = null;
-            KeyboardInput.CancelPending(restoreEditableText: true);
+            KeyboardInput.CancelPending();
         }
 
         private void ConnectKeywordDisplay(object sender, EventArgs e)

@@ -23,7 +23,7 @@ public partial class CCheckParticipants : CPopupWindowBase, IDisposable {
     /// <summary>
     /// Static, so every instance shares it; Show returns it once ShowDialog ends.
     /// </summary>
-    private static DialogResult result = DialogResult.No;
+    private static DialogResult result = System.Windows.Forms.DialogResult.No;
     private readonly double PANEL_TOP_OFFSET = 40;
     private ObservableCollection<Dto> dtos = [];
 

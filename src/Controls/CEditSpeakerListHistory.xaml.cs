@@ -119,7 +119,7 @@ public partial class CEditSpeakerListHistory : CPopupWindowBase, IDisposable {
     /// <summary>
     /// Static, so it is shared across instances; Show returns it when ShowDialog ends.
     /// </summary>
-    private static DialogResult result = DialogResult.No;
+    private static DialogResult result = System.Windows.Forms.DialogResult.No;
 
     private void DeactivatedHandle(object sender, EventArgs e) {
         if (!isHandling && IsVisible) {

@@ -75,7 +75,7 @@ namespace ZalreLia.Controls
                 new CAlertMsg(panelStream, true)
                 {
                     msgLogo = { Glyph = "\ue73e" },
-                    txtMessage = { Text = Resources.PasswordChanged },
+                    txtMessage = { Text = Properties.Resources.PasswordChanged },
                 }.Show();
             }
 
@@ -119,7 +119,7 @@ namespace ZalreLia.Controls
             // fragment below.
             if (inputPassword.Any(ch => !char.IsLetterOrDigit(ch)) || inputPassword.Any(ch => ch > 255))
             {
-                ShowError(Resources.PasswordInputError);
+                ShowError(Properties.Resources.PasswordInputError);
                 return false;
             }
 

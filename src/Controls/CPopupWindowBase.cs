@@ -1,9 +1,10 @@
 /*
  * Base of the app's own popup windows: a borderless window kept out of the taskbar and placed
- * against the window it belongs to, either parent (a CWindowBase) or owner. SetWindowSizeAndPosition
- * centres it on that window, SetWindowSizeAndPositionNoParent puts it at the given screen bounds,
- * CloseOnDeactivated closes a popup that lost activation, and DialogHeaderMouseLeftButtonDown,
- * wired from each popup's header, drags the window.
+ * against the window it belongs to, either parent (a CWindowBase) or owner; a popup that gives
+ * itself no size is sized to its content. SetWindowSizeAndPosition centres it on that window,
+ * SetWindowSizeAndPositionNoParent puts it at the given screen bounds, CloseOnDeactivated closes a
+ * popup that lost activation, and DialogHeaderMouseLeftButtonDown, wired from each popup's header,
+ * drags the window.
  */
 using System.Windows;
 using System.Windows.Input;
@@ -39,8 +40,22 @@ namespace ZalreLia.Controls
             WindowStyle = WindowStyle.None;
             ResizeMode = ResizeMode.NoResize;
             ShowInTaskbar = false;
-            SizeToContent = SizeToContent.WidthAndHeight;
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        }
+
+        /// <summary>
+        /// A popup whose page or code gives it no width or height is sized to its content in that
+        /// direction; a size it sets itself is kept.
+        /// </summary>
+        protected override void OnSourceInitialized(EventArgs e)
+        {
+            if (SizeToContent == SizeToContent.Manual)
+            {
+                SizeToContent = double.IsNaN(Width)
+                    ? (double.IsNaN(Height) ? SizeToContent.WidthAndHeight : SizeToContent.Width)
+                    : (double.IsNaN(Height) ? SizeToContent.Height : SizeToContent.Manual);
+            }
+            base.OnSourceInitialized(e);
         }
 
         /// <summary>

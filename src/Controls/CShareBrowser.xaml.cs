@@ -134,14 +134,14 @@ namespace ZalreLia.Controls
                         // If MainWindow.Instance is null, the owner passed here is null.
                         new CAlertMsg(MainWindow.Instance?.GetPrimaryBoardDialogOwner(), true)
                         {
-                            txtMessage = { Text = Resources.URLCopiedToClipboard }
+                            txtMessage = { Text = Properties.Resources.URLCopiedToClipboard }
                         }.Show();
                     }
                     else
                     {
                         new CAlertMsg(MainWindow.Instance?.GetPrimaryBoardDialogOwner(), true)
                         {
-                            txtMessage = { Text = Resources.ClipboardCopyFailed }
+                            txtMessage = { Text = Properties.Resources.ClipboardCopyFailed }
                         }.Show();
                     }
                 }
@@ -169,14 +169,14 @@ namespace ZalreLia.Controls
                     {
                         new CAlertMsg(MainWindow.Instance?.GetPrimaryBoardDialogOwner(), true)
                         {
-                            txtMessage = { Text = Resources.URLCopiedToClipboard }
+                            txtMessage = { Text = Properties.Resources.URLCopiedToClipboard }
                         }.Show();
                     }
                     else
                     {
                         new CAlertMsg(MainWindow.Instance?.GetPrimaryBoardDialogOwner(), true)
                         {
-                            txtMessage = { Text = Resources.ClipboardCopyFailed }
+                            txtMessage = { Text = Properties.Resources.ClipboardCopyFailed }
                         }.Show();
                     }
                 }
@@ -278,23 +278,23 @@ namespace ZalreLia.Controls
                 // full-width colon and the password.
                 if (!string.IsNullOrEmpty(shareUrl) && !string.IsNullOrEmpty(psw))
                 {
-                    string text = Resources.OpenYYProbeMeetingFromURL + Environment.NewLine
+                    string text = Properties.Resources.OpenYYProbeMeetingFromURL + Environment.NewLine
                         + shareUrl + Environment.NewLine
-                        + Environment.NewLine + Resources.Password + "："
+                        + Environment.NewLine + Properties.Resources.Password + "："
                         + psw;
                     // クリップボードにコピー
                     if (TryCopyTextToClipboard(text))
                     {
                         new CAlertMsg(MainWindow.Instance?.GetPrimaryBoardDialogOwner(), true)
                         {
-                            txtMessage = { Text = Resources.URLCopiedToClipboard }
+                            txtMessage = { Text = Properties.Resources.URLCopiedToClipboard }
                         }.Show();
                     }
                     else
                     {
                         new CAlertMsg(MainWindow.Instance?.GetPrimaryBoardDialogOwner(), true)
                         {
-                            txtMessage = { Text = Resources.ClipboardCopyFailed }
+                            txtMessage = { Text = Properties.Resources.ClipboardCopyFailed }
                         }.Show();
                     }
                 }

@@ -461,7 +461,7 @@ namespace ZalreLia.Controls
                     meeting => meeting.id,
                     IsCurrentRequest,
                     "開催中の会議はありません。",
-                    batchSize: 200);
+                    firstBatchSize: 200);
                 // A null result or a superseded request is dropped without any message.
                 if (loaded == null || !IsCurrentRequest())
                     return;
@@ -813,7 +813,7 @@ namespace ZalreLia.Controls
                             //開始ボタン連打防止
                             ReloadListMeetings();
                         },
-                        cancelCallback: null,
+                        cancelTrigger: null,
                         (s, args) =>
                         {
                             mainWindow.OpenStreamingPanel(id, AppContext.User.UserCode, name, create_user_code, "", null);

@@ -24,7 +24,7 @@ namespace ZalreLia.Extensions;
 /// クラス:トークン拡張クラス<br />
 /// Class: Token extension class
 /// </summary>
-internal class TokenEx
+internal static class TokenEx
 {
     /// <summary>
     /// A single static slot shared by every call and user; each success sets it to null and each
@@ -203,7 +203,7 @@ internal class TokenEx
     /// server and succeeds only if the server's token is non-blank and equals user.Token exactly.
     /// </summary>
     public static bool CheckToken(
-        ApiContext apiContext,
+        this ApiContext apiContext,
         bool suppressDialogs = false,
         Action<HttpStatusCode?, Exception?>? failureObserver = null,
         Action<HttpStatusCode>? responseObserver = null)

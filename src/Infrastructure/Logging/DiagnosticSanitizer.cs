@@ -95,7 +95,7 @@ internal static class DiagnosticSanitizer
     /// </summary>
     internal static DiagnosticRecord Create(
         DiagnosticKind kind,
-        MethodBase caller,
+        MethodBase? caller = null,
         Exception? exception = null,
         DiagnosticArea? area = null,
         DateTimeOffset? timestamp = null)

@@ -33,7 +33,7 @@ internal static class AwsS3ClientFactory
             RegionEndpoint = region,
             Timeout = DefaultTimeout,
             MaxErrorRetry = 1,
-            RetryMode = RequestRetryMode.Legacy,
+            RetryMode = RequestRetryMode.Standard,
             ForcePathStyle = true
         };
 

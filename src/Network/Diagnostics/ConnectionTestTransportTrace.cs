@@ -71,17 +71,18 @@ internal static class ConnectionTestTransportTrace
             Current.Value?.Publish(ConnectionTestStage.ManagedProxyPolicyEnded, null, Elapsed(started));
     }
 
-    internal static void RouteSelected(bool usesProxy, bool windowsPolicyOnly = false)
+    internal static void RouteSelected(bool proxy, bool pathMatch = false)
     {
         var scope = Current.Value;
         if (scope?.Active is not true)
             return;
 
-        // windowsPolicyOnly picks the Windows policy pair of stages instead of the request route
-        // pair; for example usesProxy true with windowsPolicyOnly false gives RequestViaProxy.
-        var stage = windowsPolicyOnly
-            ? (usesProxy ? ConnectionTestStage.WindowsPolicyProxy : ConnectionTestStage.WindowsPolicyDirect)
-            : (usesProxy ? ConnectionTestStage.RequestViaProxy : ConnectionTestStage.RequestDirect);
+        // pathMatch (the route the Windows policy chose for the path) picks the Windows policy pair
+        // of stages instead of the request route pair; for example proxy true with pathMatch false
+        // gives RequestViaProxy.
+        var stage = pathMatch
+            ? (proxy ? ConnectionTestStage.WindowsPolicyProxy : ConnectionTestStage.WindowsPolicyDirect)
+            : (proxy ? ConnectionTestStage.RequestViaProxy : ConnectionTestStage.RequestDirect);
         scope.Publish(stage, null, null);
     }
 

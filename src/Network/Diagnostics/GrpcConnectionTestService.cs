@@ -277,7 +277,7 @@ internal static class GrpcConnectionTestService
             PreAuthenticate = false,
             UseCookies = false
         };
-        ProxyManager.Configure(handler, targetUrl, preAuthenticate: false);
+        ProxyManager.Configure(handler, targetUrl);
         return handler;
     }
 

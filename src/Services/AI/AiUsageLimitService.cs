@@ -8,7 +8,13 @@ using ZalreLia.Infrastructure.Storage;
 
 namespace ZalreLia.Services.AI;
 
-internal readonly record struct AiUsageLimitResult(bool IsAllowed, string Message, int MinimumTextLength);
+internal readonly record struct AiUsageLimitResult(bool IsAllowed, string Message, int MinimumTextLength)
+{
+    // The mini summary reads the same verdict, message and minimum length under these names.
+    public bool AllowsNewRequest => IsAllowed;
+    public string UsagePercentText => Message;
+    public int InputLimit => MinimumTextLength;
+}
 
 internal static class AiUsageLimitService
 {

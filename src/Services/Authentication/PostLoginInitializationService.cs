@@ -100,7 +100,7 @@ internal static class PostLoginInitializationService
                 }
                 else
                 {
-                    _ = SeltaVia.YYAppSettingLoading(group, schema, current.TryApply);
+                    SeltaVia.YYAppSettingLoading(group, schema, current.TryApply);
                 }
 
                 return Task.CompletedTask;
@@ -161,8 +161,8 @@ internal static class PostLoginInitializationService
         // tasks start.
         var dictionarySync = DictionaryStore.SynchronizeForUserAsync(
             user,
-            enableAutomaticScoring: true,
-            onCompleted: dictionariesSynchronized);
+            atLogin: true,
+            onSynchronized: dictionariesSynchronized);
 
         // The last task returns the sync task that is already running, so the session also waits
         // for dictionary sync.

@@ -65,7 +65,7 @@ internal sealed class ServiceResponseMonitor
 
     private ResponseMetricSnapshot BuildMetric(bool recognition, double now)
     {
-        // While the monitor is disabled no session counts, so health is Unknown and the median is
+        // While the monitor is disabled no session counts, so health is Inactive and the median is
         // null.
         var owned = enabled ? [.. sessions.Where(s => s is RecognitionSession == recognition)] : Array.Empty<Session>();
         foreach (var session in owned) session.Samples.RemoveAll(s => now - s.At > WindowMilliseconds);
@@ -77,10 +77,10 @@ internal sealed class ServiceResponseMonitor
         // Seconds since the newest sample, clamped at zero if the clock reads earlier than that
         // sample.
         double? age = samples.Length == 0 ? null : Math.Max(0, now - samples[^1].At) / 1000;
-        // Checked in order: no sessions is Unknown, any interrupted session overrides the rest, no
-        // samples is Warming, a newest sample older than 8 s is Stale, fewer than three samples is
-        // still Warming, and only then is the median judged.
-        var health = owned.Length == 0 ? ResponseHealth.Unknown : owned.Any(s => s.Interrupted) ? ResponseHealth.Interrupted : samples.Length == 0 ? ResponseHealth.Warming : age > 8 ? ResponseHealth.Stale : values.Length < 3 ? ResponseHealth.Warming : LatencyHealth(median!.Value, recognition);
+        // Checked in order: no sessions is Inactive, any interrupted session overrides the rest, no
+        // samples is Waiting, a newest sample older than 8 s is Idle, fewer than three samples is
+        // still Waiting, and only then is the median judged.
+        var health = owned.Length == 0 ? ResponseHealth.Inactive : owned.Any(s => s.Interrupted) ? ResponseHealth.Interrupted : samples.Length == 0 ? ResponseHealth.Waiting : age > 8 ? ResponseHealth.Idle : values.Length < 3 ? ResponseHealth.Waiting : LatencyHealth(median!.Value, recognition);
         // The latency list stays in time order across sessions, not in sorted order.
         return new(health, median, age, [.. samples.Select(s => s.Milliseconds)], owned.Length);
     }

@@ -412,7 +412,7 @@ internal sealed class MultiWindowMessageView : IDisposable
             {
                 return;
             }
-            var result = await translate(text, sourceLanguage, EnumEx.GetLangName(language));
+            var result = await translate(text, sourceLanguage, EnumEx.GetSocketLang(language));
             if (string.IsNullOrWhiteSpace(result) || !Current())
             {
                 return;

@@ -26,7 +26,6 @@ public static class PopupHelper
     /// </summary>
     public static bool ShowProxyAuthenticationRequiredMessage(Window? owner = null, string? requestUrl = null, bool showResult = true)
     {
-        ProxyManager.MarkProxyAuthenticationFailed(requestUrl);
         if (!ProxyManager.HasResolvedProxy(requestUrl))
         {
             ShowMessage(MessageDefault.ProxyAuthenticationRequired, owner);

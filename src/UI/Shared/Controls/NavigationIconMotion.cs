@@ -23,7 +23,7 @@ public static class NavigationIconMotion
     /// </summary>
     public static readonly DependencyProperty IsInteractionActiveProperty =
         DependencyProperty.RegisterAttached(
-            nameof(IsInteractionActive),
+            "IsInteractionActive",
             typeof(bool),
             typeof(NavigationIconMotion),
             new PropertyMetadata(false, OnInteractionChanged));
@@ -33,7 +33,7 @@ public static class NavigationIconMotion
     /// </summary>
     internal static readonly DependencyProperty UseGenericMotionProperty =
         DependencyProperty.RegisterAttached(
-            nameof(UseGenericMotion),
+            "UseGenericMotion",
             typeof(bool),
             typeof(NavigationIconMotion),
             new PropertyMetadata(false));

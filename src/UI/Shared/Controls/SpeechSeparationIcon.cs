@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using WpfControl = Wpf.Ui.Controls;
+using Path = System.Windows.Shapes.Path;
 
 namespace ZalreLia.UI.Shared.Controls;
 

@@ -111,8 +111,8 @@ public sealed class SpeechSeparationSettingsControl : UserControl
         // EnableAutoDetectLanguage; the audio arguments are fixed values.
         return StreamingConfigBuilder.Build(
             setting,
-            sourceAudioFormat: "LINEAR16",
-            sourceSampleRateHertz: 16000,
+            "LINEAR16",
+            16000, true, StreamingModel.Latest, StreamingModel.LatestEnhanced,
             enableInterimResults: true).Config;
     }
 
@@ -168,7 +168,7 @@ public sealed class SpeechSeparationSettingsControl : UserControl
         var languagePreset = UsesLanguagePreset(profile, config);
         // The slider coerces the value, so a stored 950 displays as 800 and a stored 50 as 100.
         slider.Value = languagePreset
-            ? profile.Resolve(setting.Lang)
+            ? profile.Resolve(setting.Lang, config.EnableAutoDetectLanguage)
             : profile.CommonMilliseconds;
         slider.IsEnabled = CommonPresetsOnly || UsesSharedModeSettings ||
             config.Model == StreamingModel.Latest ||
@@ -198,7 +198,7 @@ public sealed class SpeechSeparationSettingsControl : UserControl
         var languagePreset = UsesLanguagePreset(profile, config);
         // The same slot choice as Refresh, so the comparison uses what the slider was loaded with.
         var current = languagePreset
-            ? profile.Resolve(setting.Lang)
+            ? profile.Resolve(setting.Lang, config.EnableAutoDetectLanguage)
             : profile.CommonMilliseconds;
         // The slider holds whole numbers after coercion, so the cast is exact. A release without
         // movement, or a click on the preset that is already selected, saves nothing.
