@@ -106,6 +106,11 @@ public partial class MainWindow : CWindowBase, IDisposable
     public void Init(bool isConfirmVersionUp)
     {
         var user = AppContext.User!;
+        if (shortcuts != null)
+        {
+            ReleaseSession();
+        }
+
         IsExit = false;
         ApiContext = new ApiContext(user.Version);
         currentAppState = 1;

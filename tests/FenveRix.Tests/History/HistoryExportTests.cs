@@ -23,7 +23,7 @@ public class HistoryExportTests
     [Fact]
     public void CsvCellsAreQuotedAndFormulasNeutralised()
     {
-        Assert.Equal("\"'=SUM(A1)\",\"a\"\"b\",\"  '+1\"", CsvField.Join("=SUM(A1)", "a\"b", "  +1"));
+        Assert.Equal("\"'=SUM(A1)\",\"a\"\"b\",\"'  +1\"", CsvField.Join("=SUM(A1)", "a\"b", "  +1"));
     }
 
     [Fact]

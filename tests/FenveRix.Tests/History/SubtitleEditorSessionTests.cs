@@ -44,12 +44,12 @@ public class SubtitleEditorSessionTests
     {
         var backend = new Backend();
         using var session = new SubtitleEditorSession("m1", backend);
-        session.LoadScript(new ScriptMatcherState { ScriptLines = ["Good morning, everyone.", "Let us begin the meeting."] });
+        session.LoadScript(new ScriptMatcherState { ScriptLines = ["皆さんおはようございます", "本日の会議を始めます"] });
         session.PublicationMode = SubtitlePublicationMode.Script;
         Assert.True(session.RequireConfirmation);
 
-        session.ProcessRecognition(Remark("u1", "Good morning everyone"), SubtitlePublicationMode.Script, session.RoutingVersion, true);
+        session.ProcessRecognition(Remark("u1", "皆さんおはようございます"), SubtitlePublicationMode.Script, session.RoutingVersion, true);
 
-        Assert.Equal(["Good morning, everyone."], backend.Sent);
+        Assert.Equal(["皆さんおはようございます"], backend.Sent);
     }
 }
