@@ -1,6 +1,6 @@
 /*
  * Builds a base URL from a marker attribute's argument list and lets callers append a formatted
- * suffix. The constructor takes the first constructor argument of T's first attribute as an array
+ * suffix. The constructor takes the first constructor argument of T's ModelAtrF attribute as an array
  * and formats its values into the schema's GetUrlF(0) template.
  */
 using System;
@@ -20,7 +20,7 @@ public class Dataset<T>
     {
         var sb = new StringBuilder();
 
-        var attr = typeof(T).GetCustomAttributesData()[0];
+        var attr = typeof(T).GetCustomAttributesData().First(data => data.AttributeType == typeof(ModelAtrFAttribute));
         // A params-style attribute argument arrives as a ReadOnlyCollection of typed arguments,
         // which is why it is cast.
         _params = ((ReadOnlyCollection<System.Reflection.CustomAttributeTypedArgument>)attr.ConstructorArguments[0].Value!).ToStringArray();

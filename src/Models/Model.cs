@@ -27,8 +27,8 @@ using Newtonsoft.Json.Linq;
 namespace ZalreLia.Models;
 
 /// <summary>
-/// T must carry the endpoint attribute as its first custom attribute; with no attribute, the [0]
-/// index in the constructor throws.
+/// T must carry the ModelAtr endpoint attribute (the compiler may add others before it); without
+/// it the constructor throws.
 /// </summary>
 public class Model<T> : IModel<T> where T : new()
 {
@@ -52,7 +52,7 @@ public class Model<T> : IModel<T> where T : new()
         // Arguments are read by position. For example, [ModelAtr("users", "caption", "login",
         // true, false)] gives name users, controller caption and action login, with the body
         // parsed and not wrapped.
-        var attr = typeof(T).GetCustomAttributesData()[0];
+        var attr = typeof(T).GetCustomAttributesData().First(data => data.AttributeType == typeof(ModelAtrAttribute));
         nameUrl = attr.ConstructorArguments[0].Value!.ToString();
         controllerUrl = attr.ConstructorArguments[1].Value!.ToString();
         actionUrl = attr.ConstructorArguments[2].Value!.ToString();

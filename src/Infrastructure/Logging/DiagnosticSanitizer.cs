@@ -48,11 +48,21 @@ internal static class DiagnosticSanitizer
     /// it matches a real method; overloads share one entry.
     /// </summary>
     private static readonly Lazy<HashSet<string>> Methods = new(() =>
-        AppAssembly.GetTypes()
+        LoadableTypes()
             .SelectMany(type => type.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).Cast<MethodBase>()
                 .Concat(type.GetConstructors(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)))
             .Select(MethodName)
             .ToHashSet(StringComparer.Ordinal));
+
+    /// <summary>
+    /// Types whose base or members come from an assembly the host lacks are left out rather than
+    /// failing the whole lookup.
+    /// </summary>
+    private static IEnumerable<Type> LoadableTypes()
+    {
+        try { return AppAssembly.GetTypes(); }
+        catch (ReflectionTypeLoadException ex) { return ex.Types.OfType<Type>(); }
+    }
 
     /// <summary>
     /// Any type name outside this set is replaced by "ExternalException", which is itself listed,

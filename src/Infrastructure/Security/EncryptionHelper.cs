@@ -142,23 +142,21 @@ namespace ZalreLia.Infrastructure.Security
         }
 
         /// <summary>
-        /// Decrypt(string, string) の逆: "Salted__" と8バイトのソルトに続けて、UTF-16の平文を
-        /// AES-256-CBC/PKCS7 で暗号化し、Base64で返す。
+        /// decrypt2 の逆: OpenSSL形式 (AES-256-CBC, "Salted__" と8バイトのソルト) で UTF-8 の平文を暗号化し、
+        /// Base64で返す。
         /// </summary>
-        public static string Encrypt(string clearText, string password)
+        public static string encrypt2(string strPlain, string strKey)
         {
-            byte[] salt = RandomNumberGenerator.GetBytes(8);
-            var ret_KV = GenerateKIV(salt, password, HashAlgorithmName.MD5, 1, 48).ToList();
-
+            byte[] baSalt = RandomNumberGenerator.GetBytes(8);
+            if (!getOpenSSLKey(Encoding.UTF8.GetBytes(strKey), baSalt, 256))
+            {
+                throw new CryptographicException("OpenSSL key derivation failed.");
+            }
             using Aes aes = Aes.Create();
             aes.KeySize = 256;
-            aes.Mode = CipherMode.CBC;
-            aes.Padding = PaddingMode.PKCS7;
-            aes.Key = ret_KV.GetRange(0, 32).ToArray();
-            aes.IV = ret_KV.GetRange(32, 16).ToArray();
-
-            byte[] cipher = aes.EncryptCbc(Encoding.Unicode.GetBytes(clearText ?? ""), aes.IV);
-            return Convert.ToBase64String([.. Encoding.ASCII.GetBytes("Salted__"), .. salt, .. cipher]);
+            aes.Key = _baKey!;
+            byte[] cipher = aes.EncryptCbc(Encoding.UTF8.GetBytes(strPlain ?? ""), _baIv!, PaddingMode.PKCS7);
+            return Convert.ToBase64String([.. Encoding.ASCII.GetBytes("Salted__"), .. baSalt, .. cipher]);
         }
 
         /// <summary>

@@ -38,7 +38,7 @@ public static class EncryptedObnoZaDataManager
             var data = Read<T>(name) ?? new T();
             update(data);
             Directory.CreateDirectory(FolderPath);
-            File.WriteAllText(FilePath(name), EncryptionHelper.Encrypt(JsonConvert.SerializeObject(data), KeyConst.LegacyEncryptionKey));
+            File.WriteAllText(FilePath(name), EncryptionHelper.encrypt2(JsonConvert.SerializeObject(data), KeyConst.LegacyEncryptionKey));
         }
     }
 
@@ -52,7 +52,7 @@ public static class EncryptedObnoZaDataManager
         if (!File.Exists(path)) return null;
         try
         {
-            var json = EncryptionHelper.Decrypt(File.ReadAllText(path), KeyConst.LegacyEncryptionKey);
+            var json = EncryptionHelper.decrypt2(File.ReadAllText(path), KeyConst.LegacyEncryptionKey);
             return string.IsNullOrEmpty(json) ? null : JsonConvert.DeserializeObject<T>(json);
         }
         catch (Exception ex) when (ex is FormatException or JsonException or IOException)

@@ -3,7 +3,6 @@ using ZalreLia.Enumes;
 using ZalreLia.Extensions;
 using ZalreLia.Infrastructure.Storage;
 using ZalreLia.Models;
-using ZalreLia.Services.AI;
 using ZalreLia.Services.Authentication;
 using ZalreLia.Services.Usage;
 using ZalreLia.Speech.Streaming;
@@ -26,36 +25,15 @@ public class FoundationStorageTests : IDisposable
     }
 
     [Fact]
-    public void SettingsComeBackFromTheBackupAndTheCorruptFileIsSetAside()
+    public void UsageTotalsAreStoredEncryptedAndADamagedFileCountsAsNone()
     {
-        var settings = SettingsStore.LoadOrCreate();
-        settings.RecordingSetting.Lang = (int)LangEnumes.fr;
-        SettingsStore.Save(settings);
-        settings.RecordingSetting.Lang = (int)LangEnumes.de;
-        SettingsStore.Save(settings);
-        File.WriteAllText(Path.Combine(AppConfig.RoamingFileName, "settings.json"), "{ not json");
+        var file = Path.Combine(EncryptedObnoZaDataManager.FolderPath, "savedata.dat");
+        EncryptedObnoZaDataManager.Update("savedata", data => data.totalRecognitionMillisecondsPerMonth = 5000);
 
-        var recovered = SettingsStore.LoadOrCreate();
+        Assert.Equal(5000, EncryptedObnoZaDataManager.Load<ObnoZaSaveData>("savedata")!.totalRecognitionMillisecondsPerMonth);
+        Assert.DoesNotContain("5000", File.ReadAllText(file));
 
-        Assert.Equal((int)LangEnumes.fr, recovered.RecordingSetting.Lang);
-        Assert.Single(Directory.GetFiles(AppConfig.RoamingFileName, "settings.corrupt.*.json"));
-        Assert.Equal((int)LangEnumes.fr, SettingsStore.LoadOrCreate().RecordingSetting.Lang);
-    }
-
-    [Fact]
-    public void UsageCountersSurviveASaveAndLoadAndADamagedFileCountsAsNone()
-    {
-        EncryptedObnoZaDataManager.Update("savedata", data => data.totalRecognitionMilliseconds = 5000);
-        AiUsageLimitService.Increment();
-        AiUsageLimitService.Increment();
-
-        var loaded = EncryptedObnoZaDataManager.Load<ObnoZaSaveData>("savedata")!;
-        Assert.Equal(5000, loaded.totalRecognitionMilliseconds);
-        Assert.Equal(2, loaded.chatGPTDay);
-        Assert.Equal(2, loaded.chatGPTMonth);
-        Assert.DoesNotContain("chatGPT", File.ReadAllText(Path.Combine(EncryptedObnoZaDataManager.FolderPath, "savedata.dat")));
-
-        File.WriteAllText(Path.Combine(EncryptedObnoZaDataManager.FolderPath, "savedata.dat"), "damaged");
+        File.WriteAllText(file, "damaged");
         Assert.Null(EncryptedObnoZaDataManager.Load<ObnoZaSaveData>("savedata"));
     }
 

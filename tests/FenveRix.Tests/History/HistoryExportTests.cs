@@ -35,7 +35,7 @@ public class HistoryExportTests
             CExportRecords.WriteWordDocument(path, "Weekly", [R(1, "hello", translation: "bonjour"), R(2, "  ")]);
 
             using var document = WordprocessingDocument.Open(path, false);
-            var paragraphs = document.MainDocumentPart!.Document.Body!.ChildElements.Select(p => p.InnerText).ToList();
+            var paragraphs = document.MainDocumentPart!.Document!.Body!.ChildElements.Select(p => p.InnerText).ToList();
             // title, column line, then per remark: speaker line, content, translation or a blank separator
             Assert.Equal(7, paragraphs.Count);
             Assert.EndsWith("Weekly", paragraphs[0]);
