@@ -245,6 +245,26 @@ public class App : WindowsApplication
         ClsLog.Setup();
     }
 
+    private static Dictionary<string, string> ParseQueryStringCompat(string query)
+    {
+        Dictionary<string, string> dictionary = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        if (string.IsNullOrWhiteSpace(query))
+        {
+            return dictionary;
+        }
+
+        string[] array = query.Split('&', StringSplitOptions.RemoveEmptyEntries);
+        foreach (string text in array)
+        {
+            string[] array2 = text.Split('=', 2, StringSplitOptions.None);
+            string key = Uri.UnescapeDataString(array2[0]);
+            string value = ((array2.Length > 1) ? Uri.UnescapeDataString(array2[1]) : string.Empty);
+            dictionary[key] = value;
+        }
+
+        return dictionary;
+    }
+
     private static bool PreventDuplicateApp()
     {
         Process currentProcess = Process.GetCurrentProcess();
@@ -271,7 +291,43 @@ public class App : WindowsApplication
         _pipeCts = new CancellationTokenSource();
         CancellationToken token = _pipeCts.Token;
 
-        _pipeServerTask = Task.Run(() => SingleInstancePipe.ListenAsync(PipeName, TryNotifyDuplicateOnUI, token), token);
+        _pipeServerTask = Task.Run(async () =>
+        {
+            while (!token.IsCancellationRequested)
+            {
+                try
+                {
+                    using NamedPipeServerStream server = new NamedPipeServerStream(
+                        PipeName,
+                        PipeDirection.In,
+                        maxNumberOfServerInstances: 1,
+                        PipeTransmissionMode.Byte,
+                        PipeOptions.Asynchronous);
+
+                    await server.WaitForConnectionAsync(token).ConfigureAwait(false);
+                    using StreamReader reader = new StreamReader(server);
+                    string? command = await reader.ReadLineAsync().ConfigureAwait(false);
+                    if (string.Equals(command, "NotifyDuplicate", StringComparison.Ordinal))
+                    {
+                        TryNotifyDuplicateOnUI();
+                    }
+                }
+                catch (OperationCanceledException)
+                {
+                    break;
+                }
+                catch (IOException ex)
+                {
+                    ClsLog.Warn("Pipe server IO error: " + ex.Message);
+                    await Task.Delay(200, token).ConfigureAwait(false);
+                }
+                catch (Exception ex)
+                {
+                    ClsLog.Error(ex);
+                    await Task.Delay(500, token).ConfigureAwait(false);
+                }
+            }
+        }, token);
     }
 
     private void TryNotifyDuplicateOnUI()
@@ -369,7 +425,23 @@ public class App : WindowsApplication
 
     private void SendNotificationMainWindow()
     {
-        SingleInstancePipe.Send(PipeName);
+        try
+        {
+            using NamedPipeClientStream stream = new NamedPipeClientStream(
+                ".",
+                PipeName,
+                PipeDirection.Out
+            );
+
+            stream.Connect();
+            using StreamWriter writer = new StreamWriter(stream);
+            writer.WriteLine("NotifyDuplicate");
+            writer.Flush();
+        }
+        catch (Exception ex)
+        {
+            ClsLog.Info(ex.Message);
+        }
     }
 
     private void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
@@ -498,7 +570,29 @@ public class App : WindowsApplication
             PackageUpdateMonitor.Instance.Start();
             await PackagedMigrationService.ProtectLegacyDataAsync();
             StartPipeServer();
-            LaunchArguments.ReadDeepLink(e.Args);
+            if (e.Args != null && e.Args.Length != 0)
+            {
+                string arg = e.Args[0];
+                int qIndex = arg.IndexOf('?');
+                if (qIndex >= 0 && qIndex < arg.Length - 1)
+                {
+                    var dictionary = ParseQueryStringCompat(arg.Substring(qIndex + 1));
+                    foreach (KeyValuePair<string, string> item in dictionary)
+                    {
+                        ClsLog.Info("Launch parameter detected: " + item.Key);
+                        if (item.Key == "meetingId")
+                        {
+                            DeepLinkInfo.MeetingId = EncryptionHelper.decrypt2(item.Value, "<DEEP_LINK_DECRYPTION_KEY>");
+                        }
+
+                        if (item.Key == "gCode")
+                        {
+                            DeepLinkInfo.GroupCode = EncryptionHelper.decrypt2(item.Value, "<DEEP_LINK_DECRYPTION_KEY>");
+                        }
+                    }
+                }
+            }
+
             ClsLog.Info("Nimboデスクトップ字幕" + AppConfig.GetVersionStr() + "を起動します");
             base.OnStartup(e);
             Wpf.Ui.Appearance.ApplicationAccentColorManager.Apply(Color.FromRgb(0x2D, 0x95, 0x7C), Wpf.Ui.Appearance.ApplicationTheme.Light, false, false);
@@ -1261,122 +1355,5 @@ public class App : WindowsApplication
         App app = new App();
         app.InitializeComponent();
         app.Run();
-    }
-}
-
-/// <summary>
-/// Reads the deep-link arguments of a launch (meeting id and group code) into DeepLinkInfo.
-/// </summary>
-internal static class LaunchArguments
-{
-    internal static void ReadDeepLink(string[] args)
-    {
-        if (args != null && args.Length != 0)
-        {
-            string arg = args[0];
-            int qIndex = arg.IndexOf('?');
-            if (qIndex >= 0 && qIndex < arg.Length - 1)
-            {
-                var dictionary = ParseQueryStringCompat(arg.Substring(qIndex + 1));
-                foreach (KeyValuePair<string, string> item in dictionary)
-                {
-                    ClsLog.Info("Launch parameter detected: " + item.Key);
-                    if (item.Key == "meetingId")
-                    {
-                        DeepLinkInfo.MeetingId = EncryptionHelper.decrypt2(item.Value, "<DEEP_LINK_DECRYPTION_KEY>");
-                    }
-
-                    if (item.Key == "gCode")
-                    {
-                        DeepLinkInfo.GroupCode = EncryptionHelper.decrypt2(item.Value, "<DEEP_LINK_DECRYPTION_KEY>");
-                    }
-                }
-            }
-        }
-    }
-
-    private static Dictionary<string, string> ParseQueryStringCompat(string query)
-    {
-        Dictionary<string, string> dictionary = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        if (string.IsNullOrWhiteSpace(query))
-        {
-            return dictionary;
-        }
-
-        string[] array = query.Split('&', StringSplitOptions.RemoveEmptyEntries);
-        foreach (string text in array)
-        {
-            string[] array2 = text.Split('=', 2, StringSplitOptions.None);
-            string key = Uri.UnescapeDataString(array2[0]);
-            string value = ((array2.Length > 1) ? Uri.UnescapeDataString(array2[1]) : string.Empty);
-            dictionary[key] = value;
-        }
-
-        return dictionary;
-    }
-}
-
-/// <summary>
-/// The named pipe through which a second launch tells the running copy that it was started again.
-/// </summary>
-internal static class SingleInstancePipe
-{
-    internal static async Task ListenAsync(string pipeName, Action notifyDuplicate, CancellationToken token)
-    {
-        while (!token.IsCancellationRequested)
-        {
-            try
-            {
-                using NamedPipeServerStream server = new NamedPipeServerStream(
-                    pipeName,
-                    PipeDirection.In,
-                    maxNumberOfServerInstances: 1,
-                    PipeTransmissionMode.Byte,
-                    PipeOptions.Asynchronous);
-
-                await server.WaitForConnectionAsync(token).ConfigureAwait(false);
-                using StreamReader reader = new StreamReader(server);
-                string? command = await reader.ReadLineAsync().ConfigureAwait(false);
-                if (string.Equals(command, "NotifyDuplicate", StringComparison.Ordinal))
-                {
-                    notifyDuplicate();
-                }
-            }
-            catch (OperationCanceledException)
-            {
-                break;
-            }
-            catch (IOException ex)
-            {
-                ClsLog.Warn("Pipe server IO error: " + ex.Message);
-                await Task.Delay(200, token).ConfigureAwait(false);
-            }
-            catch (Exception ex)
-            {
-                ClsLog.Error(ex);
-                await Task.Delay(500, token).ConfigureAwait(false);
-            }
-        }
-    }
-
-    internal static void Send(string pipeName)
-    {
-        try
-        {
-            using NamedPipeClientStream stream = new NamedPipeClientStream(
-                ".",
-                pipeName,
-                PipeDirection.Out
-            );
-
-            stream.Connect();
-            using StreamWriter writer = new StreamWriter(stream);
-            writer.WriteLine("NotifyDuplicate");
-            writer.Flush();
-        }
-        catch (Exception ex)
-        {
-            ClsLog.Info(ex.Message);
-        }
     }
 }

@@ -448,7 +448,6 @@ namespace ZalreLia
                 // Handlers are attached before the script and messages are loaded, so presentation
                 // and visibility changes raised during loading already reach the panel.
                 subtitleEditorSession.ScriptPresentationChanged += RefreshSubtitleScriptPresentation;
-                subtitleEditorSession.PropertyChanged += SubtitleEditorPublicationModeChanged;
                 subtitleEditorSession.UtteranceVisibilityChanged += ApplySubtitleEditorVisibility;
                 RefreshSubtitleEditorMixerInputs();
                 subtitleEditorSession.LoadScript(matcher?.ExportState());
@@ -821,37 +820,6 @@ namespace ZalreLia
             && message.RemarkType == 0
             && !string.IsNullOrEmpty(userCode)
             && message.UserCode == userCode;
-
-        void SubtitleEditorPublicationModeChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
-        {
-            // Only PublicationMode changes from a SubtitleEditorSession are handled; every other
-            // property change returns at once.
-            if (e.PropertyName != nameof(SubtitleEditorSession.PublicationMode)
-                || sender is not SubtitleEditorSession session)
-            {
-                return;
-            }
-            if (Dispatcher.CheckAccess())
-            {
-                ApplySubtitleEditorPublicationMode();
-            }
-            else
-            {
-                Dispatcher.InvokeAsync(ApplySubtitleEditorPublicationMode);
-            }
-            return;
-
-            // A mode change refreshes only the latest summary's visibility; when the session has
-            // no summary uid nothing is applied.
-            void ApplySubtitleEditorPublicationMode()
-            {
-                var lastSummaryUid = session.TryGetLastSummaryUid();
-                if (lastSummaryUid is not null)
-                {
-                    ApplySubtitleEditorVisibility(lastSummaryUid, session.IsVisible(lastSummaryUid));
-                }
-            }
-        }
 
         /// <summary>
         /// True only when the session is current and owns the uid, so summaries of a replaced

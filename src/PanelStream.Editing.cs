@@ -171,7 +171,6 @@ public partial class PanelStream
 		if (session != null)
 		{
 			session.ScriptPresentationChanged -= RefreshSubtitleScriptPresentation;
-			session.PropertyChanged -= SubtitleEditorPublicationModeChanged;
 			session.UtteranceVisibilityChanged -= ApplySubtitleEditorVisibility;
 		}
 		session?.Dispose();

@@ -150,7 +150,7 @@ public partial class CExportBox : AsyncFormContentDialog
             return null;
         }
 
-        var normalizedRecords = CExportRecords.NormalizeExportRecords(result.Data?.remarks);
+        var normalizedRecords = NormalizeExportRecords(result.Data?.remarks);
         if (normalizedRecords.Count == 0)
             ShowError(MessageDefault.CommonMessage);
 
@@ -255,7 +255,7 @@ public partial class CExportBox : AsyncFormContentDialog
             return false;
 
         // The whole document, not just the file write, is built on the worker thread.
-        await Task.Run(() => CExportRecords.WriteWordDocument(fileName, name, records));
+        await Task.Run(() => WriteWordDocument(fileName, name, records));
         return true;
     }
 
@@ -273,18 +273,7 @@ public partial class CExportBox : AsyncFormContentDialog
         return dialog.ShowDialog(ownerWindow) == true ? dialog.FileName : null;
     }
 
-    private void ShowError(string message)
-    {
-        ShowNotification(message);
-    }
-}
-
-/// <summary>
-/// The export dialog's record handling and Word writer, kept apart from the dialog so they need no UI.
-/// </summary>
-internal static class CExportRecords
-{
-    internal static void WriteWordDocument(string fileName, string name, List<GetRemarkListWithTranslationModel.Remark> records)
+    private static void WriteWordDocument(string fileName, string name, List<GetRemarkListWithTranslationModel.Remark> records)
     {
         // Disposing the document at the end of the method saves and closes the package.
         using var wordDocument = WordprocessingDocument.Create(fileName, WordprocessingDocumentType.Document);
@@ -362,7 +351,7 @@ internal static class CExportRecords
         }
     }
 
-    internal static List<GetRemarkListWithTranslationModel.Remark> NormalizeExportRecords(List<GetRemarkListWithTranslationModel.Remark>? records)
+    private static List<GetRemarkListWithTranslationModel.Remark> NormalizeExportRecords(List<GetRemarkListWithTranslationModel.Remark>? records)
     {
         if (records == null || records.Count == 0)
             return [];
@@ -382,5 +371,10 @@ internal static class CExportRecords
         }
 
         return normalized;
+    }
+
+    private void ShowError(string message)
+    {
+        ShowNotification(message);
     }
 }

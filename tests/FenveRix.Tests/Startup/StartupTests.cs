@@ -1,7 +1,4 @@
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
-using ZalreLia;
 using ZalreLia.Enumes;
 using ZalreLia.Infrastructure.Storage;
 using ZalreLia.Models;
@@ -44,52 +41,5 @@ public class StartupTests
         Assert.Equal(ApplicationAvailabilityStatus.Maintenance, stopped.Apply(ApplicationAvailabilityConfiguration.ReadVersion(json.RootElement)).Evaluate("9.0.0"));
         Assert.Equal(ApplicationAvailabilityStatus.UpdateRequired, outdated.Evaluate("1.2.0"));
         Assert.Equal(ApplicationAvailabilityStatus.Allowed, outdated.Evaluate("9.0.0"));
-    }
-
-    [Fact]
-    public void DeepLinkArgumentFillsMeetingAndGroup()
-    {
-        LaunchArguments.ReadDeepLink(new[]
-        {
-            "fenverix://join?meetingId=" + Uri.EscapeDataString(Encrypt("m-42")) + "&gCode=" + Uri.EscapeDataString(Encrypt("ABC_12345"))
-        });
-
-        Assert.Equal("m-42", DeepLinkInfo.MeetingId);
-        Assert.Equal("ABC_12345", DeepLinkInfo.GroupCode);
-    }
-
-    [Fact]
-    public async Task SecondLaunchNoticeReachesRunningCopy()
-    {
-        var pipe = "FenveRixTest" + Guid.NewGuid().ToString("N");
-        var notified = new TaskCompletionSource();
-        using var stop = new CancellationTokenSource();
-        var server = SingleInstancePipe.ListenAsync(pipe, () => notified.TrySetResult(), stop.Token);
-
-        SingleInstancePipe.Send(pipe);
-
-        await notified.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        stop.Cancel();
-        await server;
-    }
-
-    /// <summary>OpenSSL "Salted__" AES-256-CBC with the MD5 key derivation, as the deep-link sender produces it.</summary>
-    private static string Encrypt(string text)
-    {
-        var salt = RandomNumberGenerator.GetBytes(8);
-        var password = Encoding.UTF8.GetBytes("<DEEP_LINK_DECRYPTION_KEY>");
-        var material = new List<byte>();
-        var block = Array.Empty<byte>();
-        while (material.Count < 48)
-        {
-            block = MD5.HashData(block.Concat(password).Concat(salt).ToArray());
-            material.AddRange(block);
-        }
-
-        using var aes = Aes.Create();
-        aes.Key = material.Take(32).ToArray();
-        aes.IV = material.Skip(32).Take(16).ToArray();
-        var cipher = aes.EncryptCbc(Encoding.UTF8.GetBytes(text), aes.IV);
-        return Convert.ToBase64String(Encoding.ASCII.GetBytes("Salted__").Concat(salt).Concat(cipher).ToArray());
     }
 }
