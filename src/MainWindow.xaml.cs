@@ -5,7 +5,9 @@
  * in reception mode, the transparent conversation board on a fresh meeting. Pages are created on
  * first use and kept until logout. The window owns the primary caption board, the secondary boards
  * (StandardPanelWindowCoordinator) and the history board, and forwards board settings to the
- * primary board through the ITranscriptionBoard* interfaces. Closing asks CMainWindowCloseDialog
+ * primary board through the ITranscriptionBoard* interfaces. The package update notice stands above
+ * the pages, and a corporate user whose terms consent is out of date (PolicyConsentService) is asked
+ * for it by CCheckNewTerms when the window shows. Closing asks CMainWindowCloseDialog
  * whether to stay in the tray or exit, unless a remembered choice exists. A logout, a session
  * expiry or a deleted account ends the session and raises MainWindowCompleted with IsExit false,
  * so App shows the login window again.
@@ -93,7 +95,11 @@ public partial class MainWindow : CWindowBase, IDisposable
             ServiceResponsePanel, this, RefreshServiceResponse, false);
         serviceResponseTimer = new DispatcherTimer(DispatcherPriority.Background, Dispatcher) { Interval = TimeSpan.FromSeconds(1) };
         serviceResponseTimer.Tick += (_, _) => RefreshServiceResponse();
-        serviceResponseFlyout.Closed += (_, _) => serviceResponseTimer.Stop();
+        serviceResponseFlyout.Closed += (_, _) =>
+        {
+            serviceResponseTimer.Stop();
+            ServiceResponseMonitor.Shared.SetEnabled(false);
+        };
         ServiceResponse.ManualTestRequested += ServiceResponse_ManualTestRequested;
         NetworkChange.NetworkAvailabilityChanged += MainNetworkAvailabilityChanged;
     }
@@ -662,7 +668,6 @@ public partial class MainWindow : CWindowBase, IDisposable
         primaryPanel = ApplicationModePolicy.IsActive(AppContext.User, ApplicationStartupMode.Reception)
             ? new PanelTransparentDisplay(this)
             : new PanelStream(this);
-        primaryPanel.IsPrimaryPanel = true;
         TransparentConversationDisplayChanged?.Invoke(this, EventArgs.Empty);
         return primaryPanel;
     }
@@ -762,8 +767,6 @@ public partial class MainWindow : CWindowBase, IDisposable
 
     public string GetPrimaryBoardMeetingId() => IsPrimaryTranscriptionBoardAvailable ? primaryPanel!.MeetingId : string.Empty;
 
-    internal SubtitleEditorSession? GetSubtitleEditorSession() => primaryPanel?.subtitleEditorSession;
-
     /// <summary>
     /// Text the board sends into the meeting as a debug remark when recognition starts or stops.
     /// </summary>
@@ -838,7 +841,9 @@ public partial class MainWindow : CWindowBase, IDisposable
 
     public void ResetPrimaryBoardAlternativeText() => ((ITranscriptionBoardAlternativeTextTarget?)primaryPanel)?.ResetAlternativeText();
 
-    public void ShowWebsocketOnErrorMessage(string message) => ShowWebSocketWarning(message);
+    public void ShowWebsocketOnErrorMessage(string message) => ShowWebSocketWarning(string.IsNullOrWhiteSpace(message)
+        ? Properties.Resources.WebSocketConnectionFailed
+        : Properties.Resources.WebSocketConnectionFailed + Environment.NewLine + message);
 
     public void ShowWebsocketOnCloseErrorMessage(string detail) => ShowWebSocketWarning(string.IsNullOrWhiteSpace(detail)
         ? Properties.Resources.WebSocketDisconnected
@@ -856,7 +861,7 @@ public partial class MainWindow : CWindowBase, IDisposable
 
     private void ShowWebSocketWarning(string message)
     {
-        if (string.IsNullOrWhiteSpace(message) || AppContext.User == null)
+        if (AppContext.User == null)
         {
             return;
         }
@@ -1019,6 +1024,8 @@ public partial class MainWindow : CWindowBase, IDisposable
                     }
                     return;
                 case "service-response":
+                    // The live figures are measured only while the panel is open.
+                    ServiceResponseMonitor.Shared.SetEnabled(true);
                     serviceResponseFlyout.PinOpen();
                     serviceResponseTimer.Start();
                     return;

@@ -62,6 +62,7 @@ public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitl
     /// and the state of the translation request now being spoken.
     /// </summary>
     private SpeechSynthesizer synth;
+    private Prompt localSpeechPrompt;
     private SpeechSynthesizer translationSynth;
     private TranslationSpeechRequest currentTranslationSpeechRequest;
     private bool isTranslationSpeechActive;
@@ -495,7 +496,11 @@ public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitl
                 SetVoice(synth, voice);
                 SetRate(synth, speed);
                 synth.SpeakAsyncCancelAll();
-                synth.SpeakAsync(text);
+                // isSpeak holds recognition back until this prompt has been spoken.
+                synth.SpeakCompleted -= Synth_SpeakCompleted;
+                synth.SpeakCompleted += Synth_SpeakCompleted;
+                localSpeechPrompt = synth.SpeakAsync(text);
+                isSpeak = true;
             }
             catch (Exception ex)
             {
@@ -504,6 +509,12 @@ public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitl
         }
 
         return Task.CompletedTask;
+    }
+
+    private void Synth_SpeakCompleted(object sender, SpeakCompletedEventArgs e)
+    {
+        if (ReferenceEquals(e.Prompt, localSpeechPrompt))
+            isSpeak = false;
     }
 
     /// <summary>

@@ -397,6 +397,50 @@ namespace ZalreLia
             cEditSpeakerList.Show();
         }
         /// <summary>
+        /// Opens the speaker-colour dialog for the board's participants and speakers. The colours
+        /// live in AppContext.Settings.AccountColors; each change repaints the shown captions.
+        /// </summary>
+        private void ClickAccountColorSettings(object sender, RoutedEventArgs e)
+        {
+            if (IsClosed || isMeetingClosing)
+                return;
+            if (accountColorDialog != null)
+            {
+                accountColorDialog.Activate();
+                return;
+            }
+
+            var preferences = AppContext.Settings.AccountColors ??= new();
+            System.Windows.Media.Color CurrentColor(string code) => ((SolidColorBrush)GetAccountDisplayBrush(code)).Color;
+            var rows = participants.Select(p => (Code: p.user_code, Name: p.user_name))
+                .Concat(MeetingMessages.Select(m => (Code: m.UserCode, Name: m.UserName)))
+                .Where(a => !string.IsNullOrWhiteSpace(a.Code))
+                .DistinctBy(a => a.Code)
+                .Select(a => new AccountColorRow(a.Code, a.Name, CurrentColor(a.Code)))
+                .ToList();
+            accountColorDialog = new CAccountColorSettings(this, rows,
+                () => preferences.IsAutomatic,
+                preferences.SetColor,
+                automatic => preferences.IsAutomatic = automatic,
+                () =>
+                {
+                    foreach (var row in accountColorDialog.Rows)
+                        row.Update(CurrentColor(row.AccountCode));
+                    foreach (DisplayMessage item in lvMessages.Items)
+                    {
+                        ApplyMessageDisplayColor(item);
+                        item.NotifyAllPropertiesChanged();
+                    }
+                },
+                () => GetEffectivePanelProperties().AllowMultiColor);
+            accountColorDialog.Closed += (_, _) =>
+            {
+                accountColorDialog = null;
+                RefreshHoverInputPanel();
+            };
+            accountColorDialog.Show();
+        }
+        /// <summary>
         /// 話者リストを編集する関数
         /// </summary>
         /// <param name="beforeLabel">話者リスト名称(編集前)</param>

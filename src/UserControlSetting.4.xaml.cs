@@ -655,7 +655,7 @@ namespace ZalreLia
         /// <summary>
         /// Shows only the rows that matter for the current choices: the media row for a non-None
         /// background, the sleep media row for Media, and the timeout for any idle screen. The
-        /// clear-messages option appears for Logo or Clock, and the clock settings for Clock only.
+        /// clear-messages option appears for Media or Clock, and the clock settings for Clock only.
         /// </summary>
         private void UpdateBackgroundOptionsVisibility()
         {

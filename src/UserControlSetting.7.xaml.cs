@@ -273,8 +273,9 @@ namespace ZalreLia
             }
 
             // On success the main window's line languages are updated before onSuccess runs, so
-            // the reconfigured runtime sees the new pair.
-            UserLanguageUpdateQueue.Enqueue(MainWindow.Instance.ApiContext, AppContext.User.UserCode, language, secondLanguage, result =>
+            // the reconfigured runtime sees the new pair. The queue reports on its worker thread,
+            // so the result is handled on this control's dispatcher.
+            UserLanguageUpdateQueue.Enqueue(MainWindow.Instance.ApiContext, AppContext.User.UserCode, language, secondLanguage, result => Dispatcher.BeginInvoke(() =>
             {
                 if (result.Success)
                 {
@@ -286,7 +287,7 @@ namespace ZalreLia
                 {
                     MessageBox.Show(Properties.Resources.errorSendingFailed);
                 }
-            });
+            }));
         }
 
         private void ApplyModelUiByEndpoint(string endpointId)

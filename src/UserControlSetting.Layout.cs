@@ -142,12 +142,13 @@ public partial class UserControlSetting
         MicSelection = new AppComboBox();
         MicVolumeBar = new Border();
         MicRecommendedRangeBar = new Border();
-        MicVolumeFill = new Border();
-        MicVolumeMeterTrack = Overlay(new Grid(), MicVolumeBar, MicRecommendedRangeBar, MicVolumeFill);
+        // The meters set the fill's Width from the left edge of a track of fixed height.
+        MicVolumeFill = new Border { HorizontalAlignment = HorizontalAlignment.Left };
+        MicVolumeMeterTrack = Overlay(new Grid { Height = 8 }, MicVolumeBar, MicRecommendedRangeBar, MicVolumeFill);
         MicRecommendedLabel = new TextBlock();
         MicVolumeMeterPanel = Stacked(MicVolumeMeterTrack, MicRecommendedLabel);
         MicVolumeLabel = new TextBlock();
-        MicVolumeSlider = new System.Windows.Controls.Slider();
+        MicVolumeSlider = new System.Windows.Controls.Slider { Maximum = 100 };
         MicVolumeSlider.ValueChanged += MicValueChanged;
         MicVolumeText = new TextBlock();
         AddRow(
@@ -158,8 +159,8 @@ public partial class UserControlSetting
         SystemOutSelection = new AppComboBox();
         SpeekerAlert = new TextBlock();
         SystemVolumeMeterTrack = new Border();
-        SystemVolumeFill = new Border();
-        SystemVolumeMeterPanel = Overlay(new Grid(), SystemVolumeMeterTrack, SystemVolumeFill);
+        SystemVolumeFill = new Border { HorizontalAlignment = HorizontalAlignment.Left };
+        SystemVolumeMeterPanel = Overlay(new Grid { Height = 8 }, SystemVolumeMeterTrack, SystemVolumeFill);
         AddRow(audioDeviceGrid, Stacked(SystemOutSelection, SpeekerAlert, SystemVolumeMeterPanel), AudioSystemOutRow);
 
         AudioDeviceAutoFollowOS = CreateToggle(AudioDeviceAutoFollowOSClick, Properties.Resources.AutoFollowOSAudioSettings);
@@ -167,7 +168,7 @@ public partial class UserControlSetting
 
         CommonAudioDeviceSettingsCard = new Border { Child = Stacked(AudioSettingsHeaderText, audioDeviceGrid) };
         AudioSettingsSection = new Grid();
-        AudioSettingsSection.Children.Add(CommonAudioDeviceSettingsCard);
+        AddRow(AudioSettingsSection, CommonAudioDeviceSettingsCard);
         AudioSettingsSection.IsVisibleChanged += AudioSettingsSection_IsVisibleChanged;
         sectionsPanel.Children.Add(AudioSettingsSection);
 
@@ -200,7 +201,7 @@ public partial class UserControlSetting
         TranslateOptionLayout = StackedGrid(AutoLangDetectLayout, AllowEmoji, OnlyTranslate, TranslatedSpeechSettingsRow);
         AddRow(recognitionGrid, TranslateOptionLayout, RecognitionTranslationOptionsRow);
 
-        RecognitionModel = new AppComboBox();
+        RecognitionModel = new AppComboBox { DisplayMemberPath = "speech_model_name" };
         RecognitionModel.SelectionChanged += RecognitionModel_SelectionChanged;
         RegistMyengineBtn = CreateButton(MyEngineRegistClick, Properties.Resources.RegistMyEngine);
         AddRow(recognitionGrid, Stacked(RecognitionModel, RegistMyengineBtn), RecognitionModelRow);
@@ -217,7 +218,8 @@ public partial class UserControlSetting
         AudioEventRecognitionToggle = CreateToggle(AudioEventRecognitionToggleClick, Properties.Resources.OnomatopoeiaDisplay);
         AudioEventSettingsRow = StackedGrid(AudioEventRecognitionToggle);
         AddRow(recognitionGrid, AudioEventSettingsRow, RecognitionAudioEventRow);
-        sectionsPanel.Children.Add(recognitionGrid);
+        // The recognition rows and the voice belong to the voice recognition section.
+        AddRow(AudioSettingsSection, recognitionGrid);
 
         // AI assistant
         AIAssistantLabel = new TextBlock();
@@ -237,8 +239,11 @@ public partial class UserControlSetting
         // Speech synthesis
         SynthVoice = new AppComboBox();
         SynthVoiceSpeed = new AppComboBox();
+        // The voice combos save through the same path as the font combos.
+        SynthVoice.SelectionChanged += FontChanged;
+        SynthVoiceSpeed.SelectionChanged += FontChanged;
         SpeechSynthesisSettingsSection = Stacked(SynthVoice, SynthVoiceSpeed);
-        sectionsPanel.Children.Add(SpeechSynthesisSettingsSection);
+        AddRow(AudioSettingsSection, SpeechSynthesisSettingsSection);
 
         // Background and sleep display
         BackgroundKindSelector = CreateBackgroundSelector(new[] { "なし", "画像・動画" });
@@ -259,7 +264,7 @@ public partial class UserControlSetting
         this.ColorPicker = new AppColorPicker();
         this.ColorPicker.SelectedColorChanged += ColorPickerChanged;
         OpacityValue = new TextBlock();
-        Slider = new System.Windows.Controls.Slider();
+        Slider = new System.Windows.Controls.Slider { Maximum = 100 };
         Slider.ValueChanged += Opacity_ValueChanged;
 
         ColorCodingBackgroundLabel = new TextBlock();
@@ -321,16 +326,16 @@ public partial class UserControlSetting
         BackgroundSettingsSection.IsVisibleChanged += BackgroundSettingsVisibilityChanged;
         sectionsPanel.Children.Add(BackgroundSettingsSection);
 
-        // Keywords
+        // Keywords (shown under Background)
         KeywordSettingsSection = new KeywordSettingsView();
-        sectionsPanel.Children.Add(KeywordSettingsSection);
+        BackgroundSettingsSection.Children.Add(KeywordSettingsSection);
 
         // Subtitle board settings
         SubtitleOrTextSettingsIcon = new SymbolIcon();
         SubtitleOrTextSettingsTitle = new TextBlock();
 
         ColorCodingSettingsRow = AutoRow();
-        ReceptionDesignSelection = new AppComboBox();
+        ReceptionDesignSelection = new AppComboBox { SelectedValuePath = "Id", DisplayMemberPath = "Name" };
         ReceptionDesignSelection.SelectionChanged += ReceptionDesignSelection_SelectionChanged;
         ReceptionDesignSettingRow = StackedGrid(ReceptionDesignSelection);
         AllowHeader = CreateToggle(AllowHeaderClick, Properties.Resources.ShowMeetingNameOnPanel);
@@ -354,6 +359,8 @@ public partial class UserControlSetting
         RemarkMarginSize.KeyDown += FontSizeKeyDown;
 
         SubtitleBoardSettingsContent = new Grid();
+        // A header row first: UpdateModeSpecificSettingsVisibility sizes row 2, the meeting-name row.
+        SubtitleBoardSettingsContent.RowDefinitions.Add(AutoRow());
         AddRow(SubtitleBoardSettingsContent, ReceptionDesignSettingRow);
         AddRow(SubtitleBoardSettingsContent, MeetingNameSettingsRow);
         AddRow(SubtitleBoardSettingsContent, AllowUserName);
@@ -453,11 +460,10 @@ public partial class UserControlSetting
             Policy,
             License,
             version,
-            WhatsNewButton,
-            CheckConnectionBtn,
-            DefaultBtn,
-            ResetBackgroundBtn);
+            WhatsNewButton);
         sectionsPanel.Children.Add(LegalDocumentsSection);
+        // These three follow their own sections (Network, subtitle board, Background).
+        sectionsPanel.Children.Add(Stacked(CheckConnectionBtn, DefaultBtn, ResetBackgroundBtn));
 
         Content = rootGrid;
     }

@@ -592,8 +592,9 @@ namespace ZalreLia.Controls
             RecognitionModel.Items.Clear();
 
             // With this path, SelectedValue reads and writes each item's endpoint property, which
-            // lets a selection be made by endpoint id.
+            // lets a selection be made by endpoint id; each item shows its model name.
             RecognitionModel.SelectedValuePath = ConfigKeyRecognitionModelEndpoint;
+            RecognitionModel.DisplayMemberPath = ConfigKeyRecognitionModelName;
 
             if (AppContext.User.Models != null)
             {
@@ -1024,11 +1025,15 @@ namespace ZalreLia.Controls
                 subLang,
                 (Models.Result<Models.UpdateUserLanguage> httpResponse) =>
                 {
-                    // Only non-OK responses are handled. The popup is posted to the application
-                    // dispatcher so it is shown on the UI thread whatever thread the callback runs
-                    // on, and a server message is shown only when it is one of the known
-                    // ResponseMessages; otherwise the generic message is shown.
-                    if (httpResponse.StatusCode != System.Net.HttpStatusCode.OK)
+                    // An accepted update runs onSuccess, and a failure shows a popup; both are
+                    // posted to the application dispatcher so they run on the UI thread whatever
+                    // thread the callback runs on. A server message is shown only when it is one
+                    // of the known ResponseMessages; otherwise the generic message is shown.
+                    if (httpResponse.StatusCode == System.Net.HttpStatusCode.OK)
+                    {
+                        Application.Current?.Dispatcher?.BeginInvoke(new Action(() => onSuccess?.Invoke()));
+                    }
+                    else
                     {
                         Application.Current?.Dispatcher?.BeginInvoke(new Action(() =>
                         {

@@ -10,7 +10,4 @@ public static class SliderTools
 {
     public static readonly DependencyProperty OnDraggingProperty =
         DependencyProperty.RegisterAttached("OnDragging", typeof(bool), typeof(SliderTools), new PropertyMetadata(false));
-
-    public static bool GetOnDragging(DependencyObject element) => (bool)element.GetValue(OnDraggingProperty);
-    public static void SetOnDragging(DependencyObject element, bool value) => element.SetValue(OnDraggingProperty, value);
 }

@@ -896,6 +896,7 @@ namespace ZalreLia.Controls
                                     {
                                         errorMessage = "※" + errorMessage;
                                     }
+                                    PopupHelper.ShowMessage(errorMessage);
                                 });
                             }
                         }

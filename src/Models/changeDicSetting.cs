@@ -16,11 +16,12 @@ public class changeDicSetting
     public Action onSuccess { get; set; }
 
     /// <summary>
-    /// Runs onSuccess only for an accepted (HTTP 200) update.
+    /// Runs onSuccess only for an accepted (HTTP 200) update, on the UI thread: the queue reports
+    /// on its worker thread and onSuccess reconfigures the board.
     /// </summary>
     public Action<Result<UpdateUserLanguage>> cza => result =>
     {
-        if (result?.StatusCode == HttpStatusCode.OK)
-            onSuccess?.Invoke();
+        if (result?.StatusCode == HttpStatusCode.OK && onSuccess != null)
+            System.Windows.Application.Current?.Dispatcher?.BeginInvoke(onSuccess);
     };
 }

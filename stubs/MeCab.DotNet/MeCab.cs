@@ -6,7 +6,7 @@
  */
 namespace MeCab;
 
-public enum MeCabLatticeLevel { Zero, One }
+public enum MeCabLatticeLevel { One = 1 }
 
 public sealed class MeCabParam
 {

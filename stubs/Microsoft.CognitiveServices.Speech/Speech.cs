@@ -14,8 +14,6 @@ public enum SpeechSynthesisBoundaryType { Word }
 
 public sealed class SpeechConfig
 {
-    private readonly Dictionary<PropertyId, string> properties = new();
-
     private SpeechConfig(string region) => Region = region;
 
     internal string Region { get; }
@@ -26,7 +24,9 @@ public sealed class SpeechConfig
     /// <summary>The token would authorise the service calls; none are made.</summary>
     public static SpeechConfig FromAuthorizationToken(string authorizationToken, string region) => new(region);
 
-    public void SetProperty(PropertyId id, string value) => properties[id] = value;
+    public void SetProperty(PropertyId id, string value)
+    {
+    }
 }
 
 public sealed class SpeechSynthesisWordBoundaryEventArgs : EventArgs

@@ -136,16 +136,13 @@ public class MessageBox : Window
     public ControlAppearance CloseButtonAppearance { get => (ControlAppearance)GetValue(CloseButtonAppearanceProperty); set => SetValue(CloseButtonAppearanceProperty, value); }
 
     /// <summary>
-    /// Shows the window (modally when showAsDialog) and completes when it closes; closing it any
-    /// other way than by a button gives None.
+    /// Shows the window modally and completes when it closes; closing it any other way than by a
+    /// button gives None.
     /// </summary>
     public Task<MessageBoxResult> ShowDialogAsync(bool showAsDialog = true)
     {
-        var completion = new TaskCompletionSource<MessageBoxResult>();
-        Closed += (_, _) => completion.TrySetResult(result);
-        if (showAsDialog) ShowDialog();
-        else Show();
-        return completion.Task;
+        ShowDialog();
+        return Task.FromResult(result);
     }
 
     public override void OnApplyTemplate()

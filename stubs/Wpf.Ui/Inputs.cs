@@ -8,7 +8,6 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 
@@ -135,7 +134,7 @@ public class ListView : System.Windows.Controls.ListView
 {
 }
 
-public enum AutoSuggestionBoxTextChangeReason { UserInput, ProgrammaticChange, SuggestionChosen }
+public enum AutoSuggestionBoxTextChangeReason { UserInput, ProgrammaticChange }
 
 public class AutoSuggestBoxTextChangedEventArgs : EventArgs
 {
@@ -214,7 +213,9 @@ public class AutoSuggestBox : ItemsControl
     {
         // Text set in code reaches the text box with the same value and is not user input.
         if (textBox is null || textBox.Text == Text) return;
-        SetText(textBox.Text, AutoSuggestionBoxTextChangeReason.UserInput);
+        changeReason = AutoSuggestionBoxTextChangeReason.UserInput;
+        try { SetCurrentValue(TextProperty, textBox.Text); }
+        finally { changeReason = AutoSuggestionBoxTextChangeReason.ProgrammaticChange; }
         var typed = Text;
         var matches = (OriginalItemsSource ?? Array.Empty<object>()).Cast<object?>()
             .Where(item => typed.Length > 0 && (item?.ToString() ?? string.Empty).Contains(typed, StringComparison.OrdinalIgnoreCase))
@@ -245,15 +246,8 @@ public class AutoSuggestBox : ItemsControl
         if (item == DependencyProperty.UnsetValue) return;
         e.Handled = true;
         SetCurrentValue(IsSuggestionListOpenProperty, false);
-        SetText(item?.ToString() ?? string.Empty, AutoSuggestionBoxTextChangeReason.SuggestionChosen);
+        SetCurrentValue(TextProperty, item?.ToString() ?? string.Empty);
         SuggestionChosen?.Invoke(this, new AutoSuggestBoxSuggestionChosenEventArgs(item!));
-    }
-
-    private void SetText(string text, AutoSuggestionBoxTextChangeReason reason)
-    {
-        changeReason = reason;
-        try { SetCurrentValue(TextProperty, text); }
-        finally { changeReason = AutoSuggestionBoxTextChangeReason.ProgrammaticChange; }
     }
 
     private void OnTextChanged()
@@ -264,8 +258,9 @@ public class AutoSuggestBox : ItemsControl
 }
 
 /// <summary>
-/// A button that opens a calendar below itself; IsCalendarOpen tells whether it is open, and the
-/// calendar starts its weeks on FirstDayOfWeek and marks today when IsTodayHighlighted.
+/// A button holding a date picker's calendar state for the subclass that opens its own calendar:
+/// IsCalendarOpen tells whether it is open, FirstDayOfWeek starts the weeks and IsTodayHighlighted
+/// marks today.
 /// </summary>
 public class CalendarDatePicker : System.Windows.Controls.Button
 {
@@ -276,24 +271,7 @@ public class CalendarDatePicker : System.Windows.Controls.Button
     public static readonly DependencyProperty IsTodayHighlightedProperty = DependencyProperty.Register(
         nameof(IsTodayHighlighted), typeof(bool), typeof(CalendarDatePicker), new PropertyMetadata(true));
 
-    private Popup? popup;
-
     public bool IsCalendarOpen { get => (bool)GetValue(IsCalendarOpenProperty); set => SetValue(IsCalendarOpenProperty, value); }
     public DayOfWeek FirstDayOfWeek { get => (DayOfWeek)GetValue(FirstDayOfWeekProperty); set => SetValue(FirstDayOfWeekProperty, value); }
     public bool IsTodayHighlighted { get => (bool)GetValue(IsTodayHighlightedProperty); set => SetValue(IsTodayHighlightedProperty, value); }
-
-    protected override void OnClick()
-    {
-        base.OnClick();
-        if (popup is null)
-        {
-            var calendar = new System.Windows.Controls.Calendar();
-            calendar.SetBinding(System.Windows.Controls.Calendar.FirstDayOfWeekProperty, new Binding(nameof(FirstDayOfWeek)) { Source = this });
-            calendar.SetBinding(System.Windows.Controls.Calendar.IsTodayHighlightedProperty, new Binding(nameof(IsTodayHighlighted)) { Source = this });
-            calendar.SelectedDatesChanged += (_, _) => SetCurrentValue(IsCalendarOpenProperty, false);
-            popup = new Popup { PlacementTarget = this, Placement = PlacementMode.Bottom, StaysOpen = false, Child = calendar };
-            popup.SetBinding(Popup.IsOpenProperty, new Binding(nameof(IsCalendarOpen)) { Source = this, Mode = BindingMode.TwoWay });
-        }
-        SetCurrentValue(IsCalendarOpenProperty, !IsCalendarOpen);
-    }
 }

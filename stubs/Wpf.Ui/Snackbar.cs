@@ -1,7 +1,7 @@
 /*
  * Stand-in for WPF-UI's snackbars (Wpf.Ui.Controls.Snackbar, SnackbarPresenter and
  * Wpf.Ui.SnackbarService): a short message shown in a presenter for its Timeout, with an optional
- * close button. The look is in Themes/Generic.xaml.
+ * close button; a new one replaces the one on screen. The look is in Themes/Generic.xaml.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -36,30 +36,13 @@ namespace Wpf.Ui.Controls
         public bool IsCloseButtonEnabled { get => (bool)GetValue(IsCloseButtonEnabledProperty); set => SetValue(IsCloseButtonEnabledProperty, value); }
         public Brush ContentForeground { get => (Brush)GetValue(ContentForegroundProperty); set => SetValue(ContentForegroundProperty, value); }
 
-        /// <summary>Heading and icon given through SnackbarService.Show; shown above and beside the message.</summary>
-        internal object? Title { get; init; }
-        internal IconElement? Icon { get; init; }
-
-        /// <summary>
-        /// Shows the snackbar in its presenter. Immediately replaces the one on screen; otherwise it
-        /// waits until that one is hidden.
-        /// </summary>
-        public void Show(bool immediately = false) => presenter.Show(this, immediately);
+        /// <summary>Shows the snackbar in its presenter in place of the one on screen.</summary>
+        public void Show(bool immediately = false) => presenter.Show(this);
 
         public override void OnApplyTemplate()
         {
             base.OnApplyTemplate();
             if (GetTemplateChild("PART_CloseButton") is ButtonBase close) close.Click += (_, _) => presenter.Hide(this);
-            if (GetTemplateChild("PART_Title") is ContentControl title)
-            {
-                title.Content = Title;
-                title.Visibility = Title is null ? Visibility.Collapsed : Visibility.Visible;
-            }
-            if (GetTemplateChild("PART_Icon") is ContentControl icon)
-            {
-                icon.Content = Icon;
-                icon.Visibility = Icon is null ? Visibility.Collapsed : Visibility.Visible;
-            }
         }
 
         internal void StartTimeout()
@@ -74,11 +57,9 @@ namespace Wpf.Ui.Controls
         internal void StopTimeout() => timer?.Stop();
     }
 
-    /// <summary>Holds the snackbar on screen; later ones wait their turn.</summary>
+    /// <summary>Holds the snackbar on screen.</summary>
     public class SnackbarPresenter : ContentPresenter
     {
-        private readonly Queue<Snackbar> waiting = new();
-
         public new Snackbar? Content { get => base.Content as Snackbar; private set => base.Content = value; }
 
         public void HideCurrent()
@@ -86,13 +67,8 @@ namespace Wpf.Ui.Controls
             if (Content is { } current) Hide(current);
         }
 
-        internal void Show(Snackbar snackbar, bool immediately)
+        internal void Show(Snackbar snackbar)
         {
-            if (Content is not null && !immediately)
-            {
-                waiting.Enqueue(snackbar);
-                return;
-            }
             Content?.StopTimeout();
             Content = snackbar;
             snackbar.StartTimeout();
@@ -101,20 +77,14 @@ namespace Wpf.Ui.Controls
         internal void Hide(Snackbar snackbar)
         {
             snackbar.StopTimeout();
-            if (!ReferenceEquals(Content, snackbar)) return;
-            Content = null;
-            if (waiting.TryDequeue(out var next))
-            {
-                Content = next;
-                next.StartTimeout();
-            }
+            if (ReferenceEquals(Content, snackbar)) Content = null;
         }
     }
 }
 
 namespace Wpf.Ui
 {
-    /// <summary>Shows snackbars in the presenter it was given.</summary>
+    /// <summary>Shows snackbars in the presenter it was given; the callers give no title or icon.</summary>
     public class SnackbarService
     {
         private SnackbarPresenter? presenter;
@@ -126,8 +96,6 @@ namespace Wpf.Ui
             if (presenter is null) throw new InvalidOperationException("No SnackbarPresenter has been set.");
             new Snackbar(presenter)
             {
-                Title = title,
-                Icon = icon,
                 Content = message,
                 Appearance = appearance,
                 Timeout = timeout

@@ -1,7 +1,8 @@
 /*
  * Loads all of a meeting's remarks for the AI features through the web API's remark list with
  * translations (remarks/caption/list_two, page -1), signed with the given user's code and token.
- * The call is synchronous, so it runs on the thread pool; a refused call throws.
+ * The call is synchronous, so it runs on the thread pool; a refused call throws. The server lists
+ * the newest remark first, so the list is reversed into speaking order.
  */
 using System.Globalization;
 using System.Net;
@@ -43,6 +44,8 @@ internal static class MeetingRecordService
         {
             throw new HttpRequestException(result.Message, null, result.StatusCode);
         }
-        return result.Data?.remarks ?? [];
+        var remarks = result.Data?.remarks ?? [];
+        remarks.Reverse();
+        return remarks;
     }
 }

@@ -27,7 +27,7 @@ internal static class InterimRecognitionResultDispatcher
         Action<string, int, string, bool, string>? sendStreamingText,
         int recognizingStatus)
     {
-        var isMuted = setRecordingTime();
+        var isMuted = setRecordingTime?.Invoke() == true;
         markRemarkOn?.Invoke();
 
         var now = DateTime.Now;

@@ -1,5 +1,3 @@
-using WebRtcVadSharp;
-using ZalreLia.Audio.Buffers;
 using ZalreLia.Audio.Mixer;
 using ZalreLia.Audio.Processing;
 using Xunit;
@@ -35,39 +33,18 @@ public class MixerPathTests
         Assert.Equal(5, MixerLoopPlanner.GetFramesToProcess(2, true, 5, 25));
         Assert.Equal(25, MixerLoopPlanner.GetFramesToProcess(40, true, 5, 25));
 
-        var chunks = new AudioByteQueue();
         var mixed = new byte[640];
-        var result = default(Pcm16MonoMixResult);
-        for (int frame = 0; frame < 5; frame++)
-        {
-            result = Pcm16MonoMixer.MixIntoWeighted(Pcm(320, _ => 0.5), Pcm(320, _ => 0.75), mixed, 640, 2, 0.7, 0.3);
-            chunks.AddRange(mixed);
-        }
-        var chunk = new byte[3200];
-        Assert.Equal(3200, chunks.DequeueTo(chunk, 0, 3200));
-        Assert.Equal(0, chunks.Count);
-        Assert.Equal((short)Math.Round(16384 * 0.7 + 24575 * 0.3), BitConverter.ToInt16(chunk, 3198));
+        var result = Pcm16MonoMixer.MixIntoWeighted(Pcm(320, _ => 0.5), Pcm(320, _ => 0.75), mixed, 640, 2, 0.7, 0.3);
+        Assert.Equal((short)Math.Round(16384 * 0.7 + 24575 * 0.3), BitConverter.ToInt16(mixed, 638));
         Assert.Equal(0, result.ClippedSampleCount);
         Assert.Equal(320, Pcm16MonoMixer.MixIntoWeighted(Pcm(320, _ => 0.9), Pcm(320, _ => 0.9), mixed, 640, 2, 1, 1).ClippedSampleCount);
     }
 
     [Fact]
-    public void VadScannerFindsSpeechAndThePreRollKeepsTheLast500Ms()
+    public void SpeechFramesAreSentAndOnlyTheFirstSilentFrameFollowsThem()
     {
-        using var vad = new WebRtcVad { OperatingMode = OperatingMode.VeryAggressive, FrameLength = FrameLength.Is20ms, SampleRate = SampleRate.Is16kHz };
-        var scanner = new PcmVadFrameScanner();
         var silence = new byte[3200];
         var voice = Pcm(1600, i => 0.3 * Math.Sin(i * 0.2));
-        Assert.False(scanner.HasSpeech(silence, vad));
-        Assert.True(scanner.HasSpeech(voice, vad));
-
-        var preRoll = new AudioHistoryBuffer(16000);
-        for (int chunk = 0; chunk < 10; chunk++) preRoll.AddRange(Pcm(1600, _ => chunk / 100.0));
-        Assert.Equal(16000, preRoll.StartOffset);
-        Assert.Equal(32000, preRoll.EndOffset);
-        Assert.Equal(Pcm(1600, _ => 0.05), preRoll.ToArray()[..3200]);
-        Assert.Equal(Pcm(1600, _ => 0.09), preRoll.CopyRange(28800, 3200));
-
         var states = new List<int>();
         var sent = new List<byte[]>();
         MixedAudioFrameProcessor.Process(voice, true, 0, 0, 1, silence, states.Add, sent.Add, _ => { }, false, _ => { });

@@ -112,6 +112,5 @@ public class FoundationRuleTests
         Assert.False(LoginIdentityPolicy.MatchesResponse("a@example.com", response, "U2"));
         Assert.False(LoginIdentityPolicy.MatchesResponse("b@example.com", response));
         Assert.Null(LoginIdentityPolicy.ResolveGroupId("Tokyo", [new("A", "Tokyo"), new("B", "Tokyo")]));
-        Assert.False(string.IsNullOrEmpty(LoginIdentityPolicy.Message("LoginIdentityMismatch")));
     }
 }

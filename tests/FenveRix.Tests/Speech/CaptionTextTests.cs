@@ -1,8 +1,8 @@
 using Obnoza;
+using ZalreLia.Enumes;
+using ZalreLia.Models;
+using ZalreLia.Speech.RenlaNorRecognition;
 using ZalreLia.Speech.AlternativeText;
-using ZalreLia.Speech.Results;
-using ZalreLia.Speech.Streaming;
-using ZalreLia.Speech.Text;
 using Xunit;
 
 namespace FenveRix.Tests.Speech;
@@ -10,25 +10,37 @@ namespace FenveRix.Tests.Speech;
 public class CaptionTextTests
 {
     [Fact]
-    public void FinalCaptionGetsDictionaryCorrectionsLanguageAndSpeakerLabels()
+    public void RecognizerHandsInterimThenCorrectedFinalCaptionToTheBoard()
     {
-        var dictionary = new WordDictionary();
-        dictionary.SetRealtimeReplaceDictionary("obnosa", "Obnoza");
-        var response = new StreamResponse
+        // As in a mixer slot, no recording-time handler is set.
+        var speech = new SpeechToTextRENLANOR(new RecordingSetting { Lang = (int)LangEnumes.jp, IsDiarization = true }, false, false);
+        speech.SetRealtimeDictionary("obnosa", "Obnoza");
+        speech.labelMap["Speaker-2"] = "Alice";
+        var streamed = new List<(string Text, int Status, string? Id)>();
+        var finals = new List<(string Text, string? Language, string? Id, string Speaker, List<string>? Words, string? DisplayId)>();
+        speech.StreamingTextHandler = (text, status, _, _, id) => streamed.Add((text, status, id));
+        speech.FinalTextAcceptedHandler = (text, _, language, id, speaker, words, displayId) =>
         {
-            Result = new StreamResult { IsFinal = true, Transcript = "hello obnosa", SpeakerId = "Guest-1 Guest-2", DetectedLanguageCode = 1 }
+            finals.Add((text!, language, id, speaker, words, displayId));
+            return true;
         };
-        var text = RecognitionTextProcessor.Process(response, RecognitionResultSnapshotFactory.From(response),
-            code => LanguageCodeMapper.GetLanguageName(code, "japanese"),
-            (string caption, ref List<string> words, string _) => dictionary.RealtimeReplaceDictionary(caption, ref words),
-            caption => caption);
-        Assert.Equal(("hello Obnoza", "english"), (text.Remark, text.Language));
-        Assert.Equal(new[] { "Obnoza" }, text.DictionaryResults);
 
-        var labels = new Dictionary<string, string> { ["Speaker-2"] = "Alice" };
-        Assert.Equal("Alice / Speaker-3", DiarizationSpeakerLabelFormatter.Format(response.Result.SpeakerId, true, 1, labels, "Speaker"));
-        Assert.Equal("Speaker-3", labels["Speaker-3"]);
-        Assert.Equal("", DiarizationSpeakerLabelFormatter.Format("unknown", true, 1, labels, "Speaker"));
+        StreamResponse Result(bool isFinal) => new()
+        {
+            Result = new StreamResult { IsFinal = isFinal, Transcript = "hello obnosa", ResultId = "r1", SpeakerId = "Guest-1 Guest-2", DetectedLanguageCode = 1 }
+        };
+        Thread.Sleep(250); // interim text goes out at most every 200 ms
+        speech.onNext(Result(false));
+        speech.onNext(Result(true));
+
+        Assert.Equal("hello Obnoza", streamed[0].Text);
+        Assert.Equal(2, streamed[0].Status);
+        var final = Assert.Single(finals);
+        Assert.Equal(("hello Obnoza", "english", "r1", "Speaker-1 / Alice"), (final.Text, final.Language, final.Id, final.Speaker));
+        Assert.Equal(new[] { "Obnoza" }, final.Words);
+        // The final replaces the interim caption in the same display slot, which is then cleared.
+        Assert.Equal(streamed[0].Id, final.DisplayId);
+        Assert.Equal(("", 1), (streamed[^1].Text, streamed[^1].Status));
     }
 
     [Fact]

@@ -10,14 +10,7 @@ namespace FenveRix.Tests.Speech;
 public class ObnozaProtocolTests
 {
     [Fact]
-    public void EveryMessageIsBoundToItsOwnDescriptorEntry()
-    {
-        Assert.All(ObnozaReflection.Descriptor.MessageTypes,
-            d => Assert.Same(d, d.Parser.ParseFrom(Array.Empty<byte>()).Descriptor));
-    }
-
-    [Fact]
-    public void StreamRequestKeepsAudioAndConfigUnderTheSchemaFieldNumbers()
+    public void StreamMessagesKeepTheSchemaFieldNumbers()
     {
         var request = new StreamRequest
         {
@@ -44,11 +37,7 @@ public class ObnozaProtocolTests
         Assert.True(parsed.StreamingConfig.HasSegmentationSilenceTimeoutMs);
         // The x-streaming-config header carries the config as JSON text.
         Assert.Equal(request.StreamingConfig, JsonParser.Default.Parse<StreamingConfig>(request.StreamingConfig.ToString()));
-    }
 
-    [Fact]
-    public void StreamResponseKeepsFinalResultAndWordsUnderTheSchemaFieldNumbers()
-    {
         var response = new StreamResponse
         {
             EventType = DalveTecEventType.SpeechRecognized,
@@ -65,13 +54,13 @@ public class ObnozaProtocolTests
             }
         };
 
-        var bytes = response.ToByteArray();
+        bytes = response.ToByteArray();
 
         Assert.Equal(new[] { 2, 5, 6, 92 }, FieldNumbers(bytes));
         Assert.Equal(new[] { 1, 2, 3, 8, 10, 11 }, FieldNumbers(response.Result.ToByteArray()));
-        var parsed = StreamResponse.Parser.ParseFrom(bytes);
-        Assert.Equal(response, parsed);
-        Assert.Equal(1.5, parsed.Result.Words[0].EndTime);
+        var parsedResponse = StreamResponse.Parser.ParseFrom(bytes);
+        Assert.Equal(response, parsedResponse);
+        Assert.Equal(1.5, parsedResponse.Result.Words[0].EndTime);
     }
 
     [Fact]

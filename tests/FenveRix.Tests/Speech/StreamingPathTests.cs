@@ -100,6 +100,28 @@ public class StreamingPathTests
     }
 
     [Fact]
+    public void StreamRejectionStopsRecognitionWhileAnOutageReconnects()
+    {
+        using var speech = new SpeechToTextRENLANOR(new RecordingSetting(), false, false) { isMicOff = false };
+        var notices = new List<string>();
+        var modes = new List<ZalreLia.Speech.RecognitionMicIndicatorMode>();
+        var states = new List<ZalreLia.Audio.Mixer.MixerInputState>();
+        speech.UserNotificationHandler = (message, closed) => { notices.Add(message); closed?.Invoke(); };
+        speech.MicIndicatorHandler = state => modes.Add(state.Mode);
+        speech.MixerStateChangedHandler = states.Add;
+
+        speech.onError(new RpcException(new Grpc.Core.Status(StatusCode.Unavailable, "down")));
+        Assert.Equal(new[] { ZalreLia.Audio.Mixer.MixerInputState.Reconnecting }, states);
+        Assert.False(speech.isMicOff);
+
+        speech.onError(new RpcException(new Grpc.Core.Status(StatusCode.PermissionDenied, "no")));
+        Assert.True(speech.isMicOff);
+        Assert.Equal(ZalreLia.Speech.RecognitionMicIndicatorMode.MicOff, modes.Single());
+        Assert.Equal(2, notices.Count);
+        Assert.Single(states);
+    }
+
+    [Fact]
     public void ReconnectDelayDoublesFromItsBaseUpToTheCap()
     {
         var delay = typeof(SpeechToTextRENLANOR).GetMethod("GetReconnectDelay", BindingFlags.NonPublic | BindingFlags.Static)!;
