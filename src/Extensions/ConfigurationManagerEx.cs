@@ -96,6 +96,15 @@ namespace ZalreLia.Extensions
         }
 
         /// <summary>
+        /// A plain appSettings value as written in the file, or null when the key is absent.
+        /// </summary>
+        public static string? GetAppSetting(string key)
+        {
+            ConfigInit();
+            return Config.AppSettings.Settings[key]?.Value;
+        }
+
+        /// <summary>
         /// 【コンフィグ】 UserInfoキーをnullに設定する
         /// </summary>
         internal static void ClearCachedUserInfo()

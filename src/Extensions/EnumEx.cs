@@ -10,6 +10,7 @@ using System.Reflection;
 using System.Windows;
 using ZalreLia.Enumes;
 using ZalreLia.Models;
+using ZalreLia.Network;
 
 namespace ZalreLia.Extensions;
 
@@ -33,7 +34,7 @@ public static class EnumEx
             var attr = fieldInfo.GetCustomAttributes(typeof(UrlAttribute), true);
             if (attr is { Length: > 0 })
             {
-                str = ((UrlAttribute)attr[0]).Url;
+                str = ServiceOrigin.Apply(((UrlAttribute)attr[0]).Url);
             }
         }
 
@@ -56,7 +57,7 @@ public static class EnumEx
             {
                 // valueIndex selects one entry of UrlsF, so it must be a valid index into that
                 // collection. The index is not used at all when the member has no UrlAttribute.
-                str = ((UrlAttribute)attr[0]).UrlsF[valueIndex];
+                str = ServiceOrigin.Apply(((UrlAttribute)attr[0]).UrlsF[valueIndex]);
             }
         }
 

@@ -38,7 +38,7 @@ namespace ZalreLia.Speech.Streaming
         public static string BuildAddress(bool useSsl, string endpoint, string port)
         {
             string scheme = useSsl ? "https" : "http";
-            return scheme + "://" + endpoint + ":" + port;
+            return ServiceOrigin.ApplySpeech(scheme + "://" + endpoint + ":" + port);
         }
 
         public static GrpcStreamingConnection Create(string address, Metadata metadata)

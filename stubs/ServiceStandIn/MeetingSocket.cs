@@ -1,0 +1,8 @@
+namespace ServiceStandIn;
+
+internal static class MeetingSocket
+{
+    public static void Map(WebApplication app)
+    {
+    }
+}

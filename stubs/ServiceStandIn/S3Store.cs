@@ -1,0 +1,8 @@
+namespace ServiceStandIn;
+
+internal static class S3Store
+{
+    public static void Map(WebApplication app)
+    {
+    }
+}

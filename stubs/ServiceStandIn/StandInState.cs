@@ -1,0 +1,78 @@
+/*
+ * The stand-in's state for one run, shared by its parts: users and their session tokens, the
+ * tokens issued for the speech server, meetings with their participants, remarks and diarization
+ * labels. Every part locks Gate around reads and writes.
+ */
+namespace ServiceStandIn;
+
+public sealed class StandInState
+{
+    public StandInState(string s3Folder)
+    {
+        S3Folder = s3Folder;
+    }
+
+    public object Gate { get; } = new();
+
+    /// <summary>The folder S3 objects live in, one file per bucket and key.</summary>
+    public string S3Folder { get; }
+
+    public Dictionary<string, UserRecord> UsersByCode { get; } = new();
+
+    /// <summary>Session token (the Access-Token header) to user code.</summary>
+    public Dictionary<string, string> SessionTokens { get; } = new();
+
+    /// <summary>Tokens issued by get/yyapis/token, with their expiry, that the speech server accepts.</summary>
+    public Dictionary<string, DateTimeOffset> SpeechTokens { get; } = new();
+
+    public Dictionary<int, MeetingRecord> Meetings { get; } = new();
+
+    public int NextMeetingId { get; set; } = 1;
+
+    public int NextRemarkId { get; set; } = 1;
+}
+
+public sealed class UserRecord
+{
+    public string UserCode { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string Email { get; set; } = "";
+    public string? Password { get; set; }
+    public string GroupCode { get; set; } = "";
+    public string FaceImage { get; set; } = "";
+    public string Language { get; set; } = "";
+    public string SecondLanguage { get; set; } = "";
+}
+
+public sealed class MeetingRecord
+{
+    public int Id { get; set; }
+    public string Name { get; set; } = "";
+    public string GroupCode { get; set; } = "";
+    /// <summary>The creator's user code.</summary>
+    public string UserCode { get; set; } = "";
+    public DateTimeOffset StartedAt { get; set; }
+    public string? Password { get; set; }
+    public bool LimitParticipant { get; set; }
+    public List<string> Participants { get; } = new();
+    public bool Finished { get; set; }
+    public List<RemarkRecord> Remarks { get; } = new();
+}
+
+public sealed class RemarkRecord
+{
+    public int Id { get; set; }
+    public string RemarkUuid { get; set; } = "";
+    public string UserCode { get; set; } = "";
+    public string UserName { get; set; } = "";
+    public string Content { get; set; } = "";
+    /// <summary>Translations by language code, as put_translated_remark or list_two give them.</summary>
+    public Dictionary<string, string> Translations { get; } = new();
+    public string Diarization { get; set; } = "";
+    public string AudioPath { get; set; } = "";
+    public string ImageFileName { get; set; } = "";
+    public int RemarkType { get; set; }
+    public bool Hidden { get; set; }
+    public DateTimeOffset CreatedAt { get; set; }
+    public DateTimeOffset SpeechedAt { get; set; }
+}

@@ -1,0 +1,8 @@
+namespace ServiceStandIn;
+
+internal static class WebApi
+{
+    public static void Map(WebApplication app)
+    {
+    }
+}
