@@ -2642,12 +2642,20 @@ public partial class PanelHistory : CWindowBase, IDisposable
                 return;
             }
 
-            // A left click on a row's stack panel whose image has no source and zero height opens
-            // the shared message editor for that remark, creating it on first use.
-            if (e.ChangedButton == MouseButton.Left && panelType.Equals("StackPanel") &&
-                ((StackPanel) e.OriginalSource).Name.Equals("PanelDisplayMessage"))
+            // A left click anywhere in a row whose image has no source and zero height opens the
+            // shared message editor for that remark, creating it on first use. The row is found
+            // by climbing from the clicked element to the stack panel named PanelDisplayMessage;
+            // clicks inside the open inline editor are left to it.
+            DependencyObject? row = e.OriginalSource as DependencyObject;
+            while (row != null && row is not StackPanel { Name: "PanelDisplayMessage" })
             {
-                UIElementCollection itemParent = ((StackPanel) e.OriginalSource).Children;
+                if (ReferenceEquals(row, editingMainPnl)) return;
+                row = VisualTreeHelper.GetParent(row);
+            }
+
+            if (e.ChangedButton == MouseButton.Left && row is StackPanel rowPanel)
+            {
+                UIElementCollection itemParent = rowPanel.Children;
                 System.Windows.Controls.Image image = (System.Windows.Controls.Image) itemParent[0];
                 OutlinedTextBlock textbox = (OutlinedTextBlock) itemParent[1];
                 if (image.Source == null && image.Height == 0)

@@ -247,8 +247,8 @@ public partial class PanelStream
 	}
 
 	/// <summary>
-	/// Applies ScriptHidden to every row with this remark id, in the main store and in each open
-	/// secondary panel. A collection without a Final row for the id is left unchanged.
+	/// Applies IsHiddenBySubtitleEditor to every row with this remark id, in the main store and in
+	/// each open secondary panel. A collection without a Final row for the id is left unchanged.
 	/// </summary>
 	private void ApplySubtitleEditorVisibility(
 		SubtitleEditorSession session,
@@ -285,7 +285,8 @@ public partial class PanelStream
 			var rows = active.Where(message => message.RemarkID == remarkId);
 			foreach (var message in rows)
 			{
-				message.ScriptHidden = hidden;
+				message.IsHiddenBySubtitleEditor = hidden;
+				message.NotifyAllPropertiesChanged();
 			}
 			if (!hidden)
 			{
