@@ -66,6 +66,8 @@ public sealed class RemarkRecord
     public string UserCode { get; set; } = "";
     public string UserName { get; set; } = "";
     public string Content { get; set; } = "";
+    /// <summary>The language Content is in; an edit_remark in another language edits a translation.</summary>
+    public string Language { get; set; } = "";
     /// <summary>Translations by language code, as put_translated_remark or list_two give them.</summary>
     public Dictionary<string, string> Translations { get; } = new();
     public string Diarization { get; set; } = "";

@@ -15,7 +15,9 @@ using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Collections;
 using System.Text.Json.Serialization;
+using ZalreLia.Contanst;
 using ZalreLia.Properties;
+using ZalreLia.Speech.Streaming;
 
 namespace ZalreLia.Infrastructure.Logging;
 
@@ -105,13 +107,15 @@ internal sealed class ConnectionTestDiagnostic
 
     /// <summary>
     /// This is an allow-list of hosts that may appear in diagnostics, compared without regard to
-    /// case.
+    /// case: the hosts of each edition's web API and socket URLs and of the speech server.
     /// </summary>
-    static readonly HashSet<string> PublicHosts = new(StringComparer.OrdinalIgnoreCase)
+    static readonly HashSet<string> PublicHosts = new(new[]
     {
-        "host-one.example", "ws.host-one.example", "app.demo-host.example", "ws.demo-host.example",
-        "host-two.example", "ws.host-two.example", "api-grpc-2.host-three.example"
-    };
+        ApiConst.FullVersion.URL, ApiConst.FullVersion.SocketUrl, ApiConst.FullVersion.SocketUrlHttps,
+        ApiConst.LiteVersion.URL, ApiConst.LiteVersion.SocketUrl, ApiConst.LiteVersion.SocketUrlHttps,
+        ApiConst.ObnoZa2019.URL, ApiConst.ObnoZa2019.SocketUrl, ApiConst.ObnoZa2019.SocketUrlHttps,
+        "https://" + GrpcStreamingConnectionFactory.DefaultEndpoint
+    }.Select(url => new Uri(url).IdnHost), StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
     /// TryGetValue returns the listed entry, so the output uses the list's casing, and any host not

@@ -1,9 +1,12 @@
 /*
- * Builds the meeting socket address by choosing a base endpoint from the server edition, then
- * appending the meeting id, user code and a fixed connection type as query parameters. Lite
- * ignores useHttps. For Full and ObnoZa2019, useHttps picks between two hosts.
+ * Builds the meeting socket address from the edition's socket URL ([Url] on SchemaVersionEnum,
+ * read through EnumEx.GetUrlF, which also applies the ServiceOrigin setting), then appends the
+ * meeting id, user code and a fixed connection type as the Sockets query. useHttps picks the
+ * second socket URL; Lite carries the same host in both.
  */
+using ZalreLia.Contanst;
 using ZalreLia.Enumes;
+using ZalreLia.Extensions;
 
 namespace ZalreLia.Services.Networking;
 
@@ -18,24 +21,16 @@ internal static class MeetingWebSocketUrlResolver
         string meetingId,
         string userCode)
     {
-        string endpoint = version switch
-        {
-            SchemaVersionEnum.Lite => "wss://ws.lite-demo.example/cable?",
-            SchemaVersionEnum.Full => useHttps
-                ? "wss://ws.full-server.example/cable?"
-                : "wss://full-server.example:4000/cable?",
-            SchemaVersionEnum.ObnoZa2019 => useHttps
-                ? "wss://ws.legacy-server.example/cable?"
-                : "wss://legacy-server.example:4000/cable?",
-            _ => string.Empty,
-        };
+        string endpoint = version is SchemaVersionEnum.Full or SchemaVersionEnum.Lite or SchemaVersionEnum.ObnoZa2019
+            ? version.GetUrlF(useHttps ? 1 : 0)
+            : string.Empty;
 
         // Unknown editions return an empty string instead of a partial address. meetingId and
         // userCode are inserted verbatim, with no escaping.
         return string.IsNullOrEmpty(endpoint)
             ? string.Empty
             : string.Format(
-                endpoint + "meeting_id={0}&user_code={1}&connection_type=yydesktop",
+                endpoint + ApiConst.CommonVersion.Params.Sockets,
                 meetingId,
                 userCode);
     }

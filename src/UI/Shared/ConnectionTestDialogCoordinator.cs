@@ -1271,15 +1271,9 @@ internal sealed class ConnectionTestDialogCoordinator : IDisposable
         if (string.IsNullOrWhiteSpace(userCode))
             userCode = "0";
 
-        // The schema version picks the host family, and for Full and ObnoZa2019 the HTTPS setting
-        // chooses between the two host variants. Any other version yields an empty string.
-        return GetVersion() switch
-        {
-            SchemaVersionEnum.Lite => $"wss://ws.lite-edition.example/cable?meeting_id={"0"}&user_code={userCode}&connection_type=yydesktop",
-            SchemaVersionEnum.Full => GetUseWsHttps() ? $"wss://ws.full-edition.example/cable?meeting_id={"0"}&user_code={userCode}&connection_type=yydesktop" : $"wss://full-edition.example:4000/cable?meeting_id={"0"}&user_code={userCode}&connection_type=yydesktop",
-            SchemaVersionEnum.ObnoZa2019 => GetUseWsHttps() ? $"wss://ws.legacy-edition.example/cable?meeting_id={"0"}&user_code={userCode}&connection_type=yydesktop" : $"wss://legacy-edition.example:4000/cable?meeting_id={"0"}&user_code={userCode}&connection_type=yydesktop",
-            _ => string.Empty
-        };
+        // The same URL the board connects to, from the schema version and the HTTPS setting. Any
+        // other version yields an empty string.
+        return ZalreLia.Services.Networking.MeetingWebSocketUrlResolver.Resolve(GetVersion(), GetUseWsHttps(), "0", userCode);
     }
 
     /// <summary>
