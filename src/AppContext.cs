@@ -40,6 +40,11 @@ namespace ZalreLia
         public static UserInfo? User { get; private set; }
 
         /// <summary>
+        /// The message store the boards share, for code that has no board at hand.
+        /// </summary>
+        internal static Services.Meetings.LegacyMeetingMessageStore ObservableMessageStore => Services.Meetings.LegacyMeetingMessageStore.Instance;
+
+        /// <summary>
         /// Must run on the UI thread, because the auto-save timer is bound to the dispatcher of the
         /// calling thread.
         /// </summary>

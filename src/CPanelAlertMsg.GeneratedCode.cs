@@ -495,6 +495,7 @@ namespace ZalreLia {
         /// meeting state is set; menus are built after it, and completion runs last.
         /// </summary>
         public void Init(string meetingCreatedUserCode, string meetingId, string meetingName, List<ZalreLia.Controls.CLimitedNewMeeting.SearchedUser> limitUsers = null) {
+            IsClosed = false;
             CloseSubtitleEditorSession();
             pendingRemarkUpdates.Clear();
             if (UsesStandardModeFeatures) {

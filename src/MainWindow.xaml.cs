@@ -202,6 +202,7 @@ public partial class MainWindow : CWindowBase, IDisposable
     {
         try
         {
+            if (AppContext.User != null) CPasswordChecking.SaveToLocalStore(this, EventArgs.Empty);
             CloseWebSocketWarningMessage();
             serviceResponseTest?.Cancel();
             serviceResponseFlyout.Close();

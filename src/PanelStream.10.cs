@@ -710,7 +710,7 @@ namespace ZalreLia {
             // `PreviewKeyDown` tunnels before the text box handles the key. The handler can
             // therefore act on keys such as Enter, which would otherwise insert a new line because
             // `AcceptsReturn` is on.
-            textBoxEdit.PreviewKeyDown += (_, eventArgs) => HandleEditTextBoxKeyDown(eventArgs, textBoxEdit, messageSelected, currentOutlinedTextBlock);
+            textBoxEdit.PreviewKeyDown += (_, eventArgs) => HandleEditTextBoxKeyDown(eventArgs, textBoxEdit, messageSelected, currentOutlinedTextBlock, didReplace);
             textBoxEdit.MouseEnter += TextMouseEnter;
             textBoxEdit.MouseLeave += TextMouseLeave;
 

@@ -112,7 +112,7 @@ public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitl
     /// <param name="textBoxEdit"></param>
     /// <param name="messageSelected"></param>
     /// <param name="outlinedTextBlock"></param>
-    private void HandleEditTextBoxKeyDown(KeyEventArgs eventArgs, TextBox textBoxEdit, DisplayMessage messageSelected, OutlinedTextBlock outlinedTextBlock)
+    private void HandleEditTextBoxKeyDown(KeyEventArgs eventArgs, TextBox textBoxEdit, DisplayMessage messageSelected, OutlinedTextBlock outlinedTextBlock, bool didReplace)
     {
         // Only Shift alone or Control alone is excluded, so Shift+Enter and Ctrl+Enter stay with
         // the TextBox, while Ctrl+Shift+Enter still commits.
@@ -121,12 +121,12 @@ public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitl
             try
             {
                 CheckToken();
-                // Same rule as SaveEditedMessage, but the text is sent without the emoji prefix.
+                // Same rule as SaveEditedMessage, keyboard emoji prefix included.
                 if (!string.IsNullOrWhiteSpace(textBoxEdit.Text) && !textBoxEdit.Text.Equals(messageSelected.Content))
                 {
                     meetingTransport.EditRemark(
                         outlinedTextBlock.RemarkID,
-                        textBoxEdit.Text,
+                        didReplace ? "⌨️" + textBoxEdit.Text : textBoxEdit.Text,
                         messageSelected.RawLanguage);
                 }
                 HideEditTextBox();

@@ -350,6 +350,10 @@ namespace ZalreLia
                 return false;
             }
 
+            // The stream end is promoted before the remark id is checked, so it also happens for
+            // types that the session later ignores.
+            AppContext.ObservableMessageStore.PromoteStreamEnd(streamingId);
+
             // For types 0 and 10 the expected id is the panel's remarkID field; when the incoming
             // id differs, that expected id is recorded through MarkMissingRemarkIdSynchronization.
             // Example: remarkID 12 with incoming id 14 marks 12.

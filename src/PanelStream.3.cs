@@ -43,10 +43,10 @@ public partial class PanelStream : CWindowBase,
         try {
             var messageContent = data["message"]["content"]["data"]["content"];
             string messageUserCode = messageContent["user_code"].ToString();
-            bool messageState = (bool)messageContent["state"];
+            bool messageState = (bool)messageContent["mic_state"];
 
-            // Only a command addressed to this user with state false stops the microphone; state
-            // true never turns it back on here.
+            // Only a command addressed to this user with mic_state false stops the microphone;
+            // mic_state true never turns it back on here.
             if (AppContext.User.UserCode == messageUserCode && !messageState) {
                 StopMic();
             }
@@ -129,9 +129,9 @@ public partial class PanelStream : CWindowBase,
             LockMenu.Visibility = isOwner ? Visibility.Visible : Visibility.Collapsed;
             FinishChannelMenu.Visibility = isOwner ? Visibility.Visible : Visibility.Collapsed;
             if (isOwner) {
-                // The password is loaded before the refresh, because the refresh hides the menu
-                // when the password is blank.
-                password = LoadMeetingPassword(meetingId);
+                // A password set at creation is kept; otherwise the saved one is loaded before the
+                // refresh, because the refresh hides the menu when the password is blank.
+                if (string.IsNullOrEmpty(password)) password = LoadMeetingPassword(meetingId);
             }
             RefreshMeetingPasswordMenuVisibility();
         }

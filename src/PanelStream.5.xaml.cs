@@ -121,10 +121,11 @@ namespace ZalreLia
             if (!UsesStandardModeFeatures || speechToTextByRENLANOR == null)
                 return;
 
-            // The key of the first map entry whose value equals before is re-pointed to edited.
+            // The key of the first map entry whose value equals before is re-pointed to edited;
+            // none is left when EditDiarization already renamed it here.
             var name = speechToTextByRENLANOR.labelMap.FirstOrDefault(kvp => kvp.Value == before).Key;
 
-            speechToTextByRENLANOR.labelMap[name] = edited;
+            if (name != null) speechToTextByRENLANOR.labelMap[name] = edited;
 
             for (int i = 0; i < meetingMessageStore.Messages.Count(); i++)
             {

@@ -208,15 +208,31 @@ namespace ZalreLia
             });
         }
 
-        private void ClickMeetingSummary(object sender, RoutedEventArgs e)
+        private async void ClickMeetingSummary(object sender, RoutedEventArgs e)
         {
-            // A closing panel does nothing; otherwise the meeting summary runs as from its button.
+            // The closing state is checked both before and after the await, because the panel can
+            // close while the report window is being opened.
             if (IsClosed || isMeetingClosing)
             {
                 return;
             }
 
-            BtnMiniSummary_Click(sender, e);
+            var summary = await PanelRuntimeHelper.OpenMeetingReportWindowAsync(this);
+            // If the panel closed or was hidden during the await, the window that was just opened
+            // is closed instead of shown, so no summary is left without its panel.
+            if (IsClosed || isMeetingClosing || !this.IsVisible)
+            {
+                if ((object)summary != null)
+                {
+                    summary.Close();
+                }
+                return;
+            }
+
+            if ((object)summary != null)
+            {
+                summary.ShowSummaryWindowIfNeeded();
+            }
         }
 
         private void ClickAIGrarecoPanel(object sender, RoutedEventArgs e)

@@ -448,6 +448,7 @@ namespace ZalreLia
                 // Handlers are attached before the script and messages are loaded, so presentation
                 // and visibility changes raised during loading already reach the panel.
                 subtitleEditorSession.ScriptPresentationChanged += RefreshSubtitleScriptPresentation;
+                subtitleEditorSession.PropertyChanged += SubtitleEditorPublicationModeChanged;
                 subtitleEditorSession.UtteranceVisibilityChanged += ApplySubtitleEditorVisibility;
                 RefreshSubtitleEditorMixerInputs();
                 subtitleEditorSession.LoadScript(matcher?.ExportState());
@@ -820,6 +821,70 @@ namespace ZalreLia
             && message.RemarkType == 0
             && !string.IsNullOrEmpty(userCode)
             && message.UserCode == userCode;
+
+        void SubtitleEditorPublicationModeChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            // Only PublicationMode changes from a SubtitleEditorSession are handled; every other
+            // property change returns at once.
+            if (e.PropertyName != nameof(SubtitleEditorSession.PublicationMode)
+                || sender is not SubtitleEditorSession session)
+            {
+                return;
+            }
+            if (Dispatcher.CheckAccess())
+            {
+                ApplySubtitleEditorPublicationMode();
+            }
+            else
+            {
+                Dispatcher.InvokeAsync(ApplySubtitleEditorPublicationMode);
+            }
+            return;
+
+            // A mode change refreshes only the latest summary's visibility; when the session has
+            // no summary uid nothing is applied.
+            void ApplySubtitleEditorPublicationMode()
+            {
+                var lastSummaryUid = session.TryGetLastSummaryUid();
+                if (lastSummaryUid is not null)
+                {
+                    ApplySubtitleEditorVisibility(lastSummaryUid, session.IsVisible(lastSummaryUid));
+                }
+            }
+        }
+
+        /// <summary>
+        /// Shows or hides the rows of the summary with this uid, found through the remark id the
+        /// session recorded for it, in the main store and in each open secondary panel. A summary
+        /// not yet on the board changes nothing.
+        /// </summary>
+        void ApplySubtitleEditorVisibility(string uid, bool visible)
+        {
+            var session = subtitleEditorSession;
+            if (!IsSubtitleEditorCurrent(session)
+                || session!.History.FirstOrDefault(summary => summary.Uid == uid)?.RemarkId is not int remarkId)
+            {
+                return;
+            }
+
+            ApplyVisibility(meetingMessageStore.Messages);
+            foreach (var panel in mainWindow?.GetSecondaryPanelsSnapshot() ?? [])
+            {
+                if (panel is { IsClosed: false, SubMessages: not null })
+                {
+                    ApplyVisibility(panel.SubMessages);
+                }
+            }
+
+            void ApplyVisibility(IEnumerable<DisplayMessage> messages)
+            {
+                foreach (var message in messages.Where(message => message.RemarkID == remarkId).ToArray())
+                {
+                    message.IsHiddenBySubtitleEditor = !visible;
+                    message.NotifyAllPropertiesChanged();
+                }
+            }
+        }
 
         /// <summary>
         /// True only when the session is current and owns the uid, so summaries of a replaced

@@ -171,6 +171,7 @@ public partial class PanelStream
 		if (session != null)
 		{
 			session.ScriptPresentationChanged -= RefreshSubtitleScriptPresentation;
+			session.PropertyChanged -= SubtitleEditorPublicationModeChanged;
 			session.UtteranceVisibilityChanged -= ApplySubtitleEditorVisibility;
 		}
 		session?.Dispose();
@@ -596,15 +597,39 @@ public partial class PanelStream
 
 		void RefreshPresentation()
 		{
-			var messages = meetingMessageStore.Messages;
 			// Lists are snapshotted before iterating; secondary panels whose SubMessages is null
-			// are skipped.
-			messages.ToList().ForEach(ApplySubtitleScriptPresentation);
-			mainWindow?.GetSecondaryPanelsSnapshot()
-				.Where(panel => panel?.SubMessages != null)
-				.SelectMany(panel => panel!.SubMessages)
-				.ToList()
-				.ForEach(ApplySubtitleScriptPresentation);
+			// are skipped. Each message asks the session again for its script data, so colour,
+			// speaker and icon edits reach captions already shown; script messages then get their
+			// colour and mixer presentation re-applied and their bindings refreshed.
+			foreach (var message in meetingMessageStore.Messages.ToArray())
+			{
+				AttachSubtitleScriptPresentation(message);
+				if (!message.IsScriptMessage)
+				{
+					continue;
+				}
+				ApplyMessageDisplayColor(message);
+				ApplyMixerMessagePresentation(message);
+				message.NotifyAllPropertiesChanged();
+			}
+			foreach (var otherWindow in mainWindow?.GetSecondaryPanelsSnapshot() ?? [])
+			{
+				if (otherWindow?.SubMessages == null)
+				{
+					continue;
+				}
+				foreach (var message in otherWindow.SubMessages.ToArray())
+				{
+					AttachSubtitleScriptPresentation(message);
+					if (!message.IsScriptMessage)
+					{
+						continue;
+					}
+					// Each secondary panel applies its own colour rules to its own copies.
+					otherWindow.ApplyMessageDisplayColor(message);
+					message.NotifyAllPropertiesChanged();
+				}
+			}
 		}
 	}
 

@@ -458,6 +458,10 @@ namespace ZalreLia
             string tmpMeetingId = meetingId;
             if (beforeLabel != "" && editedLabel != "" && beforeLabel != editedLabel)
             {
+                // A whole-speaker rename goes into the recogniser's label map at once, so later
+                // captions carry the new name.
+                if (remarkID == "")
+                    UpdateDiarizationLabelForAll(beforeLabel, editedLabel);
                 BackgroundThreadHelper.Start(() =>
                 {
                     try

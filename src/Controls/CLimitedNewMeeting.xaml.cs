@@ -244,6 +244,7 @@ namespace ZalreLia.Controls
                             {
                                 errorResponce = "※" + errorResponce;
                             }
+                            PopupHelper.ShowMessage(errorResponce);
                         });
                     }
 

@@ -92,11 +92,11 @@ public partial class CChangeMeetingName : AsyncFormContentDialog
         var response = await Task.Run(() =>
         {
             var headers = AuthenticatedRequestHeaders.Create(AppContext.User);
-            // JsonConvert.ToString turns the name into a quoted, escaped JSON string, e.g. Team
-            // "A" becomes "Team \"A\""; meetingId is passed unchanged.
+            // The template quotes the name and the model escapes it, e.g. Team "A" is sent as
+            // "Team \"A\""; meetingId is passed unchanged.
             return MainWindow.Instance.ApiContext.ChangeMeetingNameCommonVersion
-                .PostWithHeaderCall(headers, "\"id\":{0},\"name\":{1}",
-                    new object[] { meetingId, Newtonsoft.Json.JsonConvert.ToString(name) });
+                .PostWithHeaderCall(headers, ZalreLia.Contanst.ApiConst.CommonVersion.Params.ChangeMeetingName,
+                    new object[] { meetingId, name });
         });
         if (response.StatusCode == System.Net.HttpStatusCode.OK)
         {

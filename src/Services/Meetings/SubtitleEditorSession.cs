@@ -215,6 +215,22 @@ internal sealed class SubtitleEditorSession : SubtitleEditorObservable, IDisposa
         return !string.IsNullOrEmpty(uid) && summaryUids.ContainsKey(uid);
     }
     /// <summary>
+    /// The uid of the newest summary in History; null when there is none or the session is
+    /// disposed.
+    /// </summary>
+    internal string? TryGetLastSummaryUid()
+    {
+        return active ? History.FirstOrDefault()?.Uid : null;
+    }
+    /// <summary>
+    /// Whether a summary this session made is shown on the board. Script mode hides it, as it
+    /// hides the editor's summary pane.
+    /// </summary>
+    internal bool IsVisible(string uid)
+    {
+        return active && OwnsSummary(uid) && !IsScriptMode;
+    }
+    /// <summary>
     /// Returns true and records the uid while confirmation is required or the uid was held before,
     /// so once held a remark stays held after switching to automatic mode. Blank uids and a
     /// disposed session return false.
