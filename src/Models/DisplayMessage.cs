@@ -141,22 +141,6 @@ namespace ZalreLia.Models
             displaySpeakerNameHidden = hidden;
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(HasMixerSpeakerName)));
         }
-        private bool scriptHidden;
-        /// <summary>
-        /// Set while the subtitle editor hides this remark from the board; a change is notified so
-        /// the row's binding can collapse it.
-        /// </summary>
-        [Newtonsoft.Json.JsonIgnore]
-        public bool ScriptHidden
-        {
-            get => scriptHidden;
-            set
-            {
-                if (scriptHidden == value) return;
-                scriptHidden = value;
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ScriptHidden)));
-            }
-        }
         /// <summary>
         /// The board's re-display pass count this row was last brought up to date in; a pass skips
         /// rows already at its count.
