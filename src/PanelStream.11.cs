@@ -568,6 +568,10 @@ public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitl
                     speech.MicIndicatorHandler = recognition.RecognitionStateChanged;
                     speech.ProxyAuthenticationFailureHandler = recognition.Networking;
                     speech.UploadedAudioHandler = (data, value) => new MixerUploadRecord(run, data, value).Record();
+                    // As on the single-input board, a clip is uploaded under the panel's meeting
+                    // while remarks permit uploads and the panel is neither disposed nor closing.
+                    speech.AudioUploadAllowedHandler = () => remarkAudioUploadsAllowed && !mIsDisposed && !isMeetingClosing;
+                    speech.MeetingIdProvider = () => MeetingId;
                     return session;
                 },
                 (mixer, sessions, fail) => new WasapiMixerCapture(mixer, sessions, fail, null, audio),

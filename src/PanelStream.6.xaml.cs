@@ -148,14 +148,13 @@ public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitl
         {
             var user = AppContext.User;
             var meeting = MeetingId;
-            // The guard passes only for the same user and meeting, before disposal or meeting
-            // close, and while a coordinator exists. The later delegates report whether any saved
-            // input is unmuted, stop and clear, start, cancel startup and coordinator, and report
-            // failure.
+            // The guard (MixerRestart.IsCurrent) passes only for the same user and meeting, before
+            // disposal or meeting close, while the mixer is enabled and the mic button is on; it
+            // reads nothing the stop clears, so the runner starts again after stopping. The later
+            // delegates report whether any saved input is unmuted, stop and clear, start, cancel
+            // startup and coordinator, and report failure.
             mixerReconfiguration = new MixerReconfigurationRunner(
-                () => ReferenceEquals(AppContext.User, user)
-                    && string.Equals(MeetingId, meeting, StringComparison.Ordinal)
-                    && !mIsDisposed && !isMeetingClosing && mixerCoordinator is not null,
+                new MixerRestart(this, meeting, user).IsCurrent,
                 () => AppContext.Settings.RecordingSetting.Mixer.Inputs.Any(input => !input.Muted),
                 async () => { await StopMixerAsync(); ClearMixerState(); },
                 StartMixerAsync,

@@ -444,15 +444,14 @@ namespace ZalreLia.Speech.RenlaNorRecognition
             sessionRecordingSetting ?? AppContext.Settings.RecordingSetting;
 
         /// <summary>
-        /// Marks the dictionary as edited and resends the phrase list so the server's hints match
-        /// the edited dictionary; the interim cache is cleared first so old corrections are not
-        /// reused.
+        /// Marks the dictionary as edited; onNext reloads it and then resends the phrase list, so
+        /// the server's hints match the edited dictionary. The interim cache is cleared first so
+        /// old corrections are not reused.
         /// </summary>
         public void SetEditDictionary()
         {
             interimTextCache.Invalidate();
             editDictionary = true;
-            SendPhreaseList();
         }
 
         /// <summary>
@@ -784,9 +783,11 @@ namespace ZalreLia.Speech.RenlaNorRecognition
         /// <summary>
         /// Stops the stream at most once per session: the call waits for the stop lock, and a stale
         /// expectedGeneration returns without touching the newer session. Adding to the queue is
-        /// closed so the sender can drain for up to 2 s. The generation is then advanced so queued
-        /// writes from the old session skip their write, and cancellation, the call, up to 1 s for
-        /// the receive loop and the channel follow in that order.
+        /// closed so the sender can drain for up to 2 s; once drained, the request stream is
+        /// completed and the receive loop gets up to 2 s to take the server's last results and
+        /// end. The generation is then advanced so queued writes from the old session skip their
+        /// write, and cancellation, the call, up to 1 s for the receive loop and the channel
+        /// follow in that order.
         /// </summary>
         private async Task GracefulStopAsync(int? expectedGeneration = null)
         {
@@ -824,6 +825,11 @@ namespace ZalreLia.Speech.RenlaNorRecognition
                 if (!await GrpcStreamingResources.TryWaitAsync(stoppingQueue?.WaitForCompletionAsync(), TimeSpan.FromSeconds(2)).ConfigureAwait(false))
                 {
                     ClsLog.Warn("gRPC shutdown drain timed out; canceling the active call.");
+                }
+                else
+                {
+                    await GrpcStreamingResources.CompleteRequestStreamAsync(stoppingCall).ConfigureAwait(false);
+                    await GrpcStreamingResources.TryWaitAsync(_rxTask, TimeSpan.FromSeconds(2)).ConfigureAwait(false);
                 }
 
                 responseMonitor?.Dispose();

@@ -524,13 +524,18 @@ internal partial class SpeechToTextRENLANOR : IDisposable
                 var responseToken = _cts.Token;
                 // The loop ends on token cancellation or recognitionSuspend. A runtime failure is
                 // reported with this stream's generation, and the stop is started on the thread
-                // pool rather than awaited inside the loop's callback.
+                // pool rather than awaited inside the loop's callback. A normal end is reported
+                // the same way, and only while streaming, so the end that GracefulStopAsync awaits
+                // after closing the request stream starts no reconnect.
                 _rxTask = GrpcResponseLoop.StartAsync(_call.ResponseStream,
                     responseToken,
                     () => responseToken.IsCancellationRequested || recognitionSuspend,
                     connected => { if (!connected) _grpcConnected = false; },
                     response => HandleSpeechResponseAsync(response, recognitionGeneration, responseToken),
-                    onCompleted,
+                    () =>
+                    {
+                        if (isStreaming && recognitionGeneration == Volatile.Read(ref grpcSessionGeneration)) onCompleted();
+                    },
                     ex =>
                     {
                         ReportGrpcRuntimeFailure(ex, recognitionGeneration);

@@ -457,11 +457,13 @@ namespace ZalreLia.Speech.RenlaNorRecognition
             try
             {
                 // A pending dictionary edit is applied before the response is processed, so this
-                // result already uses the updated dictionary.
+                // result already uses the updated dictionary, and the phrase list is resent from
+                // the reloaded dictionary.
                 if (editDictionary)
                 {
                     editDictionary = false;
                     DictionaryInit();
+                    SendPhreaseList();
                 }
 
                 if (response != null)

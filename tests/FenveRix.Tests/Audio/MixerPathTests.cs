@@ -1,6 +1,11 @@
+using System.Reflection;
 using ZalreLia.Audio.Mixer;
 using ZalreLia.Audio.Processing;
+using ZalreLia.Infrastructure.Storage;
+using ZalreLia.Models;
+using ZalreLia.Speech.RenlaNorRecognition;
 using Xunit;
+using AppContext = ZalreLia.AppContext;
 
 namespace FenveRix.Tests.Audio;
 
@@ -99,6 +104,41 @@ public class MixerPathTests
         }
         Assert.True(Math.Sqrt(loudOut / loudIn) > 0.9);
         Assert.True(Math.Sqrt(weakOut / weakIn) < maximumKept);
+    }
+
+    // The per-input wiring sits in PanelStream (a WPF window); this is the recogniser rule it feeds.
+    [Fact]
+    public async Task AnInputsClipGoesToTheUploadQueueOnceItHasAMeetingAndPermission()
+    {
+        AppContext.SetUserInfo(new UserInfo { UserCode = "U1" });
+        SeltaVia.YYAppSettingData.sendVoiceData = true;
+        var upload = typeof(SpeechToTextRENLANOR).GetMethod("QueueAudioUpload", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        int testThread = Environment.CurrentManagedThreadId;
+        var taken = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var speech = new SpeechToTextRENLANOR(new RecordingSetting(), false, false) { UploadedAudioHandler = (_, _) => { } };
+        speech.MeetingIdProvider = () => "M1";
+        // The upload worker's own check is refused, so the clip is seen queued and nothing is sent.
+        speech.AudioUploadAllowedHandler = () => Environment.CurrentManagedThreadId == testThread || !taken.TrySetResult();
+        upload.Invoke(speech, [new byte[640], "r1"]);
+        await taken.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        AppContext.ClearUserInfo();
+    }
+
+    // The restart guard sits in PanelStream (MixerRestart.IsCurrent, which reads the mic button);
+    // the runner re-checks it after the stop, so a guard on what the stop clears never restarts.
+    [Fact]
+    public async Task ReconfigurationStartsAgainOnlyWhileItsGuardOutlivesTheStop()
+    {
+        var calls = new List<string>();
+        object? coordinator = new();
+        Task Stop() { calls.Add("stop"); coordinator = null; return Task.CompletedTask; }
+        Task Start() { calls.Add("start"); coordinator = new(); return Task.CompletedTask; }
+        await new MixerReconfigurationRunner(() => true, () => true, Stop, Start, null!, _ => { }).Request();
+        Assert.Equal(new[] { "stop", "start" }, calls);
+
+        calls.Clear();
+        await new MixerReconfigurationRunner(() => coordinator is not null, () => true, Stop, Start, null!, _ => { }).Request();
+        Assert.Equal(new[] { "stop" }, calls);
     }
 
     [Fact]

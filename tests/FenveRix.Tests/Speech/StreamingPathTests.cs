@@ -99,6 +99,48 @@ public class StreamingPathTests
         Assert.True(completed);
     }
 
+    /// <summary>The server end of one call: it answers its last final only once the request stream is completed.</summary>
+    private sealed class HalfCloseServer : IClientStreamWriter<StreamRequest>, IAsyncStreamReader<StreamResponse>
+    {
+        private readonly TaskCompletionSource closed = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        private int reads;
+        public List<StreamRequest> Written { get; } = new();
+        public WriteOptions? WriteOptions { get; set; }
+        public StreamResponse Current { get; } = new() { ResultId = "last", Result = new StreamResult { IsFinal = true } };
+        public Task WriteAsync(StreamRequest message) { Written.Add(message); return Task.CompletedTask; }
+        public Task CompleteAsync() { closed.TrySetResult(); return Task.CompletedTask; }
+        public async Task<bool> MoveNext(CancellationToken token) { await closed.Task.WaitAsync(token); return reads++ == 0; }
+    }
+
+    [Fact]
+    public async Task StopCompletesTheRequestStreamAndTakesTheLastFinalBeforeCancelling()
+    {
+        using var speech = new SpeechToTextRENLANOR(new RecordingSetting(), false, false) { isStreaming = true };
+        var server = new HalfCloseServer();
+        var cts = new CancellationTokenSource();
+        var queue = new GrpcSendQueue(8, _ => { });
+        queue.Start(server, cts.Token);
+        queue.TryAdd(w => w.WriteAsync(new StreamRequest { Audiobytes = ByteString.CopyFrom(1, 2) }));
+        var seen = new List<string>();
+        bool ended = false;
+        var fields = new Dictionary<string, object>
+        {
+            ["_call"] = new AsyncDuplexStreamingCall<StreamRequest, StreamResponse>(server, server,
+                Task.FromResult(new Metadata()), () => Grpc.Core.Status.DefaultSuccess, () => new Metadata(), () => { }),
+            ["_sendQueue"] = queue, ["_cts"] = cts,
+            ["_rxTask"] = GrpcResponseLoop.StartAsync(server, cts.Token, () => cts.IsCancellationRequested, _ => { },
+                response => { seen.Add(response.ResultId); return Task.CompletedTask; }, () => ended = true, _ => { })
+        };
+        foreach (var (name, value) in fields)
+            typeof(SpeechToTextRENLANOR).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(speech, value);
+
+        await (Task)typeof(SpeechToTextRENLANOR).GetMethod("GracefulStopAsync", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(speech, [null])!;
+        Assert.Equal(2, server.Written.Single().Audiobytes.Length);
+        Assert.Equal(new[] { "last" }, seen);
+        Assert.True(ended);
+    }
+
     [Fact]
     public void StreamRejectionStopsRecognitionWhileAnOutageReconnects()
     {
