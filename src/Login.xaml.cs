@@ -358,7 +358,7 @@ namespace ZalreLia
 
                 if (versionEnum == SchemaVersionEnum.Lite)
                 {
-                    var response = mApiContext.UserLoginLiteVersion.PostCall("\"email\":\"{0}\",\"password\":\"{1}\"", EscapeJsonString(email), EscapeJsonString(password));
+                    var response = mApiContext.UserLoginLiteVersion.PostCall("\"email\":\"{0}\",\"password\":\"{1}\"", email, password);
                     statusCode = response.StatusCode;
                     isSuccess = response.Success;
                     userRes = response.Data;
@@ -367,7 +367,7 @@ namespace ZalreLia
                 }
                 else
                 {
-                    var ipCheckRes = mApiContext.CheckIPAddress.PostCall("\"group_code\":\"{0}\"", EscapeJsonString(groupId));
+                    var ipCheckRes = mApiContext.CheckIPAddress.PostCall("\"group_code\":\"{0}\"", groupId);
                     if (ipCheckRes.StatusCode == HttpStatusCode.OK)
                     {
                         if (!ipCheckRes.Data.ipaddress_accept)
@@ -394,7 +394,7 @@ namespace ZalreLia
                         });
                     }
 
-                    var fullRes = mApiContext.UserLoginFullVersion.PostCall("\"email\":\"{0}\",\"password\":\"{1}\",\"group_code\":\"{2}\"", EscapeJsonString(email), EscapeJsonString(password), EscapeJsonString(groupId));
+                    var fullRes = mApiContext.UserLoginFullVersion.PostCall("\"email\":\"{0}\",\"password\":\"{1}\",\"group_code\":\"{2}\"", email, password, groupId);
                     statusCode = fullRes.StatusCode;
                     isSuccess = fullRes.Success;
                     userRes = fullRes.Data;
@@ -485,7 +485,7 @@ namespace ZalreLia
 
             if (versionEnum == SchemaVersionEnum.Lite)
             {
-                var res = mApiContext.CreateAccountCommonVersion.PostCall("\"name\":\"{0}\",\"email\":\"{1}\",\"password\":\"{2}\",\"password_confirmation\":\"{3}\",\"group_code\":\"{4}\"", EscapeJsonString(username), EscapeJsonString(email), EscapeJsonString(password), EscapeJsonString(passwordConfirm), "deh_12345");
+                var res = mApiContext.CreateAccountCommonVersion.PostCall("\"name\":\"{0}\",\"email\":\"{1}\",\"password\":\"{2}\",\"password_confirmation\":\"{3}\",\"group_code\":\"{4}\"", username, email, password, passwordConfirm, "deh_12345");
                 statusCode = res.StatusCode;
                 errMessage = res.Message;
                 if (statusCode != HttpStatusCode.Created)
@@ -495,7 +495,7 @@ namespace ZalreLia
             }
             else
             {
-                var ipCheckRes = mApiContext.CheckIPAddress.PostCall("\"group_code\":\"{0}\"", EscapeJsonString(groupCode));
+                var ipCheckRes = mApiContext.CheckIPAddress.PostCall("\"group_code\":\"{0}\"", groupCode);
                 if (ipCheckRes.StatusCode != HttpStatusCode.OK)
                 {
                     statusCode = ipCheckRes.StatusCode;
@@ -511,7 +511,7 @@ namespace ZalreLia
                     return statusCode;
                 }
 
-                var res = mApiContext.CreateAccountCommonVersion.PostCall("\"name\":\"{0}\",\"email\":\"{1}\",\"password\":\"{2}\",\"password_confirmation\":\"{3}\",\"group_code\":\"{4}\"", EscapeJsonString(username), EscapeJsonString(email), EscapeJsonString(password), EscapeJsonString(passwordConfirm), EscapeJsonString(groupCode));
+                var res = mApiContext.CreateAccountCommonVersion.PostCall("\"name\":\"{0}\",\"email\":\"{1}\",\"password\":\"{2}\",\"password_confirmation\":\"{3}\",\"group_code\":\"{4}\"", username, email, password, passwordConfirm, groupCode);
                 statusCode = res.StatusCode;
                 errMessage = res.Message;
                 if (statusCode != HttpStatusCode.Created)
@@ -538,16 +538,6 @@ namespace ZalreLia
             }
 
             return statusCode;
-        }
-
-        private static string EscapeJsonString(string value)
-        {
-            if (value == null)
-            {
-                return null;
-            }
-            var quoted = Newtonsoft.Json.JsonConvert.ToString(value);
-            return quoted.Substring(1, quoted.Length - 2);
         }
 
 
@@ -630,7 +620,7 @@ namespace ZalreLia
             {
                 var getGroupSettingHeaders = AuthenticatedRequestHeaders.Create(loginUser);
                 var res = loginApiContext.GetGroupSettingCommonVersion
-                    .PostWithHeaderCall(getGroupSettingHeaders, "\"group_code\":\"{0}\"", EscapeJsonString(loginUser.GroupCode));
+                    .PostWithHeaderCall(getGroupSettingHeaders, "\"group_code\":\"{0}\"", loginUser.GroupCode);
                 if (res.StatusCode == HttpStatusCode.OK && res.Data != null)
                 {
                     loginUser.isListView = res.Data.meeting_list_setting;
@@ -1663,7 +1653,7 @@ namespace ZalreLia
             mApiContext = groupId == "EQU_75167"
                 ? new ApiContext(SchemaVersionEnum.ObnoZa2019)
                 : new ApiContext(SchemaVersionEnum.Full);
-            var res = mApiContext.GroupIdCheckingModelFullVersion.PostCall("\"group_code\":\"{0}\"", EscapeJsonString(groupId));
+            var res = mApiContext.GroupIdCheckingModelFullVersion.PostCall("\"group_code\":\"{0}\"", groupId);
             HttpStatusCode statusCode = res.StatusCode;
             GroupIdCheckingModel output = res.Data;
             if (statusCode != HttpStatusCode.OK || output == null)

@@ -257,7 +257,20 @@ public partial class MainWindow : CWindowBase, IDisposable
     {
         if (!IsVisible)
         {
+            // Hidden to the tray, the settings page is left as on navigating away, which closes
+            // its microphone preview; showing the window enters it again.
+            if (currentScreen == ScreenNameDefine.SettingScreen)
+            {
+                (GetPage(ScreenNameDefine.SettingScreen) as UserControlSetting)?.OnClosing();
+                PageHost.Content = null;
+                currentScreen = string.Empty;
+            }
             return;
+        }
+
+        if (PageHost.Content == null && pages.ContainsKey(ScreenNameDefine.SettingScreen))
+        {
+            Navigate(ScreenNameDefine.SettingScreen);
         }
 
         MainWindowDisplaySuccess?.Invoke(this, EventArgs.Empty);
@@ -381,6 +394,7 @@ public partial class MainWindow : CWindowBase, IDisposable
     {
         if (await AppDialogService.ConfirmAsync(this, Properties.Resources.LogoutConfirm, Properties.Resources.DoLogout, Properties.Resources.Cancel))
         {
+            RecommendationHelper.WriteLoginInfo(AppConfig.LoginInfoPath);
             Logout();
         }
     }
@@ -559,6 +573,7 @@ public partial class MainWindow : CWindowBase, IDisposable
     /// <summary>The account was deleted: the notice is shown and the user is logged out.</summary>
     public void OpenDeletedAcoountMessage()
     {
+        RecommendationHelper.WriteLoginInfo(AppConfig.LoginInfoPath);
         _ = EndSessionWithMessageAsync(Properties.Resources.DeleteCompleted);
     }
 
@@ -790,11 +805,23 @@ public partial class MainWindow : CWindowBase, IDisposable
         ? ((ITranscriptionBoardMeetingDialogHost)primaryPanel!).DialogOwner
         : this;
 
-    public void LowerPrimaryBoardForDialog() => ((ITranscriptionBoardDialogHost?)primaryPanel)?.LowerForDialog();
+    public void LowerPrimaryBoardForDialog()
+    {
+        ((ITranscriptionBoardDialogHost?)primaryPanel)?.LowerForDialog();
+        streamingPanels.SetTopmost(false);
+    }
 
-    public void RestorePrimaryBoardTopmostAfterDialog() => ((ITranscriptionBoardDialogHost?)primaryPanel)?.RestoreTopmostAfterDialog();
+    public void RestorePrimaryBoardTopmostAfterDialog()
+    {
+        ((ITranscriptionBoardDialogHost?)primaryPanel)?.RestoreTopmostAfterDialog();
+        streamingPanels.RestoreTopmost();
+    }
 
-    public void RestorePrimaryBoardTopmostWithChildWindows() => ((ITranscriptionBoardDialogHost?)primaryPanel)?.RestoreTopmostWithChildWindows();
+    public void RestorePrimaryBoardTopmostWithChildWindows()
+    {
+        ((ITranscriptionBoardDialogHost?)primaryPanel)?.RestoreTopmostWithChildWindows();
+        streamingPanels.RestoreTopmost();
+    }
 
     public void ReloadPrimaryBoardDictionary() => ((ITranscriptionBoardDictionaryTarget?)primaryPanel)?.ReloadDictionary();
 

@@ -816,7 +816,14 @@ namespace ZalreLia
                 }
 
                 CRegistMyEngine registMyEngine = new CRegistMyEngine(mainWindow.RootContentDialogHost, mainWindow);
-                await registMyEngine.ShowSettingAsync();
+                if (await registMyEngine.ShowSettingAsync() == ContentDialogResult.Primary)
+                {
+                    // The user's models were replaced: the list is refilled without saving, as on load.
+                    bool previousLoading = _isLoading;
+                    _isLoading = true;
+                    try { ModelInit(); }
+                    finally { _isLoading = previousLoading; }
+                }
             }
             catch (Exception ex)
             {

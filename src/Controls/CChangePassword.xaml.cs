@@ -102,8 +102,8 @@ namespace ZalreLia.Controls
                 return mainWindow.ApiContext.PasswordResetModelCommonVersion.PatchWithHeaderCall(
                     headers,
                     "\"password\":\"{0}\",\"new_password\":\"{1}\"",
-                    EscapeJsonString(currentPassword),
-                    EscapeJsonString(newPassword));
+                    currentPassword,
+                    newPassword);
             });
 
             if (result.StatusCode == HttpStatusCode.OK)
@@ -265,17 +265,6 @@ namespace ZalreLia.Controls
         {
             string normalized = (message ?? string.Empty).Trim('"');
             return normalized.StartsWith("※", StringComparison.Ordinal) ? normalized : "※" + normalized;
-        }
-
-        /// <summary>
-        /// JsonConvert.ToString returns a quoted, escaped JSON string, and dropping its first and
-        /// last characters leaves only the escaped content, so a"b becomes a\"b, ready for the
-        /// template's own quotes.
-        /// </summary>
-        private static string EscapeJsonString(string value)
-        {
-            string quoted = JsonConvert.ToString(value ?? string.Empty);
-            return quoted.Substring(1, quoted.Length - 2);
         }
     }
 }

@@ -99,8 +99,8 @@ namespace ZalreLia.Controls
                 return mainWindow.ApiContext.ChangeUserNameCommonVersion.PostWithHeaderCall(
                     headers,
                     "\"user_code\":\"{0}\",\"name\":\"{1}\"",
-                    EscapeJsonString(AppContext.User.UserCode),
-                    EscapeJsonString(input));
+                    AppContext.User.UserCode,
+                    input);
             });
 
             if (result.StatusCode == HttpStatusCode.OK)
@@ -151,16 +151,6 @@ namespace ZalreLia.Controls
         {
             Error.Text = message;
             Error.Visibility = System.Windows.Visibility.Visible;
-        }
-
-        /// <summary>
-        /// Removes the quotes that JsonConvert.ToString adds and keeps its escaping, e.g. a"b gives
-        /// a\"b.
-        /// </summary>
-        private static string EscapeJsonString(string value)
-        {
-            string quoted = JsonConvert.ToString(value ?? string.Empty);
-            return quoted.Substring(1, quoted.Length - 2);
         }
     }
 }

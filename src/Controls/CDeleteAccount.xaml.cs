@@ -87,7 +87,7 @@ namespace ZalreLia.Controls
                 return mainWindow.ApiContext.DeleteAccount.PostWithHeaderCall(
                     headers,
                     "\"password\":\"{0}\"",
-                    EscapeJsonString(currentPassword));
+                    currentPassword);
             });
 
             if (result.StatusCode == HttpStatusCode.OK)
@@ -147,16 +147,6 @@ namespace ZalreLia.Controls
         {
             string normalized = (message ?? string.Empty).Trim('"');
             return normalized.StartsWith("※", StringComparison.Ordinal) ? normalized : "※" + normalized;
-        }
-
-        /// <summary>
-        /// Escapes the password for the JSON template by dropping the quotes that
-        /// JsonConvert.ToString puts around its result.
-        /// </summary>
-        private static string EscapeJsonString(string value)
-        {
-            string quoted = JsonConvert.ToString(value ?? string.Empty);
-            return quoted.Substring(1, quoted.Length - 2);
         }
     }
 }

@@ -11,7 +11,7 @@ internal sealed class GrpcConnectionTestRequest
 {
     public string Endpoint { get; init; } = null!;
     public string Port { get; init; } = null!;
-    public string Address => $"https://{Endpoint}:{Port}";
+    public string Address => ZalreLia.Speech.Streaming.GrpcStreamingConnectionFactory.BuildAddress(true, Endpoint, Port);
     public Metadata Metadata { get; init; } = null!;
     public TimeSpan Timeout { get; init; }
     public CancellationToken Cancellation { get; init; }

@@ -18,7 +18,7 @@ namespace ZalreLia.Services.Settings;
 
 internal static class PackagedMigrationService
 {
-    internal const string UpdateFeed = "https://updates.example/stable/app.appinstaller";
+    internal const string UpdateFeed = UpdateRegistrationPolicy.Feed;
 
     internal static Task ProtectLegacyDataAsync()
     {

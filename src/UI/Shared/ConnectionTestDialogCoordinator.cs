@@ -18,13 +18,13 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using Wpf.Ui.Controls;
-using yy = Obnoza;
 using ZalreLia.Enumes;
 using ZalreLia.Extensions;
 using ZalreLia.Infrastructure.Logging;
 using ZalreLia.Network.Diagnostics;
 using ZalreLia.Network.Proxy;
 using ZalreLia.Services.Authentication;
+using ZalreLia.Speech.Streaming;
 
 namespace ZalreLia.UI.Shared;
 
@@ -48,7 +48,7 @@ internal sealed class ConnectionTestDialogCoordinator : IDisposable
     /// Combined into the gRPC target URL in CreateGrpcTestContext. Port is also shown for https and
     /// wss URLs that use their default port in BuildTargetPort.
     /// </summary>
-    private const string EndPoint = "grpc.stream-api.example";
+    private const string EndPoint = "api-grpc-2.speech.example";
     private const string Port = "443";
     /// <summary>
     /// Passed to the WebSocket and gRPC checks, and recorded as TimeoutMilliseconds for those two
@@ -658,35 +658,14 @@ internal sealed class ConnectionTestDialogCoordinator : IDisposable
 
     private Grpc.Core.Metadata GetMetaData()
     {
-        var metaData = new Grpc.Core.Metadata();
-        // The silence timeout grows by 300 ms per Separation step: a Separation of 0 gives 300,
-        // and 2 gives (2 + 1) * 300 = 900.
-        int sentenceSecconds = (AppContext.Settings.RecordingSetting.Separation + 1) * 300;
-
-        var streamingConfig = new yy.StreamingConfig
-        {
-            Encoding = ENCODING,
-            SampleRateHertz = SAMPLE_RATE,
-            LanguageCode = 0,
-            EnableWord = ENABLE_WORD,
-            Model = MODEL,
-            EnableInterimResults = ENABLE_INTERIM_RESULTS,
-            EnableRuby = true,
-            AudioChannelCount = 1,
-            SegmentationSilenceTimeoutMs = sentenceSecconds
-        };
+        // Built as the real stream builds it, from the current recording settings.
+        var streamingConfig = StreamingConfigBuilder.Build(AppContext.Settings.RecordingSetting,
+            ENCODING, SAMPLE_RATE, ENABLE_WORD, MODEL, 11, ENABLE_INTERIM_RESULTS).Config;
 
         // The bearer token is fetched on every call, so each connection check uses the token
-        // current at that moment.
-        metaData.Add("authorization", "Bearer " + YyApisTokenProvider.GetAccessToken());
-        metaData.Add("x-streaming-config", streamingConfig.ToString());
-        metaData.Add("yyapis-rewind-factor", "0");
-        metaData.Add("yyapis-ngworg-replace-char", "1");
-        metaData.Add("yyapis-client-id", "YOUR_CLIENT_ID");
-        // An empty group code is sent as an empty header value rather than leaving the header out.
-        metaData.Add("yyapis-group-id", GetGroupCode() ?? string.Empty);
-        metaData.Add("yyapis-enable-omitted-word-correction", "false");
-        return metaData;
+        // current at that moment. An empty group code is sent as an empty header value.
+        return StreamingConfigBuilder.BuildMetadata(streamingConfig,
+            YyApisTokenProvider.GetAccessToken(), GetGroupCode() ?? string.Empty);
     }
 
     private void SetCheckResult(
@@ -1018,8 +997,8 @@ internal sealed class ConnectionTestDialogCoordinator : IDisposable
 
     private ConnectionTestContext CreateGrpcTestContext()
     {
-        // With the current constants this builds an https URL on port 443 for the gRPC endpoint.
-        var targetUrl = $"https://{EndPoint}:{Port}";
+        // The gRPC address is built as the real stream builds it, with the speech origin setting.
+        var targetUrl = GrpcStreamingConnectionFactory.BuildAddress(true, EndPoint, Port);
         return new ConnectionTestContext
         {
             ServiceName = "YYAPIs",

@@ -11,7 +11,7 @@ namespace ZalreLia.UI.ToolCenter;
 public sealed class ToolShortcuts
 {
     public const int Capacity = 8;
-    private static readonly string[] Tools = { "editor", "graphic-recording", "service-response", "speech-separation", "multi-window" };
+    private static readonly string[] Tools = { "editor", "graphic-recording", "service-response", "multi-window" };
     private readonly ToolCenterSetting setting;
     private readonly Action save;
     private readonly Action<Exception>? saveFailed;
