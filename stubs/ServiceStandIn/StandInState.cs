@@ -42,6 +42,13 @@ public sealed class UserRecord
     public string FaceImage { get; set; } = "";
     public string Language { get; set; } = "";
     public string SecondLanguage { get; set; } = "";
+    public string CodeColor { get; set; } = "";
+    /// <summary>The app version the user last reported (usage_version).</summary>
+    public string AppVersion { get; set; } = "";
+    /// <summary>The board state last posted (states/caption/new): 1 idle, 2 a board open, 3 recognising.</summary>
+    public int AppState { get; set; }
+    /// <summary>Device ids of the user's own engines (my_engine/connect), offered as speech models.</summary>
+    public List<string> Engines { get; } = new();
 }
 
 public sealed class MeetingRecord
@@ -54,7 +61,14 @@ public sealed class MeetingRecord
     public DateTimeOffset StartedAt { get; set; }
     public string? Password { get; set; }
     public bool LimitParticipant { get; set; }
+    /// <summary>User codes invited to a limited meeting (the creator is not among them).</summary>
     public List<string> Participants { get; } = new();
+    /// <summary>User codes that joined the meeting (meetings/caption/join and the creator).</summary>
+    public List<string> Attendees { get; } = new();
+    public string? PinCode { get; set; }
+    public DateTimeOffset PinCreatedAt { get; set; }
+    /// <summary>Whether browser viewers may type (meetings/caption/viewing/use/keyboard).</summary>
+    public bool BrowserKeyboard { get; set; }
     public bool Finished { get; set; }
     public List<RemarkRecord> Remarks { get; } = new();
 }

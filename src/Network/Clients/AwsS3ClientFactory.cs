@@ -1,7 +1,8 @@
 /*
  * Creates an S3 client from session credentials obtained through the credential provider. It uses
  * the credentials' region or a fixed default, one retry, path-style addressing, and the proxy that
- * the proxy manager chooses for a fixed S3 URL. The caller owns and disposes the client.
+ * the proxy manager chooses for a fixed S3 URL; under the ServiceOrigin setting, that origin as its
+ * service URL. The caller owns and disposes the client.
  */
 using System;
 using System.Net;
@@ -36,6 +37,11 @@ internal static class AwsS3ClientFactory
             RetryMode = RequestRetryMode.Standard,
             ForcePathStyle = true
         };
+        // Under the ServiceOrigin setting every S3 call goes to that origin, path-style.
+        if (ServiceOrigin.Origin != null)
+        {
+            config.ServiceURL = ServiceOrigin.Apply(S3ProbeUrl);
+        }
 
         // Only the proxy host, port and NetworkCredential-typed credentials are copied into the
         // config. Any other credential type is dropped, and with no proxy address the config keeps
