@@ -1,8 +1,8 @@
 /*
  * Creates an S3 client from session credentials obtained through the credential provider. It uses
  * the credentials' region or a fixed default, one retry, path-style addressing, and the proxy that
- * the proxy manager chooses for a fixed S3 URL; under the ServiceOrigin setting, that origin as its
- * service URL. The caller owns and disposes the client.
+ * the proxy manager chooses for a fixed S3 URL. The caller owns and disposes the client.
+ * Under the ServiceOrigin setting, the client takes that origin as its service URL.
  */
 using System;
 using System.Net;
