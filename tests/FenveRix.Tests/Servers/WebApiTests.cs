@@ -58,15 +58,18 @@ public sealed class WebApiTests : IDisposable
     private static Result<LoginModel> Widen(Result<LoginFullModel> full) =>
         new() { StatusCode = full.StatusCode, Success = full.Success, Message = full.Message, Data = full.Data };
 
+    /// <summary>A password as typed, with the quote and backslash registration allows: it must arrive as typed.</summary>
+    private const string Typed = "p\"w\\1";
+
     [Fact]
     public void FullAndLiteSignInKeepARegisteredPasswordAndRefuseCallsWithoutTheSession()
     {
         var register = new ApiContext(SchemaVersionEnum.Full).CreateAccountCommonVersion.PostCall(
-            ApiConst.ObnoZa2019.Params.CreateAccount, "Aiko", "aiko@example.com", "pw1", "pw1", "G1");
+            ApiConst.ObnoZa2019.Params.CreateAccount, "Aiko", "aiko@example.com", Typed, Typed, "G1");
         Assert.Equal(HttpStatusCode.Created, register.StatusCode);
 
-        var lite = SignIn(SchemaVersionEnum.Lite, "aiko@example.com", "pw1");
-        var full = SignIn(SchemaVersionEnum.Full, "aiko@example.com", "pw1");
+        var lite = SignIn(SchemaVersionEnum.Lite, "aiko@example.com", Typed);
+        var full = SignIn(SchemaVersionEnum.Full, "aiko@example.com", Typed);
         Assert.Equal(lite.UserCode, full.UserCode);
         Assert.Equal("Aiko", full.UserName);
         var api = new ApiContext(SchemaVersionEnum.Full);
@@ -83,7 +86,7 @@ public sealed class WebApiTests : IDisposable
         var noToken = api.MeetingsFullVersion.PostWithHeaderCall(
             new Dictionary<string, string> { ["Code"] = full.UserCode }, listBody, full.UserCode, "G1", 200, 0, "0");
         Assert.Equal(HttpStatusCode.Unauthorized, noToken.StatusCode);
-        var elsewhere = api.UserLoginFullVersion.PostCall(ApiConst.FullVersion.Params.Login, "aiko@example.com", "pw1", "G1");
+        var elsewhere = api.UserLoginFullVersion.PostCall(ApiConst.FullVersion.Params.Login, "aiko@example.com", Typed, "G1");
         Assert.Equal(HttpStatusCode.OK, elsewhere.StatusCode);
         var stale = api.MeetingsFullVersion.PostWithHeaderCall(
             AuthenticatedRequestHeaders.Create(full), listBody, full.UserCode, "G1", 200, 0, "0");
@@ -113,12 +116,12 @@ public sealed class WebApiTests : IDisposable
         Assert.True(Check("abc123"));
         Assert.False(Check("abc"));
 
-        var rename = api.ChangeMeetingNameCommonVersion.PostWithHeaderCall(headers, ApiConst.CommonVersion.Params.ChangeMeetingName, id, "Weekly \"sync\"");
+        var rename = api.ChangeMeetingNameCommonVersion.PostWithHeaderCall(headers, ApiConst.CommonVersion.Params.ChangeMeetingName, id, "Weekly \"sync\" \\ 1");
         Assert.Equal(HttpStatusCode.OK, rename.StatusCode);
         var listed = api.MeetingsFullVersion.PostWithHeaderCall(
             headers, ApiConst.FullVersion.Params.Meetings, host.UserCode, host.GroupCode, 200, 0, "0");
         var meeting = Assert.Single(listed.Data.meeting_list);
-        Assert.Equal((id, "Weekly \"sync\"", true), (meeting.id.ToString(), meeting.name, meeting.exists_password));
+        Assert.Equal((id, "Weekly \"sync\" \\ 1", true), (meeting.id.ToString(), meeting.name, meeting.exists_password));
 
         // Remarks as the meeting socket keeps them; the second was hidden there.
         var state = server.Service<standin::ServiceStandIn.StandInState>();

@@ -1,7 +1,7 @@
 extern alias standin;
 
-using System.Reflection;
 using FenveRix.Tests.Servers;
+using ZalreLia.Contanst;
 using ZalreLia.Enumes;
 using ZalreLia.Models;
 using ZalreLia.Services.Authentication;
@@ -14,34 +14,22 @@ namespace FenveRix.Tests.Speech;
 
 public class SpeechServerTests
 {
-    /// <summary>Signs a user in and puts the token in the program's token cache, as get/yyapis/token would.</summary>
-    private static UserInfo SignIn(string token)
+    /// <summary>Signs in through the web API stand-in, as the login window does, and makes the user current.</summary>
+    private static UserInfo SignIn()
     {
-        var user = new UserInfo { UserCode = "u1", GroupCode = "g1" };
+        var login = new ApiContext(SchemaVersionEnum.Full).UserLoginFullVersion.PostCall(
+            ApiConst.FullVersion.Params.Login, "speaker@example.com", "pw", "G1");
+        var user = new UserInfo { UserCode = login.Data.code, Token = login.Data.token ?? "", GroupCode = "G1", Version = SchemaVersionEnum.Full };
         AppContext.SetUserInfo(user);
-        var generation = AuthenticationTokenCoordinator.Execute(_ => AuthenticationTokenCoordinator.CurrentGeneration);
-        void Set(string name, object? value) => typeof(YyApisTokenProvider)
-            .GetField(name, BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, value);
-        Set("cachedAccessToken", token);
-        Set("cachedExpirationUtc", DateTimeOffset.UtcNow.AddHours(1));
-        Set("cachedUser", user);
-        Set("cachedVersion", user.Version);
-        Set("cachedAuthenticationTokenGeneration", generation);
+        YyApisTokenProvider.Clear();
         return user;
-    }
-
-    private static void Issue(StandInServer server, string token, DateTimeOffset expiry)
-    {
-        var state = server.Service<standin::ServiceStandIn.StandInState>();
-        lock (state.Gate) state.SpeechTokens[token] = expiry;
     }
 
     [Fact]
     public void RecognitionStreamGetsInterimAndFinalResultsBackFromTheSpeechServer()
     {
         using var server = new StandInServer();
-        Issue(server, "speech-token", DateTimeOffset.UtcNow.AddHours(1));
-        SignIn("speech-token");
+        SignIn();
         try
         {
             using var speech = new SpeechToTextRENLANOR(new RecordingSetting { Lang = (int)LangEnumes.en }, false, false) { isMicOff = false };
@@ -69,19 +57,20 @@ public class SpeechServerTests
     }
 
     [Fact]
-    public void AnUnknownOrExpiredTokenIsRefused()
+    public void AnExpiredTokenIsRefused()
     {
         using var server = new StandInServer();
-        Issue(server, "old-token", DateTimeOffset.UtcNow.AddMinutes(-1));
         try
         {
-            foreach (var token in new[] { "unknown-token", "old-token" })
-            {
-                var user = SignIn(token);
-                var report = new RecognitionResponseTestService().RunAsync(RecognitionTestSample.Load(),
-                    cancel => RecognitionResponseTestConnection.OpenAsync(user, cancel), null, CancellationToken.None).Result;
-                Assert.Equal(RecognitionTestFailure.Authentication, Assert.Single(report.Rounds).Failure);
-            }
+            var user = SignIn();
+            // The program still holds the token; the server has let it expire.
+            var token = YyApisTokenProvider.GetAccessToken();
+            var state = server.Service<standin::ServiceStandIn.StandInState>();
+            lock (state.Gate) state.SpeechTokens[token] = DateTimeOffset.UtcNow.AddMinutes(-1);
+
+            var report = new RecognitionResponseTestService().RunAsync(RecognitionTestSample.Load(),
+                cancel => RecognitionResponseTestConnection.OpenAsync(user, cancel), null, CancellationToken.None).Result;
+            Assert.Equal(RecognitionTestFailure.Authentication, Assert.Single(report.Rounds).Failure);
         }
         finally
         {

@@ -1,12 +1,9 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using ZalreLia.Contanst;
 using ZalreLia.Deployment;
 using ZalreLia.Enumes;
 using ZalreLia.Infrastructure.Storage;
 using ZalreLia.Models;
-using ZalreLia.Network;
 using ZalreLia.Policies;
 using ZalreLia.Services.Authentication;
 using ZalreLia.Services.Settings;
@@ -33,36 +30,6 @@ public class StartupTests
         Assert.True(LoginIdentityPolicy.CanAutomaticallyLogin(Stored("secret1"), "desktop:v1"));
         Assert.False(LoginIdentityPolicy.CanAutomaticallyLogin(Stored("secret1"), "msix:Other_family"));
         Assert.False(LoginIdentityPolicy.CanAutomaticallyLogin(Stored("secret2"), "desktop:v1"));
-    }
-
-    [Fact]
-    public void LoginSendsAPasswordWithQuotesAndBackslashesAsTyped()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        using var listener = new HttpListener();
-        listener.Prefixes.Add($"http://localhost:{port}/");
-        listener.Start();
-        var received = Task.Run(() =>
-        {
-            var context = listener.GetContext();
-            var body = new StreamReader(context.Request.InputStream).ReadToEnd();
-            context.Response.Close(System.Text.Encoding.UTF8.GetBytes("{\"code\":\"U1\"}"), false);
-            return body;
-        });
-        ServiceOrigin.Origin = $"http://localhost:{port}";
-        try
-        {
-            new Model<LoginModel>(SchemaVersionEnum.Full).PostCall(ApiConst.FullVersion.Params.Login, "a@example.com", "p\"w\\1", "ABC_12345");
-            using var body = JsonDocument.Parse(received.Result);
-            Assert.Equal("p\"w\\1", body.RootElement.GetProperty("password").GetString());
-        }
-        finally
-        {
-            ServiceOrigin.Origin = null;
-        }
     }
 
     [Fact]
