@@ -10,6 +10,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
+using ZalreLia.Network;
 
 internal static class YyTranslationProtocol
 {
@@ -18,7 +19,7 @@ internal static class YyTranslationProtocol
     public static async Task<string> TranslateAsync(HttpClient client, string token, string text, string source, string target, CancellationToken cancellation)
     {
         cancellation.ThrowIfCancellationRequested();
-        using var request = new HttpRequestMessage(HttpMethod.Post, Endpoint);
+        using var request = new HttpRequestMessage(HttpMethod.Post, ServiceOrigin.Apply(Endpoint));
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         // The body holds a one-element texts array, a one-element to array and a plain from
         // string; the content type is set afterwards so the header reads application/json.

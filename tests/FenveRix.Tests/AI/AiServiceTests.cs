@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text;
 using System.Text.Json;
+using FenveRix.Tests.Servers;
 using ZalreLia.Contanst;
 using ZalreLia.Infrastructure.Storage;
 using ZalreLia.Models;
@@ -129,6 +130,19 @@ public class AiServiceTests
         Assert.Equal(["今日は", "晴れ"], pieces);
         Assert.True(result.TryGetText(out var text));
         Assert.Equal("今日は晴れ", text);
+    }
+
+    [Fact]
+    public async Task TranslationAndMiniSummaryComeBackFromTheStandIn()
+    {
+        using var server = new StandInServer();
+        ChatGPTManage.CreateClient = endpoint => ApiContext.ApiHttpClientFactory.CreateHttpClient(endpoint);
+        using var client = ChatGPTManage.CreateClient(YyTranslationProtocol.Endpoint);
+
+        Assert.Equal("[en] こんにちは", await YyTranslationProtocol.TranslateAsync(client, "token", "こんにちは",
+            YyTranslationProtocol.LanguageCode("japanese"), YyTranslationProtocol.LanguageCode("english"), CancellationToken.None));
+        var summary = ChatGPTManage.RequestChatGPTResult("はい\n来週の金曜日にリリースします\nテストは今週中に終えます\n");
+        Assert.Equal("AI要約結果\n▶ はい\n▶ 来週の金曜日にリリースします\n▶ テストは今週中に終えます", ChatGPTManage.CompleteMiniSummary(summary));
     }
 
     [Fact]

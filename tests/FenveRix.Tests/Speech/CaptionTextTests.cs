@@ -3,6 +3,7 @@ using ZalreLia.Enumes;
 using ZalreLia.Models;
 using ZalreLia.Speech.RenlaNorRecognition;
 using ZalreLia.Speech.AlternativeText;
+using ZalreLia.Speech.Text;
 using Xunit;
 
 namespace FenveRix.Tests.Speech;
@@ -50,5 +51,15 @@ public class CaptionTextTests
         await matcher.LoadScriptLinesAsync(new[] { "皆さん、おはようございます。", "本日の議題は来年度の予算についてです。", "それでは会議を始めます。" });
         Assert.Equal(new[] { 2 }, matcher.SearchWithMultiStage("それでは会議を始めます", 3, 3).First().Indices);
         Assert.Equal(new[] { 1 }, matcher.SearchWithMultiStage("本日の議題は来年度の予算についてです", 3, 3).First().Indices);
+    }
+
+    [Fact]
+    public void ChineseScriptConvertsBothWaysWithTheRegionalForms()
+    {
+        Assert.Equal("這裏爲什麼沒有電話", OpenCCHelper.ToTraditionalFromSimplified("这里为什么没有电话"));
+        Assert.Equal("這裡為什麼沒有電話", OpenCCHelper.ToTaiwanFromSimplified("这里为什么没有电话"));
+        Assert.Equal("他説這裏為什麼", OpenCCHelper.ToHongKongFromSimplified("他说这里为什么"));
+        Assert.Equal("这里为什么没有电话", OpenCCHelper.ToSimplifiedFromTraditional("這裡為什麼沒有電話"));
+        Assert.Equal("他说这里只有一只", OpenCCHelper.ToSimplifiedFromTraditional("他説這裏只有一隻"));
     }
 }
