@@ -136,11 +136,10 @@ public class AiServiceTests
     public async Task TranslationAndMiniSummaryComeBackFromTheStandIn()
     {
         using var server = new StandInServer();
+        StandInServer.SignIn();
         ChatGPTManage.CreateClient = endpoint => ApiContext.ApiHttpClientFactory.CreateHttpClient(endpoint);
-        using var client = ChatGPTManage.CreateClient(YyTranslationProtocol.Endpoint);
 
-        Assert.Equal("[en] こんにちは", await YyTranslationProtocol.TranslateAsync(client, "token", "こんにちは",
-            YyTranslationProtocol.LanguageCode("japanese"), YyTranslationProtocol.LanguageCode("english"), CancellationToken.None));
+        Assert.Equal("[en] こんにちは", await ChatGPTManage.RequestTranslation("こんにちは", "japanese", "english"));
         var summary = ChatGPTManage.RequestChatGPTResult("はい\n来週の金曜日にリリースします\nテストは今週中に終えます\n");
         Assert.Equal("AI要約結果\n▶ はい\n▶ 来週の金曜日にリリースします\n▶ テストは今週中に終えます", ChatGPTManage.CompleteMiniSummary(summary));
     }

@@ -1,10 +1,13 @@
 // Starts stubs/ServiceStandIn in the test process on free ports and points the program's
-// ServiceOrigin settings at it; disposing stops it and clears the settings.
+// ServiceOrigin settings at it; disposing stops it and clears the settings and the signed-in user.
 extern alias standin;
 
 using System.Net;
 using System.Net.Sockets;
 using Microsoft.AspNetCore.Builder;
+using ZalreLia.Contanst;
+using ZalreLia.Enumes;
+using ZalreLia.Models;
 using ZalreLia.Network;
 
 namespace FenveRix.Tests.Servers;
@@ -33,8 +36,20 @@ public sealed class StandInServer : IDisposable
     /// <summary>The running stand-in's state, for a test that checks what a job left there.</summary>
     public T Service<T>() where T : notnull => (T)app.Services.GetService(typeof(T))!;
 
+    /// <summary>Signs in through the web API stand-in, as the login window does, and makes the user current.</summary>
+    public static UserInfo SignIn(string email = "user@example.com", string groupCode = "G1")
+    {
+        var login = new ApiContext(SchemaVersionEnum.Full).UserLoginFullVersion.PostCall(
+            ApiConst.FullVersion.Params.Login, email, "pw", groupCode);
+        var user = new UserInfo { UserCode = login.Data!.code, Token = login.Data.token ?? "", Email = email, GroupCode = groupCode, Version = SchemaVersionEnum.Full };
+        ZalreLia.AppContext.SetUserInfo(user);
+        ZalreLia.Services.Authentication.YyApisTokenProvider.Clear();
+        return user;
+    }
+
     public void Dispose()
     {
+        ZalreLia.AppContext.ClearUserInfo();
         ServiceOrigin.Origin = null;
         ServiceOrigin.SpeechOrigin = null;
         app.StopAsync().GetAwaiter().GetResult();

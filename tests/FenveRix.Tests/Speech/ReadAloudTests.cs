@@ -1,8 +1,6 @@
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
+using FenveRix.Tests.Servers;
 using ZalreLia.Enumes;
 using ZalreLia.Models;
-using ZalreLia.Network;
 using ZalreLia.Services.Speech;
 using Xunit;
 using AppContext = ZalreLia.AppContext;
@@ -14,13 +12,8 @@ public class ReadAloudTests
     [Fact]
     public async Task ReadAloudSpeaksEachWordThenCompletes()
     {
-        // The web API's speech token for the signed-in user, answered here for this test alone.
-        await using var tokens = WebApplication.CreateSlimBuilder().Build();
-        tokens.Urls.Add("http://127.0.0.1:0");
-        tokens.MapGet("/api/v1/app_settings/caption/azure_speech_token/", () => Results.Json(new { speech_token = "speech", region = "japaneast", expires_in = 600 }));
-        await tokens.StartAsync();
-        ServiceOrigin.Origin = tokens.Urls.Single();
-        AppContext.SetUserInfo(new UserInfo { UserCode = "u1", Token = "session", Version = SchemaVersionEnum.Full });
+        using var server = new StandInServer();
+        StandInServer.SignIn();
         try
         {
             using var service = new AzureTextToSpeechService(new ApiContext(SchemaVersionEnum.Full));
@@ -33,7 +26,6 @@ public class ReadAloudTests
         finally
         {
             AppContext.ClearUserInfo();
-            ServiceOrigin.Origin = null;
         }
     }
 }

@@ -14,22 +14,11 @@ namespace FenveRix.Tests.Speech;
 
 public class SpeechServerTests
 {
-    /// <summary>Signs in through the web API stand-in, as the login window does, and makes the user current.</summary>
-    private static UserInfo SignIn()
-    {
-        var login = new ApiContext(SchemaVersionEnum.Full).UserLoginFullVersion.PostCall(
-            ApiConst.FullVersion.Params.Login, "speaker@example.com", "pw", "G1");
-        var user = new UserInfo { UserCode = login.Data.code, Token = login.Data.token ?? "", GroupCode = "G1", Version = SchemaVersionEnum.Full };
-        AppContext.SetUserInfo(user);
-        YyApisTokenProvider.Clear();
-        return user;
-    }
-
     [Fact]
     public void RecognitionStreamGetsInterimAndFinalResultsBackFromTheSpeechServer()
     {
         using var server = new StandInServer();
-        SignIn();
+        StandInServer.SignIn();
         try
         {
             using var speech = new SpeechToTextRENLANOR(new RecordingSetting { Lang = (int)LangEnumes.en }, false, false) { isMicOff = false };
@@ -62,7 +51,7 @@ public class SpeechServerTests
         using var server = new StandInServer();
         try
         {
-            var user = SignIn();
+            var user = StandInServer.SignIn();
             // The program still holds the token; the server has let it expire.
             var token = YyApisTokenProvider.GetAccessToken();
             var state = server.Service<standin::ServiceStandIn.StandInState>();
