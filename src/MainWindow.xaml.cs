@@ -258,20 +258,18 @@ public partial class MainWindow : CWindowBase, IDisposable
     {
         if (!IsVisible)
         {
-            // Hidden to the tray, the settings page is left as on navigating away, which closes
-            // its microphone preview; showing the window enters it again.
+            // Hidden to the tray, the settings page is closed as on navigating away, which stops
+            // its microphone preview; showing the window opens it again.
             if (currentScreen == ScreenNameDefine.SettingScreen)
             {
                 (GetPage(ScreenNameDefine.SettingScreen) as UserControlSetting)?.OnClosing();
-                PageHost.Content = null;
-                currentScreen = string.Empty;
             }
             return;
         }
 
-        if (PageHost.Content == null && pages.ContainsKey(ScreenNameDefine.SettingScreen))
+        if (currentScreen == ScreenNameDefine.SettingScreen)
         {
-            Navigate(ScreenNameDefine.SettingScreen);
+            _ = (GetPage(ScreenNameDefine.SettingScreen) as UserControlSetting)?.OnOpeningAsync();
         }
 
         MainWindowDisplaySuccess?.Invoke(this, EventArgs.Empty);
