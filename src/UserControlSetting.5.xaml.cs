@@ -427,6 +427,9 @@ namespace ZalreLia
                 Volatile.Write(ref _audioOptionsClosed, 0);
                 InitializeCommonSettings();
                 SubscribeRecordingSettingChanges();
+                // Shown again from the tray the page raises no Loaded, so the active voice section
+                // is set up here as on entering; a Loaded that follows shares the same load task.
+                UserControlSetting_Loaded(this, null);
             }
             catch (Exception ex)
             {
