@@ -136,7 +136,7 @@ namespace ZalreLia.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to ( days).
+        ///   Looks up a localized string similar to ({0} left today, {1} left this month).
         /// </summary>
         public static string AIAssistantDays {
             get {
@@ -1024,7 +1024,7 @@ namespace ZalreLia.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Current session password.
+        ///   Looks up a localized string similar to Current session password: {0}.
         /// </summary>
         public static string CurrentMeetingPassword {
             get {
@@ -1096,7 +1096,7 @@ namespace ZalreLia.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Date Format.
+        ///   Looks up a localized string similar to yyyy/MM/dd.
         /// </summary>
         public static string DateFormat {
             get {
@@ -1231,7 +1231,7 @@ namespace ZalreLia.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Device Information.
+        ///   Looks up a localized string similar to Microphone: {0} / System output: {1}.
         /// </summary>
         public static string DeviceInfo {
             get {
@@ -3928,7 +3928,7 @@ namespace ZalreLia.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Remaining speaker identification time for today.
+        ///   Looks up a localized string similar to Remaining speaker identification time for today: {0}.
         /// </summary>
         public static string RemainingSpeakerIdentificationTimeToday {
             get {
@@ -4855,7 +4855,7 @@ namespace ZalreLia.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Unable to add a participant..
+        ///   Looks up a localized string similar to Unable to add {0}..
         /// </summary>
         public static string UnableToAddUser {
             get {
@@ -4873,7 +4873,7 @@ namespace ZalreLia.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Unable to remove the participant..
+        ///   Looks up a localized string similar to Unable to remove {0}..
         /// </summary>
         public static string UnableToRemoveUser {
             get {
@@ -4945,7 +4945,7 @@ namespace ZalreLia.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Update to the newest version.
+        ///   Looks up a localized string similar to Update to the newest version ({0}).
         /// </summary>
         public static string UpdateToLatestVersion {
             get {
@@ -5262,7 +5262,7 @@ namespace ZalreLia.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Unable to register the word. The same word already exists in the user dictionary..
+        ///   Looks up a localized string similar to Unable to register &quot;{0}&quot;. The same word already exists in the user dictionary..
         /// </summary>
         public static string WordAlreadyRegistered {
             get {
