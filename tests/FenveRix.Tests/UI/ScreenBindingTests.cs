@@ -2,6 +2,7 @@ using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using ZalreLia.Models;
+using ZalreLia.Services.Meetings;
 using Xunit;
 
 namespace FenveRix.Tests.UI;
@@ -35,6 +36,18 @@ public class ScreenBindingTests
         Assert.Empty(new[] { "EditRemark", "EditBaseValueFirst", "TranslationSpeechHighlight", "FirstEmoji", "SecondEmoji",
             "AutoCorrectColor", "isAutoCorrect", "IsHiddenBySubtitleEditor" }.Except(RowPaths("PanelStream.xaml")));
     }
+
+    [Fact]
+    public void SubtitleEditorScriptModeBindsWhatTheSessionAndItsLinesHold()
+    {
+        var script = XDocument.Load(Path.Combine(Here(), "../../../src/UI/MessageEditing/SubtitleEditorWindow.xaml")).Descendants()
+            .Single(e => e.Attributes().Any(a => a.Name.LocalName == "Name" && a.Value == "ScriptWorkspace"));
+        Assert.All(script.DescendantsAndSelf().Attributes().Select(a => (a, m: Regex.Match(a.Value, @"^\{Binding (DataContext\.)?(\w+)")))
+            .Where(b => b.m.Success), b => Assert.True((!b.m.Groups[1].Success && b.a.Parent!.Ancestors().Any(e => e.Name.LocalName == "DataTemplate")
+                ? typeof(SubtitleScriptLine) : typeof(SubtitleEditorSession)).GetProperty(b.m.Groups[2].Value) is not null, b.m.Value));
+    }
+
+    private static string Here([CallerFilePath] string here = "") => Path.GetDirectoryName(here)!;
 
     [Fact]
     public void NoticeRowsTurnFromBoldOrangeToNormalGreyOnceRead()
