@@ -6,7 +6,9 @@
  * update_present_participants to every subscriber). Each message frame's {action, content} changes
  * the meeting kept in StandInState (remarks, edits, hides, speaker labels, translations, audio
  * paths, the end of the meeting) and goes out to every subscriber of that meeting as
- * {identifier, message: {content: {type, data}}}.
+ * {identifier, message: {content: {type, data}}}. A remark's message carries its text under each
+ * socket language as well: as sent under the spoken language, translated by the stand-in's
+ * translation rule under the others (kept on the remark for the remark lists).
  */
 using System.Net.WebSockets;
 using System.Text;
@@ -17,6 +19,15 @@ namespace ServiceStandIn;
 internal static class MeetingSocket
 {
     private static readonly TimeSpan PingInterval = TimeSpan.FromSeconds(3);
+
+    /// <summary>The socket language names of the program's language list (src/Enumes/LangEnumes.cs, the [Lang] attributes' second argument).</summary>
+    private static readonly string[] SocketLanguages =
+    [
+        "japanese", "english", "chinese", "vietnam", "portugal", "spain", "korea", "uk", "germany", "france",
+        "italy", "ukraine", "malaysia", "laos", "toruko", "philippines", "nepal", "indonesia", "taiwan", "brazil",
+        "tai", "burma", "enindia", "uzbek", "sinhala", "khmer", "cantonese", "finnish", "czech", "danish",
+        "russia", "arabic", "swedish", "polish", "hindi", "kannada", "urdu", "mongolian", "persian",
+    ];
 
     public static void Map(WebApplication app)
     {
@@ -194,7 +205,7 @@ internal static class MeetingSocket
         }
     }
 
-    /// <summary>Keeps a new remark and gives it in the shape the board reads: ids and times, message, user.</summary>
+    /// <summary>Keeps a new remark and gives it in the shape the board reads: ids and times, message with its translations, user.</summary>
     private static JsonObject PutMessage(StandInState state, MeetingRecord meeting, string userCode, JsonObject content)
     {
         var now = DateTimeOffset.Now;
@@ -213,12 +224,24 @@ internal static class MeetingSocket
             SpeechedAt = DateTimeOffset.TryParse((string?)content["date"], out var spoken) ? spoken : now,
         };
         meeting.Remarks.Add(remark);
+        var message = (JsonObject)content.DeepClone();
+        foreach (var language in SocketLanguages)
+        {
+            // A remark without text (an image) has no translation.
+            if (language != remark.Language && remark.Content.Length > 0)
+            {
+                remark.Translations[language] = TranslationAndAi.Translate(remark.Content, language);
+            }
+
+            message[language] = remark.Translations.GetValueOrDefault(language, remark.Content);
+        }
+
         return new JsonObject
         {
             ["remark_id"] = remark.Id,
             ["speeched_at"] = remark.SpeechedAt.ToString("o"),
             ["remarked_at"] = remark.CreatedAt.ToString("o"),
-            ["message"] = content.DeepClone(),
+            ["message"] = message,
             ["user"] = new JsonObject { ["code"] = remark.UserCode, ["name"] = remark.UserName },
         };
     }
@@ -226,7 +249,7 @@ internal static class MeetingSocket
     private static RemarkRecord? FindRemark(MeetingRecord meeting, JsonNode? id)
         => int.TryParse(id?.ToString(), out var remarkId) ? meeting.Remarks.Find(r => r.Id == remarkId) : null;
 
-    /// <summary>Creates the meeting if the web API has not, and counts the user among its participants.</summary>
+    /// <summary>Creates the meeting if the web API has not, and counts the user among its attendees.</summary>
     private static void Join(StandInState state, Subscriber client)
     {
         if (!state.Meetings.TryGetValue(client.MeetingId, out var meeting))
@@ -242,9 +265,9 @@ internal static class MeetingSocket
             state.NextMeetingId = Math.Max(state.NextMeetingId, meeting.Id + 1);
         }
 
-        if (!meeting.Participants.Contains(client.UserCode))
+        if (!meeting.Attendees.Contains(client.UserCode))
         {
-            meeting.Participants.Add(client.UserCode);
+            meeting.Attendees.Add(client.UserCode);
         }
     }
 

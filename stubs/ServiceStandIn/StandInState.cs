@@ -63,7 +63,7 @@ public sealed class MeetingRecord
     public bool LimitParticipant { get; set; }
     /// <summary>User codes invited to a limited meeting (the creator is not among them).</summary>
     public List<string> Participants { get; } = new();
-    /// <summary>User codes that joined the meeting (meetings/caption/join and the creator).</summary>
+    /// <summary>User codes that joined the meeting (meetings/caption/join, the socket's subscribe and the creator).</summary>
     public List<string> Attendees { get; } = new();
     public string? PinCode { get; set; }
     public DateTimeOffset PinCreatedAt { get; set; }
@@ -82,7 +82,7 @@ public sealed class RemarkRecord
     public string Content { get; set; } = "";
     /// <summary>The language Content is in; an edit_remark in another language edits a translation.</summary>
     public string Language { get; set; } = "";
-    /// <summary>Translations by language code, as put_translated_remark or list_two give them.</summary>
+    /// <summary>Translations by language code, as put_message or put_translated_remark give them and list_two reads them.</summary>
     public Dictionary<string, string> Translations { get; } = new();
     public string Diarization { get; set; } = "";
     public string AudioPath { get; set; } = "";

@@ -1,6 +1,7 @@
 /*
  * Stand-in for the translation service and the Azure OpenAI deployments the program calls.
- * Translation returns each text marked with the target language code. The Responses endpoint
+ * Translation returns each text marked with the target language code (the meeting socket translates
+ * remarks by the same rule). The Responses endpoint
  * answers whole or as server-sent events, with a text built from the input in the shape its caller
  * parses: a live summary (input JSON with utterances) gets the previous summary with a line for
  * each new utterance, "\n<keywords>\n" and a keyword list quoted from the utterances; instructions
@@ -33,7 +34,7 @@ internal static class TranslationAndAi
             var targets = body.RootElement.GetProperty("to").EnumerateArray().Select(to => to.GetString()).ToList();
             return Results.Json(body.RootElement.GetProperty("texts").EnumerateArray().Select(text => new
             {
-                translations = targets.Select(to => new { text = $"[{to}] {text.GetString()}", to }).ToList(),
+                translations = targets.Select(to => new { text = Translate(text.GetString(), to), to }).ToList(),
             }).ToList());
         });
 
@@ -90,6 +91,9 @@ internal static class TranslationAndAi
             return Image(form["size"]);
         });
     }
+
+    /// <summary>The translation rule: the text marked with the target language.</summary>
+    internal static string Translate(string? text, string? to) => $"[{to}] {text}";
 
     private static string Answer(string instructions, string input)
     {

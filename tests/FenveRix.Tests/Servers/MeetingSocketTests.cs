@@ -3,8 +3,10 @@ extern alias standin;
 using System.Collections.Concurrent;
 using Newtonsoft.Json.Linq;
 using ZalreLia.Enumes;
+using ZalreLia.Extensions;
 using ZalreLia.Infrastructure.Logging;
 using ZalreLia.Infrastructure.Storage;
+using ZalreLia.Models;
 using ZalreLia.Network.Clients;
 using ZalreLia.Services.Meetings;
 using ZalreLia.Services.Networking;
@@ -33,7 +35,7 @@ public class MeetingSocketTests
     }
 
     [Fact]
-    public async Task ARemarkReachesTheOtherSubscriberAndTheMeetingAndAnEditAndAHideChangeIt()
+    public async Task MembersAreListedAndARemarkReachesTheOtherWithItsTranslationsAndTheMeetingAndAnEditAndAHideChangeIt()
     {
         using var server = new StandInServer();
         var state = server.Service<StandInState>();
@@ -67,15 +69,23 @@ public class MeetingSocketTests
         try
         {
             while (!Next("update_present_participants").SelectToken("message.content.data")!.Values<string>().Contains("u1")) { }
+            // The board looks every present member up in the meeting's participant list (read raw:
+            // its model's rows hold a WPF image).
+            var listed = new ApiContext(SchemaVersionEnum.Full).ParticipantsMeetingCommonVersion!.GetCall("{0}", "7");
+            Assert.Equal(new[] { "u1", "u2" }, JArray.Parse(listed.Message).Select(p => (string?)p["user_code"]).Order());
 
-            Assert.True(speaker.SendRemark("uid-1", "hello", "en", 1200, DateTime.Now, 0, speaker: "A"));
+            // The board reads a remark's translation under its socket language.
+            var (english, japanese) = (LangEnumes.en.GetSocketLang(), LangEnumes.jp.GetSocketLang());
+            Assert.True(speaker.SendRemark("uid-1", "hello", english, 1200, DateTime.Now, 0, speaker: "A"));
             var remark = (JObject)Next("remark").SelectToken("message.content.data")!;
             var remarkId = ReceivedRemarkUpdate.ReadId(remark);
-            Assert.Equal(("hello", "u1", 0), ((string?)remark["message"]!["text"], (string?)remark["user"]!["code"], (int)remark["message"]!["type"]!));
+            Assert.Equal(("hello", "hello", "[japanese] hello", "u1", 0), ((string?)remark["message"]!["text"], (string?)remark["message"]![english],
+                (string?)remark["message"]![japanese], (string?)remark["user"]!["code"], (int)remark["message"]!["type"]!));
             lock (state.Gate)
-                Assert.Equal(("hello", "u1", "A"), (state.Meetings[7].Remarks.Single(r => r.Id == remarkId).Content, state.Meetings[7].Remarks[0].UserCode, state.Meetings[7].Remarks[0].Diarization));
+                Assert.Equal(("hello", "[japanese] hello", "u1", "A"), (state.Meetings[7].Remarks.Single(r => r.Id == remarkId).Content,
+                    state.Meetings[7].Remarks[0].Translations[japanese], state.Meetings[7].Remarks[0].UserCode, state.Meetings[7].Remarks[0].Diarization));
 
-            Assert.True(speaker.EditRemark(remarkId, "hello there", "en"));
+            Assert.True(speaker.EditRemark(remarkId, "hello there", english));
             var edit = ReceivedRemarkUpdate.Parse((JObject)Next("edit_remark").SelectToken("message.content.data")!, isTranslation: false);
             Assert.Equal((remarkId, "hello there"), (edit!.RemarkId, edit.Text));
 
