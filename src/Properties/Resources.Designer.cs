@@ -3937,7 +3937,7 @@ namespace ZalreLia.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Remaining time for today.
+        ///   Looks up a localized string similar to Remaining time today: {0} / this month: {1}.
         /// </summary>
         public static string RemainingTimeToday {
             get {

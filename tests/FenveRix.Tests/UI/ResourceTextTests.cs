@@ -15,6 +15,7 @@ public class ResourceTextTests
             (Resources.DeviceInfo, ["Mic-A", "Speakers-B"]),
             (Resources.AIAssistantDays, [7d, 93d]),
             (Resources.RemainingSpeakerIdentificationTimeToday, ["25hours3minutes"]),
+            (Resources.RemainingTimeToday, ["2hours", "40hours"]),
             (Resources.UpdateToLatestVersion, ["9.8.7"]),
             (Resources.UnableToAddUser, ["Alice, Bob"]),
             (Resources.UnableToRemoveUser, ["Carol"]),
