@@ -10,9 +10,9 @@ namespace FenveRix.Tests.UI;
 public class ScreenBindingTests
 {
     // The paths a screen's rows bind on their own item (no ElementName or RelativeSource).
-    private static HashSet<string> RowPaths(string xaml, [CallerFilePath] string here = "")
+    private static HashSet<string> RowPaths(string xaml)
     {
-        var page = XDocument.Load(Path.Combine(Path.GetDirectoryName(here)!, "../../../src", xaml));
+        var page = XDocument.Load(Path.Combine(Here(), "../../../src", xaml));
         return page.Descendants()
             .Where(e => e.Name.LocalName is "DataTemplate" or "ListView.ItemContainerStyle")
             .SelectMany(e => e.Descendants().Attributes())
