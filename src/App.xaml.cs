@@ -433,7 +433,7 @@ public class App : WindowsApplication
                 PipeDirection.Out
             );
 
-            stream.Connect();
+            stream.Connect(5000);
             using StreamWriter writer = new StreamWriter(stream);
             writer.WriteLine("NotifyDuplicate");
             writer.Flush();
@@ -740,7 +740,7 @@ public class App : WindowsApplication
         try
         {
             _pipeCts?.Cancel();
-            _pipeServerTask?.Wait(TimeSpan.FromSeconds(1));
+            try { _pipeServerTask?.Wait(TimeSpan.FromSeconds(1)); } catch (AggregateException) { }
             _pipeCts?.Dispose();
             _pipeCts = null;
             _pipeServerTask = null;
