@@ -27,8 +27,9 @@ internal static class AudioDeviceResolver
             DeviceNumber = -1
         };
 
-        MMDeviceCollection activeCaptureDevices = new MMDeviceEnumerator()
-            .EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active);
+        using var deviceEnumerator = new MMDeviceEnumerator();
+        List<MMDevice> activeCaptureDevices = deviceEnumerator
+            .EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active).ToList();
         var activeCaptureList = activeCaptureDevices.Select(x => $"{x.FriendlyName} [{x.ID}]").ToList();
         var waveInDevices = GetWaveInDeviceNames();
 
@@ -40,6 +41,7 @@ internal static class AudioDeviceResolver
 
         // Ids are compared with ordinal, case-sensitive equality.
         MMDevice selectedDevice = activeCaptureDevices.FirstOrDefault(x => x.ID.Equals(selectedDeviceId));
+        foreach (MMDevice device in activeCaptureDevices.Where(x => x != selectedDevice)) device.Dispose();
         resolution.SelectedDevice = selectedDevice;
 
         if (selectedDevice == null)
@@ -58,7 +60,8 @@ internal static class AudioDeviceResolver
 
     public static MMDevice ResolveRenderDevice(string selectedDeviceId)
     {
-        MMDeviceCollection activeRenderDevices = new MMDeviceEnumerator()
+        using var deviceEnumerator = new MMDeviceEnumerator();
+        MMDeviceCollection activeRenderDevices = deviceEnumerator
             .EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active);
 
         if (activeRenderDevices.Count <= 0) return null;
