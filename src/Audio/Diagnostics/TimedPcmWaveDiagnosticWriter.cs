@@ -76,9 +76,16 @@ internal sealed class TimedPcmWaveDiagnosticWriter : IDisposable
         Buffer.BlockCopy(pcm16, 0, copy, 0, copy.Length);
         // TryAdd without a timeout returns false at once when the backlog is full, so the caller
         // is never held up.
-        if (!queue.TryAdd(copy))
+        try
         {
-            Interlocked.Increment(ref droppedChunks);
+            if (!queue.TryAdd(copy))
+            {
+                Interlocked.Increment(ref droppedChunks);
+            }
+        }
+        catch (InvalidOperationException)
+        {
+            // Dispose completed or released the queue after the check above; drop the chunk.
         }
     }
 
