@@ -91,6 +91,7 @@ internal sealed class MixerSessionCoordinator
         {
             CancellationTokenSource runSource;
             long run;
+            Exception? captureError = null;
             lock (stateSync)
             {
                 if (active != null) throw new InvalidOperationException("Mixer is already started.");
@@ -112,9 +113,11 @@ internal sealed class MixerSessionCoordinator
                 capture = createCapture(snapshot, sessions, error =>
                 {
                     // Failures from a canceled or replaced run are ignored. Otherwise the run is
-                    // canceled at once and cleanup runs on the thread pool. The error is reported
-                    // only if StopRunAsync still finds this run active.
+                    // canceled at once and cleanup runs on the thread pool. The error is thrown by
+                    // StartAsync while it is still starting, and otherwise reported only if
+                    // StopRunAsync still finds this run active.
                     if (!IsCurrent(run)) return;
+                    captureError = error;
                     Cancel(run);
                     _ = Task.Run(async () => { if (await StopRunAsync(runSource).ConfigureAwait(false)) failed(error); });
                 });
@@ -134,7 +137,7 @@ internal sealed class MixerSessionCoordinator
                 }
                 active.Token.ThrowIfCancellationRequested();
             }
-            catch { Cancel(); Cleanup(); throw; }
+            catch { Cancel(); Cleanup(); if (captureError != null) throw captureError; throw; }
         }
         finally { lifecycle.Release(); }
     }
