@@ -16,7 +16,7 @@ namespace ZalreLia.Audio.Mixer;
 internal sealed class MixerInputStatus : INotifyPropertyChanged
 {
     public int Slot { get; }
-    public int UiSlot { get; }
+    public int UiSlot { get; private set; }
     internal string InputKey { get; }
     public string Heading { get; private set; }
     public MixerInputState State { get; private set; }
@@ -34,7 +34,9 @@ internal sealed class MixerInputStatus : INotifyPropertyChanged
     internal MixerInputStatus(int slot, MixerInput input, MixerInputStatus previous) { Slot = slot; UiSlot = input.UiSlot ?? slot; InputKey = Key(input); Heading = $"入力{UiSlot + 1}: {input.SpeakerName} ({(input.Kind == MixerInputKind.RenderLoopback ? "内部音" : "マイク")} / {(input.ChannelIndex < 0 ? "全chミックス" : "ch " + (input.ChannelIndex + 1))})"; LastError = previous?.LastError ?? string.Empty; LastErrorAt = previous?.LastErrorAt; }
     internal void UpdateHeading(MixerInput input)
     {
-        string heading = $"入力{(input.UiSlot ?? Slot) + 1}: {input.SpeakerName} ({(input.Kind == MixerInputKind.RenderLoopback ? "内部音" : "マイク")} / {(input.ChannelIndex < 0 ? "全chミックス" : "ch " + (input.ChannelIndex + 1))})";
+        int uiSlot = input.UiSlot ?? Slot;
+        if (UiSlot != uiSlot) { UiSlot = uiSlot; Changed(nameof(UiSlot)); }
+        string heading = $"入力{uiSlot + 1}: {input.SpeakerName} ({(input.Kind == MixerInputKind.RenderLoopback ? "内部音" : "マイク")} / {(input.ChannelIndex < 0 ? "全chミックス" : "ch " + (input.ChannelIndex + 1))})";
         if (Heading == heading) return;
         Heading = heading; Changed(nameof(Heading)); Changed(nameof(Summary));
     }
