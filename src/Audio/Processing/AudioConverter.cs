@@ -44,8 +44,7 @@ namespace ZalreLia.Audio.Processing
             if ((srcFmt.Encoding == WaveFormatEncoding.Pcm || srcFmt.Encoding == WaveFormatEncoding.Extensible)
                 && srcFmt.BitsPerSample == 16)
             {
-                IWaveProvider pcm16 = new Wave16ToFloatProvider(rawStream);
-                return pcm16.ToSampleProvider(); // int16 → float に変換して返す
+                return new Pcm16BitToSampleProvider(rawStream); // int16 → float に変換して返す
             }
 
             throw new NotSupportedException($"Unsupported source format for audio upload: {srcFmt.Encoding}, {srcFmt.BitsPerSample} bits, {srcFmt.SampleRate} Hz, {srcFmt.Channels} ch");
