@@ -65,11 +65,11 @@ namespace ZalreLia.Audio.Processing
 
             if (input.Encoding == WaveFormatEncoding.IeeeFloat)
             {
-                // Float input of another width is narrowed to 16 bits first, which halves the byte
-                // count. input is rewritten so the channel and rate checks below see the narrowed
-                // format.
-                provider = new WaveFloatTo16Provider(provider);
-                multiplier *= 2;
+                // Float input of another width is narrowed to 16 bits first, which divides the byte
+                // count by BitsPerSample / 16. input is rewritten so the channel and rate checks
+                // below see the narrowed format.
+                provider = new SampleToWaveProvider16(provider.ToSampleProvider());
+                multiplier *= (float)input.BitsPerSample / 16;
                 input = new WaveFormat(input.SampleRate, 16, input.Channels);
             }
 
