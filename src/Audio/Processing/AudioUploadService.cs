@@ -107,13 +107,13 @@ namespace ZalreLia.Audio.Processing
                 }
 
                 request.EnqueuedTimestamp = Stopwatch.GetTimestamp();
-                queuedAudioBytes += requestBytes;
+                Interlocked.Add(ref queuedAudioBytes, requestBytes);
                 // Bytes are counted before TryAdd and rolled back if the item bound rejects the
                 // request. For example, with 60 MiB queued, a 5 MiB buffer fails the byte check,
                 // while a 3 MiB one is queued unless 100 items are already waiting.
                 if (!UploadQueue.TryAdd(request))
                 {
-                    queuedAudioBytes -= requestBytes;
+                    Interlocked.Add(ref queuedAudioBytes, -requestBytes);
                     WriteS3ImmediateDiagnostic(
                         $"S3Upload enqueue rejected: reason=queue-items queuedItems={UploadQueue.Count} " +
                         $"queuedBytes={queuedAudioBytes} requestBytes={requestBytes}");
