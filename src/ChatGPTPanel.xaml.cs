@@ -101,6 +101,8 @@ namespace ZalreLia
             MeetingName.Text = Ps.MeetingName.Text + "　" + Properties.Resources.ExtractionofAISummary;
             Topmost = true;
             AutoScroll = true;
+            AutoScrollIconOn = true;
+            AutoScrollIcon.Source = new BitmapImage(new Uri("/Resources/Images/autoscroll-on.png", UriKind.Relative));
             SearchTextBox.Text = "";
             this.Show();
         }
