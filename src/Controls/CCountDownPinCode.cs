@@ -145,6 +145,7 @@ public partial class CCountDownPinCode : CPopupWindowBase, IDisposable
     {
         if (!isHandling && IsVisible)
         {
+            Dispose();
             CloseOnDeactivated();
         }
         // Clearing the flag lets a later deactivation close the window again.
