@@ -523,9 +523,9 @@ namespace ZalreLia.Controls
             }
 
             //Data processing of exclusion for which the user will be exclude from the meeting
+            isProcessing = true;
             BackgroundThreadHelper.Start(() =>
             {
-                isProcessing = true;
                 try
                 {
                     var headers = AuthenticatedRequestHeaders.Create(AppContext.User);
