@@ -160,6 +160,10 @@ namespace ZalreLia.Controls
         private async Task<bool> AutoCheckingRequestWithLogAsync()
         {
             var password = MeetingPasswordService.GetSavedPassword(AppContext.User.UserCode + "|" + meetingId);
+            if (string.IsNullOrEmpty(password))
+            {
+                return false;
+            }
 
             var result = await Task.Run(() => MainWindow.Instance.ApiContext.PasswordCheckingRequestFullVersion.PostCall(
                 @"""user_code"":""{0}"",""meeting_id"":""{1}"",""password"":""{2}""",
