@@ -35,7 +35,7 @@ namespace ZalreLia.Controls
         /// </summary>
         private bool mIsDisposed = false;
         /// <summary>
-        /// True while a button handler runs, or after close is pressed. DeactivatedHandle only
+        /// True while a button handler runs, or while close hides the popup. DeactivatedHandle only
         /// hides the popup when this is false.
         /// </summary>
         private bool isHandling;
@@ -383,6 +383,10 @@ namespace ZalreLia.Controls
                 // Covers exceptions from the synchronous part: the checks and the thread start.
                 ClsLog.Error(ex);
             }
+            finally
+            {
+                this.isHandling = false;
+            }
         }
 
         /// <summary>
@@ -398,6 +402,7 @@ namespace ZalreLia.Controls
             MainWindow.Instance?.RestorePrimaryBoardTopmostAfterDialog();
             // The popup is hidden rather than closed, so the same instance can be shown again.
             base.Hide();
+            this.isHandling = false;
         }
 
         /// <summary>
