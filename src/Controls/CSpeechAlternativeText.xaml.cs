@@ -10,6 +10,7 @@ using System;
 using System.Linq;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -172,9 +173,9 @@ public partial class CSpeechAlternativeText : CPopupWindowBase, IDisposable
         if (isDirty)
         {
             // If there are unsaved changes, ask user for confirmation
-            if (await AppDialogService.ConfirmAsync(this, Properties.Resources.ConfirmSaveAfterEdit, Properties.Resources.Yes, Properties.Resources.No))
+            if (await AppDialogService.ConfirmAsync(this, Properties.Resources.ConfirmSaveAfterEdit, Properties.Resources.Yes, Properties.Resources.No)
+                && await TrySaveCreatedSearchDataAsync())
             {
-                SaveCreatedSearchData();
                 CPopupMsg msg = new(MainWindow.Instance?.GetPrimaryBoardDialogOwner(), this, true)
                 {
                     txtHeader = { Text = Properties.Resources.AlternativeText },
@@ -188,9 +189,10 @@ public partial class CSpeechAlternativeText : CPopupWindowBase, IDisposable
         this.Close();
     }
 
-    private void HandleCreateSearchData(object sender, RoutedEventArgs e)
+    private async void HandleCreateSearchData(object sender, RoutedEventArgs e)
     {
-        SaveCreatedSearchData();
+        if (!await TrySaveCreatedSearchDataAsync())
+            return;
         
         CPopupMsg msg = new(MainWindow.Instance?.GetPrimaryBoardDialogOwner(), this, true)
         {
@@ -258,23 +260,30 @@ public partial class CSpeechAlternativeText : CPopupWindowBase, IDisposable
 
     private async void SaveCreatedSearchData()
     {
+        await TrySaveCreatedSearchDataAsync();
+    }
+
+    private async Task<bool> TrySaveCreatedSearchDataAsync()
+    {
         try
         {
             // When there is no MainWindow or it reports failure, the method returns early, leaving
             // the dirty flag and the active setting unchanged.
             if (MainWindow.Instance == null || !await MainWindow.Instance.SavePrimaryBoardAlternativeTextAsync(ToLines(AlternativeDataBox.Text), filePath))
             {
-                return;
+                return false;
             }
 
             isDirty = false;
             GenerateSearchData.Focus();
             AppContext.Settings.RecordingSetting.IsAltTextActive = true;
             AppContext.SaveSettings();
+            return true;
         }
         catch (Exception ex)
         {
             ClsLog.Error(ex);
+            return false;
         }
     }
 
