@@ -117,7 +117,8 @@ namespace ZalreLia.Controls
         }
 
         /// <summary>
-        /// A failed load gives an empty Dictionary, and a missing group (created enabled) or item
+        /// A load that fails for a missing file gives an empty Dictionary; any other failure is
+        /// thrown to the caller. A missing group (created enabled) or item
         /// array is filled in. This lets UpdateDictionary search the array without null checks.
         /// </summary>
         private Dictionary LoadDictionary(string path)
@@ -127,7 +128,7 @@ namespace ZalreLia.Controls
             {
                 XmlManager.Load<Dictionary>(path, ref dict);
             }
-            catch
+            catch when (!System.IO.File.Exists(path))
             {
                 dict = new Dictionary();
             }
@@ -155,15 +156,20 @@ namespace ZalreLia.Controls
         {
             isDuplicateReading = false;
             // 既存データの修正であるか判定
-            var updateIndex = Array.FindIndex(dict.dictionaryGroup.dictionary, a => a.word == word);
+            var matchWord = selectedDictionaryItem?.word ?? word;
+            var updateIndex = Array.FindIndex(dict.dictionaryGroup.dictionary, a => a.word == matchWord);
+            if (updateIndex < 0)
+            {
+                updateIndex = Array.FindIndex(dict.dictionaryGroup.dictionary, a => a.word == word);
+            }
 
             if (updateIndex > -1)
             {
                 var updateItem = dict.dictionaryGroup.dictionary[updateIndex];
                 // After this chain and the assignments below, every field of the match equals the
                 // new values. The chain only decides the duplicate flag, which is set when
-                // reading, colour, part of speech and English flag all already match; priority is
-                // not compared.
+                // word, reading, colour, part of speech and English flag all already match;
+                // priority is not compared.
                 if (updateItem.reading != reading)
                 {
                     updateItem.reading = reading;
@@ -182,8 +188,9 @@ namespace ZalreLia.Controls
                 }
                 else
                 {
-                    isDuplicateReading = true;
+                    isDuplicateReading = updateItem.word == word;
                 }
+                updateItem.word = word;
                 updateItem.color = color;
                 updateItem.priority = priority;
                 updateItem.partOfSpeech = partOfSpeechIndex;
@@ -266,8 +273,19 @@ namespace ZalreLia.Controls
             bool priority = partOfSpeechIndex != 0;
             string color = (TextColorPicker.SelectedColor ?? Color.FromRgb(255, 255, 255)).ToString();
 
-            Dictionary userDict = LoadDictionary(AppConfig.UserDictionaryPath);
-            Dictionary totalDict = LoadDictionary(AppConfig.TotalDictionaryPath);
+            Dictionary userDict;
+            Dictionary totalDict;
+            try
+            {
+                userDict = LoadDictionary(AppConfig.UserDictionaryPath);
+                totalDict = LoadDictionary(AppConfig.TotalDictionaryPath);
+            }
+            catch (Exception ex)
+            {
+                ClsLog.Error(ex);
+                PopupHelper.ShowMessage(ex.Message);
+                return;
+            }
 
             // The same entry is merged into both files. A duplicate reported by either stops the
             // save of both, leaving the files unchanged.
@@ -294,6 +312,7 @@ namespace ZalreLia.Controls
             _ucDictEdit!.userDictionary = userDict;
             _ucDictEdit.DisplayDictionary(userDict);
             MainWindow.Instance?.ReloadPrimaryBoardDictionary();
+            selectedDictionaryItem = null!;
 
             new CAlertMsg(MainWindow.Instance!, this, true)
             {
