@@ -62,7 +62,7 @@ namespace ZalreLia.Controls
             {
                 // Blank text maps to Resources.None, and text not in the list maps to index 0. The
                 // index setter then finds the text already matching and raises no second change.
-                var newValue = string.IsNullOrWhiteSpace(value) ? Resources.None : value;
+                var newValue = string.IsNullOrWhiteSpace(value) || !PartOfSpeechs.Contains(value) ? Resources.None : value;
                 if (_selectedPartOfSpeech == newValue) return;
                 _selectedPartOfSpeech = newValue;
                 OnPropertyChanged();
