@@ -227,7 +227,7 @@ public class OutlinedTextBlock : FrameworkElement
     /// </summary>
     public static readonly DependencyProperty EditRemarkProperty =
         DependencyProperty.Register(nameof(EditRemark), typeof(bool),
-            typeof(OutlinedTextBlock));
+            typeof(OutlinedTextBlock), new FrameworkPropertyMetadata(OnFormattedTextInvalidated));
 
     public bool EditRemark
     {
@@ -456,6 +456,7 @@ public class OutlinedTextBlock : FrameworkElement
         // ruby gap and halo depend on the thickness.
         _TextGeometry = null;
         rubyDrawing = null;
+        verticalLayout = null;
 
         // The stroke inset is part of the desired size, so a thickness change needs a new measure
         // as well as a redraw.
@@ -692,6 +693,7 @@ public class OutlinedTextBlock : FrameworkElement
         textBlock._FormattedText = null;
         textBlock._TextGeometry = null;
         textBlock.rubyDrawing = null;
+        textBlock.verticalLayout = null;
     }
 
     /// <summary>
@@ -734,6 +736,7 @@ public class OutlinedTextBlock : FrameworkElement
     {
         var textBlock = (OutlinedTextBlock)dependencyObject;
         textBlock.verticalLayout = null;
+        textBlock.flagMetricText = null;
         textBlock.UpdateFormattedText();
         textBlock._TextGeometry = null;
         textBlock.InvalidateMeasure();
