@@ -1001,7 +1001,8 @@ namespace ZalreLia.Controls
             }
             else
             {
-                deleteList.Clear();
+                ClearHistorySelection();
+                ShowHistoryPage(paging.CurrentPage);
                 GetDataAsync(1);
             }
         }
