@@ -107,14 +107,14 @@ namespace ZalreLia.Controls
                 isFirstLoading = false;
                 // The background thread's Invoke can only run after this delegate returns, because
                 // the UI thread is busy until then, so the hide always comes after the Show below;
-                // it hides the shared Spinner, which is not necessarily this instance.
+                // it hides this instance, the same window that was shown.
                 new Thread(() =>
                 {
                     System.Windows.Application.Current.Dispatcher.Invoke(
                     new Action(
                     delegate
                     {
-                        Spinner.HideImmediately();
+                        this.HideImmediately();
                     }));
                     
                 }).Start();
