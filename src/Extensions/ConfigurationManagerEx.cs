@@ -56,6 +56,7 @@ namespace ZalreLia.Extensions
                     if (userInfo != null)
                     {
                         userInfo.GroupCode = EncryptionHelper.Decrypt(userInfo.GroupCode);
+                        userInfo.GroupName = EncryptionHelper.Decrypt(userInfo.GroupName);
                         userInfo.UserCode = EncryptionHelper.Decrypt(userInfo.UserCode);
                         userInfo.UserName = EncryptionHelper.Decrypt(userInfo.UserName);
                         userInfo.Password = EncryptionHelper.Decrypt(userInfo.Password);
