@@ -123,6 +123,7 @@ public sealed class SmoothScrollAnimator : IDisposable
         {
             _from = current;
             _to = newTo;
+            _lastRenderMs = 0;
             _sw.Restart();
         }
         else
