@@ -125,8 +125,12 @@ internal static class TokenEx
         }
 
         // Re-checks the user after the network round trip; if it changed, nothing is stored and
-        // LastFailureMessage is left as it was.
-        if (!ReferenceEquals(AppContext.User, user)) return false;
+        // LastFailureMessage is set to AuthenticationFailed.
+        if (!ReferenceEquals(AppContext.User, user))
+        {
+            LastFailureMessage = Resources.AuthenticationFailed;
+            return false;
+        }
         AuthenticationTokenCoordinator.UpdateTokenUnderLock(
             user,
             tokenStr,
