@@ -114,7 +114,6 @@ internal sealed class FreshMeetingCoordinator
                 ex => ClsLog.Error($"TransparentConversation[fresh-meeting] websocket error: {ex}"));
 
             await socket.Start();
-            connected.TrySetResult(true);
             if (await Task.WhenAny(connected.Task, Task.Delay(ConnectTimeout)) != connected.Task)
             {
                 return false;
