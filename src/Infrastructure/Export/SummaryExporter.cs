@@ -143,9 +143,9 @@ internal static class SummaryExporter
                 // Each entry begins with one heading paragraph of time and user name.
                 // SpacingBetweenLines.After is in twentieths of a point, so 100 leaves 5 pt below
                 // it and 200 leaves 10 pt below each bullet line.
-                DocumentFormat.OpenXml.Wordprocessing.Paragraph openXmlElement = new DocumentFormat.OpenXml.Wordprocessing.Paragraph(new DocumentFormat.OpenXml.Wordprocessing.Run(new DocumentFormat.OpenXml.Wordprocessing.Text($"{item.DateTime:yyyy/MM/dd HH:mm:ss} {item.UserName}:")))
+                DocumentFormat.OpenXml.Wordprocessing.Paragraph openXmlElement = new DocumentFormat.OpenXml.Wordprocessing.Paragraph(new DocumentFormat.OpenXml.Wordprocessing.Run(new DocumentFormat.OpenXml.Wordprocessing.RunProperties(new DocumentFormat.OpenXml.Wordprocessing.Bold()), new DocumentFormat.OpenXml.Wordprocessing.Text($"{item.DateTime:yyyy/MM/dd HH:mm:ss} {item.UserName}:")))
                 {
-                    ParagraphProperties = new DocumentFormat.OpenXml.Wordprocessing.ParagraphProperties(new DocumentFormat.OpenXml.Wordprocessing.Bold(), new DocumentFormat.OpenXml.Wordprocessing.SpacingBetweenLines
+                    ParagraphProperties = new DocumentFormat.OpenXml.Wordprocessing.ParagraphProperties(new DocumentFormat.OpenXml.Wordprocessing.SpacingBetweenLines
                     {
                         After = "100"
                     })
