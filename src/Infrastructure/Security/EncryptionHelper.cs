@@ -33,7 +33,9 @@ namespace ZalreLia.Infrastructure.Security
             0x00, 0x00, 0x00, 0x00,
         ];
 
+        [ThreadStatic]
         private static byte[]? _baKey;
+        [ThreadStatic]
         private static byte[]? _baIv;
 
         /// <summary>
@@ -287,7 +289,7 @@ namespace ZalreLia.Infrastructure.Security
                 {
                     return "";
                 }
-                Aes aes = Aes.Create();
+                using Aes aes = Aes.Create();
                 aes.Mode = CipherMode.CBC;
                 aes.Padding = PaddingMode.PKCS7;
                 aes.KeySize = 256;
