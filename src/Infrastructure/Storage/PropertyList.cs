@@ -5,6 +5,7 @@
  * TryGetElement hands back the stored element itself.
  */
 using System.Dynamic;
+using System.Globalization;
 using System.IO;
 using System.Xml.Linq;
 
@@ -35,17 +36,18 @@ public class PropertyList : DynamicObject
 
     public override bool TryGetMember(GetMemberBinder binder, out object result)
     {
-        result = plist[binder.Name];
+        result = null;
+        if (plist is null || !plist.TryGetValue(binder.Name, out result)) return false;
 
         if (result is XElement element)
         {
             switch (element.Name.LocalName)
             {
                 case "integer":
-                    result = int.Parse(element.Value);
+                    result = int.Parse(element.Value, CultureInfo.InvariantCulture);
                     break;
                 case "real":
-                    result = double.Parse(element.Value);
+                    result = double.Parse(element.Value, CultureInfo.InvariantCulture);
                     break;
                 case "true":
                     result = true;
@@ -78,6 +80,7 @@ public class PropertyList : DynamicObject
     public override bool TrySetMember(SetMemberBinder binder, object value)
     {
         // Assigned values are stored as given, so TryGetMember returns them unconverted.
+        plist ??= new Dictionary<string, object>();
         plist[binder.Name] = value;
         return true;
     }
