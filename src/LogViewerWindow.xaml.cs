@@ -54,10 +54,10 @@ namespace ZalreLia
 
         private void buttonTranslated_Click(object sender, RoutedEventArgs e)
         {
-            // The first item's flag sets the direction for all items: if it is shown, everything
-            // is hidden, otherwise everything is shown. With empty history FirstOrDefault is null,
-            // the test is false and the show branch runs over nothing.
-            if(captionLogView.ItemHistory.FirstOrDefault()?.VisibleTranslated ?? false){
+            // The first item with translation text sets the direction for all items: if it is shown,
+            // everything is hidden, otherwise everything is shown. With no such item FirstOrDefault
+            // is null, the test is false and the show branch runs over nothing.
+            if(captionLogView.ItemHistory.FirstOrDefault(x => x.HasTranslateText)?.VisibleTranslated ?? false){
                 captionLogView.ItemHistory.Where(x => x.HasTranslateText).ToList().ForEach(x => x.VisibleTranslated = false);
             }
             else captionLogView.ItemHistory.Where(x => x.HasTranslateText).ToList().ForEach(x => x.VisibleTranslated = true);
@@ -65,9 +65,9 @@ namespace ZalreLia
 
         private void buttonLearn_Click(object sender, RoutedEventArgs e)
         {
-            // Same toggle as the translated button, applied to learn lines and keyed on the first
-            // item's VisibleLearn.
-            if (captionLogView.ItemHistory.FirstOrDefault()?.VisibleLearn ?? false)
+            // Same toggle as the translated button, applied to learn lines and keyed on the
+            // VisibleLearn of the first item with learn text.
+            if (captionLogView.ItemHistory.FirstOrDefault(x => x.HasLearnText)?.VisibleLearn ?? false)
             {
                 captionLogView.ItemHistory.Where(x => x.HasLearnText).ToList().ForEach(x => x.VisibleLearn = false);
             }
@@ -108,20 +108,26 @@ namespace ZalreLia
                 if (results.HasValue && results.Value)
                 {
                     var count = 0;
-                    // Writes UTF-8 without a byte-order mark, retrying up to three times while the
-                    // file still does not exist; a first write that lands exits with count 1,
-                    // while a file that never appears ends with count 3.
+                    var saved = false;
+                    // Writes UTF-8 without a byte-order mark, retrying up to three times until a
+                    // write succeeds and the file exists.
                     do
                     {
-                        File.WriteAllText(dlg.FileName,
-                            captionLogView.CaptionLogCopy(true),
-                            new UTF8Encoding(false)
-                            );
-                    } while (++count < 3 && !File.Exists(dlg.FileName));
+                        try
+                        {
+                            File.WriteAllText(dlg.FileName,
+                                captionLogView.CaptionLogCopy(true),
+                                new UTF8Encoding(false)
+                                );
+                            saved = true;
+                        }
+                        catch (IOException) { }
+                        catch (UnauthorizedAccessException) { }
+                    } while (++count < 3 && !(saved && File.Exists(dlg.FileName)));
 
-                    // After three attempts the text itself is shown in the error dialog, so the
+                    // If no attempt succeeds, the text itself is shown in the error dialog, so the
                     // user can still take it.
-                    if (count >= 3)
+                    if (!saved || !File.Exists(dlg.FileName))
                         ctl.CPanelAlertMsgWindow.ShowModalDialogNG(this,
                         captionLogView.CaptionLogCopy(true),
                         "ファイルを保存できませんでした"
@@ -140,17 +146,21 @@ namespace ZalreLia
             if (captionLogView.SelectedItem != null)
             {
                 // A failing clipboard write is attempted once more in the catch; the finally block
-                // shows the three-second confirmation after either path.
+                // shows the three-second confirmation once either write succeeds.
+                var copied = false;
                 try
                 {
                     ClipboardHelper.ThreadSetText(captionLogView.CaptionLogCopy(true));
+                    copied = true;
                 }
                 catch (Exception fe)
                 {
                     ClipboardHelper.ThreadSetText(captionLogView.CaptionLogCopy(true));
+                    copied = true;
                 }
                 finally
                 {
+                    if (copied)
                     ctl.CPanelAlertMsgWindow.ShowModalDialogOK(
                         "COPY BUTTON: 行選択によるコピー",
                         "<<Copy>>\r\n\r\n" + "行がクリップボードにコピーされました。",
