@@ -109,10 +109,10 @@ public class Model<T> : IModel<T> where T : new()
 #pragma warning restore VSTHRD002
 
     /// <summary>
-    /// Returns a new array in which strings get backslashes doubled and double quotes escaped, so
-    /// they can sit inside a JSON string literal; other values pass through to string.Format.
-    /// Backslashes go first, otherwise the backslash added before a quote would be doubled too:
-    /// a"b\c becomes a\"b\\c. A null input gives an empty array.
+    /// Returns a new array in which strings get backslashes, double quotes and control characters
+    /// escaped, so they can sit inside a JSON string literal; other values pass through to
+    /// string.Format. Each character is escaped once: a"b\c becomes a\"b\\c. A null input gives
+    /// an empty array.
     /// </summary>
     private object[] NormalizeParams(object[]? parameters)
     {
@@ -126,7 +126,7 @@ public class Model<T> : IModel<T> where T : new()
         {
             if (parameters[i] is string value)
             {
-                normalized[i] = value.Replace("\\", "\\\\").Replace("\"", "\\\"");
+                normalized[i] = JsonConvert.ToString(value)[1..^1];
             }
             else
             {
@@ -172,7 +172,7 @@ public class Model<T> : IModel<T> where T : new()
     /// </summary>
     protected HttpResponseMessage Get(string templateParam, object[] _params)
     {
-        var query = CreateHttpGetParamString(templateParam, NormalizeParams(_params));
+        var query = string.Format(templateParam, NormalizeParams(_params));
         return Send(HttpMethod.Get, url + query);
     }
 
@@ -494,8 +494,7 @@ public class Model<T> : IModel<T> where T : new()
         {
             if (_params[i].GetType() == typeof(string))
             {
-                _params[i] = _params[i].ToString()!.Replace("\\", "\\\\");
-                _params[i] = _params[i].ToString()!.Replace("\"", "\\\"");
+                _params[i] = JsonConvert.ToString(_params[i].ToString()!)[1..^1];
             }
         }
 
