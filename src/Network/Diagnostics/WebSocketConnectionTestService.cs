@@ -152,6 +152,11 @@ internal static class WebSocketConnectionTestService
                         detail = $"{detail}: {info.CloseStatusDescription}";
                     }
 
+                    if (info.Exception is { } disconnectError && ProxyManager.IsProxyAuthenticationFailure(disconnectError))
+                    {
+                        ProxyManager.MarkProxyAuthenticationFailed(targetUrl);
+                    }
+
                     Volatile.Write(ref pendingFailure, Failure(detail, info.Exception, info.CloseStatus.HasValue ? (int)info.CloseStatus.Value : null));
                 },
                     error =>
