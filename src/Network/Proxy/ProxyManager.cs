@@ -1041,7 +1041,7 @@ namespace ZalreLia.Network.Proxy
                 return "lite-direct";
             }
 
-            if (diagnostics.IsManual)
+            if (diagnostics.IsManual && !diagnostics.IsManualConfiguredButInvalid)
             {
                 return "manual";
             }
