@@ -1033,6 +1033,7 @@ public partial class PanelHistory : CWindowBase, IDisposable
         MessageStorage.ParticipationUserCodeList = new List<string>();
 
         // Only allow reading own password.
+        this.password = "";
         if (AppContext.User!.Version is SchemaVersionEnum.ObnoZa303 or SchemaVersionEnum.ObnoZa2019)
         {
             // The password file is read only when the current user created the meeting and the
@@ -1075,7 +1076,7 @@ public partial class PanelHistory : CWindowBase, IDisposable
                                 && EncryptionHelper.Decrypt(info.MeetingId) == meetingId).FirstOrDefault();
 
                         // If entries exist but none match, the password becomes the localised
-                        // not-saved text. With no entries at all, it keeps its previous value.
+                        // not-saved text. With no entries at all, it stays empty.
                         this.password = meetingPwInfo == null //if has AppSetting but no matching pw.
                             ? Properties.Resources.PasswordNotSavedCorrectly
                             : EncryptionHelper.Decrypt(meetingPwInfo.Password);
@@ -1732,7 +1733,7 @@ public partial class PanelHistory : CWindowBase, IDisposable
                 {
                     ClsLog.Error(ex);
                 }
-                e.Handled = true;
+                ev.Handled = true;
             }
             else if (ev.Key == Key.Escape)
             {
@@ -2317,6 +2318,7 @@ public partial class PanelHistory : CWindowBase, IDisposable
     {
         // Any running socket is stopped before the new one is built.
         DisconnectWebsocket();
+        var previous = this.ws;
 
         // The URL depends on schema version, the secure-socket flag, meeting and user.
         string url = ZalreLia.Services.Networking.MeetingWebSocketUrlResolver.Resolve(AppContext.User!.Version,
@@ -2336,6 +2338,7 @@ public partial class PanelHistory : CWindowBase, IDisposable
             return;
         }
 
+        if (previous is not null && !ReferenceEquals(previous, this.ws)) TryCloseHistoryResource(previous.Dispose);
         this.ws.Start();
     }
 
@@ -2545,11 +2548,11 @@ public partial class PanelHistory : CWindowBase, IDisposable
         double leftThreshold = 30; // 左方移動的閾值
         double actualHeight = AppContext.Settings.Size.Height;
         double actualWidth = AppContext.Settings.Size.Width;
-        // If the saved top or left exceeds 30, the panel is centred on the main window; only when
-        // both are 30 or less is the saved position used. For example, a main window at left 100
+        // If the saved top and left are both 30 or less, the panel is centred on the main window;
+        // otherwise the saved position is used. For example, a main window at left 100
         // and width 1200 with a panel width of 400 gives left 100 + 400 = 500. A maximised main
         // window counts its left as 0.
-        if (topThreshold < AppContext.Settings.Size.Top || leftThreshold < AppContext.Settings.Size.Left)
+        if (AppContext.Settings.Size.Top <= topThreshold && AppContext.Settings.Size.Left <= leftThreshold)
         {
             this.Left = (this.mainWindow.WindowState == WindowState.Maximized
                 ? 0
