@@ -65,7 +65,7 @@ partial class PanelStream
             List<string> splitList = new();
             message.TranslateContent = speechToTextByRENLANOR.replaceByDictionary(translatedMessage, ref splitList, targetLang, true);
         }
-        if ((setting.IsAutoLangDetect ? targetLang : setting.Lang.GetSocketLang()) == "taiwan")
+        if (targetLang == "taiwan")
         {
             message.TranslateContent = OpenCCHelper.ToTaiwanFromSimplified(message.TranslateContent);
         }
