@@ -296,6 +296,8 @@ namespace ZalreLia
             return true;
         }
 
+        private bool invitationCodeRetrying;
+
         private void ClickInvitationCode(object sender, RoutedEventArgs e)
         {
             if (!System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable())
@@ -323,13 +325,24 @@ namespace ZalreLia
                     // Remaining seconds are the creation time plus the lifetime minus now; for
                     // example, created 10:00:00 with time_expires 600 and now 10:04:00 gives 360.
                     var lastSecond = Convert.ToInt32((pinCodeLogging.time_create_pin_code.AddSeconds(pinCodeLogging.time_expires) - DateTime.Now).TotalSeconds);
-                    // An already expired code is discarded and the handler calls itself to request
-                    // a new one. The nested call disables and re-enables the menu item on its own,
+                    // An already expired code is discarded and the handler calls itself once to
+                    // request a new one. The nested call disables and re-enables the menu item on its own,
                     // and this call's finally then re-enables it again.
                     if (lastSecond < 0)
                     {
                         pinCodeLogging = null;
-                        ClickInvitationCode(sender, e);
+                        if (!invitationCodeRetrying)
+                        {
+                            invitationCodeRetrying = true;
+                            try
+                            {
+                                ClickInvitationCode(sender, e);
+                            }
+                            finally
+                            {
+                                invitationCodeRetrying = false;
+                            }
+                        }
                         return;
                     }
 
