@@ -87,7 +87,10 @@ namespace ZalreLia
                                  || ContainsAny(name, "Zira", "David", "Mark", "Aria", "Guy", "Jenny", "English"),
                 LangEnumes.zh => culture.StartsWith("zh-CN", StringComparison.OrdinalIgnoreCase)
                                  || culture.Equals("zh", StringComparison.OrdinalIgnoreCase)
-                                 || ContainsAny(name, "Chinese", "Xiaoxiao", "Xiaoyi", "Yunxi"),
+                                 || (ContainsAny(name, "Chinese", "Xiaoxiao", "Xiaoyi", "Yunxi")
+                                     && !culture.StartsWith("zh-TW", StringComparison.OrdinalIgnoreCase)
+                                     && !culture.StartsWith("zh-HK", StringComparison.OrdinalIgnoreCase)
+                                     && !culture.StartsWith("yue", StringComparison.OrdinalIgnoreCase)),
                 LangEnumes.tw => culture.StartsWith("zh-TW", StringComparison.OrdinalIgnoreCase)
                                  || ContainsAny(name, "Hsiao", "Taiwan", "Chinese Traditional"),
                 LangEnumes.hk => culture.StartsWith("yue", StringComparison.OrdinalIgnoreCase)
