@@ -148,11 +148,10 @@ namespace ZalreLia
             }
 
             var recordingSetting = GetEffectiveRecordingSetting();
-            // When translation is off in effect, the message's existing translation language is
-            // still returned.
+            // When translation is off in effect, there is no target.
             if (!(message.DisplayIsTranslationEnable ?? recordingSetting.IsTranslationEnable))
             {
-                return message.RawTranslateLanguage;
+                return null;
             }
 
             var translationLang = (LangEnumes)(message.DisplayTranslationLang ?? recordingSetting.TranslationLang);
