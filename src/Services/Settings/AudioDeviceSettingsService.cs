@@ -320,13 +320,15 @@ namespace ZalreLia.Services.Settings
                 return ApplyNoneDevice(setting, flow);
             }
 
-            var device = TryGetDevice(deviceId);
-            if (device == null || device.DataFlow != flow)
+            using (var device = TryGetDevice(deviceId))
             {
-                return ApplyNoneDevice(setting, flow);
-            }
+                if (device == null || device.DataFlow != flow)
+                {
+                    return ApplyNoneDevice(setting, flow);
+                }
 
-            return ApplyDevice(setting, flow, device.ID, GetSafeFriendlyName(device), true);
+                return ApplyDevice(setting, flow, device.ID, GetSafeFriendlyName(device), true);
+            }
         }
 
         private static bool ApplyNoneDevice(RecordingSetting setting, DataFlow flow)
