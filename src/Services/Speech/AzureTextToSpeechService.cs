@@ -140,7 +140,14 @@ namespace ZalreLia.Services.Speech
 
             if (synthesizer != null)
             {
-                await synthesizer.StopSpeakingAsync().ConfigureAwait(false);
+                try
+                {
+                    await synthesizer.StopSpeakingAsync().ConfigureAwait(false);
+                }
+                catch (ObjectDisposedException)
+                {
+                    // The speaking call ended and disposed it; nothing is left to stop.
+                }
             }
         }
 
