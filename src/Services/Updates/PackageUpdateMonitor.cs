@@ -237,7 +237,7 @@ internal sealed class PackageUpdateMonitor : IDisposable, IPackageUpdateStatusSo
         bool success = error is null || error.HResult >= 0;
         // Only the updating path treats this HResult as deferred, which keeps an already confirmed
         // ready version.
-        bool deferred = updating && error?.HResult == unchecked((int)0x8073D002u);
+        bool deferred = updating && error?.HResult == unchecked((int)0x80073D02u);
         var version = VersionOf(package!);
         UpdateDiagnostics.Write(updating
             ? (deferred ? UpdateDiagnosticEvent.UpdateDeferred : (!success ? UpdateDiagnosticEvent.UpdateFailed : complete ? UpdateDiagnosticEvent.UpdateCompleted : UpdateDiagnosticEvent.Updating))
