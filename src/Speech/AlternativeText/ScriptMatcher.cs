@@ -947,11 +947,20 @@ namespace ZalreLia.Speech.AlternativeText
                 // normalize to 16 to 26 chars.
                 int minLen = (int)(godLen * 0.8);
                 int maxLen = (int)(godLen * 1.3);
-                if (_scriptLines.Count >= 2)
+                // Lines and mask are read together under the lock, so both passes work on one
+                // committed load.
+                List<string> scriptLines;
+                List<bool> searchableMask;
+                lock (_stateLock)
+                {
+                    scriptLines = _scriptLines;
+                    searchableMask = _searchableMask;
+                }
+                if (scriptLines.Count >= 2)
                 {
                     for (int m = 2; m <= maxMerge; m++)
                     {
-                        if (_scriptLines.Count < m)
+                        if (scriptLines.Count < m)
                         {
                             break;
                         }
@@ -959,16 +968,16 @@ namespace ZalreLia.Speech.AlternativeText
                         // This exact pass ignores the searchable mask, so a window that includes a
                         // marker line can still match when its stripped text equals the utterance
                         // exactly.
-                        for (int i = 0; i <= _scriptLines.Count - m; i++)
+                        for (int i = 0; i <= scriptLines.Count - m; i++)
                         {
                             // Exact match against consecutive lines; speaker prefixes are
                             // stripped before comparing.
                             var mergedNorm = NormalizeText(string.Concat(
-                                _scriptLines.Skip(i).Take(m).Select(StripLeadingSpeakerIfAny)));
+                                scriptLines.Skip(i).Take(m).Select(StripLeadingSpeakerIfAny)));
                             if (mergedNorm == normGod)
                             {
                                 var indices = Enumerable.Range(i, m).ToList();
-                                var joinedOrig = string.Concat(_scriptLines.Skip(i).Take(m));
+                                var joinedOrig = string.Concat(scriptLines.Skip(i).Take(m));
                                 // Score 2 is the same value as ScoreCfg.ExactFixed, so an exact
                                 // window ranks like an exact single line.
                                 var result = new MatchResult(joinedOrig, 2, indices);
@@ -981,7 +990,7 @@ namespace ZalreLia.Speech.AlternativeText
                 // Approximate matching against merged consecutive lines.
                 var chunks = SplitIntoMeaningfulChunks(recognition);
                 var merged = new List<(string Text, string Norm, List<int> Indices)>();
-                int totalLines = _scriptLines.Count;
+                int totalLines = scriptLines.Count;
                 for (int m = 2; m <= maxMerge; m++)
                 {
                     if (totalLines < m)
@@ -992,10 +1001,10 @@ namespace ZalreLia.Speech.AlternativeText
                         var indicesCand = Enumerable.Range(i, m).ToList();
                         // The approximate pass skips any window that contains a non-searchable
                         // line.
-                        if (indicesCand.Any(x => x < _searchableMask.Count && !_searchableMask[x]))
+                        if (indicesCand.Any(x => x < searchableMask.Count && !searchableMask[x]))
                             continue;
 
-                        var panCand = _scriptLines.Skip(i).Take(m).ToList();
+                        var panCand = scriptLines.Skip(i).Take(m).ToList();
                         // Strip each line's speaker prefix before normalising,
                         // so a merged candidate never carries a
                         // "speaker + separator" leading token into the
@@ -1106,7 +1115,21 @@ namespace ZalreLia.Speech.AlternativeText
             {
                 var normGod = NormalizeText(recognition);
                 if (normGod.Length <= 4) return new List<MatchResult>();
-                if (_bkRoot == null) return new List<MatchResult>();
+
+                // Lines, keys, mask and tree are read together under the lock, so the scan below
+                // works on one committed load even if another load replaces them meanwhile.
+                List<string> scriptLinesSnap;
+                List<string> normLinesSnap;
+                List<bool> maskSnap;
+                BKNode rootSnap;
+                lock (_stateLock)
+                {
+                    scriptLinesSnap = _scriptLines;
+                    normLinesSnap = _normalizedScriptLines;
+                    maskSnap = _searchableMask;
+                    rootSnap = _bkRoot;
+                }
+                if (rootSnap == null) return new List<MatchResult>();
 
                 var chunks = SplitIntoMeaningfulChunks(recognition);
                 bool isMultiClause = chunks.Count >= 2;
@@ -1124,13 +1147,13 @@ namespace ZalreLia.Speech.AlternativeText
 
                 // The linear scan catches lines that contain the utterance or sit inside it, which
                 // the distance bound of the tree can miss when lengths differ a lot.
-                for (int i = 0; i < _normalizedScriptLines.Count; i++)
+                for (int i = 0; i < normLinesSnap.Count; i++)
                 {
-                    if (i < _searchableMask.Count && !_searchableMask[i])
+                    if (i < maskSnap.Count && !maskSnap[i])
                         continue;
 
-                    var sNorm = _normalizedScriptLines[i] ?? "";
-                    var raw = _scriptLines[i] ?? "";
+                    var sNorm = normLinesSnap[i] ?? "";
+                    var raw = i < scriptLinesSnap.Count ? scriptLinesSnap[i] ?? "" : "";
                     var cLen = sNorm.Length;
 
                     bool containsExact = sNorm.Contains(normGod) ||
@@ -1166,14 +1189,14 @@ namespace ZalreLia.Speech.AlternativeText
                 // inside the utterance with at least 85% of its length, outside AdjacentOnly
                 // multi-clause mode.
                 Query(
-                    _bkRoot,
+                    rootSnap,
                     normGod,
                     maxDist,
                     candidates,
                     idx =>
                     {
-                        var sNorm = _normalizedScriptLines[idx] ?? "";
-                        var raw = _scriptLines[idx] ?? "";
+                        var sNorm = idx < normLinesSnap.Count ? normLinesSnap[idx] ?? "" : "";
+                        var raw = idx < scriptLinesSnap.Count ? scriptLinesSnap[idx] ?? "" : "";
                         var cLen = sNorm.Length;
 
                         bool lenOk = cLen >= minLen && cLen <= maxLen;
@@ -1206,8 +1229,8 @@ namespace ZalreLia.Speech.AlternativeText
                 {
                     var tup = candidates[i];
                     var idx = tup.idx;
-                    var raw = SafeGetLine(idx);
-                    var sNorm = SafeGetNorm(idx);
+                    var raw = idx < scriptLinesSnap.Count ? scriptLinesSnap[idx] ?? "" : "";
+                    var sNorm = idx < normLinesSnap.Count ? normLinesSnap[idx] ?? "" : "";
                     var dist = Levenshtein(sNorm, normGod);
 
                     bool exact = raw == (recognition ?? "");
