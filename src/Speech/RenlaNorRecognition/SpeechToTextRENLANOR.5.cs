@@ -549,6 +549,19 @@ internal partial class SpeechToTextRENLANOR : IDisposable
 
                 return true;
             }
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+            {
+                _grpcConnected = false;
+                try
+                {
+                    GracefulStopAsync().GetAwaiter().GetResult();
+                }
+                catch (Exception cleanupEx)
+                {
+                    ClsLog.Error(cleanupEx);
+                }
+                throw;
+            }
             catch (Exception ex)
             {
                 // Cleanup, the proxy-failure handler and the user notice each run in their own
@@ -784,6 +797,7 @@ internal partial class SpeechToTextRENLANOR : IDisposable
                 int systemQueueCount;
                 int processQueueCount;
                 int sentBufferBytes;
+                long sentTimelineBytes;
                 // Queue sizes are read under their own locks to get a consistent snapshot. Only
                 // the counters come from Interlocked reads.
                 lock (lockBuffer)
@@ -795,6 +809,7 @@ internal partial class SpeechToTextRENLANOR : IDisposable
                 lock (_audioLock)
                 {
                     sentBufferBytes = sendedBuffer.Count;
+                    sentTimelineBytes = sendedBuffer.EndOffset;
                 }
 
                 long responseTimestamp = Interlocked.Read(ref _perfLastResponseTimestamp);
@@ -834,7 +849,7 @@ internal partial class SpeechToTextRENLANOR : IDisposable
                     $"systemBufferBytes={systemQueueCount} " +
                     $"mixedBufferBytes={processQueueCount} " +
                     $"sendedBufferBytes={sentBufferBytes} " +
-                    $"audioTimelineMs={sendedBuffer.EndOffset / 32} " +
+                    $"audioTimelineMs={sentTimelineBytes / 32} " +
                     $"lastResultId={_perfLastResultId} " +
                     $"lastResultIsFinal={_perfLastResultIsFinal} " +
                     $"lastResultOffsetMs={_perfLastResultOffsetMs} " +
