@@ -266,6 +266,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
                 {
                     // 若有對話框正在顯示，跳過這一次（避免疊窗）
                     if (_isNotifyDialogVisible) return;
+                    _isNotifyDialogVisible = true;
                 }
 
                 // The handler is copied to a local so a concurrent unsubscribe cannot null it

@@ -291,10 +291,11 @@ sealed class TransparentConversationCoordinator : IDisposable
         session.IsEditPlayingHandler = () => false;
         session.IsSpeechOutputActiveHandler = () => false;
         session.MeetingIdProvider = () => MeetingIdProvider?.Invoke() ?? string.Empty;
-        session.UserNotificationHandler = (message, _) =>
+        session.UserNotificationHandler = (message, closed) =>
         {
             ClsLog.Warn($"TransparentConversation[{side}][notification] {message}");
             StatusChanged?.Invoke($"話者{side}: {message}");
+            closed?.Invoke();
         };
         session.ProxyAuthenticationFailureHandler = (exception, message) =>
         {
