@@ -354,7 +354,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
             double max = 0;
             for (int i = 0; i < buffer.Length; i += BYTES_PER_SAMPLE)
             {
-                max = Math.Max(max, Math.Abs(BitConverter.ToInt16(buffer, i)));
+                max = Math.Max(max, Math.Abs((int)BitConverter.ToInt16(buffer, i)));
             }
 
             // Meter scale 30 × log10(peak / 32768) + 100. For example, peak 32768 gives 100 and
