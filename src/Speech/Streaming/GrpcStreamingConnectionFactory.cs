@@ -50,7 +50,8 @@ namespace ZalreLia.Speech.Streaming
 
             GrpcChannel channel = GrpcChannel.ForAddress(address, new GrpcChannelOptions
             {
-                HttpHandler = httpClientHandler
+                HttpHandler = httpClientHandler,
+                DisposeHttpClient = true
             });
             Obnoza.DalveTec.DalveTecClient client = new Obnoza.DalveTec.DalveTecClient(channel);
             // The call starts here, so the metadata must already hold the authorization and config
