@@ -247,10 +247,11 @@ public static class JapaneseRubyReader
                 return result;
             }
             catch (OperationCanceledException) { throw; }
-            catch
+            catch (Exception error)
             {
                 // Any failure other than cancellation drops the tagger, starts a 30-second
                 // back-off and returns an uncached empty result.
+                ClsLog.Error(error);
                 DisposeTagger();
                 RetryAfter = DateTime.UtcNow.AddSeconds(30);
                 return [];
