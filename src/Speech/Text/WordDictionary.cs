@@ -661,7 +661,7 @@ namespace ZalreLia.Speech.Text
                     {
 
                         // The group enable flag was checked above; each item still needs its own
-                        // enable flag and a non-empty reading.
+                        // enable flag, a word and a non-empty reading.
                         ZalreLia.Models.DictionaryGroupItem[] dic = dictionaly.dictionaryGroup.dictionary;
                         
                         if (dic != null)
@@ -670,6 +670,7 @@ namespace ZalreLia.Speech.Text
                             {
                                 if (item != null
                                     && item.enable
+                                    && item.word != null
                                     && !String.IsNullOrEmpty(item.reading))
                                 {
                                     // Zero-width spaces are removed before the bracket and brace
@@ -978,7 +979,7 @@ namespace ZalreLia.Speech.Text
                     //辞書マスタデータを引き出し
                     ZalreLia.Models.Dictionary dictionaly = allDics[i];
                     //辞書がONのとき
-                    if (dictionaly.dictionaryGroup.enable)
+                    if (dictionaly?.dictionaryGroup?.dictionary != null && dictionaly.dictionaryGroup.enable)
                     {
                         //辞書の各レコードをループ
                         foreach (ZalreLia.Models.DictionaryGroupItem item in dictionaly.dictionaryGroup.dictionary)
@@ -1776,10 +1777,9 @@ namespace ZalreLia.Speech.Text
                                         if (!words.Contains(wordItem.replaceWord))
                                         {
                                             string str = matches[matchIndex].Value.Replace(wordItem.searchWord, wordItem.replaceWord);
-                                            // str serves as the replacement for every match of
-                                            // reg, and as a replacement pattern any "$" in it is
-                                            // read as a substitution.
-                                            result = Regex.Replace(result, reg, str, RegexOptions.None, RegexPolicy.InputTimeout);
+                                            // Each match of reg is rewritten from its own text, so
+                                            // different matches keep their own values.
+                                            result = Regex.Replace(result, reg, m => m.Value.Replace(wordItem.searchWord, wordItem.replaceWord), RegexOptions.None, RegexPolicy.InputTimeout);
                                             words.Add(wordItem.replaceWord);
                                         }
                                     }
@@ -1814,7 +1814,7 @@ namespace ZalreLia.Speech.Text
                                     if (!words.Contains(wordItem.replaceWord))
                                     {
                                         string str = matches[matchIndex].Value.Replace(wordItem.searchWord, wordItem.replaceWord);
-                                        result = Regex.Replace(result, reg, str, RegexOptions.None, RegexPolicy.InputTimeout);
+                                        result = Regex.Replace(result, reg, m => m.Value.Replace(wordItem.searchWord, wordItem.replaceWord), RegexOptions.None, RegexPolicy.InputTimeout);
                                         words.Add(wordItem.replaceWord);
                                     }
                                 }
