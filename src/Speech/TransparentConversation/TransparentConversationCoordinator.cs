@@ -70,6 +70,7 @@ sealed class TransparentConversationCoordinator : IDisposable
     /// changes how later results are assigned to sides.
     /// </summary>
     LangEnumes currentLanguageB;
+    bool currentAutoDetect;
 
     public event Action<TransparentConversationStreamingResult>? StreamingTextReceived;
     public event Action<TransparentConversationFinalResult>? FinalTextReceived;
@@ -121,10 +122,11 @@ sealed class TransparentConversationCoordinator : IDisposable
             // detection, so every result is reported as side A.
             bool useSingleAutoDetectSession = sameMicrophone && languageA != languageB;
             currentLanguageB = languageB;
+            currentAutoDetect = useSingleAutoDetectSession;
             // With auto-detect, a result whose language equals side B's socket language goes to B,
             // and every other language, including an empty one, goes to A.
             Func<string, ConversationSide> resolveSide = language =>
-                useSingleAutoDetectSession
+                currentAutoDetect
                 && string.Equals(language, currentLanguageB.GetSocketLang(), StringComparison.OrdinalIgnoreCase)
                     ? ConversationSide.B
                     : ConversationSide.A;
@@ -178,6 +180,7 @@ sealed class TransparentConversationCoordinator : IDisposable
         currentLanguageB = languageB;
         bool singleSession = sessionB == null;
         bool autoDetect = singleSession && languageA != languageB;
+        currentAutoDetect = autoDetect;
         sessionA.UpdateRecognitionLanguages(languageA, languageB, autoDetect);
         sessionB?.UpdateRecognitionLanguages(languageB, languageA, false);
         string mode = singleSession
