@@ -57,6 +57,7 @@ public partial class PanelStream
 
         if (mode == PowerModes.Suspend)
         {
+            CancelPowerRecovery();
             isPowerSuspended = true;
             await Dispatcher.InvokeAsync(() =>
             {
@@ -148,7 +149,7 @@ public partial class PanelStream
                 await Task.Delay(TimeSpan.FromMilliseconds(500), cancellationToken);
                 await Dispatcher.InvokeAsync(() =>
                 {
-                    if (!mIsDisposed && !isMeetingClosing && MicButton.IsChecked != true)
+                    if (!mIsDisposed && !isMeetingClosing && !cancellationToken.IsCancellationRequested && MicButton.IsChecked != true)
                         MicButton.IsChecked = true;
                 });
             }
@@ -168,7 +169,8 @@ public partial class PanelStream
             // The progress flag is held for another cancellable 2 seconds, so resume events
             // arriving right after a recovery are ignored. The token source is cleared only if no
             // newer recovery has replaced it, then disposed.
-            resumeRecognitionAfterPowerResume = false;
+            if (!cancellationToken.IsCancellationRequested)
+                resumeRecognitionAfterPowerResume = false;
             try { await Task.Delay(TimeSpan.FromSeconds(2), cancellationToken); }
             catch (OperationCanceledException) { }
             Interlocked.CompareExchange(ref powerRecoveryCancellation, null, recoveryCancellation);
