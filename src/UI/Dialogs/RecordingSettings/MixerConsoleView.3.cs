@@ -149,7 +149,7 @@ internal sealed partial class MixerConsoleView : Grid
         details.Children.Add(DetailsButton("⚙  表示設定",settings));
         s.Error = new TextBlock();
         s.Error.SetResourceReference(StyleProperty, "AppValidationErrorTextStyle");
-        var errorStyle = new Style(typeof(TextBlock));
+        var errorStyle = new Style(typeof(TextBlock), s.Error.TryFindResource("AppValidationErrorTextStyle") as Style);
         // The error text collapses while Text is empty. Since a new TextBlock's Text is empty, the
         // error line starts hidden and appears only once text is assigned.
         var emptyTrigger = new Trigger { Property = TextBlock.TextProperty, Value = "" };
@@ -248,8 +248,8 @@ internal sealed partial class MixerConsoleView : Grid
         // A paste is cancelled unless its text parses as an int.
         DataObject.AddPastingHandler(s.Size, (_, e) => { var text=e.SourceDataObject.GetData(DataFormats.Text) as string; if(!int.TryParse(text,out int _))e.CancelCommand(); });
         // Top-row digit keys have virtual-key codes equal to '0'–'9' and pass through. Any other
-        // key is swallowed unless it is Back, Delete, Left or Right.
-        s.Size.PreviewKeyDown += (_,e)=>{ if(!char.IsDigit((char)KeyInterop.VirtualKeyFromKey(e.Key)))e.Handled=e.Key is not Key.Back and not Key.Delete and not Key.Left and not Key.Right; };
+        // key is swallowed unless it is Back, Delete, Left, Right, Tab or a keypad digit.
+        s.Size.PreviewKeyDown += (_,e)=>{ if(!char.IsDigit((char)KeyInterop.VirtualKeyFromKey(e.Key)))e.Handled=e.Key is not Key.Back and not Key.Delete and not Key.Left and not Key.Right and not Key.Tab and not (>= Key.NumPad0 and <= Key.NumPad9); };
         s.Size.LostKeyboardFocus += (_, _) => { Settings(); RefreshReadout(); }; return s;
     }
 }
