@@ -259,6 +259,8 @@ sealed partial class MixerConsoleView : Grid
                 }, System.Windows.Threading.DispatcherPriority.Loaded);
             }
             opener.DropDownOpened += opened;
+            // Closing without a selection change also removes the hidden opener.
+            opener.DropDownClosed += (_, _) => Dispatcher.BeginInvoke(() => Children.Remove(opener), System.Windows.Threading.DispatcherPriority.Loaded);
             Children.Add(opener);
             opener.IsDropDownOpen = true;
         };
