@@ -99,7 +99,7 @@ internal sealed partial class MixerConsoleView : Grid
         if (s.Sensitivity.Parent is FrameworkElement sensitivityPanel)
             sensitivityPanel.Visibility = subtitle ? Visibility.Collapsed : Visibility.Visible;
         s.Aec.Visibility = s.Kind.SelectedIndex == 0 ? Visibility.Visible : Visibility.Collapsed;
-        s.AecNote.Visibility = s.Kind.SelectedIndex == 0 ? Visibility.Visible : Visibility.Collapsed;
+        s.AecNote.Visibility = s.Kind.SelectedIndex == 1 ? Visibility.Visible : Visibility.Collapsed;
         if (subtitle)
             s.SourceButton.ToolTip = "このユーザーの認識言語は送信側で設定します。";
         // UpdateGain and RefreshAec run last because both read the kind that has just taken
