@@ -153,7 +153,7 @@ internal sealed class MixerLevelMeter : FrameworkElement
         if (peakHeight > 0) dc.DrawRectangle(level.Clipped ? Brushes.OrangeRed : Segmented ? SegmentBrush : Brushes.MediumSeaGreen, null, new DrawingRect(4, height - 4 - peakHeight, Math.Max(0, width - 8), peakHeight));
         // Strips of background colour drawn every 10 px over the bars split them into separate
         // segments.
-        if (Segmented) for (double y = 4; y < height - 4; y += 10) dc.DrawRectangle(SegmentBackgroundBrush, null, new DrawingRect(3, y, Math.Max(0, width - 6), 3));
+        if (Segmented) for (double y = 11; y < height - 4; y += 10) dc.DrawRectangle(SegmentBackgroundBrush, null, new DrawingRect(3, y, Math.Max(0, width - 6), 3));
         // The RMS line is omitted at the floor, where it would lie on the bottom edge.
         if (rmsDecibels > -60)
         {
