@@ -66,9 +66,11 @@ internal sealed class MessageEditingNavigator
 
     private bool TryMove(int direction, out DisplayMessage message)
     {
-        // Re-finds the current ID instead of trusting Index. Example: IDs [3,5,5,7] with 5
-        // selected start at index 2, and moving next lands on index 3 (ID 7).
-        if (!hasSelection || !TryFindLastByRemarkId(currentRemarkId, out var start)) { message = null; return false; }
+        // Trusts Index only while it still holds the current ID; otherwise re-finds that ID.
+        // Example: IDs [3,5,5,7] with 5 selected start at index 2, and moving next lands on index 3 (ID 7).
+        var start = Index;
+        if (!hasSelection || (!(IsInRange(Index) && messages[Index].RemarkID == currentRemarkId)
+            && !TryFindLastByRemarkId(currentRemarkId, out start))) { message = null; return false; }
         var index = start + direction;
         // When skipping is on, messages with RemarkType 10 are passed over. If only such messages
         // remain in that direction, the move fails and the selection stays where it was.
@@ -254,7 +256,7 @@ internal sealed class MessageEditingPlaybackController
 
     private void UpdateProgress()
     {
-        if (!IsPlaying || totalSeconds <= 0 || Equals(slider.GetValue(Controls.SliderTools.OnDraggingProperty), true))
+        if (totalSeconds <= 0 || Equals(slider.GetValue(Controls.SliderTools.OnDraggingProperty), true))
             return;
         // The slider holds a 0–1 fraction. Example: 30 s of 120 s gives 0.25.
         slider.Value = media.Position.TotalSeconds / totalSeconds;
