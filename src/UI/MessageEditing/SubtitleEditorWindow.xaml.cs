@@ -651,7 +651,7 @@ namespace ZalreLia.UI.MessageEditing
 
         /// <summary>
         /// Runs one document change under the busy flag, with the controls disabled. If the change
-        /// applies, the draft is reloaded and the status is cleared. If it reports false or throws,
+        /// applies, the draft is reloaded and the status shows the success message. If it reports false or throws,
         /// a notice is shown and the user's input is kept. Cancellation, which happens when the
         /// window's lifetime token is cancelled on close, returns false without a notice. The busy
         /// flag is always reset.
@@ -675,7 +675,7 @@ namespace ZalreLia.UI.MessageEditing
                     return false;
                 }
                 ReloadScriptDraft();
-                ScriptEditStatus.Text = string.Empty;
+                ScriptEditStatus.Text = success;
                 return true;
             }
             catch (OperationCanceledException)
