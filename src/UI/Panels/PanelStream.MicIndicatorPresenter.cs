@@ -49,6 +49,7 @@ internal sealed class MicIndicatorPresenter
     /// values.
     /// </summary>
     private bool updateQueued;
+    private readonly object sync = new();
     private double pendingScale;
     private int pendingMode;
     private bool pendingIsMicOff;
@@ -70,36 +71,43 @@ internal sealed class MicIndicatorPresenter
 
         int mode = ResolveMode(state.Mode);
         bool isMicOff = state.Mode == RecognitionMicIndicatorMode.MicOff;
-        bool scaleSame = !double.IsNaN(lastScale) && Math.Abs(lastScale - state.Scale) < ScaleEpsilon;
-        // Compares the raw scale; when the mic is off, Apply substitutes 0.4 anyway.
-        if (lastIsMicOff == isMicOff && lastMode == mode && scaleSame)
+        lock (sync)
         {
-            return;
+            bool scaleSame = !double.IsNaN(lastScale) && Math.Abs(lastScale - state.Scale) < ScaleEpsilon;
+            // Compares the raw scale; when the mic is off, Apply substitutes 0.4 anyway.
+            if (!updateQueued && lastIsMicOff == isMicOff && lastMode == mode && scaleSame)
+            {
+                return;
+            }
+
+            pendingScale = state.Scale;
+            pendingMode = mode;
+            pendingIsMicOff = isMicOff;
+
+            if (dispatcher.CheckAccess())
+            {
+                Apply(panelStream, state.Scale, mode, isMicOff);
+                return;
+            }
+
+            // Updates are merged. Example: three updates arriving before the dispatcher runs produce
+            // one Apply with the third update's values.
+            if (updateQueued)
+            {
+                return;
+            }
+
+            updateQueued = true;
         }
 
-        if (dispatcher.CheckAccess())
-        {
-            Apply(panelStream, state.Scale, mode, isMicOff);
-            return;
-        }
-
-        pendingScale = state.Scale;
-        pendingMode = mode;
-        pendingIsMicOff = isMicOff;
-
-        // Updates are merged. Example: three updates arriving before the dispatcher runs produce
-        // one Apply with the third update's values.
-        if (updateQueued)
-        {
-            return;
-        }
-
-        updateQueued = true;
         _ = dispatcher.InvokeAsync(() =>
         {
-            // Cleared before applying, so an update that arrives during Apply queues a new call.
-            updateQueued = false;
-            Apply(panelStream, pendingScale, pendingMode, pendingIsMicOff);
+            lock (sync)
+            {
+                // Cleared before applying, so an update that arrives during Apply queues a new call.
+                updateQueued = false;
+                Apply(panelStream, pendingScale, pendingMode, pendingIsMicOff);
+            }
         }, DispatcherPriority.Render);
     }
 
