@@ -53,7 +53,7 @@ public sealed class SpeechSeparationSettingsControl : UserControl
             Children = { summary, slider, (edit = new Button
             {
                 Content = SpeechSeparationText.Edit,
-                Visibility = Visibility.Collapsed,
+                Visibility = Visibility.Visible,
                 HorizontalAlignment = HorizontalAlignment.Left,
                 Margin = new Thickness(0, 4, 0, 0)
             }), note }
