@@ -137,6 +137,8 @@ namespace ZalreLia
         /// ticks act only while it is set.
         /// </summary>
         private bool automaticRecognitionStartPending;
+        /// <summary>The success callback of the most recently queued recognition start.</summary>
+        private Action pendingRecognitionStart;
         /// <summary>
         /// Latest recognition level per side, starting at negative infinity (silence). The button
         /// indicator shows the louder of the two.
@@ -309,7 +311,7 @@ namespace ZalreLia
                 return;
             }
 
-            RecognitionToggle.IsEnabled = isAvailable;
+            RecognitionToggle.IsEnabled = isAvailable && !keyboardPowerSuspended;
             keyboardNetworkAvailable = isAvailable;
             // Losing the network drops any keyboard submission in flight before availability is
             // refreshed.
@@ -321,7 +323,7 @@ namespace ZalreLia
             if (isAvailable)
             {
                 // On reconnect only the previews restart; recognition is not started here.
-                StartPreviews();
+                if (!keyboardPowerSuspended) StartPreviews();
                 return;
             }
 
@@ -333,7 +335,7 @@ namespace ZalreLia
             ApplyInactiveRecognitionButtonAppearance();
             SetConfigurationEnabled(true);
             // Previews use only local devices, so the meters keep working offline.
-            StartPreviews();
+            if (!keyboardPowerSuspended) StartPreviews();
         }
         /// <summary>操作に必要な言語の一覧を準備します。</summary>
         /// <seealso cref="ZalreLia.UserControlRecognitionControl"/>
@@ -433,11 +435,17 @@ namespace ZalreLia
             var microphones = new List<MicrophoneChoice>();
             try
             {
-                // Uses the application's shared enumerator when one is set.
-                var enumerator = App.DeviceEnumerator ?? new MMDeviceEnumerator();
+                // Uses the application's shared enumerator when one is set; a fallback one is
+                // disposed here.
+                var sharedEnumerator = App.DeviceEnumerator;
+                using var ownedEnumerator = sharedEnumerator == null ? new MMDeviceEnumerator() : null;
+                var enumerator = sharedEnumerator ?? ownedEnumerator;
                 foreach (var device in enumerator.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active))
                 {
-                    microphones.Add(new MicrophoneChoice(device.ID, device.FriendlyName));
+                    using (device)
+                    {
+                        microphones.Add(new MicrophoneChoice(device.ID, device.FriendlyName));
+                    }
                 }
             }
             catch (Exception ex)
@@ -635,6 +643,8 @@ namespace ZalreLia
 
             try
             {
+                // Previews reopened while the language update was pending are closed again.
+                StopPreviews();
                 // The in-app boost for each microphone comes from settings keyed by device id, so
                 // both sides get the same value when they share a device.
                 coordinator.Start(microphoneA.Id, microphoneA.Name, languageA, microphoneB.Id, microphoneB.Name, languageB, GetSoftwareGain(microphoneA), GetSoftwareGain(microphoneB));
@@ -911,6 +921,7 @@ namespace ZalreLia
             // The user is captured so that a response arriving after a user switch is ignored.
             var ownerUser = AppContext.User;
             var debugOperation = BeginDebugInfoUpdate();
+            if (onSuccess != null) pendingRecognitionStart = onSuccess;
             var requestA = languageA.GetSocketLang();
             // When speaker and visitor languages are equal, non is sent as the translation code
             // instead of repeating the language.
@@ -945,6 +956,11 @@ namespace ZalreLia
             // status and selection checks pass.
             if (onSuccess != null && !debugOperation.IsCurrent)
             {
+                // A start that no newer start replaced is handed to the failure path.
+                if (ReferenceEquals(onSuccess, pendingRecognitionStart) && RecognitionToggle.IsChecked == true)
+                {
+                    onFailure?.Invoke("開始待ちの操作が無効になりました。");
+                }
                 return;
             }
 
