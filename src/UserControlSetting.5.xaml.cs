@@ -513,6 +513,7 @@ namespace ZalreLia
 
         private async Task InitializeAudioOptionsAsync()
         {
+            var version = Volatile.Read(ref _audioLifecycleVersion);
             try
             {
                 // While device lists refresh, initCompleted stays false, _isLoading stays true and
@@ -522,9 +523,10 @@ namespace ZalreLia
                 _isLoading = true;
                 DetachSelectionHandlers();
                 await RefreshAudioOptionsAsync();
-                // If the screen closed during the await, it returns before subscribing to device
-                // and setting notifications.
-                if (Volatile.Read(ref _audioOptionsClosed) != 0)
+                // If the screen closed or reopened during the await, it returns before subscribing
+                // to device and setting notifications.
+                if (Volatile.Read(ref _audioOptionsClosed) != 0 ||
+                    version != Volatile.Read(ref _audioLifecycleVersion))
                 {
                     return;
                 }
@@ -540,10 +542,11 @@ namespace ZalreLia
             }
             finally
             {
-                // After a close, the handlers stay detached and initCompleted stays false,
-                // matching the state OnClosing left. Otherwise initCompleted ends true only if the
-                // common settings also finished.
-                if (Volatile.Read(ref _audioOptionsClosed) == 0)
+                // After a close or reopen, the handlers stay detached and initCompleted stays
+                // false, matching the state OnClosing left. Otherwise initCompleted ends true only
+                // if the common settings also finished.
+                if (Volatile.Read(ref _audioOptionsClosed) == 0 &&
+                    version == Volatile.Read(ref _audioLifecycleVersion))
                 {
                     AttachSelectionHandlers();
                     initCompleted = commonSettingsInitialized;
