@@ -1207,9 +1207,9 @@ public partial class UserControlDictionaryEdit : UserControl
 
     /// <summary>
     /// Asks for confirmation, then removes every item in the tab dictionary whose key matches a
-    /// marked row, duplicates included. It re-sorts and rebuilds the total, and writes both files
-    /// with errors only logged, since memory has already changed. Finally it clears the deleted
-    /// keys from the marks and refreshes the group list and rows.
+    /// marked row, duplicates included. It re-sorts and rebuilds the total, and writes both files.
+    /// If saving fails, the old items and total are put back and the failure is shown. Otherwise it
+    /// clears the deleted keys from the marks and refreshes the group list and rows.
     /// </summary>
     private async Task DeleteSelectedDictionaryItemsAsync()
     {
@@ -1247,6 +1247,8 @@ public partial class UserControlDictionaryEdit : UserControl
         var updatedDictionaryItems = currentDictionary.dictionaryGroup.dictionary
             .Where(x => !deleteKeys.Contains(GetDictionaryItemKey(x.word, x.reading)))
             .ToArray();
+        var originalItems = currentDictionary.dictionaryGroup.dictionary;
+        var oldTotal = AppConfig.totalDictionary;
         currentDictionary.dictionaryGroup.dictionary = SortDictionary(updatedDictionaryItems);
         RebuildTotalDictionary();
 
@@ -1255,12 +1257,15 @@ public partial class UserControlDictionaryEdit : UserControl
         {
             try
             {
-                XmlManager.Save(GetCurrentDictionaryPath(), currentDictionary);
-                XmlManager.Save(AppConfig.TotalDictionaryPath, AppConfig.totalDictionary);
+                SaveBulkDictionaries(GetCurrentDictionaryPath(), currentDictionary, AppConfig.TotalDictionaryPath, AppConfig.totalDictionary);
             }
             catch (Exception ex)
             {
+                currentDictionary.dictionaryGroup.dictionary = originalItems;
+                AppConfig.totalDictionary = oldTotal;
                 ClsLog.Error(ex);
+                PopupHelper.ShowMessage(DictionaryText("DictionaryBulkSaveFailed"));
+                return;
             }
 
             foreach (var key in deleteKeys)
@@ -1420,7 +1425,7 @@ public partial class UserControlDictionaryEdit : UserControl
                     {
                         keyText = w.reading;
                     }
-                    return AppConfig.WordsFilter[wordInfo.word_text].Contains(keyText[0]);
+                    return keyText.Length > 0 && AppConfig.WordsFilter[wordInfo.word_text].Contains(keyText[0]);
                 }).Count() > 0)
                 {
                     wordInfo.isEnabled = true;
@@ -1439,7 +1444,7 @@ public partial class UserControlDictionaryEdit : UserControl
                     {
                         keyText = w.reading;
                     }
-                    return AppConfig.WordsFilter[wordInfo.word_text].Contains(keyText[0]) == false;
+                    return keyText.Length > 0 && AppConfig.WordsFilter[wordInfo.word_text].Contains(keyText[0]) == false;
                 }).Count() > 0)
                 {
                     wordInfo.isEnabled = true;
@@ -1717,6 +1722,8 @@ public partial class UserControlDictionaryEdit : UserControl
                 {
                     download = new ZalreLia.Models.Dictionary();
                 }
+                EnsureDictionaryStructure(user);
+                EnsureDictionaryStructure(download);
                 import = MergeDictionary(import, str);
                 XmlManager.Save(AppConfig.ImportDictionaryPath, import);
                 total = MergeDictionary(total, user);
@@ -1790,6 +1797,8 @@ public partial class UserControlDictionaryEdit : UserControl
                     {
                         import = new ZalreLia.Models.Dictionary();
                     }
+                    EnsureDictionaryStructure(user);
+                    EnsureDictionaryStructure(import);
                     download = MergeDictionary(download, pList);
                     XmlManager.Save(AppConfig.DownloadDictionaryPath, download);
                     total = MergeDictionary(total, user);
@@ -2103,7 +2112,7 @@ public partial class UserControlDictionaryEdit : UserControl
         catch (Exception ex)
         {
             ClsLog.Error(ex);
-
+            return src ?? ret.ToArray();
         }
         return ret.ToArray();
     }
