@@ -70,7 +70,7 @@ internal static class BluetoothMicWarmup
                     MMDevice outputDevice = null;
                     try
                     {
-                        var enumerator = new MMDeviceEnumerator();
+                        using var enumerator = new MMDeviceEnumerator();
                         outputDevice = enumerator.GetDevice(renderDeviceId);
 
                         var silence = new SilenceProvider(AudioCapturePipelineFactory.CreateRecognitionFormat());
@@ -122,7 +122,7 @@ internal static class BluetoothMicWarmup
     {
         try
         {
-            var enumerator = new MMDeviceEnumerator();
+            using var enumerator = new MMDeviceEnumerator();
             MMDeviceCollection renderDevices =
                 enumerator.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active);
 
