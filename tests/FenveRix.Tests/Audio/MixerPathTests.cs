@@ -157,4 +157,27 @@ public class MixerPathTests
         configuration.CrosstalkMode = MixerCrosstalkMode.ReferenceDelay;
         Assert.Equal(MixerCrosstalkMode.StrongestMicrophone, configuration.EffectiveCrosstalkMode);
     }
+
+    private sealed class WaitingSession : IMixerRecognitionSession
+    {
+        public Task StartAsync(CancellationToken token) => Task.Delay(Timeout.Infinite, token);
+        public void Feed(byte[] pcm16) { }
+        public void Dispose() { }
+    }
+
+    private sealed class FailingCapture(Action<Exception> fail, Exception error) : IMixerCaptureSource
+    {
+        public Task StartAsync(CancellationToken token) { fail(error); return Task.CompletedTask; }
+        public void Dispose() { }
+    }
+
+    [Fact]
+    public async Task ACaptureFailureWhileTheMixerStartsIsWhatTheStartThrows()
+    {
+        var configuration = new MixerConfiguration { Inputs = { new MixerInput { EndpointId = "mic" } } };
+        var error = new InvalidOperationException("device lost");
+        var thrown = await Assert.ThrowsAnyAsync<Exception>(() => new MixerSessionCoordinator().StartAsync(configuration,
+            (_, _, _) => new WaitingSession(), (_, _, fail) => new FailingCapture(fail, error), _ => { }, CancellationToken.None));
+        Assert.Same(error, thrown);
+    }
 }
