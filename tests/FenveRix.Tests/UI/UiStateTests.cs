@@ -1,3 +1,4 @@
+using ZalreLia.Controls;
 using ZalreLia.Features.TransparentConversation.Presentation;
 using ZalreLia.Models;
 using ZalreLia.UI.MultiWindow;
@@ -73,5 +74,14 @@ public class UiStateTests
         Assert.True(new ColorHelper.RGB(255, 0, 106).Equals(ColorHelper.HSVToRGB(new(335, 1, 1))));
         Assert.True(new ColorHelper.RGB(255, 76, 150).Equals(ColorHelper.HSVToRGB(new(335, 0.7, 1))));
         Assert.InRange(ColorHelper.RGBToHSV(new(0, 128, 255)).H, 209.8, 210);
+    }
+
+    [Fact]
+    public void PartOfSpeechTextNotInTheListFallsBackToNoneWithIndexZero()
+    {
+        var vm = new MainViewModel();
+        vm.SelectedPartOfSpeech = "Unlisted";
+        Assert.Equal(0, vm.SelectedPartOfSpeechIndex);
+        Assert.Equal(vm.PartOfSpeechs[0], vm.SelectedPartOfSpeech);
     }
 }
