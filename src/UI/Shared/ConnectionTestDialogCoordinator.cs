@@ -887,7 +887,7 @@ internal sealed class ConnectionTestDialogCoordinator : IDisposable
         if (diagnostics.IsLiteDisabled)
             return "Lite版のためProxy無効";
 
-        if (diagnostics.IsManual)
+        if (diagnostics.IsManual && !diagnostics.IsManualConfiguredButInvalid)
             return "手動Proxy: PROXY";
 
         if (diagnostics.IsManualConfiguredButInvalid)
