@@ -142,6 +142,21 @@ public sealed class WebApiTests : IDisposable
     }
 
     [Fact]
+    public void AMeetingNameWithATabIsRenamedAsTyped()
+    {
+        var host = SignIn(SchemaVersionEnum.Full, "tab@example.com", "pw");
+        var api = new ApiContext(SchemaVersionEnum.Full);
+        var id = NewMeeting(api, host).Data.meeting.id;
+        var headers = AuthenticatedRequestHeaders.Create(host);
+
+        var rename = api.ChangeMeetingNameCommonVersion.PostWithHeaderCall(headers, ApiConst.CommonVersion.Params.ChangeMeetingName, id, "Weekly\tsync");
+        Assert.Equal(HttpStatusCode.OK, rename.StatusCode);
+        var listed = api.MeetingsFullVersion.PostWithHeaderCall(
+            headers, ApiConst.FullVersion.Params.Meetings, host.UserCode, host.GroupCode, 200, 0, "0");
+        Assert.Equal("Weekly\tsync", Assert.Single(listed.Data.meeting_list).name);
+    }
+
+    [Fact]
     public void InvitationCodeAndDeepLinkLeadBackToTheMeeting()
     {
         var host = SignIn(SchemaVersionEnum.Full, "host@example.com", "pw", "G7");
