@@ -1,6 +1,7 @@
 using ZalreLia.Contanst;
 using ZalreLia.Enumes;
 using ZalreLia.Extensions;
+using ZalreLia.Infrastructure.Security;
 using ZalreLia.Infrastructure.Storage;
 using ZalreLia.Models;
 using ZalreLia.Services.Authentication;
@@ -35,6 +36,21 @@ public class FoundationStorageTests : IDisposable
 
         File.WriteAllText(file, "damaged");
         Assert.Null(EncryptedObnoZaDataManager.Load<ObnoZaSaveData>("savedata"));
+    }
+
+    [Fact]
+    public void StoredDataEncryptedOnSeveralThreadsAtOnceReadsBack()
+    {
+        // Two stores with their own keys written and read at the same time, as two threads do.
+        var mixedUp = 0;
+        Parallel.For(0, 4000, new ParallelOptions { MaxDegreeOfParallelism = 8 }, i =>
+        {
+            var key = i % 2 == 0 ? "key-one" : "key-two";
+            var text = "{\"total\":" + i + "}";
+            if (EncryptionHelper.decrypt2(EncryptionHelper.encrypt2(text, key), key) != text)
+                Interlocked.Increment(ref mixedUp);
+        });
+        Assert.Equal(0, mixedUp);
     }
 
     [Fact]
