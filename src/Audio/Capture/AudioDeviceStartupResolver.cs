@@ -167,7 +167,7 @@ internal static class AudioDeviceStartupResolver
     /// </summary>
     private static bool ApplyDefaultDevice(RecordingSetting setting, DataFlow flow)
     {
-        MMDevice defaultDevice = TryGetDefaultEndpoint(flow, Role.Console);
+        using MMDevice defaultDevice = TryGetDefaultEndpoint(flow, Role.Console);
         if (defaultDevice != null)
         {
             return ApplyDevice(setting,
