@@ -461,7 +461,7 @@ public partial class UserControlSetting
             return;
         }
 
-        MMDevice? device = TryGetDevice(micId);
+        using MMDevice? device = TryGetDevice(micId);
         if (device is null)
         {
             return;
