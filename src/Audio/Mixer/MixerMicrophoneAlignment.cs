@@ -61,7 +61,7 @@ internal sealed class MixerMicrophoneAlignment
             long bin = (start + i / 2) / Decimation;
             int cell = (int)(((bin % Bins) + Bins) % Bins);
             if (bins[channel][cell] != bin) { bins[channel][cell] = bin; envelope[channel][cell] = 0; }
-            envelope[channel][cell] += Math.Abs((short)(pcm[i] | pcm[i + 1] << 8)) / (32768f * Decimation);
+            envelope[channel][cell] += Math.Abs((int)(short)(pcm[i] | pcm[i + 1] << 8)) / (32768f * Decimation);
             latestBin[channel] = Math.Max(latestBin[channel], bin);
         }
         observed[channel] += pcm.Length / 2;
