@@ -1,3 +1,4 @@
+using System.Reflection;
 using Obnoza;
 using ZalreLia.Enumes;
 using ZalreLia.Models;
@@ -61,5 +62,15 @@ public class CaptionTextTests
         Assert.Equal("他説這裏為什麼", OpenCCHelper.ToHongKongFromSimplified("他说这里为什么"));
         Assert.Equal("这里为什么没有电话", OpenCCHelper.ToSimplifiedFromTraditional("這裡為什麼沒有電話"));
         Assert.Equal("他说这里只有一只", OpenCCHelper.ToSimplifiedFromTraditional("他説這裏只有一隻"));
+    }
+
+    [Fact]
+    public void RegexSearchRuleRewritesEachMatchFromItsOwnText()
+    {
+        var dictionary = new WordDictionary();
+        typeof(WordDictionary).GetMethod("_UpdateRegExSearchDictionary", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(dictionary, [new DictionaryGroupItem { word = "話", reading = @"[第\d+回]>[回]", enable = true }, true]);
+        var words = new List<string>();
+        Assert.Equal("第1話と第2話", dictionary.ReplaceDictionaryOnlyUser("第1回と第2回", ref words));
     }
 }
