@@ -180,4 +180,13 @@ public class MixerPathTests
             (_, _, _) => new WaitingSession(), (_, _, fail) => new FailingCapture(fail, error), _ => { }, CancellationToken.None));
         Assert.Same(error, thrown);
     }
+
+    [Fact]
+    public void AlignmentTakesAFullScaleNegativeSample()
+    {
+        // Half a second of clipped audio whose samples sit at -32768.
+        var alignment = new MixerMicrophoneAlignment(2, new bool[2], false);
+        alignment.Observe(0, 0, [.. Enumerable.Range(0, 16000).Select(i => i % 2 == 0 ? (byte)0x00 : (byte)0x80)]);
+        Assert.True(alignment.Ready);
+    }
 }
