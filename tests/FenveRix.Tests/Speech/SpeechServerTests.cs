@@ -66,4 +66,27 @@ public class SpeechServerTests
             AppContext.ClearUserInfo();
         }
     }
+
+    [Fact]
+    public void ACancelledConnectThrowsInsteadOfReportingACommunicationError()
+    {
+        using var server = new StandInServer();
+        StandInServer.SignIn();
+        try
+        {
+            using var speech = new SpeechToTextRENLANOR(new RecordingSetting { Lang = (int)LangEnumes.en }, false, false);
+            using var cancel = new CancellationTokenSource();
+            var notices = new List<string>();
+            speech.UserNotificationHandler = (message, closed) => { notices.Add(message); closed?.Invoke(); };
+            // The start is cancelled while the connect is already under way.
+            speech.RecognitionSessionAllowedHandler = () => { cancel.Cancel(); return true; };
+
+            Assert.ThrowsAny<OperationCanceledException>(() => speech.createConnectGrpc(true, true, cancel.Token));
+            Assert.Empty(notices);
+        }
+        finally
+        {
+            AppContext.ClearUserInfo();
+        }
+    }
 }
