@@ -229,7 +229,7 @@ namespace ZalreLia
             if (!string.IsNullOrEmpty(currentId))
                 return;
 
-            var defaultDevice = TryGetDefaultEndpoint(flow, Role.Console);
+            using var defaultDevice = TryGetDefaultEndpoint(flow, Role.Console);
             if (defaultDevice is null)
             {
                 // With no default endpoint, the id is set to the literal string "null" and the
