@@ -498,7 +498,7 @@ public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitl
             WasapiMixerCapture.Enumerate(DataFlow.Capture),
             WasapiMixerCapture.Enumerate(DataFlow.Render), mixerStatus,
             () => observer.Runtime ?? (AppContext.Settings.RecordingSetting.Mixer?.Enabled == true
-                ? (MixerAudioRuntime?)new MixerAudioRuntime(AppContext.Settings.RecordingSetting.Mixer, GetMixerSpeechActivity) : null),
+                ? new MixerAudioRuntime(AppContext.Settings.RecordingSetting.Mixer, GetMixerSpeechActivity) : null),
             () => observer.IsBusy,
             observer.Start, observer.RequestMasterStart,
             (index, gain, muted) => observer.SetInputAudio(index, double.Clamp(gain, MixerConfiguration.MinGainDecibels,

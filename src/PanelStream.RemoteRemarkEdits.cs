@@ -386,7 +386,7 @@ namespace ZalreLia
                     // replace_words is an array.
                     if (realtimeEditingPayload["user_code"] is { Type: JTokenType.String })
                     {
-                        if ((JToken?)realtimeEditingPayload["replace_words"] is JArray replaceRules)
+                        if (realtimeEditingPayload["replace_words"] is JArray replaceRules)
                         {
                             // The user is captured now so that deferred work can be abandoned if a
                             // different account signs in before it runs.
