@@ -343,11 +343,10 @@ namespace ZalreLia {
                 return;
             }
 
-            var incomingMessage = data;
             // The mute-based suppression is decided only here, on insert. Later updates carry the
             // row's existing value forward. `== true` treats a null `ParticipantInputs` list as
             // not suppressed.
-            incomingMessage.IsMixerParticipantDisplaySuppressed =
+            data.IsMixerParticipantDisplaySuppressed =
                 MixerEnabled &&
                 data.UserCode != AppContext.User?.UserCode &&
                 AppContext.Settings.RecordingSetting.Mixer.ParticipantInputs?.Any(input =>

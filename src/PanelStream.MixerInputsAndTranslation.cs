@@ -319,8 +319,7 @@ public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitl
 
     private MixerInput? GetMixerInputByUiSlot(int slot)
     {
-        var mixer = AppContext.Settings.RecordingSetting.Mixer;
-        return GetMixerInput(MixerLiveConfiguration.SlotForUi(mixer, slot));
+        return GetMixerInput(MixerLiveConfiguration.SlotForUi(AppContext.Settings.RecordingSetting.Mixer, slot));
     }
 
     private bool TryLocalMixerFinal(DisplayMessage? message, out LocalMixerFinal? local)

@@ -369,8 +369,7 @@ namespace ZalreLia
                     return;
                 }
 
-                JToken? eventTypeToken = info!["type"];
-                var eventType = (string)eventTypeToken!;
+                var eventType = (string)info!["type"]!;
 
                 if (eventType == "select_start")
                 {
