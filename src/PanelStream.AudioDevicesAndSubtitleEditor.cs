@@ -544,7 +544,7 @@ namespace ZalreLia
         {
             var session = subtitleEditorSession;
             if (message.Status != MessageStatusEnum.Final
-                || message.RemarkType != 0
+                || message.RemarkType != RemarkTypeEnum.NonRemark
                 || !IsSubtitleEditorCurrent(session))
             {
                 return;
@@ -821,7 +821,7 @@ namespace ZalreLia
         /// </summary>
         static bool IsLocalSubtitleInterim(DisplayMessage message, string userCode) =>
             message.Status == MessageStatusEnum.Recording
-            && message.RemarkType == 0
+            && message.RemarkType == RemarkTypeEnum.NonRemark
             && !string.IsNullOrEmpty(userCode)
             && message.UserCode == userCode;
 

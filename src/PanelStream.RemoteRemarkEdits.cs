@@ -201,7 +201,7 @@ namespace ZalreLia
                                 && meetingTransport.IsConnected)
                             {
                                 var lang = ZalreLia.Speech.LanguageDetection.LangDetection.GetCode2(SummaryResult);
-                                meetingTransport.SendRemark("", SummaryResult, lang, 0, System.DateTime.Now, 10, false, "", null, "");
+                                meetingTransport.SendRemark("", SummaryResult, lang, 0, System.DateTime.Now, (int)CaptionType.Summary, false, "", null, "");
                             }
                         });
                     });
