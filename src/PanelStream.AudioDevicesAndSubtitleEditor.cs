@@ -222,10 +222,10 @@ namespace ZalreLia
         /// </summary>
         void ApplyDefaultAudioDeviceIfMissing(DataFlow flow)
         {
-            var radioSetting = AppContext.Settings.RecordingSetting;
+            var recordingSetting = AppContext.Settings.RecordingSetting;
             var isMic = flow == DataFlow.Capture;
 
-            var currentId = isMic ? radioSetting.Id : radioSetting.SystemOutId;
+            var currentId = isMic ? recordingSetting.Id : recordingSetting.SystemOutId;
             if (!string.IsNullOrEmpty(currentId))
                 return;
 
@@ -238,30 +238,30 @@ namespace ZalreLia
                 // literal as meaning no device.
                 if (isMic)
                 {
-                    radioSetting.Id = "null";
-                    radioSetting.MicName = Properties.Resources.None;
-                    radioSetting.IsMicEnable = false;
+                    recordingSetting.Id = "null";
+                    recordingSetting.MicName = Properties.Resources.None;
+                    recordingSetting.IsMicEnable = false;
                 }
                 else
                 {
-                    radioSetting.SystemOutId = "null";
-                    radioSetting.SystemOutName = Properties.Resources.None;
-                    radioSetting.IsSystemOutEnable = false;
+                    recordingSetting.SystemOutId = "null";
+                    recordingSetting.SystemOutName = Properties.Resources.None;
+                    recordingSetting.IsSystemOutEnable = false;
                 }
                 return;
             }
 
             if (isMic)
             {
-                radioSetting.Id = defaultDevice.ID;
-                radioSetting.MicName = GetSafeFriendlyName(defaultDevice);
-                radioSetting.IsMicEnable = true;
+                recordingSetting.Id = defaultDevice.ID;
+                recordingSetting.MicName = GetSafeFriendlyName(defaultDevice);
+                recordingSetting.IsMicEnable = true;
             }
             else
             {
-                radioSetting.SystemOutId = defaultDevice.ID;
-                radioSetting.SystemOutName = GetSafeFriendlyName(defaultDevice);
-                radioSetting.IsSystemOutEnable = true;
+                recordingSetting.SystemOutId = defaultDevice.ID;
+                recordingSetting.SystemOutName = GetSafeFriendlyName(defaultDevice);
+                recordingSetting.IsSystemOutEnable = true;
             }
         }
 

@@ -62,13 +62,13 @@ namespace ZalreLia
             // The uid is read before any other step, so if contentData or its message node is
             // null, the failure happens here and the message is never shown, queued or linked to
             // audio.
-            string remarkId = GetDynamicStringValue(contentData["message"], "uid");
+            string remarkUid = GetDynamicStringValue(contentData["message"], "uid");
 
             SetDisplayMessage(message);
             QueueMixerTranslation(message);
             // This gets the same message object that was displayed and queued, and ties its audio
             // to the uid read above.
-            S3AudioDataSetRemarkId(message, remarkId);
+            S3AudioDataSetRemarkId(message, remarkUid);
         }
     }
 }
