@@ -299,7 +299,7 @@ public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitl
                 {
                     // Reformatting happens only when opening, using the button's DataContext as
                     // the message.
-                    ReformatSummaryMessage(((FrameworkElement)chevronBtn).DataContext as DisplayMessage);
+                    ReformatSummaryMessage(chevronBtn.DataContext as DisplayMessage);
                 }
 
                 ApplySummaryVisibility(item, chevronBtn, isExpanded);
