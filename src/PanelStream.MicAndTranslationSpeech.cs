@@ -96,8 +96,7 @@ public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitl
 
         // GetIsNetworkAvailable reports only whether some network interface is up, not whether the
         // speech service can be reached.
-        Boolean networkFlag = NetworkInterface.GetIsNetworkAvailable();
-        if (!networkFlag)
+        if (!NetworkInterface.GetIsNetworkAvailable())
         {
             PopupHelper.ShowMessage(MessageDefault.NetworkDisconnect);
             return;
