@@ -418,7 +418,7 @@ namespace ZalreLia
                 // （XAML 初期化後かつ Loaded 前）
                 transcriptScroll = new TranscriptScrollController(
                     lvMessages,
-                    item => (item as ZalreLia.Models.DisplayMessage)?.RemarkType == 0);
+                    item => (item as ZalreLia.Models.DisplayMessage)?.RemarkType == RemarkTypeEnum.NonRemark);
                 transcriptScroll.LayoutReset += OnTranscriptLayoutReset;
                 // While the anchor is being restored, changes to the auto-scroll toggle are
                 // suppressed for ProgrammaticIgnoreInterval.

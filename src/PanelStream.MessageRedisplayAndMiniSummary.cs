@@ -357,8 +357,8 @@ namespace ZalreLia
             // For types 0 and 10 the expected id is the panel's remarkID field; when the incoming
             // id differs, that expected id is recorded through MarkMissingRemarkIdSynchronization.
             // Example: remarkID 12 with incoming id 14 marks 12.
-            var observedId = type is 0 or 10 ? remarkID : id;
-            if (type is 0 or 10 && observedId != id)
+            var observedId = type is RemarkTypeEnum.NonRemark or (int)CaptionType.Summary ? remarkID : id;
+            if (type is RemarkTypeEnum.NonRemark or (int)CaptionType.Summary && observedId != id)
             {
                 MarkMissingRemarkIdSynchronization(observedId);
             }
@@ -371,7 +371,7 @@ namespace ZalreLia
                 }
                 // Type 0 is forwarded as a published remark and type 10 as a summary; any other
                 // type only gets the stream-end promotion above.
-                if (type == 0)
+                if (type == RemarkTypeEnum.NonRemark)
                 {
                     session.ObservePublished(
                         id,
@@ -384,7 +384,7 @@ namespace ZalreLia
                         isLocal,
                         userCode);
                 }
-                else if (type == 10)
+                else if (type == (int)CaptionType.Summary)
                 {
                     session.ObserveSummary(id, uid, text);
                 }
@@ -401,7 +401,7 @@ namespace ZalreLia
             {
                 var changed = false;
                 foreach (var message in messages.Where(message =>
-                             message.RemarkID == remarkId && message.RemarkType == 0 && message.IsHiddenBySubtitleEditor != hidden).ToArray())
+                             message.RemarkID == remarkId && message.RemarkType == RemarkTypeEnum.NonRemark && message.IsHiddenBySubtitleEditor != hidden).ToArray())
                 {
                     message.IsHiddenBySubtitleEditor = hidden;
                     message.NotifyAllPropertiesChanged();

@@ -191,7 +191,7 @@ public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitl
             this.SendDebugInfo();
             this.recordSent = true;
             // StopMic sets this back to 2.
-            mainWindow.appState = 3;
+            mainWindow.appState = AppState.Talking;
         }
         
     }
@@ -249,7 +249,7 @@ public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitl
                 TextFromVoice.Focus();
             });
             this.SendDebugInfo();
-            mainWindow.appState = 2;
+            mainWindow.appState = StateType.Recordable;
         }
         catch (Exception ex)
         {

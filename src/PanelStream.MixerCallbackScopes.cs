@@ -185,7 +185,7 @@ namespace ZalreLia
 						isDiarization = Visibility.Visible.ToString(),
 						isEditDiarization = false.ToString(),
 						isAutoCorrect = Visibility.Collapsed.ToString(),
-						RemarkType = 0,
+						RemarkType = RemarkTypeEnum.NonRemark,
 						Content = AppendStreamingIndicator(text, language),
 						RawContent = text,
 						RawLanguage = language,

@@ -367,7 +367,7 @@ public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitl
     {
         // Only messages with RemarkType 10 are reformatted; any other message, or null, returns
         // untouched.
-        if (message == null || message.RemarkType != 10) return;
+        if (message == null || message.RemarkType != (int)CaptionType.Summary) return;
 
         // Works on a clone, so the original is touched only when content or translation actually
         // changed.
@@ -755,7 +755,7 @@ public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitl
             lvMessages.ItemTemplate,
             lvMessages.ItemContainerStyle,
             () => AutoScroll,
-            item => item is DisplayMessage { RemarkType: 0 },
+            item => item is DisplayMessage { RemarkType: RemarkTypeEnum.NonRemark },
             AppContext.Settings.RecordingSetting.Mixer.ShowOtherParticipants,
             AppContext.Settings.RecordingSetting.Mixer.Inputs
                 .Select(x => x.TextSize).ToList(),
