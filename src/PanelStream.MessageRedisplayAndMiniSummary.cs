@@ -498,7 +498,7 @@ namespace ZalreLia
                 meetingOperation.ThrowIfObsolete();
                 // When the result has no text, CompleteMeetingSummary handles it and the save
                 // dialog is skipped.
-                if (!result.TryGetText(out var minyText))
+                if (!result.TryGetText(out var summaryText))
                 {
                     ChatGPTManage.CompleteMeetingSummary(result);
                     return;
@@ -516,7 +516,7 @@ namespace ZalreLia
                 // after the dialog; the text is saved as UTF-8 with a trailing newline.
                 if (ret == true && meetingOperation.IsCurrent)
                 {
-                    File.WriteAllText(dlg.FileName, minyText + Environment.NewLine, Encoding.UTF8);
+                    File.WriteAllText(dlg.FileName, summaryText + Environment.NewLine, Encoding.UTF8);
                 }
 
                 // Usage is counted whenever a summary text was received and the operation is still

@@ -37,12 +37,12 @@ namespace ZalreLia
 			/// </summary>
 			internal void Handle()
 			{
-				if(ReferenceEquals(ddv.context.panel.mixerCoordinator, ddv.context.coordinator) && ddv.IsActive())
+				if(ReferenceEquals(run.context.panel.mixerCoordinator, run.context.coordinator) && run.IsActive())
 				{
-					ddv.context.panel.mixerStatus.Fail(ddv.context.statusEpoch, error);
-					ddv.context.panel.MicButton.IsChecked = false;
-					ddv.context.panel.StopMic();
-					ddv.context.panel.AudioInfoTxt.Content = ddv.context.panel.mixerStatus.Overview;
+					run.context.panel.mixerStatus.Fail(run.context.statusEpoch, error);
+					run.context.panel.MicButton.IsChecked = false;
+					run.context.panel.StopMic();
+					run.context.panel.AudioInfoTxt.Content = run.context.panel.mixerStatus.Overview;
 				}
 			}
 		}
@@ -50,7 +50,7 @@ namespace ZalreLia
 		/// <summary>
 		/// A runtime failure of one mixer run, reported on the UI thread.
 		/// </summary>
-		private sealed partial class MixerFatalError(MixerRunScope ddv, Exception error)
+		private sealed partial class MixerFatalError(MixerRunScope run, Exception error)
 		{
 		}
 
