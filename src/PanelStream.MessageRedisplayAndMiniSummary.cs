@@ -357,8 +357,8 @@ namespace ZalreLia
             // For types 0 and 10 the expected id is the panel's remarkID field; when the incoming
             // id differs, that expected id is recorded through MarkMissingRemarkIdSynchronization.
             // Example: remarkID 12 with incoming id 14 marks 12.
-            var observedId = type is 0 or 10 ? remarkID : id;
-            if (type is 0 or 10 && observedId != id)
+            var observedId = type is RemarkTypeEnum.NonRemark or (int)CaptionType.Summary ? remarkID : id;
+            if (type is RemarkTypeEnum.NonRemark or (int)CaptionType.Summary && observedId != id)
             {
                 MarkMissingRemarkIdSynchronization(observedId);
             }
@@ -371,7 +371,7 @@ namespace ZalreLia
                 }
                 // Type 0 is forwarded as a published remark and type 10 as a summary; any other
                 // type only gets the stream-end promotion above.
-                if (type == 0)
+                if (type == RemarkTypeEnum.NonRemark)
                 {
                     session.ObservePublished(
                         id,
@@ -384,7 +384,7 @@ namespace ZalreLia
                         isLocal,
                         userCode);
                 }
-                else if (type == 10)
+                else if (type == (int)CaptionType.Summary)
                 {
                     session.ObserveSummary(id, uid, text);
                 }
@@ -401,7 +401,7 @@ namespace ZalreLia
             {
                 var changed = false;
                 foreach (var message in messages.Where(message =>
-                             message.RemarkID == remarkId && message.RemarkType == 0 && message.IsHiddenBySubtitleEditor != hidden).ToArray())
+                             message.RemarkID == remarkId && message.RemarkType == RemarkTypeEnum.NonRemark && message.IsHiddenBySubtitleEditor != hidden).ToArray())
                 {
                     message.IsHiddenBySubtitleEditor = hidden;
                     message.NotifyAllPropertiesChanged();
@@ -498,7 +498,7 @@ namespace ZalreLia
                 meetingOperation.ThrowIfObsolete();
                 // When the result has no text, CompleteMeetingSummary handles it and the save
                 // dialog is skipped.
-                if (!result.TryGetText(out var minyText))
+                if (!result.TryGetText(out var summaryText))
                 {
                     ChatGPTManage.CompleteMeetingSummary(result);
                     return;
@@ -516,7 +516,7 @@ namespace ZalreLia
                 // after the dialog; the text is saved as UTF-8 with a trailing newline.
                 if (ret == true && meetingOperation.IsCurrent)
                 {
-                    File.WriteAllText(dlg.FileName, minyText + Environment.NewLine, Encoding.UTF8);
+                    File.WriteAllText(dlg.FileName, summaryText + Environment.NewLine, Encoding.UTF8);
                 }
 
                 // Usage is counted whenever a summary text was received and the operation is still

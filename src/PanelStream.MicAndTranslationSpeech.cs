@@ -96,8 +96,7 @@ public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitl
 
         // GetIsNetworkAvailable reports only whether some network interface is up, not whether the
         // speech service can be reached.
-        Boolean networkFlag = NetworkInterface.GetIsNetworkAvailable();
-        if (!networkFlag)
+        if (!NetworkInterface.GetIsNetworkAvailable())
         {
             PopupHelper.ShowMessage(MessageDefault.NetworkDisconnect);
             return;
@@ -192,7 +191,7 @@ public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitl
             this.SendDebugInfo();
             this.recordSent = true;
             // StopMic sets this back to 2.
-            mainWindow.appState = 3;
+            mainWindow.appState = AppState.Talking;
         }
         
     }
@@ -250,7 +249,7 @@ public partial class PanelStream : CWindowBase, ISubtitleEditorBackend, ISubtitl
                 TextFromVoice.Focus();
             });
             this.SendDebugInfo();
-            mainWindow.appState = 2;
+            mainWindow.appState = StateType.Recordable;
         }
         catch (Exception ex)
         {
