@@ -525,10 +525,10 @@ private SortedDictionary<string, FontFamily> GetFontFamiliesSafe()
         {
             if (initCompleted)
             {
-                bool bln = AllowHeader.IsChecked ?? false;
+                bool allowHeader = AllowHeader.IsChecked ?? false;
                 if (mainWindow != null)
                 {
-                    AppContext.Settings.StreammingPanelProperties.AllowHeader = bln ? true : false;
+                    AppContext.Settings.StreammingPanelProperties.AllowHeader = allowHeader ? true : false;
                     AppContext.SaveSettings();
                     RefreshOpenedPanelUIs();
                 }
@@ -664,15 +664,15 @@ private SortedDictionary<string, FontFamily> GetFontFamiliesSafe()
         {
             if (initCompleted)
             {
-                bool bln = AllowEmoji.IsChecked ?? false;
+                bool allowEmoji = AllowEmoji.IsChecked ?? false;
                 // Emoji can only stay on in mixer mode or with translation enabled. Otherwise
                 // false is saved even when the box is checked, so a checked box with translation
                 // off and no mixer mode stores false.
                 if (!IsMixerModeActive && !AppContext.Settings.RecordingSetting.IsTranslationEnable)
                 {
-                    bln = false;
+                    allowEmoji = false;
                 }
-                AppContext.Settings.StreammingPanelProperties.AllowEmoji = bln ? true : false;
+                AppContext.Settings.StreammingPanelProperties.AllowEmoji = allowEmoji ? true : false;
                 AppContext.SaveSettings();
                 // Without a main window, an empty list is used, so the flag is saved but no panel
                 // is refreshed.

@@ -89,7 +89,7 @@ public partial class UserControlSetting
         }
 
         // We clamp the control and reflect the corrected value back so the user sees it.
-        int removarkValue = ClampNumberBoxValue(RemarkMarginSize, minimum: 0, maximum: 256, fallback: 5);
+        int remarkMarginValue = ClampNumberBoxValue(RemarkMarginSize, minimum: 0, maximum: 256, fallback: 5);
         // For example, a font size typed as 300 is stored as 256 and the box then shows 256, while
         // an empty box stores and shows the fallback of 20.
         int fontSizeValue = ClampNumberBoxValue(TextFontSize, minimum: 1, maximum: 256, fallback: 20);
@@ -147,7 +147,7 @@ public partial class UserControlSetting
         AppContext.Settings.StreammingPanelProperties.AllowTranslateStroke = AllowTranslateStroke.IsChecked.GetValueOrDefault();
         AppContext.Settings.StreammingPanelProperties.TranslateStrokeColor = TranslateStrokeColorPicker.SelectedColor.ToString();
         AppContext.Settings.StreammingPanelProperties.AllowEmoji = AllowEmoji.IsChecked.GetValueOrDefault();
-        AppContext.Settings.StreammingPanelProperties.RemarkMargin = removarkValue;
+        AppContext.Settings.StreammingPanelProperties.RemarkMargin = remarkMarginValue;
         AppContext.Settings.StreammingPanelProperties.IsDiableEditBoard = HideEditingWindowMode.IsChecked.GetValueOrDefault();
 
         // Saves once, after every property is written, so the stored settings always hold one

@@ -405,12 +405,12 @@ namespace ZalreLia
             LangSelection.Items.Clear();
             foreach (LangEnumes e in Enum.GetValues(typeof(LangEnumes)))
             {
-                string fileName = EnumEx.GetSocketLang(e);
+                string resourceKey = EnumEx.GetSocketLang(e);
                 // The socket language code is capitalized to form the resource key, for example
-                // "abc" becomes "Abc". An empty code would make the fileName[0] access throw.
-                fileName = char.ToUpper(fileName[0]) + fileName.Substring(1);
+                // "abc" becomes "Abc". An empty code would make the resourceKey[0] access throw.
+                resourceKey = char.ToUpper(resourceKey[0]) + resourceKey.Substring(1);
 
-                LangSelection.Items.Add(Properties.Resources.ResourceManager.GetString(fileName));
+                LangSelection.Items.Add(Properties.Resources.ResourceManager.GetString(resourceKey));
             }
             LangSelection.SelectedIndex = AppContext.Settings.RecordingSetting.Lang;
             // pastLangIndex records the selection the page started with.

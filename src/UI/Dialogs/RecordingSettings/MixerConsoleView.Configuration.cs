@@ -357,7 +357,7 @@ internal sealed partial class MixerConsoleView : Grid
         public DockPanel StatusLine;
         public string LastSuppressionText;
         public MixerLevelMeter Meter;
-        public (bool Participant, int Slot)? EditableKey;
+        public (bool Used, int Kind)? EditableKey;
         public MixerInputStatus LastStatus;
         public MixerInputState? LastState;
         public bool? LastUsed;

@@ -77,8 +77,8 @@ internal sealed partial class MixerConsoleView : Grid
     internal int MetadataUpdates { get; private set; }
     internal int EditableUpdates { get; private set; }
     internal int LevelTextUpdates { get; private set; }
-    (string Kind, string Micro, string Render)? lastCultureKey;
-    (MixerStatusModel Status, long Generation, bool Recording, string Control, string Shortcut, bool CanToggle, bool Recognition)? lastOverviewKey;
+    (string DecimalSeparator, string NegativeSign, string TimeSeparator)? lastCultureKey;
+    (MixerStatusModel Status, long Epoch, bool Running, string StopCause, string GeneralError, bool Starting, bool Reconnecting)? lastOverviewKey;
     /// <summary>
     /// Only an explicit true counts, so an unchecked or indeterminate (null) box reads as off.
     /// </summary>
