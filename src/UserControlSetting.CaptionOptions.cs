@@ -456,10 +456,9 @@ private SortedDictionary<string, FontFamily> GetFontFamiliesSafe()
 
                     try
                     {
-                        var uri = gt.FontUri;
                         // Builds the family from the font file URI and its Win32 name. If that
                         // throws, the enumerated family is stored under the name instead.
-                        dict[name] = new FontFamily(uri, name);
+                        dict[name] = new FontFamily(gt.FontUri, name);
                     }
                     catch (Exception ex)
                     {

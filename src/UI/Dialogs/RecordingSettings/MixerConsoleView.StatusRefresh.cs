@@ -229,8 +229,7 @@ internal sealed partial class MixerConsoleView : Grid
                 strip.LastSuppressionText = suppressionText;
                 AutomationProperties.SetItemStatus(strip.Meter, suppressionText);
             }
-            bool updateLevels = cultureChanged || strip.LastInputPeak != level.InputPeak;
-            if (updateLevels)
+            if (cultureChanged || strip.LastInputPeak != level.InputPeak)
             {
                 strip.LastInputPeak = level.InputPeak;
                 LevelTextUpdates++;

@@ -94,7 +94,7 @@ internal sealed partial class MixerConsoleView : Grid
         audio.ColumnDefinitions.Add(new ColumnDefinition()); audio.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(38) }); audio.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(32) });
         // The fader covers 42 dB, from -30 to +12. LargeChange and TickFrequency are both 6, so a
         // page step moves exactly one tick.
-        var gain = new Slider { Orientation = Orientation.Vertical, Minimum = -30, Maximum = 12, Value = old?.GainDecibels ?? 0, SmallChange = 1, LargeChange = 6, TickFrequency = 6, IsMoveToPointEnabled = true, Width = 48, HorizontalAlignment = HorizontalAlignment.Center, Foreground = MixerConsoleStyle.Accent, Style=MixerConsoleStyle.Fader, ToolTip = "音量（認識ゲイン） -30～+12 dB" }; s.Gain = gain; AutomationProperties.SetName(s.Gain,$"入力{slot+1}の音量"); audio.Children.Add(s.Gain);
+        s.Gain = new Slider { Orientation = Orientation.Vertical, Minimum = -30, Maximum = 12, Value = old?.GainDecibels ?? 0, SmallChange = 1, LargeChange = 6, TickFrequency = 6, IsMoveToPointEnabled = true, Width = 48, HorizontalAlignment = HorizontalAlignment.Center, Foreground = MixerConsoleStyle.Accent, Style=MixerConsoleStyle.Fader, ToolTip = "音量（認識ゲイン） -30～+12 dB" }; AutomationProperties.SetName(s.Gain,$"入力{slot+1}の音量"); audio.Children.Add(s.Gain);
         s.Meter = new MixerLevelMeter { Segmented=true, Margin=new Thickness(5,0,5,0), ToolTip="認識へ送る音量"}; Grid.SetColumn(s.Meter, 1); audio.Children.Add(s.Meter);
         // Each label's top margin is 176·(-v)/60 px. For example, 0 sits at 0, -12 at 35.2 and -60
         // at 176, which stays within the 190 px grid.
