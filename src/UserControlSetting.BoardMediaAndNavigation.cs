@@ -813,7 +813,7 @@ namespace ZalreLia
             SectionNavigation.IsPaneToggleVisible = false;
             SectionNavigationPane.Visibility = Visibility.Collapsed;
             SectionNavigationColumn.Width =
-                new GridLength(0D);
+                new GridLength(CollapsedSectionNavigationWidth);
             SectionNavigationSplitterColumn.Width =
                 new GridLength(
                     CollapsedSectionNavigationHandleWidth);

@@ -392,7 +392,7 @@ namespace ZalreLia
 
             var clampedDbfs = double.IsNegativeInfinity(dbfs)
                 ? MicPreviewMinDbfs
-                : Math.Max(MicPreviewMinDbfs, Math.Min(0, dbfs));
+                : Math.Max(MicPreviewMinDbfs, Math.Min(MicPreviewMaxDbfs, dbfs));
             // The ratio is the clamped level's distance above the minimum divided by 60, and it
             // scales the track's current ActualWidth.
             var ratio = (clampedDbfs - MicPreviewMinDbfs) / 60;

@@ -544,7 +544,7 @@ namespace ZalreLia
             var savedEndpointId = (AppContext.Settings.RecordingSetting.SelectedSpeechEndpointId ?? "").Trim();
             // A blank or missing saved id is treated as "0".
             if (string.IsNullOrEmpty(savedEndpointId))
-                savedEndpointId = "0";
+                savedEndpointId = DefaultModelEndpoint;
 
             // Selection order is: the saved id if it is listed, else "0", else the first item.
             // With an empty list nothing is selected and the id reads as "". Example: a saved "1"
@@ -553,9 +553,9 @@ namespace ZalreLia
             {
                 RecognitionModel.SelectedValue = savedEndpointId;
             }
-            else if (IsKnownSpeechEndpointId("0"))
+            else if (IsKnownSpeechEndpointId(DefaultModelEndpoint))
             {
-                RecognitionModel.SelectedValue = "0";
+                RecognitionModel.SelectedValue = DefaultModelEndpoint;
             }
             else if (RecognitionModel.Items.Count > 0)
             {
