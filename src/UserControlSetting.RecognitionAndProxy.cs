@@ -405,12 +405,12 @@ namespace ZalreLia
             LangSelection.Items.Clear();
             foreach (LangEnumes e in Enum.GetValues(typeof(LangEnumes)))
             {
-                string fileName = EnumEx.GetSocketLang(e);
+                string resourceKey = EnumEx.GetSocketLang(e);
                 // The socket language code is capitalized to form the resource key, for example
-                // "abc" becomes "Abc". An empty code would make the fileName[0] access throw.
-                fileName = char.ToUpper(fileName[0]) + fileName.Substring(1);
+                // "abc" becomes "Abc". An empty code would make the resourceKey[0] access throw.
+                resourceKey = char.ToUpper(resourceKey[0]) + resourceKey.Substring(1);
 
-                LangSelection.Items.Add(Properties.Resources.ResourceManager.GetString(fileName));
+                LangSelection.Items.Add(Properties.Resources.ResourceManager.GetString(resourceKey));
             }
             LangSelection.SelectedIndex = AppContext.Settings.RecordingSetting.Lang;
             // pastLangIndex records the selection the page started with.
@@ -544,7 +544,7 @@ namespace ZalreLia
             var savedEndpointId = (AppContext.Settings.RecordingSetting.SelectedSpeechEndpointId ?? "").Trim();
             // A blank or missing saved id is treated as "0".
             if (string.IsNullOrEmpty(savedEndpointId))
-                savedEndpointId = "0";
+                savedEndpointId = DefaultModelEndpoint;
 
             // Selection order is: the saved id if it is listed, else "0", else the first item.
             // With an empty list nothing is selected and the id reads as "". Example: a saved "1"
@@ -553,9 +553,9 @@ namespace ZalreLia
             {
                 RecognitionModel.SelectedValue = savedEndpointId;
             }
-            else if (IsKnownSpeechEndpointId("0"))
+            else if (IsKnownSpeechEndpointId(DefaultModelEndpoint))
             {
-                RecognitionModel.SelectedValue = "0";
+                RecognitionModel.SelectedValue = DefaultModelEndpoint;
             }
             else if (RecognitionModel.Items.Count > 0)
             {
