@@ -450,7 +450,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
                 StartAecDiagnostics();
                 aecPipeline = CreateAecPipeline();
                 WriteOtherAudioImmediateDiagnostic(
-                    $"AEC enabled. processingRate={16000}Hz frameMs={10} initialDelayMs={0}");
+                    $"AEC enabled. processingRate={AEC_SAMPLE_RATE}Hz frameMs={10} initialDelayMs={AEC_INITIAL_STREAM_DELAY_MILLISECONDS}");
             }
             ResetRenlaNorAudioPreRoll();
             // Ten when AEC is on, zero otherwise; the value depends only on whether AEC is
@@ -481,7 +481,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
         private WebRtcAec3Pipeline CreateAecPipeline()
         {
             return new WebRtcAec3Pipeline(
-                0,
+                AEC_INITIAL_STREAM_DELAY_MILLISECONDS,
                 EnqueueAecCaptureAudio,
                 WriteOtherAudioImmediateDiagnostic,
                 message => ClsLog.Warn(message),
@@ -565,42 +565,42 @@ namespace ZalreLia.Speech.RenlaNorRecognition
                 var sessionId = DateTime.Now.ToString("yyyyMMdd-HHmmss");
                 aecDiagnosticDirectory = directory;
                 aecDiagnosticSessionId = sessionId;
-                var diagnosticFormat = new WaveFormat(16000, 16, 1);
+                var diagnosticFormat = new WaveFormat(AEC_SAMPLE_RATE, 16, 1);
                 aecCaptureInputDiagnosticWriter = new TimedPcmWaveDiagnosticWriter(
                     Path.Combine(directory, $"aec-capture-input-16k-{sessionId}.wav"),
                     diagnosticFormat,
-                    60,
+                    AEC_DIAGNOSTIC_DURATION_SECONDS,
                     WriteOtherAudioImmediateDiagnostic,
                     message => ClsLog.Warn(message));
                 aecCaptureOutputDiagnosticWriter = new TimedPcmWaveDiagnosticWriter(
                     Path.Combine(directory, $"aec-capture-output-16k-{sessionId}.wav"),
                     diagnosticFormat,
-                    60,
+                    AEC_DIAGNOSTIC_DURATION_SECONDS,
                     WriteOtherAudioImmediateDiagnostic,
                     message => ClsLog.Warn(message));
-                var recognitionDiagnosticFormat = new WaveFormat(16000, 16, 1);
+                var recognitionDiagnosticFormat = new WaveFormat(SAMPLE_RATE, 16, 1);
                 aecCaptureOutput16kDiagnosticWriter = new TimedPcmWaveDiagnosticWriter(
                     Path.Combine(directory, $"aec-capture-recognition-16k-{sessionId}.wav"),
                     recognitionDiagnosticFormat,
-                    60,
+                    AEC_DIAGNOSTIC_DURATION_SECONDS,
                     WriteOtherAudioImmediateDiagnostic,
                     message => ClsLog.Warn(message));
                 aecRenderInputDiagnosticWriter = new TimedPcmWaveDiagnosticWriter(
                     Path.Combine(directory, $"aec-render-input-16k-{sessionId}.wav"),
                     recognitionDiagnosticFormat,
-                    60,
+                    AEC_DIAGNOSTIC_DURATION_SECONDS,
                     WriteOtherAudioImmediateDiagnostic,
                     message => ClsLog.Warn(message));
                 systemMixInputDiagnosticWriter = new TimedPcmWaveDiagnosticWriter(
                     Path.Combine(directory, $"system-mix-input-16k-{sessionId}.wav"),
                     recognitionDiagnosticFormat,
-                    60,
+                    AEC_DIAGNOSTIC_DURATION_SECONDS,
                     WriteOtherAudioImmediateDiagnostic,
                     message => ClsLog.Warn(message));
                 mixedOutputDiagnosticWriter = new TimedPcmWaveDiagnosticWriter(
                     Path.Combine(directory, $"mixed-output-16k-{sessionId}.wav"),
                     recognitionDiagnosticFormat,
-                    60,
+                    AEC_DIAGNOSTIC_DURATION_SECONDS,
                     WriteOtherAudioImmediateDiagnostic,
                     message => ClsLog.Warn(message));
             }
@@ -669,7 +669,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
                 return new TimedPcmWaveDiagnosticWriter(
                     Path.Combine(aecDiagnosticDirectory, fileName),
                     format,
-                    60,
+                    AEC_DIAGNOSTIC_DURATION_SECONDS,
                     WriteOtherAudioImmediateDiagnostic,
                     message => ClsLog.Warn(message));
             }
@@ -813,7 +813,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
             return MixerLoopPlanner.GetFramesToProcess(
                 availableFrames,
                 ENABLE_VARIABLE_MIXER_CATCH_UP,
-                5,
+                MIXER_MIN_TICK_FRAME_COUNT,
                 MIXER_MAX_TICK_FRAME_COUNT);
         }
 
@@ -894,7 +894,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
                     hasSystem ? systemFrameBuffer : null,
                     mixedFrameBuffer,
                     MIXER_FRAME_BYTES,
-                    2,
+                    BYTES_PER_SAMPLE,
                     micGain,
                     _currentSystemMixGain);
                 ReportMixedAudioClipping(mixResult);
@@ -922,8 +922,8 @@ namespace ZalreLia.Speech.RenlaNorRecognition
             // switching back to priority mode starts from unity gain.
             _micSpeechPriorityHangoverFrames = 0;
             _micSpeechPriorityActive = false;
-            _currentMicMixGain = 1.0;
-            _currentSystemMixGain = 1.0;
+            _currentMicMixGain = FIXED_MIX_MIC_GAIN;
+            _currentSystemMixGain = FIXED_MIX_SYSTEM_GAIN;
             return _currentMicMixGain;
         }
 
@@ -959,10 +959,10 @@ namespace ZalreLia.Speech.RenlaNorRecognition
             // carries the system side at full level and fades out the mic.
             var targetMicGain = _micSpeechPriorityActive
                 ? MIC_SPEECH_PRIORITY_MIC_GAIN
-                : 0.0;
+                : MIC_SILENT_PRIORITY_MIC_GAIN;
             var targetSystemGain = _micSpeechPriorityActive
                 ? MIC_SPEECH_PRIORITY_SYSTEM_GAIN
-                : 1.0;
+                : MIC_SILENT_PRIORITY_SYSTEM_GAIN;
 
             // Gains move by at most 1/3 per frame. From 0.0 to 1.0 the mic gain goes 0.333, 0.667,
             // 1.0, so it takes three frames to reach full gain.

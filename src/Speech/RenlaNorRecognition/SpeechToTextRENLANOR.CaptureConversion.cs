@@ -371,7 +371,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
             // With echo cancellation on, mic audio is converted to 16 kHz, 16-bit mono before it
             // enters the canceller; without it, the mic stays in the recorder's own format.
             return aecEnabled
-                ? new WaveFormat(16000, 16, 1)
+                ? new WaveFormat(AEC_SAMPLE_RATE, 16, 1)
                 : recorderWaveFormat;
         }
 
@@ -408,7 +408,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
                 long elapsedMilliseconds = ElapsedMilliseconds(callbackTimestamp);
                 // 80 ms is the slow threshold used here, in the system-only callback and in the
                 // GetAudio timing log.
-                if (elapsedMilliseconds >= 80)
+                if (elapsedMilliseconds >= PERF_SLOW_AUDIO_CALLBACK_MS)
                 {
                     LogRecognitionPerfWarn($"YYAPIsPerf[SlowAudioCallback] source=system bytes={e.BytesRecorded} elapsedMs={elapsedMilliseconds}");
                 }
@@ -454,7 +454,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
             finally
             {
                 long elapsedMilliseconds = ElapsedMilliseconds(callbackTimestamp);
-                if (elapsedMilliseconds >= 80)
+                if (elapsedMilliseconds >= PERF_SLOW_AUDIO_CALLBACK_MS)
                 {
                     LogRecognitionPerfWarn($"YYAPIsPerf[SlowAudioCallback] source=systemOnly bytes={e.BytesRecorded} elapsedMs={elapsedMilliseconds}");
                 }
@@ -815,7 +815,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
             // A previous value of 0 means no report has been made yet, so the first recorded read
             // always reports; after that, a report needs 10 seconds of Stopwatch ticks since the
             // last one.
-            if (previous != 0 && now - previous < Stopwatch.Frequency * 10L)
+            if (previous != 0 && now - previous < Stopwatch.Frequency * SYSTEM_RESAMPLER_DIAGNOSTIC_INTERVAL_SECONDS)
             {
                 return;
             }
@@ -831,9 +831,9 @@ namespace ZalreLia.Speech.RenlaNorRecognition
             // stay aligned.
             WriteSystemResamplerDiagnostic(
                 "system-mix-16k",
-                AudioResamplerBackend.Wdl,
-                10,
-                16000,
+                SYSTEM_MIX_RESAMPLER_BACKEND,
+                SYSTEM_MIX_RESAMPLER_QUALITY,
+                SAMPLE_RATE,
                 ref _systemMixResamplerReadCount,
                 ref _systemMixResamplerOutputBytes,
                 ref _systemMixResamplerTotalTicks,
@@ -842,8 +842,8 @@ namespace ZalreLia.Speech.RenlaNorRecognition
             WriteSystemResamplerDiagnostic(
                 "aec-render-48k",
                 AudioResamplerBackend.MediaFoundation,
-                10,
-                16000,
+                AEC_RENDER_RESAMPLER_QUALITY,
+                AEC_SAMPLE_RATE,
                 ref _aecRenderResamplerReadCount,
                 ref _aecRenderResamplerOutputBytes,
                 ref _aecRenderResamplerTotalTicks,
@@ -880,7 +880,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
 
             _ = (double)total * 1000d / Stopwatch.Frequency / count;
             _ = (double)maximum * 1000d / Stopwatch.Frequency;
-            _ = (double)bytes * 1000d / (outputSampleRate * 2);
+            _ = (double)bytes * 1000d / (outputSampleRate * BYTES_PER_SAMPLE);
         }
 
         private void RecordSystemResamplerInputBufferBeforeWrite(BufferedWaveProvider buffer, int inputBytes)
@@ -1052,7 +1052,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
         /// </summary>
         private void LogSlowAudioExtractionIfNeeded(string resultId, int offset, int duration, int extractedBytes, long lockMs, long totalMs, int sentTimelineBytes)
         {
-            if (totalMs < 80 && lockMs < 80)
+            if (totalMs < PERF_SLOW_GET_AUDIO_MS && lockMs < PERF_SLOW_GET_AUDIO_MS)
             {
                 return;
             }
@@ -1214,7 +1214,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
                 Obnoza.StreamResult result = response?.Result;
                 if (result?.IsFinal == true && result.Offset >= 0 && result.Duration > 0)
                 {
-                    long requestedEnd = ((long)result.Offset + result.Duration) * 16000L * 2L / 1000L;
+                    long requestedEnd = ((long)result.Offset + result.Duration) * SAMPLE_RATE * BYTES_PER_SAMPLE / 1000L;
                     if (requestedEnd > sentAudioTimeline.EndOffset)
                     {
                         // With no active write completion there is nothing to wait for, and the

@@ -88,19 +88,19 @@ internal partial class SpeechToTextRENLANOR : IDisposable
         /// per millisecond of 16 kHz 16-bit mono, so 5,760,000 bytes hold 180 seconds. It is read
         /// under _audioLock.
         /// </summary>
-        private AudioHistoryBuffer sendedBuffer = new AudioHistoryBuffer(5760000);
+        private AudioHistoryBuffer sendedBuffer = new AudioHistoryBuffer(SAVE_BUFFER_LIMIT);
         private readonly object sentAudioTimelineLock = new();
         /// <summary>
         /// Has the same 180-second capacity as sendedBuffer but uses its own lock,
         /// sentAudioTimelineLock, rather than _audioLock.
         /// </summary>
-        private readonly AudioHistoryBuffer sentAudioTimeline = new AudioHistoryBuffer(5760000);
+        private readonly AudioHistoryBuffer sentAudioTimeline = new AudioHistoryBuffer(SAVE_BUFFER_LIMIT);
         private readonly object renlaNorAudioPreRollLock = new();
         /// <summary>
         /// At 32 bytes per millisecond, 16,000 bytes hold the most recent 500 ms of audio. It is
         /// guarded by renlaNorAudioPreRollLock.
         /// </summary>
-        private readonly AudioHistoryBuffer renlaNorAudioPreRollBuffer = new AudioHistoryBuffer(16000);
+        private readonly AudioHistoryBuffer renlaNorAudioPreRollBuffer = new AudioHistoryBuffer(RENLANOR_VAD_ON_AUDIO_PRE_ROLL_BYTES);
         private List<byte> escapeBuffer = new List<byte>();
         private byte[] dummyAudio = new byte[3200];
         /// <summary>
@@ -144,23 +144,23 @@ internal partial class SpeechToTextRENLANOR : IDisposable
         /// 640 bytes is one 20 ms frame at 16 kHz 16-bit mono (20 × 32 bytes), which matches the 20
         /// ms frame length configured on micPriorityVad below.
         /// </summary>
-        private byte[] micFrameBuffer = new byte[640];
-        private byte[] systemFrameBuffer = new byte[640];
-        private byte[] mixedFrameBuffer = new byte[640];
+        private byte[] micFrameBuffer = new byte[MIXER_FRAME_BYTES];
+        private byte[] systemFrameBuffer = new byte[MIXER_FRAME_BYTES];
+        private byte[] mixedFrameBuffer = new byte[MIXER_FRAME_BYTES];
 
         /// <summary>
         /// 3,200 bytes is 100 ms of 16 kHz 16-bit mono, five 20 ms frames. The same size is used
         /// for the other chunk scratch buffers below.
         /// </summary>
-        private byte[] mixedProcessChunkBuffer = new byte[3200];
-        private byte[] audioEventMicChunkBuffer = new byte[3200];
-        private byte[] audioEventProcessedMicChunkBuffer = new byte[3200];
-        private byte[] audioEventSystemChunkBuffer = new byte[3200];
-        private byte[] audioEventInputChunkBuffer = new byte[3200];
+        private byte[] mixedProcessChunkBuffer = new byte[MIXER_PROCESS_BYTES];
+        private byte[] audioEventMicChunkBuffer = new byte[MIXER_PROCESS_BYTES];
+        private byte[] audioEventProcessedMicChunkBuffer = new byte[MIXER_PROCESS_BYTES];
+        private byte[] audioEventSystemChunkBuffer = new byte[MIXER_PROCESS_BYTES];
+        private byte[] audioEventInputChunkBuffer = new byte[MIXER_PROCESS_BYTES];
         /// <summary>
         /// One 20 ms frame of zeroed PCM, which is digital silence in 16-bit signed samples.
         /// </summary>
-        private readonly byte[] silentMixerFrame = new byte[640];
+        private readonly byte[] silentMixerFrame = new byte[MIXER_FRAME_BYTES];
         /// <summary>
         /// The frame length and sample rate must agree with the 640-byte, 16 kHz frames handed to
         /// this detector.
@@ -199,7 +199,7 @@ internal partial class SpeechToTextRENLANOR : IDisposable
         /// <summary>
         /// The value 5 is used as is.
         /// </summary>
-        private int isSpeechDropLength = 5;
+        private int isSpeechDropLength = VAD_CONSECUTIVE_OFF_CHUNK_COUNT_BEFORE_STOP;
 
         private string _perfLastResultId = string.Empty;
         private readonly object hearingAidProtectionSyncRoot = new();
@@ -384,7 +384,7 @@ internal partial class SpeechToTextRENLANOR : IDisposable
                 UpdateMax(ref _perfMaxWriteMs, writeMs);
                 // Writes taking 200 ms or more count as slow. For example, a 250 ms write raises
                 // _perfSlowWrites and logs both the queue wait and the write time.
-                if (writeMs >= 200)
+                if (writeMs >= PERF_SLOW_WRITE_MS)
                 {
                     Interlocked.Increment(ref _perfSlowWrites);
                     LogRecognitionPerfWarn(GrpcStreamingLogMessages.SlowConfigWrite(
@@ -723,7 +723,7 @@ internal partial class SpeechToTextRENLANOR : IDisposable
                 isMicOff = false;
                 // Audio fed from the mixer is taken to be 16 kHz 16-bit mono, the format the
                 // 640-byte frames and the divide-by-32 timeline assume.
-                recorderWaveFormat = new WaveFormat(16000, 16, 1);
+                recorderWaveFormat = new WaveFormat(SAMPLE_RATE, 16, 1);
                 if (!createConnectGrpc(true, true, token))
                 {
                     // Restored on connect failure so that FeedExternalPcm keeps ignoring input.

@@ -106,7 +106,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
             var isVoice = GetVAD(buffer);
             // A VAD call of 40 ms or more is counted as slow; measured ticks are meant to be well
             // under that.
-            if (ElapsedMilliseconds(vadStart) >= 40)
+            if (ElapsedMilliseconds(vadStart) >= PERF_SLOW_VAD_MS)
             {
                 Interlocked.Increment(ref _perfSlowVad);
             }
@@ -219,7 +219,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
 
             var now = Stopwatch.GetTimestamp();
             var lastDebug = Interlocked.Read(ref _mixerFrameAvailabilityLastDebugTimestamp);
-            if (lastDebug != 0 && now - lastDebug < Stopwatch.Frequency * 10)
+            if (lastDebug != 0 && now - lastDebug < Stopwatch.Frequency * MIXER_FRAME_AVAILABILITY_DIAGNOSTIC_INTERVAL_SECONDS)
             {
                 return;
             }
@@ -329,7 +329,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
         {
             var now = Stopwatch.GetTimestamp();
             var lastUpdate = Interlocked.Read(ref _perfLastMicIndicatorTimestamp);
-            if (lastUpdate != 0 && ((now - lastUpdate) * 1000.0 / Stopwatch.Frequency) < 50)
+            if (lastUpdate != 0 && ((now - lastUpdate) * 1000.0 / Stopwatch.Frequency) < MIC_INDICATOR_UPDATE_INTERVAL_MS)
             {
                 return;
             }
@@ -371,7 +371,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
                     var tickIntervalMs = (long)((tickTimestamp - lastTickTimestamp) * 1000.0 / Stopwatch.Frequency);
                     lastTickTimestamp = tickTimestamp;
                     var availableFrames = GetAvailableMixedFrameCount();
-                    if (tickIntervalMs >= 120)
+                    if (tickIntervalMs >= PERF_SLOW_MIX_TICK_MS)
                     {
                         Interlocked.Increment(ref _perfSlowMixTicks);
                     }
@@ -388,7 +388,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
                         if (frame is null && waitingForCounterpart && !waitedForCounterpartThisTick)
                         {
                             waitedForCounterpartThisTick = true;
-                            await Task.Delay(40, token).ConfigureAwait(false);
+                            await Task.Delay(MIXER_COUNTERPART_WAIT_MILLISECONDS, token).ConfigureAwait(false);
                             frame = BuildMixedFrameForTick(false, out waitingForCounterpart);
                             ReportMixerCounterpartWait(frame is not null && !waitingForCounterpart);
                         }
@@ -730,14 +730,14 @@ namespace ZalreLia.Speech.RenlaNorRecognition
             var result = StreamingConfigBuilder.Build(
                 RecognitionSetting,
                 ENCODING,
-                16000,
-                true,
-                10,
+                SAMPLE_RATE,
+                ENABLE_WORD,
+                MODEL,
                 DIARIZATION_MODEL,
                 enableInterimResults: ENABLE_INTERIM_RESULTS,
                 separationSnapshot: profile);
 
-            isSpeechDropLength = 5;
+            isSpeechDropLength = VAD_CONSECUTIVE_OFF_CHUNK_COUNT_BEFORE_STOP;
             return result;
         }
 
@@ -991,7 +991,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
                         UpdateMax(ref _perfMaxWriteMs, writeMs);
                         // Writes taking 200 ms or more are counted and logged with their queue
                         // wait and the queue depth seen when they were queued.
-                        if (writeMs >= 200)
+                        if (writeMs >= PERF_SLOW_WRITE_MS)
                         {
                             Interlocked.Increment(ref _perfSlowWrites);
                             LogRecognitionPerfWarn(GrpcStreamingLogMessages.SlowAudioWrite(audioBytes.Length, waitMs, writeMs, queueCount));

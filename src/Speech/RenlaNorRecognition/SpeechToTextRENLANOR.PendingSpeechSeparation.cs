@@ -75,7 +75,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
                 if (generation != Volatile.Read(ref grpcSessionGeneration))
                     return;
                 // 16 kHz, 16-bit mono: convert the end of the final result to a byte position.
-                long linkedEnd = ((long)offsetMs + durationMs) * 16000L * 2L / 1000L;
+                long linkedEnd = ((long)offsetMs + durationMs) * SAMPLE_RATE * BYTES_PER_SAMPLE / 1000L;
                 // The Max keeps the linked end from moving backwards when results arrive out of
                 // order. For example, an offset of 1000 ms plus a duration of 500 ms gives 1500 ×
                 // 32 = 48000 bytes.
@@ -136,7 +136,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
         /// This value is computed once, when the type is initialized.
         /// </summary>
         private static readonly int MIXER_TICK_MILLISECONDS =
-            ZalreLia.Audio.Processing.MixerLoopPlanner.GetTickMilliseconds(20, 5);
+            ZalreLia.Audio.Processing.MixerLoopPlanner.GetTickMilliseconds(MIXER_FRAME_MILLISECONDS, MIXER_MIN_TICK_FRAME_COUNT);
         private static readonly bool ENABLE_OTHER_AUDIO_IMMEDIATE_DIAGNOSTICS = false;
         private static readonly bool ENABLE_MIXER_INPUT_LEVEL_IMMEDIATE_DIAGNOSTICS = false;
         private static readonly bool ENABLE_MIXER_FRAME_AVAILABILITY_IMMEDIATE_DIAGNOSTICS = false;

@@ -477,7 +477,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
                         ref _perfResponses,
                         ref _perfLastResponseTimestamp,
                         ref _perfMaxResponseGapMs,
-                        1500,
+                        PERF_SLOW_RESPONSE_GAP_MS,
                         Interlocked.Read(ref _perfLastAudioEnqueueTimestamp),
                         ElapsedMilliseconds,
                         GetCurrentAudioTimelineMs,
@@ -561,7 +561,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
             {
                 RecognitionResponsePerformanceCounters.RecordResponseProcessFinished(
                     perfStartTimestamp,
-                    120,
+                    PERF_SLOW_RESPONSE_PROCESS_MS,
                     receivedResultId,
                     receivedIsFinal,
                     receivedTranscriptLength,
