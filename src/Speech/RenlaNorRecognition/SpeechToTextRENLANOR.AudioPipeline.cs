@@ -158,11 +158,11 @@ namespace ZalreLia.Speech.RenlaNorRecognition
         /// </summary>
         public void SetRemarkState(int state)
         {
-            var wasSpeech = vadStatus == 1;
+            var wasSpeech = vadStatus == (int)VAD_STATUS.VAD_ON;
             vadStatus = state;
             // Only a change from non-speech to speech arms the pre-roll, so repeated speech states
             // do not send the buffered audio again.
-            if (state == 1 && !wasSpeech && ENABLE_RENLANOR_VAD_ON_AUDIO_PRE_ROLL)
+            if (state == (int)VAD_STATUS.VAD_ON && !wasSpeech && ENABLE_RENLANOR_VAD_ON_AUDIO_PRE_ROLL)
             {
                 lock (renlaNorAudioPreRollLock)
                 {

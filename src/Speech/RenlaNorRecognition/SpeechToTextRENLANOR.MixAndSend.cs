@@ -117,7 +117,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
             var isGoogleEndpoint = IsGoogleRecognitionEndpoint();
             // Pre-roll is reset when silence arrives while the status is still non-zero, for
             // example vadStatus 1 and isVoice false at the end of a phrase.
-            var resetPreRoll = !isVoice && currentVadStatus != 0;
+            var resetPreRoll = !isVoice && currentVadStatus != (int)VAD_STATUS.VAD_OFF;
             // A separation frame is only started for voice frames; its id is captured by the send
             // callback so the later write can be tied to it, and 0 means no frame.
             long separationVoiceFrame = isVoice ? BeginSpeechSeparationFrame(isSpeechDropCount == 0) : 0;
@@ -125,8 +125,8 @@ namespace ZalreLia.Speech.RenlaNorRecognition
                 buffer,
                 isVoice,
                 currentVadStatus,
-                0,
-                1,
+                (int)VAD_STATUS.VAD_OFF,
+                (int)VAD_STATUS.VAD_ON,
                 dummyAudio,
                 SetRemarkState,
                 audio => SendSpeechAudioDataWithPreRoll(audio, separationVoiceFrame),

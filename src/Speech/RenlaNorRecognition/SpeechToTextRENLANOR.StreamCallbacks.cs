@@ -656,7 +656,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
                 textProcessResult,
                 DiarizationSpeakerLabelFormatter.Format(resultSnapshot.SpeakerId, RecognitionSetting.IsDiarization, labelNumber, labelMap, Properties.Resources.Speaker),
                 IsDictionaryDebugHandler?.Invoke() ?? false,
-                () => SetRemarkState(3),
+                () => SetRemarkState((int)VAD_STATUS.REMARK_FIN),
                 SetRecordingTimeHandler,
                 (msOffset, durationMs, id) =>
                 {
@@ -744,7 +744,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
                     () => ProcessRecognitionText(response, resultSnapshot, fallbackLanguage)),
                 interimStreamingSendGate,
                 SetRecordingTimeHandler,
-                () => SetRemarkState(2),
+                () => SetRemarkState((int)VAD_STATUS.REMARK_ON),
                 SendStreamingText,
                 2);
         }

@@ -455,8 +455,8 @@ namespace ZalreLia.Speech.RenlaNorRecognition
         {
             var mode = isMicOff ? RecognitionMicIndicatorMode.MicOff
                 : !_grpcConnected ? RecognitionMicIndicatorMode.NotReady
-                : vadStatus == 2 ? RecognitionMicIndicatorMode.RemarkOn
-                : vadStatus == 1 ? RecognitionMicIndicatorMode.VoiceActive
+                : vadStatus == (int)VAD_STATUS.REMARK_ON ? RecognitionMicIndicatorMode.RemarkOn
+                : vadStatus == (int)VAD_STATUS.VAD_ON ? RecognitionMicIndicatorMode.VoiceActive
                 : RecognitionMicIndicatorMode.Idle;
             MicIndicatorHandler?.Invoke(new RecognitionMicIndicatorState(scale, mode == RecognitionMicIndicatorMode.VoiceActive, mode, dbfs));
         }
