@@ -167,8 +167,8 @@ internal sealed partial class MixerStrongestMicrophoneProcessor : IDisposable
     /// search.
     /// </summary>
     private readonly (int[]? Offsets, int Lag)[,] waveformMatches;
-    private readonly short[] sourceFirst = new short[6144],
-        sourceSecond = new short[6144];
+    private readonly short[] sourceFirst = new short[MixerSourcePredictor.Context],
+        sourceSecond = new short[MixerSourcePredictor.Context];
     /// <summary>
     /// Aligned start of the next frame to decide; MinValue until the first packet after a clear.
     /// </summary>
