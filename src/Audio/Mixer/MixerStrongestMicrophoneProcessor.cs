@@ -486,12 +486,12 @@ internal sealed partial class MixerStrongestMicrophoneProcessor : IDisposable
     /// </summary>
     private int Select(bool[,] sameSource)
     {
-        int previous = winner >= 0 && !muted[winner] ? winner : -1;
+        int loudest = winner >= 0 && !muted[winner] ? winner : -1;
         for (int i = 0; i < levels.Length; i++)
-            if (!muted[i] && (previous < 0 || levels[i] > levels[previous])) previous = i;
+            if (!muted[i] && (loudest < 0 || levels[i] > levels[loudest])) loudest = i;
         // Quiet frames keep the current winner until 10 arrive in a row, or 20 with a speech
         // detector, and then release the floor.
-        if (previous < 0 || levels[previous] < ActivityFloorDb)
+        if (loudest < 0 || levels[loudest] < ActivityFloorDb)
         {
             candidate = -1;
             candidateFrames = 0;
@@ -502,15 +502,15 @@ internal sealed partial class MixerStrongestMicrophoneProcessor : IDisposable
         quietFrames = 0;
         if (winner < 0 || muted[winner])
         {
-            winner = previous;
+            winner = loudest;
             candidate = -1;
             candidateFrames = 0;
         }
-        else if (previous != winner)
+        else if (loudest != winner)
         {
-            bool duplicate = sameSource[winner, previous];
-            double margin = levels[previous] - levels[winner];
-            bool speaking = voice[previous] || (duplicate && voiceHold[previous] > 0);
+            bool duplicate = sameSource[winner, loudest];
+            double margin = levels[loudest] - levels[winner];
+            bool speaking = voice[loudest] || (duplicate && voiceHold[loudest] > 0);
             if (margin < (duplicate ? SameSourceSwitchMarginDb : SwitchMarginDb) ||
                 (activity is not null && speechLeaseFrames > 0 && !speaking))
             {
@@ -520,10 +520,10 @@ internal sealed partial class MixerStrongestMicrophoneProcessor : IDisposable
                 candidateFrames = 0;
                 return winner;
             }
-            if (candidate == previous) candidateFrames++;
+            if (candidate == loudest) candidateFrames++;
             else
             {
-                candidate = previous;
+                candidate = loudest;
                 candidateFrames = 1;
             }
             // Confirmation takes two frames without a detector, without recent speech, or once the
@@ -537,13 +537,13 @@ internal sealed partial class MixerStrongestMicrophoneProcessor : IDisposable
                 // These are the frames where the challenger already led before this one: with five
                 // required, the last four queued decisions are eligible for relabelling.
                 int crossedFrames = candidateFrames - 1;
-                winner = previous;
+                winner = loudest;
                 candidate = -1;
                 candidateFrames = 0;
                 // Finalized frames stay unchanged; deferred decisions whose loudest input was the
                 // new winner are reassigned to it.
                 foreach (var deferred in decisions.Skip(Math.Max(0, decisions.Count - crossedFrames)))
-                    if (deferred.RawBest == previous) deferred.Winner = previous;
+                    if (deferred.RawBest == loudest) deferred.Winner = loudest;
             }
         }
         else

@@ -354,13 +354,12 @@ namespace ZalreLia.Services.Meetings
 
         /// <summary>
         /// Builds a password of pwLength characters drawn from digits and upper- and lower-case
-        /// ASCII letters through CryptographicPasswordGenerator. The constant named salt is only
-        /// that character set.
+        /// ASCII letters through CryptographicPasswordGenerator.
         /// </summary>
         private static string getRandPassword(int pwLength)
         {
-            const string salt = "0123456789abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ";
-            return Infrastructure.Security.CryptographicPasswordGenerator.Generate(pwLength, salt);
+            const string characters = "0123456789abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ";
+            return Infrastructure.Security.CryptographicPasswordGenerator.Generate(pwLength, characters);
         }
 
         /// <summary>

@@ -948,10 +948,10 @@ namespace ZalreLia.Speech.RenlaNorRecognition
             // TryExtractSentTimelineAudio fills in the byte fields only if the generation, offset
             // and duration still match.
             Obnoza.StreamResult result = response.Result;
-            int sessionId = Volatile.Read(ref grpcSessionGeneration);
+            int generation = Volatile.Read(ref grpcSessionGeneration);
             var diagnostics = new RecognitionAudioRangeDiagnostics
             {
-                Generation = sessionId,
+                Generation = generation,
                 OffsetMilliseconds = result.Offset,
                 RawDurationValue = result.Duration,
                 // Keep both the assumed end time and the preserved raw duration.
@@ -1005,9 +1005,8 @@ namespace ZalreLia.Speech.RenlaNorRecognition
             {
                 lockWaitStartTicks = Stopwatch.GetTimestamp();
                 byte[] byteArray = TryExtractSentTimelineAudio(offset, duration, out bufferLength);
-                // extractTicks holds milliseconds, since ElapsedMilliseconds converts the
-                // timestamp; it is passed on as lockMs.
-                long extractTicks = ElapsedMilliseconds(lockWaitStartTicks);
+                // The extraction time is passed on as lockMs.
+                long extractMilliseconds = ElapsedMilliseconds(lockWaitStartTicks);
 
                 if (byteArray == null || byteArray.Length == 0)
                 {
@@ -1022,7 +1021,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
                         offset,
                         duration,
                         0,
-                        extractTicks,
+                        extractMilliseconds,
                         ElapsedMilliseconds(startedToTicks),
                         bufferLength);
                     return 0d;
@@ -1033,7 +1032,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
                     offset,
                     duration,
                     byteArray.Length,
-                    extractTicks,
+                    extractMilliseconds,
                     ElapsedMilliseconds(startedToTicks),
                     bufferLength);
 

@@ -335,7 +335,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
             }
 
             Interlocked.Exchange(ref _perfLastMicIndicatorTimestamp, now);
-            SetVolueLavel(buffer);
+            SetVolumeLevel(buffer);
         }
 
         /// <summary>

@@ -349,7 +349,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
         /// Computes the block's peak absolute sample and drives the mic indicator from it. The
         /// return value tells whether the meter value was at or above zero before clamping.
         /// </summary>
-        private bool SetVolueLavel(byte[] buffer)
+        private bool SetVolumeLevel(byte[] buffer)
         {
             double max = 0;
             for (int i = 0; i < buffer.Length; i += BYTES_PER_SAMPLE)
