@@ -456,8 +456,7 @@ namespace ZalreLia.Services.Meetings
                         Password = Infrastructure.Security.EncryptionHelper.Encrypt(createdPassword)
                     };
                     meetingPasswordInfoList.Add(infoForEncrypt);
-                    string jsonEncrypt = Newtonsoft.Json.JsonConvert.SerializeObject(meetingPasswordInfoList);
-                    File.WriteAllText(path, jsonEncrypt);
+                    File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(meetingPasswordInfoList));
                 }
                 else
                 {
@@ -465,8 +464,7 @@ namespace ZalreLia.Services.Meetings
                     // replaced with the newly encrypted one, and the whole list is then rewritten
                     // to the file.
                     meetingPasswordInfoList.Where((MeetingPasswordInfo info) => Infrastructure.Security.EncryptionHelper.Decrypt(info.UserCode) == AppContext.User.UserCode && Infrastructure.Security.EncryptionHelper.Decrypt(info.MeetingId) == meetingId).FirstOrDefault().Password = Infrastructure.Security.EncryptionHelper.Encrypt(createdPassword);
-                    string jsonEncrypt = Newtonsoft.Json.JsonConvert.SerializeObject(meetingPasswordInfoList);
-                    File.WriteAllText(path, jsonEncrypt);
+                    File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(meetingPasswordInfoList));
                 }
                 return createdPassword;
             }

@@ -446,9 +446,7 @@ internal partial class SpeechToTextRENLANOR : IDisposable
                 }
 
                 responseMonitor?.Dispose();
-                var recognitionMetrics = ServiceResponseMonitor.Shared.BeginRecognition();
-
-                responseMonitor = recognitionMetrics;
+                responseMonitor = ServiceResponseMonitor.Shared.BeginRecognition();
                 // The generation of this stream is captured for the failure callback below, which
                 // stops the stream through GracefulStopAsync with this number.
                 int recognitionGeneration = StartNewSentAudioTimeline();
@@ -500,8 +498,7 @@ internal partial class SpeechToTextRENLANOR : IDisposable
                 // overlap.
                 _sendQueue = new GrpcSendQueue(capacity: 128, logError: ClsLog.Error);
                 _sendQueue.Start(_call.RequestStream, _cts.Token);
-                var initialRequest = BuildStreamingConfigWithPhraseList();
-                var initialConfig = initialRequest.Config;
+                var initialConfig = BuildStreamingConfigWithPhraseList().Config;
                 // A phrase-context config is queued first only when the phrase list is non-empty.
                 // If the queue rejects it, the exception routes into the catch below, which tears
                 // the connection down instead of streaming without the phrases.

@@ -411,8 +411,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
                 if (buffer == null || buffer.Length == 0)
                     return false;
 
-                bool isSpeech = vadFrameScanner.HasSpeech(buffer, vad);
-                return ApplySpeechDropSmoothing(isSpeech);
+                return ApplySpeechDropSmoothing(vadFrameScanner.HasSpeech(buffer, vad));
             }
             catch (Exception ex)
             {
