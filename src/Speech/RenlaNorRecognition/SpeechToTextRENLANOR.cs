@@ -349,7 +349,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
         /// Computes the block's peak absolute sample and drives the mic indicator from it. The
         /// return value tells whether the meter value was at or above zero before clamping.
         /// </summary>
-        private bool SetVolueLavel(byte[] buffer)
+        private bool SetVolumeLevel(byte[] buffer)
         {
             double max = 0;
             for (int i = 0; i < buffer.Length; i += BYTES_PER_SAMPLE)
@@ -411,8 +411,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
                 if (buffer == null || buffer.Length == 0)
                     return false;
 
-                bool isSpeech = vadFrameScanner.HasSpeech(buffer, vad);
-                return ApplySpeechDropSmoothing(isSpeech);
+                return ApplySpeechDropSmoothing(vadFrameScanner.HasSpeech(buffer, vad));
             }
             catch (Exception ex)
             {
@@ -455,8 +454,8 @@ namespace ZalreLia.Speech.RenlaNorRecognition
         {
             var mode = isMicOff ? RecognitionMicIndicatorMode.MicOff
                 : !_grpcConnected ? RecognitionMicIndicatorMode.NotReady
-                : vadStatus == 2 ? RecognitionMicIndicatorMode.RemarkOn
-                : vadStatus == 1 ? RecognitionMicIndicatorMode.VoiceActive
+                : vadStatus == (int)VAD_STATUS.REMARK_ON ? RecognitionMicIndicatorMode.RemarkOn
+                : vadStatus == (int)VAD_STATUS.VAD_ON ? RecognitionMicIndicatorMode.VoiceActive
                 : RecognitionMicIndicatorMode.Idle;
             MicIndicatorHandler?.Invoke(new RecognitionMicIndicatorState(scale, mode == RecognitionMicIndicatorMode.VoiceActive, mode, dbfs));
         }

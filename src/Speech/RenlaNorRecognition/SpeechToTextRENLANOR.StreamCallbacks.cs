@@ -477,7 +477,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
                         ref _perfResponses,
                         ref _perfLastResponseTimestamp,
                         ref _perfMaxResponseGapMs,
-                        1500,
+                        PERF_SLOW_RESPONSE_GAP_MS,
                         Interlocked.Read(ref _perfLastAudioEnqueueTimestamp),
                         ElapsedMilliseconds,
                         GetCurrentAudioTimelineMs,
@@ -561,7 +561,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
             {
                 RecognitionResponsePerformanceCounters.RecordResponseProcessFinished(
                     perfStartTimestamp,
-                    120,
+                    PERF_SLOW_RESPONSE_PROCESS_MS,
                     receivedResultId,
                     receivedIsFinal,
                     receivedTranscriptLength,
@@ -656,7 +656,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
                 textProcessResult,
                 DiarizationSpeakerLabelFormatter.Format(resultSnapshot.SpeakerId, RecognitionSetting.IsDiarization, labelNumber, labelMap, Properties.Resources.Speaker),
                 IsDictionaryDebugHandler?.Invoke() ?? false,
-                () => SetRemarkState(3),
+                () => SetRemarkState((int)VAD_STATUS.REMARK_FIN),
                 SetRecordingTimeHandler,
                 (msOffset, durationMs, id) =>
                 {
@@ -744,7 +744,7 @@ namespace ZalreLia.Speech.RenlaNorRecognition
                     () => ProcessRecognitionText(response, resultSnapshot, fallbackLanguage)),
                 interimStreamingSendGate,
                 SetRecordingTimeHandler,
-                () => SetRemarkState(2),
+                () => SetRemarkState((int)VAD_STATUS.REMARK_ON),
                 SendStreamingText,
                 2);
         }
