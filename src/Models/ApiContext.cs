@@ -113,7 +113,7 @@ namespace ZalreLia.Models
             this.ChangeMeetingNameCommonVersion = new Model<ChangeMeetingNameModel>(schemaVersionEnum);
             // 氏名変更
             this.ChangeUserNameCommonVersion = new Model<ChangeUserNameModel>(schemaVersionEnum);
-            // 企業設定マージ関連 #238
+            // 企業設定マージ関連
             // グループ紐付け申請可能一覧取得
             this.GetGroupSettingCommonVersion = new Model<GetGroupSettingModel>(schemaVersionEnum);
             // 日本時間
@@ -136,12 +136,12 @@ namespace ZalreLia.Models
             this.RemoveLimitedMeetingUser = new Model<RemoveLimitedMeetingUserModel>(schemaVersionEnum);
             // 本日の会議名簿
             this.GetParticipants = new Model<GetParticipantsModel>(schemaVersionEnum);
-            // 話者確定依頼 #30
+            // 話者確定依頼
             this.EditDiarization = new Model<EditDiarizationModel>(schemaVersionEnum);
-            // 話者取得 #30
+            // 話者取得
             this.GetDiarization = new Model<GetDiarizationModel>(schemaVersionEnum);
 
-            // アカウント削除（法人版のみ） #93
+            // アカウント削除（法人版のみ）
             this.DeleteAccount = new Model<DeleteAccountModel>(schemaVersionEnum);
 
             // Socket is typed as Dataset<SocketModel>, so SocketDataSet is a Dataset<SocketModel>;
@@ -199,12 +199,12 @@ namespace ZalreLia.Models
         public Model<AddLimitedMeetingUserModel>? AddLimitedMeetingUser { get; set; }
         public Model<RemoveLimitedMeetingUserModel>? RemoveLimitedMeetingUser { get; set; }
         public Model<GetParticipantsModel>? GetParticipants { get; set; }
-        // 話者確定依頼 #30
+        // 話者確定依頼
         public Model<EditDiarizationModel>? EditDiarization { get; set; }
-        // 話者取得 #30
+        // 話者取得
         public Model<GetDiarizationModel>? GetDiarization { get; set; }
 
-        // アカウント削除（法人版のみ） #93
+        // アカウント削除（法人版のみ）
         public Model<DeleteAccountModel>? DeleteAccount { get; set; }
 
         public Model<TimesJstModel>? TimesJstModelCommonVersion { get; set; }
