@@ -81,7 +81,7 @@ namespace ZalreLia.Controls
                 Color defaultTextColor = Color.FromRgb(255, 255, 255);
                 // Uses the stored colour string, or white's string form when none is stored, and
                 // falls back to white when the conversion does not yield a Color.
-                TextColorPicker.SelectedColor = (Color)(ColorConverter.ConvertFromString(selectedDictionaryItem.color ?? defaultTextColor.ToString()) is Color ? (Color)ColorConverter.ConvertFromString(selectedDictionaryItem.color ?? defaultTextColor.ToString()) : defaultTextColor);
+                TextColorPicker.SelectedColor = ColorConverter.ConvertFromString(selectedDictionaryItem.color ?? defaultTextColor.ToString()) is Color ? (Color)ColorConverter.ConvertFromString(selectedDictionaryItem.color ?? defaultTextColor.ToString()) : defaultTextColor;
                 RegisterBtn.Content = Properties.Resources.Edit;
             }
             ShowSetting();

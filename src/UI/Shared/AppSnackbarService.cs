@@ -85,7 +85,7 @@ public static class AppSnackbarService
             {
                 // Skips a message identical to the one the presenter currently holds, so repeated
                 // calls don't stack the same toast.
-                if (Equals((localHost.Presenter.Content as Wpf.Ui.Controls.Snackbar)?.Content, message)) return;
+                if (Equals(localHost.Presenter.Content?.Content, message)) return;
                 // Each toast closes after DefaultTimeout, five seconds.
                 localHost.Service.Show(null, message, appearance, null, DefaultTimeout);
                 // The window must define AppSnackbarMessageTemplate, because FindResource throws
