@@ -364,7 +364,7 @@ public partial class CExportBox : AsyncFormContentDialog
         foreach (var remark in records.AsEnumerable().Reverse())
         {
             // HashSet.Add returns false for an id already taken, and that skips the duplicate.
-            if (remark == null || remark.remark_type == 6 || !seenIds.Add(remark.id))
+            if (remark == null || remark.remark_type == AppConfig.REMARK_TYPE_IMAGE || !seenIds.Add(remark.id))
                 continue;
 
             normalized.Add(remark);

@@ -389,8 +389,8 @@ public partial class CHtmlPreview : ToolWindow
             // Null remarks and remarks of type 6 or 10 are left out of the transcript.
             var transcript = new GraphicRecordingTranscript(
                 records.Where(record => record != null &&
-                                        record.remark_type != 6 &&
-                                        record.remark_type != 10)
+                                        record.remark_type != Contanst.AppConfig.REMARK_TYPE_IMAGE &&
+                                        record.remark_type != Contanst.AppConfig.REMARK_TYPE_CHATGPT)
                        .Select(record => new GraphicRecordingRemark(record.id, record.content)));
             string transcriptText = transcript.Text;
             // With nothing to draw, earlier pages are dropped as well, so the window never shows a

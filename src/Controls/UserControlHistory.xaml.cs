@@ -759,7 +759,7 @@ namespace ZalreLia.Controls
                     for (int index = remarks.Count - 1; index >= 0; index--)
                     {
                         GetRemarkListWithTranslationModel.Remark remark = remarks[index];
-                        if (remark == null || remark.remark_type == 6 || remark.remark_type == 10)
+                        if (remark == null || remark.remark_type == AppConfig.REMARK_TYPE_IMAGE || remark.remark_type == AppConfig.REMARK_TYPE_CHATGPT)
                         {
                             continue;
                         }
