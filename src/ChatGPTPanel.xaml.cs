@@ -180,7 +180,7 @@ namespace ZalreLia
         {
             // When auto-scroll is on and at least one message has RemarkType 10, a resize selects
             // the last item and scrolls to the bottom.
-            if (Ps.MeetingMessages.Where(x => x.RemarkType == 10).Count() > 0 && AutoScroll == true)
+            if (Ps.MeetingMessages.Where(x => x.RemarkType == AppConfig.REMARK_TYPE_CHATGPT).Count() > 0 && AutoScroll == true)
             {
                 lvMessages.SelectedIndex = lvMessages.Items.Count - 1;
                 lvMessages.FindScrollViewer()?.ScrollToBottom();
@@ -250,7 +250,7 @@ namespace ZalreLia
                     return;
                 }
 
-                var exportTarget = Ps.MeetingMessages.Where(x => x.RemarkType == 10).ToList();
+                var exportTarget = Ps.MeetingMessages.Where(x => x.RemarkType == AppConfig.REMARK_TYPE_CHATGPT).ToList();
                 // With nothing to export, it returns without a dialog.
                 if (exportTarget.Count == 0) return;
 

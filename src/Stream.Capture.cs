@@ -225,7 +225,7 @@ public partial class PanelStream
             item => selected.FirstOrDefault(x => string.Equals(x.input.SpeakerName, item is DisplayMessage message ? message.Label : null, StringComparison.Ordinal)).slot,
             lvMessages.ItemTemplate, multiWindowItemStyle,
             () => profile.SpeakerNameOnChangeOnly,
-            item => item is DisplayMessage message && message.RemarkType == 0,
+            item => item is DisplayMessage message && message.RemarkType == RemarkTypeEnum.NonRemark,
             false,
             selected.Select(x => x.input.TextSize).ToArray(),
             selected.Select(x => MixerSpeakerIcon.Decode(x.input.SpeakerIconPngBase64)).ToArray())

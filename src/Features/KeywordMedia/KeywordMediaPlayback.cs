@@ -21,7 +21,7 @@ internal sealed class KeywordMediaPlayback
     {
         if (message == null ||
             message.Status != Enumes.MessageStatusEnum.Final ||
-            message.RemarkType != 0 ||
+            message.RemarkType != RemarkTypeEnum.NonRemark ||
             message.EditRemark ||
             message.isGptEdit)
         {

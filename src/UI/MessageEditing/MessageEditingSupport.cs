@@ -74,7 +74,7 @@ internal sealed class MessageEditingNavigator
         var index = start + direction;
         // When skipping is on, messages with RemarkType 10 are passed over. If only such messages
         // remain in that direction, the move fails and the selection stays where it was.
-        while (IsInRange(index) && skipChatGptMessages && messages[index].RemarkType == 10)
+        while (IsInRange(index) && skipChatGptMessages && messages[index].RemarkType == Contanst.AppConfig.REMARK_TYPE_CHATGPT)
             index += direction;
         if (!IsInRange(index)) { message = null; return false; }
         Index = index; message = messages[Index]; currentRemarkId = message.RemarkID; return true;
