@@ -873,8 +873,8 @@ namespace ZalreLia.Speech.AlternativeText
             // The current utterance is appended unless its key equals that of the newest entry.
             // The list is then cut to the newest maxCombineCount items.
             var next = new List<string>(_previousUnmatchedInputs);
-            var normGod = NormalizeText(currentInput);
-            if (next.Count == 0 || NormalizeText(next[^1]) != normGod)
+            var normCurrentInput = NormalizeText(currentInput);
+            if (next.Count == 0 || NormalizeText(next[^1]) != normCurrentInput)
                 next.Add(currentInput);
             while (next.Count > maxCombineCount)
                 next.RemoveAt(0);
@@ -937,16 +937,16 @@ namespace ZalreLia.Speech.AlternativeText
 
             return await Task.Run(() =>
             {
-                var normGod = NormalizeText(recognition);
-                var godLen = normGod.Length;
+                var normRecognition = NormalizeText(recognition);
+                var recognitionLen = normRecognition.Length;
                 // Keys of 4 chars or fewer are too short to match reliably and give no results.
-                if (godLen <= 4)
+                if (recognitionLen <= 4)
                     return new List<MatchResult>();
 
                 // Length band for approximate candidates. For a 20-char key, windows must
                 // normalize to 16 to 26 chars.
-                int minLen = (int)(godLen * 0.8);
-                int maxLen = (int)(godLen * 1.3);
+                int minLen = (int)(recognitionLen * 0.8);
+                int maxLen = (int)(recognitionLen * 1.3);
                 // Lines and mask are read together under the lock, so both passes work on one
                 // committed load.
                 List<string> scriptLines;
@@ -974,7 +974,7 @@ namespace ZalreLia.Speech.AlternativeText
                             // stripped before comparing.
                             var mergedNorm = NormalizeText(string.Concat(
                                 scriptLines.Skip(i).Take(m).Select(StripLeadingSpeakerIfAny)));
-                            if (mergedNorm == normGod)
+                            if (mergedNorm == normRecognition)
                             {
                                 var indices = Enumerable.Range(i, m).ToList();
                                 var joinedOrig = string.Concat(scriptLines.Skip(i).Take(m));
@@ -1019,11 +1019,11 @@ namespace ZalreLia.Speech.AlternativeText
 
                         if (candLen < minLen || candLen > maxLen)
                             continue;
-                        bool isPrefix = origCand.StartsWith(recognition ?? "") || normCand.StartsWith(normGod);
-                        bool isSuffix = origCand.EndsWith(recognition ?? "") || normCand.EndsWith(normGod);
+                        bool isPrefix = origCand.StartsWith(recognition ?? "") || normCand.StartsWith(normRecognition);
+                        bool isSuffix = origCand.EndsWith(recognition ?? "") || normCand.EndsWith(normRecognition);
                         // A window longer than the utterance that starts or ends with the whole
                         // utterance is dropped here.
-                        if ((isPrefix || isSuffix) && candLen > godLen)
+                        if ((isPrefix || isSuffix) && candLen > recognitionLen)
                             continue;
 
                         merged.Add((origCand, normCand, indicesCand));
@@ -1035,8 +1035,8 @@ namespace ZalreLia.Speech.AlternativeText
                 {
                     // Plain edit-distance similarity. For a distance of 4 between keys of 22 and
                     // 20 chars, sim = 1 - 4/22 ≈ 0.818.
-                    var dist = Levenshtein(x.Norm, normGod);
-                    var maxLenPair = Math.Max(x.Norm.Length, godLen);
+                    var dist = Levenshtein(x.Norm, normRecognition);
+                    var maxLenPair = Math.Max(x.Norm.Length, recognitionLen);
                     if (maxLenPair == 0)
                         continue;
 
@@ -1077,14 +1077,14 @@ namespace ZalreLia.Speech.AlternativeText
                     // utterance, 0.06 × 0.5 × (1 - 4/24) ≈ +0.025.
                     var similarity = sim;
                     if (similarity > ScoreCfg.BaseClamp) similarity = ScoreCfg.BaseClamp;
-                    bool isExact = x.Norm == normGod || x.Text == recognition;
-                    bool substrMatch = x.Norm.Contains(normGod) || x.Text.Contains(recognition);
+                    bool isExact = x.Norm == normRecognition || x.Text == recognition;
+                    bool substrMatch = x.Norm.Contains(normRecognition) || x.Text.Contains(recognition);
                     if (isExact)
                         similarity = ScoreCfg.ExactFixed;
                     else if (substrMatch)
                     {
-                        int lenDiff = Math.Abs(x.Norm.Length - godLen);
-                        int maxLenD = Math.Max(x.Norm.Length, godLen);
+                        int lenDiff = Math.Abs(x.Norm.Length - recognitionLen);
+                        int maxLenD = Math.Max(x.Norm.Length, recognitionLen);
                         double inverseLen = maxLenD > 0 ? Math.Max(0, 1.0 - (double)lenDiff / maxLenD) : 1.0;
                         double partialWeight = x.Indices.Count >= 2 ? 0.5 : 1.0;
                         similarity += ScoreCfg.SubstrBonusMax * partialWeight * inverseLen;
@@ -1113,8 +1113,8 @@ namespace ZalreLia.Speech.AlternativeText
 
             return await Task.Run(() =>
             {
-                var normGod = NormalizeText(recognition);
-                if (normGod.Length <= 4) return new List<MatchResult>();
+                var normRecognition = NormalizeText(recognition);
+                if (normRecognition.Length <= 4) return new List<MatchResult>();
 
                 // Lines, keys, mask and tree are read together under the lock, so the scan below
                 // works on one committed load even if another load replaces them meanwhile.
@@ -1137,8 +1137,8 @@ namespace ZalreLia.Speech.AlternativeText
 
                 // For a 20-char key, the band gives minLen 16 and maxLen 30, and maxDist is
                 // (int)(20 × 0.4) = 8.
-                var p = DynamicParams(normGod.Length);
-                var sLen = normGod.Length;
+                var p = DynamicParams(normRecognition.Length);
+                var sLen = normRecognition.Length;
                 var minLen = (int)(sLen * p.minLenRate);
                 var maxLen = (int)(sLen * p.maxLenRate);
                 var maxDist = (int)(sLen * (1 - p.similarityThreshold));
@@ -1156,10 +1156,10 @@ namespace ZalreLia.Speech.AlternativeText
                     var raw = i < scriptLinesSnap.Count ? scriptLinesSnap[i] ?? "" : "";
                     var cLen = sNorm.Length;
 
-                    bool containsExact = sNorm.Contains(normGod) ||
+                    bool containsExact = sNorm.Contains(normRecognition) ||
                                          raw.Contains(recognition);
 
-                    bool sub = normGod.Contains(sNorm) ||
+                    bool sub = normRecognition.Contains(sNorm) ||
                                (recognition ?? "").Contains(raw);
 
                     // A line containing the utterance is kept unless it is longer than maxLen.
@@ -1190,7 +1190,7 @@ namespace ZalreLia.Speech.AlternativeText
                 // multi-clause mode.
                 Query(
                     rootSnap,
-                    normGod,
+                    normRecognition,
                     maxDist,
                     candidates,
                     idx =>
@@ -1201,7 +1201,7 @@ namespace ZalreLia.Speech.AlternativeText
 
                         bool lenOk = cLen >= minLen && cLen <= maxLen;
 
-                        bool sub = normGod.Contains(sNorm) ||
+                        bool sub = normRecognition.Contains(sNorm) ||
                                    (recognition ?? "").Contains(raw);
 
                         var containedRatio = sLen > 0
@@ -1231,17 +1231,17 @@ namespace ZalreLia.Speech.AlternativeText
                     var idx = tup.idx;
                     var raw = idx < scriptLinesSnap.Count ? scriptLinesSnap[idx] ?? "" : "";
                     var sNorm = idx < normLinesSnap.Count ? normLinesSnap[idx] ?? "" : "";
-                    var dist = Levenshtein(sNorm, normGod);
+                    var dist = Levenshtein(sNorm, normRecognition);
 
                     bool exact = raw == (recognition ?? "");
-                    bool sub = sNorm.Contains(normGod) ||
+                    bool sub = sNorm.Contains(normRecognition) ||
                                raw.Contains(recognition ?? "");
-                    bool sup = normGod.Contains(sNorm) ||
+                    bool sup = normRecognition.Contains(sNorm) ||
                                (recognition ?? "").Contains(raw);
 
                     double sim;
                     {
-                    int maxLenPair = Math.Max(normGod.Length, sNorm.Length);
+                    int maxLenPair = Math.Max(normRecognition.Length, sNorm.Length);
                     if (maxLenPair != 0)
                         sim = 1 - (double)dist / maxLenPair;
                     else
@@ -1251,9 +1251,9 @@ namespace ZalreLia.Speech.AlternativeText
                     // match of the line inside the utterance may replace the whole-string score.
                     // That score is capped at 0.58 in AdjacentOnly multi-clause mode, and capped
                     // lower the shorter the line is.
-                    if (normGod.Length >= sNorm.Length + 4)
+                    if (normRecognition.Length >= sNorm.Length + 4)
                     {
-                        var pSim = PartialSimilarity(normGod, sNorm);
+                        var pSim = PartialSimilarity(normRecognition, sNorm);
 
                         if (adjacentMultiClauseMode && isMultiClause)
                             pSim = Math.Min(pSim, 0.58);
@@ -1279,8 +1279,8 @@ namespace ZalreLia.Speech.AlternativeText
                         // A line containing the utterance gains up to 0.06, scaled by how close
                         // the lengths are. For a 25-char line around a 20-char utterance, the gain
                         // is 0.06 × (1 - 5/25) = 0.048.
-                        int lenDiff = Math.Abs(sNorm.Length - normGod.Length);
-                        int maxLen = Math.Max(sNorm.Length, normGod.Length);
+                        int lenDiff = Math.Abs(sNorm.Length - normRecognition.Length);
+                        int maxLen = Math.Max(sNorm.Length, normRecognition.Length);
                         double inverseLen = maxLen > 0
                             ? Math.Max(0, 1.0 - (double)lenDiff / maxLen)
                             : 1.0;
@@ -1290,8 +1290,8 @@ namespace ZalreLia.Speech.AlternativeText
                     {
                         // A line found inside the utterance gains up to 0.04, scaled by line
                         // length over utterance length.
-                        double lenScale = normGod.Length > 0
-                            ? (double)sNorm.Length / normGod.Length
+                        double lenScale = normRecognition.Length > 0
+                            ? (double)sNorm.Length / normRecognition.Length
                             : 0.0;
                         sim += ScoreCfg.InverseBonusMax * Math.Max(0, Math.Min(1.0, lenScale));
                     }
@@ -1691,7 +1691,7 @@ namespace ZalreLia.Speech.AlternativeText
             CompositeKind kind,
             int anchorIndex,
             string otherInputNorm,
-            string normGod)
+            string normInput)
         {
             var mode = DevConfig.Instance.ALTTextSearchType;
             var text1 = SafeGetLine(anchorIndex);
@@ -1709,8 +1709,8 @@ namespace ZalreLia.Speech.AlternativeText
                 var norm2 = SafeGetNorm(otherIndex);
                 var comp = kind == CompositeKind.Suffix ? text1 + text2 : text2 + text1;
                 var compNorm = kind == CompositeKind.Suffix ? norm1 + norm2 : norm2 + norm1;
-                var dist = Levenshtein(compNorm, normGod);
-                int maxL = Math.Max(compNorm.Length, normGod.Length);
+                var dist = Levenshtein(compNorm, normInput);
+                int maxL = Math.Max(compNorm.Length, normInput.Length);
                 if (maxL == 0)
                     return null;
                 double sim = 1.0 - (double)dist / maxL;
