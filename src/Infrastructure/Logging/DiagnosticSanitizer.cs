@@ -175,11 +175,11 @@ internal static class DiagnosticSanitizer
         if (record is null || record.Schema != 1
             || !Enum.IsDefined(record.Kind) || !Enum.IsDefined(record.Area)) return null;
         if (IsRetiredConnectionTest(record)) return null;
-        // failureless holds only for an Error in the Summary area whose SummaryFailure is a
+        // keepSummaryFields holds only for an Error in the Summary area whose SummaryFailure is a
         // defined value other than None; the three summary fields below are kept only then.
-        var failureless = record.Area == DiagnosticArea.Summary && record.Kind == DiagnosticKind.Error
-            && record.SummaryFailure is { } retenderableSummaryFailure && retenderableSummaryFailure != MiniSummaryFailure.None
-            && Enum.IsDefined(retenderableSummaryFailure);
+        var keepSummaryFields = record.Area == DiagnosticArea.Summary && record.Kind == DiagnosticKind.Error
+            && record.SummaryFailure is { } summaryFailure && summaryFailure != MiniSummaryFailure.None
+            && Enum.IsDefined(summaryFailure);
         // Status codes outside 100 to 599 are cleared, so 404 is kept while 42 or 600 becomes
         // null; the timestamp is converted to UTC.
         return new DiagnosticRecord
@@ -192,10 +192,10 @@ internal static class DiagnosticSanitizer
             HttpStatus = (record.HttpStatus is >= 100 and <= 599) ? record.HttpStatus : null,
             ConnectionTest = record.Kind is DiagnosticKind.ConnectionTestFailure or DiagnosticKind.ConnectionTestResult
                 ? ConnectionTestDiagnostic.Sanitize(record.ConnectionTest) : null,
-            SummaryFailure = failureless ? record.SummaryFailure : null,
-            SummaryResponseStatus = failureless && record.SummaryResponseStatus is "completed" or "failed" or "cancelled" or "queued" or "in_progress" or "incomplete"
+            SummaryFailure = keepSummaryFields ? record.SummaryFailure : null,
+            SummaryResponseStatus = keepSummaryFields && record.SummaryResponseStatus is "completed" or "failed" or "cancelled" or "queued" or "in_progress" or "incomplete"
                 ? record.SummaryResponseStatus : null,
-            SummaryTextLength = failureless && record.SummaryTextLength is >= 0 ? record.SummaryTextLength : null,
+            SummaryTextLength = keepSummaryFields && record.SummaryTextLength is >= 0 ? record.SummaryTextLength : null,
             Performance = record.Kind == DiagnosticKind.Performance ? PerformanceDiagnostic.Sanitize(record.Performance) : null,
             UpdateEvent = record.Kind == DiagnosticKind.UpdateStatus && record.UpdateEvent is { } updateEvent
                 && Enum.IsDefined(updateEvent) ? record.UpdateEvent : null,
