@@ -191,21 +191,21 @@ namespace ZalreLia.Controls
 
                     if (httpResponse.StatusCode == HttpStatusCode.OK)
                     {
-                        var test = httpResponse.Data.users;
+                        var foundUsers = httpResponse.Data.users;
                         Application.Current.Dispatcher.Invoke(() =>
                         {
                             // Results replace earlier ones rather than being appended. An empty
                             // user list yields one placeholder row whose Mail holds a no-hit
                             // message.
                             SearchCollection.Clear();
-                            if (test.Count != 0)
+                            if (foundUsers.Count != 0)
                             {
-                                test.ForEach((users) =>
+                                foundUsers.ForEach((user) =>
                                 {
                                     SearchedUser t = new SearchedUser
                                     {
-                                        Mail = users.email,
-                                        Name = users.name,
+                                        Mail = user.email,
+                                        Name = user.name,
                                     };
                                     SearchCollection.Add(t);
 
