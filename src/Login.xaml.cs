@@ -528,8 +528,8 @@ namespace ZalreLia
             {
                 try
                 {
-                    var tmp = Newtonsoft.Json.JsonConvert.DeserializeObject<APIErrResponse>(errMessage);
-                    errMessage = tmp?.error_discription ?? errMessage;
+                    var errorResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<APIErrResponse>(errMessage);
+                    errMessage = errorResponse?.error_discription ?? errMessage;
                 }
                 catch (Newtonsoft.Json.JsonException jsonException)
                 {

@@ -590,12 +590,12 @@ public class CWindowBase : Window
         // The rectangle is built in device pixels with truncation. It counts as visible only if it
         // lies wholly inside one screen's work area, so a window straddling two monitors is
         // treated as off screen.
-        var ret = Array.Find(System.Windows.Forms.Screen.AllScreens, (System.Windows.Forms.Screen screen) =>
+        var containingScreen = Array.Find(System.Windows.Forms.Screen.AllScreens, (System.Windows.Forms.Screen screen) =>
         {
             // 全ディスプレイを走査し、表示領域に収まるかを確認する
             return screen.WorkingArea.Contains(rect);
         });
-        return ret != null;
+        return containingScreen != null;
     }
     #endregion
 }

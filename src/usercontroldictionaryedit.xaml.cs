@@ -1539,9 +1539,9 @@ public partial class UserControlDictionaryEdit : UserControl
         }
 
         string message = "";
-        bool ret = pList.ServerSave();
+        bool saved = pList.ServerSave();
 
-        if (ret)
+        if (saved)
         {
             message = ZalreLia.Properties.Resources.DictionaryUploadSuccess;
         }
@@ -1549,7 +1549,7 @@ public partial class UserControlDictionaryEdit : UserControl
         {
             message = ZalreLia.Properties.Resources.DictionaryUploadFailure;
         }
-        cWarningMsg = new CWarningMsg(mainWindow, !ret);
+        cWarningMsg = new CWarningMsg(mainWindow, !saved);
         cWarningMsg.txtMessage.Text = message;
         cWarningMsg.Show();
     }

@@ -1259,10 +1259,10 @@ namespace ZalreLia.Speech.Text
                 return;
             }
 
-            int ret = realtimeDictionary.FindIndex(x => x.word == wordItem.word);
-            if (ret != -1)
+            int index = realtimeDictionary.FindIndex(x => x.word == wordItem.word);
+            if (index != -1)
             {
-                realtimeDictionary[ret].reading = wordItem.reading;
+                realtimeDictionary[index].reading = wordItem.reading;
             }
             else
             {
