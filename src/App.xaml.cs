@@ -1144,8 +1144,7 @@ public class App : WindowsApplication
         menu.ForeColor = System.Drawing.Color.Black;
         menu.DropShadowEnabled = false;
         menu.Padding = new WindowsPadding(4);
-        ToolStripDropDown toolStripDropDown = menu;
-        toolStripDropDown.Opening += delegate
+        menu.Opening += delegate
         {
             ApplyTrayMenuRegion(menu);
         };

@@ -2531,8 +2531,7 @@ public partial class PanelHistory : CWindowBase, IDisposable
     {
         // Stores the border's actual height rather than the window height, together with width and
         // position, and saves the settings on every call.
-        double currentActualHeight = this.Border.ActualHeight;
-        AppContext.Settings.Size.Height = currentActualHeight;
+        AppContext.Settings.Size.Height = this.Border.ActualHeight;
         AppContext.Settings.Size.Width = this.Width;
         AppContext.Settings.Size.Left = this.Left;
         AppContext.Settings.Size.Top = this.Top;

@@ -22,7 +22,6 @@ public  partial class  CMainWindowCloseDialog : ContentDialog
 
     public async Task<bool> ShowSettingAsync()
     {
-        var result = await ShowAsync();
-        return result == ContentDialogResult.Primary;
+        return await ShowAsync() == ContentDialogResult.Primary;
     }
 }

@@ -104,8 +104,7 @@ public partial class CEditSpeakerListHistory : CPopupWindowBase, IDisposable {
     /// </summary>
     private void LostFocusSpeakerName(object sender, RoutedEventArgs e) {
         var v = (sender as TextBox).Text;
-        var beforeLabel = beforeEditLabel;
-        panelStream.EditDiarization(beforeLabel, v, "");
+        panelStream.EditDiarization(beforeEditLabel, v, "");
         beforeEditLabel = "";
     }
     private void KeyDownSpeakerName(object sender, KeyEventArgs e) {

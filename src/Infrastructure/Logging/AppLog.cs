@@ -178,8 +178,7 @@ internal static class ConnectionTestLogStore
             Last[service] = stage;
             // Only status codes from 100 to 599 are shown. For example, 407 becomes " / HTTP 407"
             // followed by the proxy note, while 0 or 1000 add nothing.
-            var rawSuffix = httpStatus is >= 100 and <= 599 ? $" / HTTP {httpStatus}" : "";
-            var suffix = rawSuffix;
+            var suffix = httpStatus is >= 100 and <= 599 ? $" / HTTP {httpStatus}" : "";
             if (httpStatus == 407)
                 suffix += " (proxy authentication response confirmed)";
             // An undefined leg value is treated the same as no leg: the line gets no "[leg] "

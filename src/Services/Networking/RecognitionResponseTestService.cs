@@ -104,8 +104,7 @@ internal sealed class RecognitionResponseTestService(
                     // the rest of the body for uncounted responses.
                     var before = beforeSnapshot.Recognition.Samples.Length;
                     recognition.ResponseReceived(response);
-                    var afterSnapshot = monitor.Snapshot();
-                    var after = afterSnapshot.Recognition.Samples.Length;
+                    var after = monitor.Snapshot().Recognition.Samples.Length;
 
                     if (after == before) continue;
 

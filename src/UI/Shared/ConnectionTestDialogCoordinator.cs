@@ -414,8 +414,7 @@ internal sealed class ConnectionTestDialogCoordinator : IDisposable
             if (context.ElapsedMilliseconds == null)
             {
                 var elapsed = Stopwatch.GetElapsedTime(context.StartedAt);
-                var value = (int)Math.Min(elapsed.TotalMilliseconds, int.MaxValue);
-                context.ElapsedMilliseconds = value;
+                context.ElapsedMilliseconds = (int)Math.Min(elapsed.TotalMilliseconds, int.MaxValue);
             }
             // Captured under the lock because CancelConnectionTest can null the field from another
             // thread.
