@@ -77,7 +77,7 @@ internal static class GrpcConnectionTestService
                             SampleRateHertz = 16000,
                             LanguageCode = 1,
                             EnableWord = true,
-                            Model = 10,
+                            Model = ZalreLia.Speech.Streaming.StreamingModel.Latest,
                             EnableInterimResults = true,
                             EnableRuby = true,
                             AudioChannelCount = 1,

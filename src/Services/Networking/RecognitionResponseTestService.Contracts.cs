@@ -81,8 +81,8 @@ internal sealed class RecognitionResponseTestConnection : IRecognitionTestConnec
                     "LINEAR16",
                     16_000,
                     true,
-                    10,
-                    11,
+                    StreamingModel.Latest,
+                    StreamingModel.LatestEnhanced,
                     true,
                     null)
                 .Config;

@@ -87,7 +87,7 @@ namespace ZalreLia.Speech.Streaming
                 ?? SpeechSeparationSettings.From(recordingSetting);
             // The silence timeout is set only for models 10 and 11; any other model leaves it at
             // the config default.
-            if (config.Model == AzureModel || config.Model == 11)
+            if (config.Model == AzureModel || config.Model == StreamingModel.LatestEnhanced)
             {
                 config.SegmentationSilenceTimeoutMs = separationSettings.Resolve(
                     recordingSetting.Lang,

@@ -659,7 +659,7 @@ internal sealed class ConnectionTestDialogCoordinator : IDisposable
     {
         // Built as the real stream builds it, from the current recording settings.
         var streamingConfig = StreamingConfigBuilder.Build(AppContext.Settings.RecordingSetting,
-            ENCODING, SAMPLE_RATE, ENABLE_WORD, MODEL, 11, ENABLE_INTERIM_RESULTS).Config;
+            ENCODING, SAMPLE_RATE, ENABLE_WORD, MODEL, StreamingModel.LatestEnhanced, ENABLE_INTERIM_RESULTS).Config;
 
         // The bearer token is fetched on every call, so each connection check uses the token
         // current at that moment. An empty group code is sent as an empty header value.
