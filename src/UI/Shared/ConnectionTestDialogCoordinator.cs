@@ -414,8 +414,7 @@ internal sealed class ConnectionTestDialogCoordinator : IDisposable
             if (context.ElapsedMilliseconds == null)
             {
                 var elapsed = Stopwatch.GetElapsedTime(context.StartedAt);
-                var value = (int)Math.Min(elapsed.TotalMilliseconds, int.MaxValue);
-                context.ElapsedMilliseconds = value;
+                context.ElapsedMilliseconds = (int)Math.Min(elapsed.TotalMilliseconds, int.MaxValue);
             }
             // Captured under the lock because CancelConnectionTest can null the field from another
             // thread.
@@ -660,7 +659,7 @@ internal sealed class ConnectionTestDialogCoordinator : IDisposable
     {
         // Built as the real stream builds it, from the current recording settings.
         var streamingConfig = StreamingConfigBuilder.Build(AppContext.Settings.RecordingSetting,
-            ENCODING, SAMPLE_RATE, ENABLE_WORD, MODEL, 11, ENABLE_INTERIM_RESULTS).Config;
+            ENCODING, SAMPLE_RATE, ENABLE_WORD, MODEL, StreamingModel.LatestEnhanced, ENABLE_INTERIM_RESULTS).Config;
 
         // The bearer token is fetched on every call, so each connection check uses the token
         // current at that moment. An empty group code is sent as an empty header value.
