@@ -434,22 +434,24 @@ namespace ZalreLia
                 return;
             }
 
-            lock (lockObject)
+            // The lock is taken on the UI thread, as elsewhere, so a UI thread waiting for it
+            // cannot block this Invoke.
+            Application.Current.Dispatcher.Invoke(() =>
             {
-                // The lookup runs under the lock; a remark that is not in the list leaves the
-                // state untouched.
-                int index = PanelStreamMessageCollectionHelper.IndexOfLastByRemarkId(meetingMessageStore.Messages, remarkId);
-
-                if (index == -1) return;
-                Application.Current.Dispatcher.Invoke(() =>
+                lock (lockObject)
                 {
+                    // The lookup runs under the lock; a remark that is not in the list leaves the
+                    // state untouched.
+                    int index = PanelStreamMessageCollectionHelper.IndexOfLastByRemarkId(meetingMessageStore.Messages, remarkId);
+
+                    if (index == -1) return;
                     // Writes only when the flag actually changes, which avoids redundant updates.
                     if (meetingMessageStore.Messages[index].Editing != isEditing)
                     {
                         meetingMessageStore.Messages[index].Editing = isEditing;
                     }
-                });
-            }
+                }
+            });
         }
 
         private void MessageContentTypePutTranslated(JObject data)

@@ -3,7 +3,8 @@
  * values into static caches: the saved user info, with its identifying fields decrypted, and a
  * last-shown text value. Every getter calls ConfigInit first, so the first access reads the file
  * and later reads are served from the caches. SaveMelvotecLastShowing updates its cache and writes
- * the value to the file as JSON. SaveUserInfo updates only the cached user object.
+ * the value to the file as JSON. SaveUserInfo updates the cached user object and writes a copy,
+ * with the same fields encrypted, under the UserInfo key.
  */
 using Newtonsoft.Json;
 using System;
@@ -176,6 +177,7 @@ namespace ZalreLia.Extensions
                 temp.Password = EncryptionHelper.Encrypt(mUserInfo.Password);
                 temp.Email = EncryptionHelper.Encrypt(mUserInfo.Email);
                 temp.Token = EncryptionHelper.Encrypt(mUserInfo.Token);
+                Save("UserInfo", temp);
             }
             else
             {
